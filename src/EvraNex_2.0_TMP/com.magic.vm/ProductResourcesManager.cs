@@ -1,0 +1,609 @@
+using evranex.com.magic.config;
+using evranex.com.magic.events;
+using evranex.com.magic.model;
+using evranex.com.magic.vo;
+using evranex.com.utils;
+using EvraNex.SharedLib.vm;
+using Newtonsoft.Json;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Xml.Schema;
+
+
+namespace evranex.com.magic.vm
+{
+    public partial class ProductResourcesManager
+    {
+        #region "Private Method(s)"
+        private void DownloadResources()
+        {
+            _iTotalFilesDownloaded = 0;
+
+            if (!Directory.Exists(Config.ProductSessionDataPath + "\\" + _objProductViewModel.ID + "\\UserData\\" + LoginVM.Instance.UserName +
+                                                  "\\AudioRecordings"))
+            {
+                Directory.CreateDirectory(Config.ProductSessionDataPath + "\\" + _objProductViewModel.ID + "\\UserData\\" + LoginVM.Instance.UserName +
+                                                  "\\AudioRecordings");
+            }
+            ValidataProductResourcesList();
+            ValidataProductResourcesTeacherSubmissionList();
+
+            IEnumerable<KeyValuePair<string, ProductResource>> list_immutable =
+                 _objProductResourcesList.Concat(_objProductResourcesTeacherSubmissionList);
+
+            _objList = list_immutable.ToList();
+
+            for (int iLoop = 0; iLoop < _objList.Count; iLoop++)
+            {
+                DownloadProductResource(_objList[iLoop].Value.FileDownloadPath, _objList[iLoop].Value.FileLocalPath,
+                    _objList[iLoop].Value.ProductID.ToString());
+            }
+            if (_objList.Count == 0)
+                PrepareJSON();
+        }
+
+        private void ValidataProductResourcesTeacherSubmissionList()
+        {
+            DataSet objDataSet;
+            objDataSet = DatabaseManager.Instance.FetchProductResourceTeacherSubmissionData(_objProductViewModel.ID, LoginVM.Instance.UserName, "");
+            Boolean match;
+            bool matchPageTitle = false;
+            bool matchFilePath = false;
+            bool matchchecksum = false;
+            bool matchchecksumisDirty = false;
+
+            for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; irow++)
+            {
+
+                matchPageTitle = false;
+                matchFilePath = false;
+                matchchecksum = false;
+                matchchecksumisDirty = false;
+                match = false;
+                for (int iprl = 0; iprl < _objProductResourcesTeacherSubmissionList.Count; iprl++)
+                {
+                    matchPageTitle = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["pageTitle"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.PageTitle.ToString());
+                    matchFilePath = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["fileLocalPath"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.FileLocalPath.ToString().Replace("\\", "/"));
+                    matchchecksum = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["fileCheckSum"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.FileCheckSum.ToString());
+                    matchchecksumisDirty = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["isDirty"].ToString().Trim().ToLower().Equals("true");
+                    if (matchPageTitle)
+                    {
+                        if (matchFilePath)
+                        {
+                            if (matchchecksumisDirty)
+                            {
+                                match = true;
+                                break;
+                            }
+
+                        }
+                    }
+                }
+                if (!match)
+                {
+                    DatabaseManager.Instance.DeleteProductResourceTeacherSubmission(LoginVM.Instance.UserName, _objProductViewModel.ID, objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["objectID"].ToString(), objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["HotSpotID"].ToString(), "2", true, false);
+                    try
+                    {
+                        File.Delete(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["fileLocalPath"].ToString());
+                    }
+                    catch
+                    { }
+                }
+            }
+            for (int iprl = 0; iprl < _objProductResourcesTeacherSubmissionList.Count; iprl++)
+            {
+                matchPageTitle = false;
+                matchFilePath = false;
+                matchchecksum = false;
+                matchchecksumisDirty = false;
+                match = false;
+                for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; irow++)
+                {
+                    matchPageTitle = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["pageTitle"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.PageTitle.ToString());
+                    matchFilePath = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["fileLocalPath"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.FileLocalPath.ToString().Replace("\\", "/"));
+                    matchchecksum = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["fileCheckSum"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.FileCheckSum.ToString());
+                    if (matchPageTitle)
+                    {
+                        if (matchFilePath)
+                        {
+                            if (File.Exists(_objProductResourcesTeacherSubmissionList[iprl].Value.FileLocalPath.ToString()))
+                            {
+                                if (matchchecksum)
+                                {
+                                    match = true;
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+                if (match)
+                {
+                    _objProductResourcesTeacherSubmissionList.Remove(_objProductResourcesTeacherSubmissionList[iprl]);
+                    iprl--;
+                }
+
+            }
+
+        }
+
+        private void ValidataProductResourcesList()
+        {
+            DataSet objDataSet;
+            objDataSet = DatabaseManager.Instance.FetchProductResourceData(_objProductViewModel.ID, LoginVM.Instance.UserName, "");
+
+            Boolean match;
+
+            bool matchPageTitle = false;
+            bool matchFilePath = false;
+            bool matchchecksum = false;
+            bool matchchecksumisDirty = false;
+            for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesData"].Rows.Count; irow++)
+            {
+                matchPageTitle = false;
+                matchFilePath = false;
+                matchchecksum = false;
+                matchchecksumisDirty = false;
+
+                match = false;
+                for (int iprl = 0; iprl < _objProductResourcesList.Count; iprl++)
+                {
+                    matchPageTitle = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["pageTitle"].ToString().Equals(_objProductResourcesList[iprl].Value.PageTitle.ToString());
+                    matchFilePath = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["fileLocalPath"].ToString().Equals(_objProductResourcesList[iprl].Value.FileLocalPath.ToString().Replace("\\", "/"));
+                    matchchecksum = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["fileCheckSum"].ToString().Equals(_objProductResourcesList[iprl].Value.FileCheckSum.ToString());
+                    matchchecksumisDirty = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["isDirty"].ToString().Trim().ToLower().Equals("true");
+                    if (matchPageTitle)
+                    {
+                        if (matchFilePath)
+                        {
+                            if (matchchecksumisDirty)
+                            {
+                                match = true;
+                                break;
+                            }
+
+                        }
+                    }
+                }
+                if (!match)
+                {
+                    DatabaseManager.Instance.DeleteProductResource(LoginVM.Instance.UserName, _objProductViewModel.ID, objDataSet.Tables["AnnotationFilesData"].Rows[irow]["objectID"].ToString(), "1", true, false);
+                    try
+                    {
+
+
+                        File.Delete(objDataSet.Tables["AnnotationFilesData"].Rows[irow]["fileLocalPath"].ToString());
+                    }
+                    catch { }
+
+                }
+            }
+            for (int iprl = 0; iprl < _objProductResourcesList.Count; iprl++)
+            {
+                matchPageTitle = false;
+                matchFilePath = false;
+                matchchecksum = false;
+                matchchecksumisDirty = false;
+                match = false;
+                for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesData"].Rows.Count; irow++)
+                {
+                    matchPageTitle = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["pageTitle"].ToString().Equals(_objProductResourcesList[iprl].Value.PageTitle.ToString());
+                    matchFilePath = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["fileLocalPath"].ToString().Equals(_objProductResourcesList[iprl].Value.FileLocalPath.ToString().Replace("\\", "/"));
+                    matchchecksum = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["fileCheckSum"].ToString().Equals(_objProductResourcesList[iprl].Value.FileCheckSum.ToString());
+                    if (matchPageTitle)
+                    {
+                        if (matchFilePath)
+                        {
+                            if (File.Exists(_objProductResourcesList[iprl].Value.FileLocalPath.ToString()))
+                            {
+                                if (matchchecksum)
+                                {
+                                    match = true;
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+                if (match)
+                {
+                    _objProductResourcesList.Remove(_objProductResourcesList[iprl]);
+                    iprl--;
+                }
+                
+            }
+
+        }
+
+
+        private void DownloadProductResource(string strURL,
+                                             string strLocation, string strProductID)
+        {
+            DownloadFileAsyncExtended downloader = new DownloadFileAsyncExtended();
+            downloader.DownloadProgressChanged += DownloadProgressChanged;
+            downloader.DownloadCompleted += DownloadCompleted;
+
+            DownloadParams param = new DownloadParams();
+            param.Uri = new Uri(strURL);
+            param.Path = strLocation;
+            param.ExtraInfo = strProductID;
+
+            _objWebClients.Add(downloader);
+
+            downloader.DowloadFileAsync(strURL, strLocation, param, false, true);
+        }
+
+        void DownloadProgressChanged(object sender, FileDownloadProgressChangedEventArgs e)
+        {
+            try
+            {
+                DownloadParams param = (DownloadParams)e.userToken;
+                param.TotalByte = e.TotalBytesToReceive;
+                param.ReceivedByte = e.BytesReceived;
+            }
+            catch (Exception ex)
+            {
+                HandleException.ExceptionLogging(Config.LogFile,
+                    "DownloadProgressChanged() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+        }
+
+        private void DownloadCompleted(object sender, FileDownloadCompletedEventArgs e)
+        {
+            try
+            {
+                DownloadFileAsyncExtended downloader = (DownloadFileAsyncExtended)sender;
+                DownloadParams param = (DownloadParams)e.userToken;
+
+                downloader.DownloadProgressChanged -= DownloadProgressChanged;
+                downloader.DownloadCompleted -= DownloadCompleted;
+                
+                if (param.ReceivedByte == param.TotalByte && param.TotalByte != 0)
+                {
+                    KeyValuePair<string, ProductResource> Item = _objList.Find(
+                        item => item.Value.FileDownloadPath.ToString() == param.Uri.ToString());
+                    if (String.IsNullOrEmpty(Item.Value.HotSpotID))
+                    {
+                        DatabaseManager.Instance.InsertProductResourcesData(Item.Value.UserID, Item.Value.ProductID,
+                                 Item.Value.ObjectID, "", Item.Value.PageTitle,
+                                 Item.Value.FileDownloadPath, Item.Value.FileLocalPath,
+                                 Item.Value.FileCheckSum, "INSERT", "1", "true");
+                    }
+                    else
+                    {
+                        DatabaseManager.Instance.InsertProductResourcesTeacherSubmissionData(Item.Value.UserID, Item.Value.ProductID,
+                                 Item.Value.ObjectID, Item.Value.HotSpotID, "", Item.Value.PageTitle,
+                                 Item.Value.FileDownloadPath, Item.Value.FileLocalPath,
+                                 Item.Value.FileCheckSum, "INSERT", "2", Item.Value.Status, "true");
+                    }
+
+                    if (_objList.Count == ++_iTotalFilesDownloaded)
+                    {
+                        _objList.Clear();
+                        PrepareJSON();
+                    }
+                }
+                else if (param.ReceivedByte == param.TotalByte && param.TotalByte == 0)
+                {
+                    if (_objList.Count == ++_iTotalFilesDownloaded)
+                    {
+                        _objList.Clear();
+                        PrepareJSON();
+                    }
+                }
+                else
+                {
+                    DownloadProductResource(param.Uri.ToString(), param.Path, param.ExtraInfo);
+                }
+            }
+            catch (Exception ex)
+            {
+                HandleException.ExceptionLogging(Config.LogFile,
+                    "ProductResourcesManager : DownloadCompleted() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+        }
+
+        private void PrepareJSON()
+        {
+            CreateTempFiles(_objProductViewModel.ID.ToString());
+            PrepareProductResourcesJSON();
+            PrepareProductResourceTeacherSubmissionJSON();
+            SendProductResourcesData();
+        }
+
+        private void PrepareProductResourcesJSON()
+        {
+            int iLastInstanceNo = 0;
+            List<Hashtable> _hashtableList = new List<Hashtable>();
+            try
+            {
+                string strUserName = LoginVM.Instance.UserName;
+
+                DirectoryInfo dInfo = new DirectoryInfo(Config.ProductSessionDataPath + _objProductViewModel.ID + "\\UserData\\" + strUserName
+                                                        + "\\AudioRecordings\\");
+                FileInfo[] Files = dInfo.GetFiles();
+
+
+                DataSet objDataSet = DatabaseManager.Instance.FetchProductResourceData(_objProductViewModel.ID, strUserName, "");
+                for (int iRow = 0; iRow < objDataSet.Tables["AnnotationFilesData"].Rows.Count; iRow++)
+                {
+                    iLastInstanceNo = 0;
+                    bool bNotDeleted = !objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["actionType"].ToString().
+                                       ToUpper().Equals("DELETE");
+
+                    if (bNotDeleted)
+                    {
+                        Hashtable _Hashtable = new Hashtable();
+                        foreach (FileInfo file in Files)
+                        {
+                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString())))
+                            {
+                                iLastInstanceNo = Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Replace(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString(), "").Replace("_TempFile_", ""));
+                            }
+                        }
+                        _Hashtable.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + ".wav"));
+                        _Hashtable.Add("checksum", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["fileChecksum"].ToString());
+                        _Hashtable.Add("object_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["objectID"]));
+                        _Hashtable.Add("page_title", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString());
+                        _Hashtable.Add("product_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["productID"]));
+                        _Hashtable.Add("userName", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["userID"].ToString());
+                        _hashtableList.Add(_Hashtable);
+                    }
+                }
+                string strContent = JsonConvert.SerializeObject(_hashtableList);
+                _strProductResourcesData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + strContent + "}}";
+
+            }
+            catch (Exception ex)
+            {
+                JsonConvert.SerializeObject(_hashtableList);
+                HandleException.ExceptionLogging(Config.LogFile,
+                    "ProductResourcesManager : PrepareProductResourcesJSON() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+        }
+
+        private void PrepareProductResourceTeacherSubmissionJSON()
+        {
+            int iLastInstanceNo = 0;
+            List<Hashtable> _hashtableList = new List<Hashtable>();
+            try
+            {
+                string strUserName = LoginVM.Instance.UserName;
+
+                DirectoryInfo dInfo = new DirectoryInfo(Config.ProductSessionDataPath + _objProductViewModel.ID + "\\UserData\\" + strUserName
+                                                        + "\\AudioRecordings\\");
+                FileInfo[] Files = dInfo.GetFiles();
+
+
+                DataSet objDataSet = DatabaseManager.Instance.FetchProductResourceTeacherSubmissionData(_objProductViewModel.ID, strUserName, "");
+                for (int iRow = 0; iRow < objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; iRow++)
+                {
+                    iLastInstanceNo = 0;
+                    bool bNotDeleted = !objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["actionType"].ToString().
+                                       ToUpper().Equals("DELETE");
+
+                    if (bNotDeleted)
+                    {
+                        Hashtable _Hashtable = new Hashtable();
+                        string _TempFile;
+                        foreach (FileInfo file in Files)
+                        {
+                            _TempFile = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"].ToString() + "-" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"].ToString() + "_TempFile_";
+                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains(_TempFile)))
+                            {
+                                iLastInstanceNo = Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Replace(_TempFile, ""));
+                            }
+                        }
+                        _Hashtable.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + System.IO.Path.GetExtension(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString())));
+                        _Hashtable.Add("checksum", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileChecksum"].ToString());
+                        _Hashtable.Add("hotspotId", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"]));
+                        _Hashtable.Add("object_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["objectID"]));
+                        _Hashtable.Add("page_title", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"].ToString());
+                        _Hashtable.Add("product_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["productID"]));
+                        _Hashtable.Add("resourceName", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"] + "-" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"] + System.IO.Path.GetExtension(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString()));
+                        string status = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["resourceStatus"].ToString();
+                        status = string.IsNullOrEmpty(status) ? STR_STATUS_NOT_SUBMIT : status;
+                        _Hashtable.Add("status", status);
+                        _Hashtable.Add("userName", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["userID"].ToString());
+                        _hashtableList.Add(_Hashtable);
+                    }
+                }
+                string strContentTeacherSubmission = JsonConvert.SerializeObject(_hashtableList);
+                _strProductResourcesTecherSubmissionData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + strContentTeacherSubmission + "}}";
+
+            }
+            catch (Exception ex)
+            {
+                _strProductResourcesTecherSubmissionData = JsonConvert.SerializeObject(_hashtableList);
+                HandleException.ExceptionLogging(Config.LogFile,
+                    "ProductResourcesManager : PrepareProductResourceTeacherSubmissionJSON() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+        }
+
+        private void UnblockReaderUI(bool bCloseBrowser)
+        {
+            EventHandler<MReadBrowserEventArgs> handler = mj;
+            if (handler != null)
+            {
+                MReadBrowserEventArgs args = new MReadBrowserEventArgs();
+                args.CloseBrowser = bCloseBrowser;
+                handler(this, args);
+            }
+        }
+        /*for upload*/
+
+        private void OnUploadComplete(object sender, System.EventArgs e)
+        {
+            FileUploader objFileUploader = (FileUploader)sender;
+            objFileUploader.UploadComplete -= new System.EventHandler(OnUploadComplete);
+            objFileUploader.UploadError -= new System.EventHandler(OnUploadError);
+            ProductResource objProductResource = (ProductResource)objFileUploader.Data[objFileUploader.Key];
+            if (String.IsNullOrEmpty(objProductResource.ResourceType.ToString()) || objProductResource.ResourceType.Equals("1"))
+            {
+                DatabaseManager.Instance.UpdateOnProductResourceUploaded(objProductResource.UserID, objProductResource.ProductID,
+                                                                        objProductResource.PageTitle, objProductResource.ActionType, objProductResource.ResourceType,
+                                                                      objProductResource.FileLocalPath.Replace("\\", "/"), objProductResource.ObjectID.ToString());
+            }
+            else if (objProductResource.ResourceType.Equals("2"))
+            {
+                DatabaseManager.Instance.UpdateOnProductResourceTeacherSubmissionUploaded(objProductResource.UserID, objProductResource.ProductID,
+                                                                        objProductResource.ActionType, objProductResource.ResourceType,
+                                                                      objProductResource.FileLocalPath.Replace("\\", "/"), objProductResource.ObjectID.ToString(), objProductResource.HotSpotID.ToString());
+            }
+            OnProducteResourceDeletedOrUploaded();
+        }
+
+        private void OnUploadError(object sender, System.EventArgs e)
+        {
+            FileUploader objFileUploader = (FileUploader)sender;
+            objFileUploader.UploadComplete -= new System.EventHandler(OnUploadComplete);
+            objFileUploader.UploadError -= new System.EventHandler(OnUploadError);
+            OnProducteResourceDeletedOrUploaded();
+        }
+
+
+        /*for Delete*/
+
+        private void OnDeleteComplete(object sender, System.EventArgs e)
+        {
+            try
+            {
+                FileDeleter objFileDeleter = (FileDeleter)sender;
+                if (String.IsNullOrEmpty(objFileDeleter.HotSpotID.ToString()) || objFileDeleter.ResourceType.Equals("1"))
+                {
+                    DatabaseManager.Instance.DeleteProductResource(LoginVM.Instance.UserName, objFileDeleter.ProductID,
+                                                                   objFileDeleter.ObjectID, objFileDeleter.ResourceType, true, true);
+                }
+                else if (objFileDeleter.ResourceType.Equals("2"))
+                {
+                    DatabaseManager.Instance.DeleteProductResourceTeacherSubmission(LoginVM.Instance.UserName, objFileDeleter.ProductID,
+                                                                   objFileDeleter.ObjectID, objFileDeleter.HotSpotID, objFileDeleter.ResourceType, true, true);
+
+                }
+            }
+            catch (Exception ex)
+            {
+                HandleException.ExceptionLogging(Config.LogFile,
+                    "ProductResourcesManager : OnDeleteComplete() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+            finally
+            {
+                OnProducteResourceDeletedOrUploaded();
+            }
+        }
+
+        private void OnDeleteError(object sender, System.EventArgs e)
+        {
+            OnProducteResourceDeletedOrUploaded();
+        }
+
+        private void DeleteProductResourceFromServer(Hashtable objHashTable, string strKey)
+        {
+
+            StringBuilder sbURL = null;
+            string strFileName = string.Empty;
+
+            ProductResource objProductResource = (ProductResource)objHashTable[strKey];
+
+            if (objProductResource.ResourceType.Equals("1"))
+            {
+                strFileName = Config.ProductSessionDataPath + objProductResource.ProductID.ToString() + "\\UserData\\" + LoginVM.Instance.UserName
+                                           + "\\AudioRecordings\\" + objProductResource.PageTitle.ToString() + ".wav";
+                sbURL = new StringBuilder(Config.ProductResourceDeleteURL);
+                sbURL.Replace("[PRODUCTID]", objProductResource.ProductID);
+                sbURL.Replace("[OBJECT_ID]", objProductResource.ObjectID);
+                sbURL.Replace("[TOKEN]", LoginVM.Instance.Token);
+                sbURL.Replace("[PAGE_TITLE]", objProductResource.PageTitle);
+                sbURL.Replace("[RESOURCE_TYPE]", objProductResource.ResourceType);
+                sbURL.Replace("[ACTION]", objProductResource.ActionType);
+                sbURL.Replace("[TOKEN]", LoginVM.Instance.Token);
+            }
+            else if (objProductResource.ResourceType.Equals("2"))
+            {
+                strFileName = Config.ProductSessionDataPath + objProductResource.ProductID.ToString() + "\\UserData\\" + LoginVM.Instance.UserName
+                                           + "\\AudioRecordings\\" + objProductResource.PageTitle.ToString() + "-" + objProductResource.HotSpotID + ".wav";
+
+                sbURL = new StringBuilder(Config.ProductResourceTeacherSubmissionURL);
+                sbURL.Replace("[PRODUCTID]", objProductResource.ProductID);
+                sbURL.Replace("[OBJECT_ID]", objProductResource.ObjectID);
+                sbURL.Replace("[HOT_SPOT_ID]", objProductResource.HotSpotID);
+                sbURL.Replace("[PAGE_TITLE]", objProductResource.PageTitle);
+                sbURL.Replace("[RESOURCE_TYPE]", objProductResource.ResourceType);
+                sbURL.Replace("[ACTION]", objProductResource.ActionType);
+                sbURL.Replace("[TOKEN]", LoginVM.Instance.Token);
+            }
+            if (sbURL != null && !string.IsNullOrEmpty(strFileName))
+            {
+                FileDeleter objFileDeleter = new FileDeleter(sbURL.ToString(), objProductResource.ObjectID, objProductResource.HotSpotID, objProductResource.ResourceType, strFileName, objProductResource.ProductID.ToString());
+                objFileDeleter.DeleteComplete += new System.EventHandler(OnDeleteComplete);
+                objFileDeleter.DeleteError += new System.EventHandler(OnDeleteError);
+                objFileDeleter.DeleteFile();
+            }
+            objProductResource = null;
+
+        }
+
+        private void UploadProductResourceOnServer(Hashtable objHashTable, string strKey)
+        {
+            StringBuilder sbURL = null;
+            ProductResource objProductResource = (ProductResource)objHashTable[strKey];
+            if (objProductResource.ResourceType.Equals("1"))
+            {
+                if (File.Exists(objProductResource.FileLocalPath))
+                {
+                    sbURL = new StringBuilder(Config.ProductResourceUploadURL);
+                    sbURL.Replace("[PRODUCTID]", objProductResource.ProductID);
+                    sbURL.Replace("[OBJECT_ID]", objProductResource.ObjectID);
+                    sbURL.Replace("[PAGE_TITLE]", objProductResource.PageTitle);
+                    sbURL.Replace("[RESOURCE_TYPE]", objProductResource.ResourceType);
+                    sbURL.Replace("[ACTION]", objProductResource.ActionType);
+                    sbURL.Replace("[TOKEN]", LoginVM.Instance.Token);
+                }
+                else
+                {
+                    DatabaseManager.Instance.DeleteProductResource(LoginVM.Instance.UserName,
+                        _objProductViewModel.ID, objProductResource.ObjectID, objProductResource.ResourceType, false, true);
+                }
+            }
+            else if (objProductResource.ResourceType.Equals("2"))
+            {
+                if (File.Exists(objProductResource.FileLocalPath))
+                {
+                    sbURL = new StringBuilder(Config.ProductResourceTeacherSubmissionUploadURL);
+                    sbURL.Replace("[PRODUCTID]", objProductResource.ProductID);
+                    sbURL.Replace("[OBJECT_ID]", objProductResource.ObjectID);
+                    sbURL.Replace("[PAGE_TITLE]", objProductResource.PageTitle);
+                    sbURL.Replace("[RESOURCE_TYPE]", objProductResource.ResourceType);
+                    sbURL.Replace("[ACTION]", objProductResource.ActionType);
+                    sbURL.Replace("[TOKEN]", LoginVM.Instance.Token);
+                    sbURL.Replace("[HOT_SPOT_ID]", objProductResource.HotSpotID);
+                    sbURL.Replace("[STATUS]", objProductResource.Status);
+                }
+                else
+                {
+                    DatabaseManager.Instance.DeleteProductResourceTeacherSubmission(LoginVM.Instance.UserName,
+                        _objProductViewModel.ID, objProductResource.ObjectID, objProductResource.HotSpotID, objProductResource.ResourceType, false, true);
+                }
+            }
+
+            if (sbURL != null)
+            {
+                FileUploader objFileUploader = new FileUploader(sbURL.ToString(), objProductResource.FileLocalPath.Replace("/", "\\"), "audio/x-wav", objHashTable, strKey);
+                objFileUploader.UploadComplete += new System.EventHandler(OnUploadComplete);
+                objFileUploader.UploadError += new System.EventHandler(OnUploadError);
+                objFileUploader.Upload();
+            }
+            objProductResource = null;
+
+        }
+
+        #endregion
+    }
+}

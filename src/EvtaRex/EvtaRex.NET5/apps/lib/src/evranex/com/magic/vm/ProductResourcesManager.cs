@@ -1,0 +1,67 @@
+using System;
+using evranex.com.magic.events;
+using evranex.com.magic.model;
+using evranex.com.magic.modules.reporting;
+using evranex.com.magic.vo;
+using Newtonsoft.Json;
+using WMPLib;
+
+namespace evranex.com.magic.vm 
+{
+    public partial class ProductResourcesManager
+    {
+        /// <summary>
+        /// To find the audio duration
+        /// </summary>
+        public void FindAudioDuration(string strData)
+        {
+            int duration = 0;
+            WindowsMediaPlayer wmp = null;
+            IWMPMedia mediainfo = null;
+            bool success=true;
+            dynamic deserializedJson=null;
+            string audiofilepath = string.Empty;
+            string strFilePath = string.Empty;
+
+            try
+            {
+                deserializedJson = JsonConvert.DeserializeObject(strData);
+                string responseFunction = deserializedJson.responseFunction;
+                audiofilepath=deserializedJson.file.Value.Replace("file:///", "");
+                wmp = new WindowsMediaPlayer();
+                mediainfo = wmp.newMedia(audiofilepath);
+                string[] x = mediainfo.durationString.ToString().Split(':');
+                duration = Convert.ToInt32(x[0]) * 60;
+                duration += Convert.ToInt32(x[1]);
+            }
+            catch (Exception e)
+            {
+                success = false;
+            }
+            finally
+            {
+                EventHandler<ReaderResponseEventArgs> handler = _responseHandler;
+                
+                if (null != handler)
+                {
+                    ReaderResponseEventArgs resEvt = new ReaderResponseEventArgs();
+                    
+                    if (success)
+                    {
+                        resEvt.Data = "{\"object\":{\"code\":200,\"diagMessage\":\"Success\"," +"\"duration\":\"" + duration.ToString() +"\"}}";
+                        dynamic deserializedJsons = JsonConvert.DeserializeObject(resEvt.Data);
+                    }
+                    else
+                    {
+                        resEvt.Data = "{\"object\":{\"code\":404,\"diagMessage\":\"Failure\"}}";
+                    }
+                    resEvt.ResponseFunction = null != deserializedJson ? deserializedJson.responseFunction : null;
+                    handler(this, resEvt);
+                    strFilePath = string.Empty;
+                    audiofilepath = string.Empty;
+                    deserializedJson = null;
+                }
+            }
+        }       
+    }
+}

@@ -1,0 +1,160 @@
+using evranex.com.magic.callback;
+using evranex.com.magic.config;
+using evranex.com.magic.constants;
+using evranex.com.magic.events;
+using evranex.com.utils;
+using Newtonsoft.Json;
+using System;
+using System.Data.Linq;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using XFramework;
+using System.Windows.Forms;
+using System.Web;
+using evranex.Properties;
+using evranex.com.magic.vm;
+using evranex.cdm_api;
+using evranex.com.utils.threads;
+using focus.com.offlineutlis;
+using mpfoundation.com.exceptions;
+using evranex.com.utils.Encryption;
+using evranex.com.magic.utils;
+using Ionic.Zip;
+using csharp.com.drm.models;
+using evranex.com.helper;
+using evranex.com.utils.ServiceManager;
+using System.CodeDom.Compiler;
+using System.Runtime.CompilerServices;
+using System.Data.Common;
+using Microsoft.Win32;
+using NAudio.Wave;
+using csharp.com.panopto.api;
+
+
+
+namespace evranex.com.magic.vm
+{
+    public partial class ProductResourcesManager
+    {
+
+        public void StartRecording(string strData) 
+        {
+            _iCount = 0;
+            int iCount = 0;
+            bool bSuccess = false;
+            dynamic jSon = null;
+
+            try
+            {
+                string strExtention = string.Empty;
+                jSon = JsonConvert.DeserializeObject(strData);
+
+                string strMediaFilePath = string.Empty;
+                string audioFilePath = string.Empty;
+                if (Config.ReadOnlyMode)
+                {
+                    strMediaFilePath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\NFR\";
+                }
+                else
+                {
+                    strMediaFilePath = Config.ProductSessionDataPath;
+                }
+
+                String strSavePath = String.Empty;
+
+                if (String.IsNullOrEmpty(LoginVM.Instance.UserName))
+                {
+                    strSavePath = strMediaFilePath + _objProductViewModel.ID + @"\UserData\AudioRecordings\";
+                }
+                else
+                {
+                    strSavePath = strMediaFilePath + _objProductViewModel.ID + @"\UserData\" + LoginVM.Instance.UserName + @"\AudioRecordings\";
+                }
+
+                if (!Directory.Exists(strSavePath))
+                {
+                    Directory.CreateDirectory(strSavePath);
+                }
+
+
+                DirectoryInfo directoryInfo = new DirectoryInfo(strSavePath);
+                FileInfo[] FileInfoArray = directoryInfo.GetFiles();
+
+                foreach (FileInfo filesInfo in FileInfoArray)
+                {
+                    if (jSon.resourceType.Value.Equals(1)
+                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains("_TempFile_")
+                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains(jSon.pageTitle.ToString()))
+                    {
+                        strExtention = Path.GetExtension(filesInfo.FullName);
+                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Replace(jSon.pageTitle.ToString(), "")
+                            .Replace("_TempFile_", "")
+                                .Replace(Path.GetExtension(filesInfo.FullName), ""));
+                        _iCount = iCount > _iCount ? iCount : _iCount;
+                    }
+                    else if (jSon.resourceType.Value.Equals(2)
+                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains("_TempFile_")
+                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains(jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString()))
+                    {
+                        strExtention = Path.GetExtension(filesInfo.FullName);
+                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Replace(jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString(), "")
+                            .Replace("_TempFile_", "")
+                                .Replace(Path.GetExtension(filesInfo.FullName), ""));
+                        _iCount = iCount > _iCount ? iCount : _iCount;
+                    }
+                }
+
+                strExtention = string.IsNullOrEmpty(strExtention) ? ".wav" : strExtention;
+                audioFilePath = string.Empty;
+
+                if (jSon.resourceType.Value.Equals(1))
+                {
+                    audioFilePath = jSon.pageTitle.ToString() + "_TempFile_" + ++(_iCount) + strExtention;
+                }
+                else if (jSon.resourceType.Value.Equals(2))
+                {
+                    audioFilePath = jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_" + ++(_iCount) + strExtention;
+                }
+
+                string strFullSaveDir = Path.GetFullPath(strSavePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string strFullAudioPath = Path.GetFullPath(Path.Combine(strFullSaveDir, audioFilePath));
+                string strAudioDir = Path.GetDirectoryName(strFullAudioPath);
+
+                if (strAudioDir != null
+                    && string.Equals(strAudioDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), strFullSaveDir, StringComparison.OrdinalIgnoreCase))
+                {
+                    bSuccess = OnStartRecordingAudio(strSavePath, audioFilePath);
+                }
+                else
+                {
+                    bSuccess = false;
+                }
+
+            }
+            catch (Exception ex)
+            {
+                bSuccess = false;
+                if (ex.Message.Substring(0,ex.Message.IndexOf(" ",0)) == "BadDeviceId")
+                {
+                    CommonUtil.ShowMessage(Resources.MIC_NOT_DETECTED);
+                }
+                HandleException.ExceptionLogging(Config.LogFile, "ProductResourcesManager : SyncProductResources() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+            finally
+            {
+                EventHandler<ReaderResponseEventArgs> handler = mi;
+                if (handler != null)
+                {
+                    ReaderResponseEventArgs args = new ReaderResponseEventArgs();
+                    args.Data = bSuccess ? "{\"object\":{\"code\":200,\"diagMessage\":\"Success\"}}" : "{\"object\":{\"code\":404,\"diagMessage\":\"Failure\"}}";
+                    args.ResponseFunction = jSon.responseFunction;
+                    handler(this, args);
+                }
+            }
+        }
+
+        
+    }
+}

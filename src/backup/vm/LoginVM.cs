@@ -1,0 +1,95 @@
+using System;
+using System.Data.SqlClient;
+using System.Net.NetworkInformation;
+
+using evranex.com.magic.config;
+using evranex.com.magic.dbaccess;
+using evranex.com.magic.entity;
+
+using evranex.com.utils;
+using evranex.com.logger;
+using evranex.Properties;
+using evranex.com.magic.sync;
+using evranex.com.lti;
+
+using MvvmFoundation.Wpf;
+
+using FocusVMLib;
+using System.Windows.Controls;
+using System.Windows;
+
+using evranex.com.win32util;
+
+using evranex.com.culture;
+using Ionic.Zip;
+using evranex.com.magic.csecure;
+using Newtonsoft.Json;
+using evranex.com.magic.modules;
+
+using evranex.com.magic.decomission;
+using System.Windows.Threading;
+
+using evranex.com.magic.vm.groupshelf;
+
+using evranex.com.magic.vm.notificationsview;
+
+using NAudio.Wave;
+using evranex.com.magic.ind.vm;
+using evranex.com.magic.ind.vm.assessment;
+
+namespace evranex.com.magic.vm
+{
+    public partial class LoginVM : ObservableObject, IFocusMover
+    {
+
+        public void PopulateTenantModuleConfigInfo()
+        {
+            dynamic TenantConfigObj = JsonConvert.DeserializeObject(CommonUtil._strTenantConfigInfo);
+
+            if (TenantConfigObj == null)
+            {
+                if (CommonUtil._bPersistentLogIn)
+                {
+                    if (!Network.IsAvailable)
+                    {
+                        CommonUtil.ShowMessage(Resources.INTERNET_FOR_UPGRADE_MSG);
+                        ExitApplication();
+                    }
+                    return;
+                }
+                throw new Exception();
+            }
+
+            if (TenantConfigObj.code == 0)
+            {
+                if (!Network.IsAvailable)
+                {
+                    CommonUtil.ShowMessage(Resources.INTERNET_FOR_UPGRADE_MSG);
+                    ExitApplication();
+                }
+                else
+                {
+                    return;
+                }
+            }
+
+            var APP_OBJECT = TenantConfigObj.AppSettings.APP_OBJECT;
+
+            bool enableUpdateShelf = APP_OBJECT.StudentSortByVisibility.visibilty.Value || APP_OBJECT.TeacherSortByVisibility.visibilty.Value;
+
+            Config.UpdateSortVisibilty(enableUpdateShelf, APP_OBJECT.ProductOrderSortVisibilty.visibilty.Value, APP_OBJECT.TitleSortVisibilty.visibilty.Value, APP_OBJECT.LexileSortVisibilty.visibilty.Value, APP_OBJECT.RecentSortVisibilty.visibilty.Value);
+
+            CreateMultilanguageView(APP_OBJECT);
+
+            Config.UpdateHeaderConponentVisibility(APP_OBJECT.SearchVisibilty.visibilty.Value, APP_OBJECT.AssignmentViewVisibilty.visibilty.Value, APP_OBJECT.AssessmentVisibilty.visibilty.Value, APP_OBJECT.NotificationsVisibilty.visibilty.Value, APP_OBJECT.GotoAdminVisibilty.visibilty.Value, true, APP_OBJECT.HeaderUserProfileImageVisibilty.visibilty.Value, true, true, APP_OBJECT.Mobihelp.visibilty.Value, true, APP_OBJECT.PoweredByLinkVisibility.visibilty.Value, APP_OBJECT.AccountOptionVisibilty.visibilty.Value);
+
+            bool isMyResourcesVisible;
+
+            isMyResourcesVisible = APP_OBJECT.MyResourcesVisibility == null ? false : APP_OBJECT.MyResourcesVisibility.visibilty.Value;
+            
+            Config.UpdateShelfComponentVisbility(APP_OBJECT.ClassResourcesVisibility.visibilty.Value, APP_OBJECT.TeacherResourcesVisibility.visibilty.Value, isMyResourcesVisible, APP_OBJECT.FiltersVisibilty.visibilty.Value, APP_OBJECT.SettingsVisibilty.visibilty.Value, APP_OBJECT.StudentAnalyticsOptionVisibility.visibilty.Value, APP_OBJECT.NameAndProfilePicVisibility.visibilty.Value, APP_OBJECT.InkPadVisibilty.visibilty.Value, APP_OBJECT.PollViewVisibilty.visibilty.Value, true, APP_OBJECT.NameAndProfilePicVisibility.visibilty.Value, APP_OBJECT.AssignmentViewVisibilty.visibilty.Value, APP_OBJECT.ProductExpiryTextVisibility.visibilty.Value);
+
+            Config.UpdateMiscellaneousComponentAvailability(true, APP_OBJECT.NucleiVisibility.visibilty.Value, APP_OBJECT.EnableTimerBasedSync.visibilty.Value, true);
+        }
+    }
+}

@@ -1,0 +1,209 @@
+using MvvmFoundation.Wpf;
+using System;
+using System.Linq;
+using evranex.com.magic.config;
+using evranex.com.magic.view;
+using evranex.com.ux.innovator.webservice;
+using evranex.com.lib;
+using Action = System.Action;
+using evranex.com.audit;
+using evranex.com.magic.model;
+using evranex.com.exceptions;
+using evranex.com.services;
+namespace evranex.com.magic.vm
+{
+    public partial class NotificationItemsVM : ObservableObject
+    {
+        private void OnNotificationsResponseSuccess(dynamic dynObj)
+        {
+            if (dynObj.readUnreadCount != null)
+            {
+                UnreadNotifications = dynObj.readUnreadCount;
+            }
+            if (_objNotifications.Count > 0)
+            {
+                _objNotifications.Clear();
+            }
+
+            if (dynObj.notifications != null)
+            {
+                if (dynObj.notifications.Count == null)
+                {
+                    NotificationItemVM objNotificationItemVM = new NotificationItemVM();
+                    objNotificationItemVM.ID = dynObj.notifications.notificationId;
+                    objNotificationItemVM.Description = dynObj.notifications.description;
+                    objNotificationItemVM.Message = dynObj.notifications.message;
+                    objNotificationItemVM.Type = dynObj.notifications.notificationType;
+                    objNotificationItemVM.Read = (bool)dynObj.notifications.isread;
+                    objNotificationItemVM.CreatedBy = dynObj.notifications.creatorUserName;
+                    objNotificationItemVM.NotificationCategory = dynObj.notifications.notificationCategory;
+                    objNotificationItemVM.Title = dynObj.notifications.title;
+                    if (objNotificationItemVM.Title.ToLower().Equals("collaboration"))
+                        objNotificationItemVM.MessageVisibility = true;
+                    else
+                        objNotificationItemVM.MessageVisibility = false;
+                    objNotificationItemVM.NotificationType = dynObj.notifications.notificationType;
+                    string strDate = dynObj.notifications.createdOn.ToString();
+                    DateTime date;
+                    DateTime.TryParse(strDate, out date);
+                    date = TimeZoneInfo.ConvertTime(date, TimeZoneInfo.Local);
+                    objNotificationItemVM.Created = date;
+                    try
+                    {
+                        objNotificationItemVM.Date = this.DisplayDate(objNotificationItemVM.Created);
+                    }
+                    catch
+                    {
+                        objNotificationItemVM.Date = "";
+                    }
+                    try
+                    {
+                        var hour = objNotificationItemVM.Created.Hour <= 12 ? objNotificationItemVM.Created.Hour.ToString() : (objNotificationItemVM.Created.Hour - 12).ToString();
+                        hour = hour.ToString().Length == 1 ? "0" + hour : hour;
+                        var minute = objNotificationItemVM.Created.Minute.ToString();
+                        minute = minute.ToString().Length == 1 ? "0" + minute : minute;
+                        var timeZone = objNotificationItemVM.Created.Hour >= 12 ? "PM" : "AM";
+                        objNotificationItemVM.Time = hour + ":" + minute + " " + timeZone;
+                    }
+                    catch
+                    {
+                        objNotificationItemVM.Time = "";
+                    }
+                    var entityDetailObj = dynObj.notifications["entityDetail"];
+                    if (entityDetailObj == null)
+                    {
+                        objNotificationItemVM.NotificationSectionID = "";
+                        objNotificationItemVM.NotificationSectionTitle = "";
+                        objNotificationItemVM.NotificationSectionTitleVisibility = string.IsNullOrEmpty(objNotificationItemVM.NotificationSectionTitle) == false;
+                        objNotificationItemVM.NotificationSectionDescription = "";
+                        objNotificationItemVM.EntityAuthor = "";
+                        objNotificationItemVM.EntityID = "";
+                        objNotificationItemVM.EntityTitle = "";
+                        objNotificationItemVM.EntityDescription = "";
+                        objNotificationItemVM.EntitySectionVisibility = string.IsNullOrEmpty(objNotificationItemVM.EntityID) == false;
+
+                    }
+                    else
+                    {
+                        objNotificationItemVM.NotificationSectionID = entityDetailObj.id;
+                        objNotificationItemVM.NotificationSectionTitle = entityDetailObj.title;
+                        objNotificationItemVM.NotificationSectionTitleVisibility = string.IsNullOrEmpty(objNotificationItemVM.NotificationSectionTitle) == false;
+                        objNotificationItemVM.NotificationSectionDescription = entityDetailObj.description;
+                        objNotificationItemVM.EntityAuthor = entityDetailObj.entityAuthor;
+                        objNotificationItemVM.EntityID = entityDetailObj.entityId;
+                        objNotificationItemVM.EntityTitle = entityDetailObj.entityTitle;
+                        objNotificationItemVM.EntityDescription = entityDetailObj.entityDescription;
+                        if (entityDetailObj.ToString().Contains("object_id"))
+                        {
+                            objNotificationItemVM.ObjectID = entityDetailObj.object_id;
+                        }
+                        else
+                        {
+                            objNotificationItemVM.ObjectID = string.Empty;
+                        }
+                        objNotificationItemVM.EntitySectionVisibility = string.IsNullOrEmpty(objNotificationItemVM.EntityID) == false;
+                    }
+                    objNotificationItemVM.ThumbnailPath = Config.GridThumbnailPath + objNotificationItemVM.EntityID + utils.CommonUtil.ConcatenateString(".", "png");
+                    objNotificationItemVM.DateVisibility = true;
+                    AddNotification(objNotificationItemVM);
+                }
+                else
+                {
+                    NotificationItemVM first = null;
+                    foreach (var obj in dynObj.notifications)
+                    {
+                        dynamic notiOjb = obj;
+                        string notificationGroup = notiOjb.notificationGroup;
+                        NotificationItemVM objNotificationItemVM;
+                        if (notificationGroup.ToLower() == "external")
+                        {
+                            objNotificationItemVM = new NotificationItemVM();
+                            objNotificationItemVM.ID = notiOjb.notificationId;
+                            objNotificationItemVM.Description = notiOjb.description;
+                            objNotificationItemVM.Message = notiOjb.message;
+                            objNotificationItemVM.Type = notiOjb.notificationType;
+                            objNotificationItemVM.Read = (bool)notiOjb.isread;
+                            objNotificationItemVM.CreatedBy = notiOjb.creatorUserName;
+                            objNotificationItemVM.NotificationCategory = notiOjb.notificationCategory;
+                            objNotificationItemVM.Title = notiOjb.title;
+                            if (objNotificationItemVM.Title.ToLower().Equals("collaboration"))
+                                objNotificationItemVM.MessageVisibility = true;
+                            else
+                                objNotificationItemVM.MessageVisibility = false;
+                            objNotificationItemVM.NotificationType = notiOjb.notificationType;
+                            string strDate = notiOjb.createdOn.ToString();
+                            DateTime date;
+                            DateTime.TryParse(strDate, out date);
+                            TimeZoneInfo.ClearCachedData();
+                            date = TimeZoneInfo.ConvertTimeFromUtc(date, TimeZoneInfo.Local);
+                            objNotificationItemVM.Created = date;
+                            try
+                            {
+                                objNotificationItemVM.Date = this.DisplayDate(objNotificationItemVM.Created);
+                            }
+                            catch
+                            {
+                                objNotificationItemVM.Date = "";
+                            }
+                            try
+                            {
+                                var hour = objNotificationItemVM.Created.Hour <= 12 ? objNotificationItemVM.Created.Hour.ToString() : (objNotificationItemVM.Created.Hour - 12).ToString();
+                                hour = hour.ToString().Length == 1 ? "0" + hour : hour;
+                                var minute = objNotificationItemVM.Created.Minute.ToString();
+                                minute = minute.ToString().Length == 1 ? "0" + minute : minute;
+                                var timeZone = objNotificationItemVM.Created.Hour >= 12 ? "PM" : "AM";
+
+                                objNotificationItemVM.Time = hour + ":" + minute + " " + timeZone;
+                            }
+                            catch
+                            {
+                                objNotificationItemVM.Time = "";
+                            }
+                            var entityDetailObj = notiOjb["entityDetail"];
+                            if (entityDetailObj == null)
+                            {
+                                objNotificationItemVM.NotificationSectionID = "";
+                                objNotificationItemVM.NotificationSectionTitle = "";
+                                objNotificationItemVM.NotificationSectionTitleVisibility = string.IsNullOrEmpty(objNotificationItemVM.NotificationSectionTitle) == false;
+                                objNotificationItemVM.NotificationSectionDescription = "";
+                                objNotificationItemVM.EntityAuthor = "";
+                                objNotificationItemVM.EntityID = "";
+                                objNotificationItemVM.EntityTitle = "";
+                                objNotificationItemVM.EntityDescription = "";
+                                objNotificationItemVM.EntitySectionVisibility = string.IsNullOrEmpty(objNotificationItemVM.EntityID) == false;
+
+                            }
+                            else
+                            {
+                                objNotificationItemVM.NotificationSectionID = entityDetailObj.id;
+                                objNotificationItemVM.NotificationSectionTitle = entityDetailObj.title;
+                                objNotificationItemVM.NotificationSectionTitleVisibility = string.IsNullOrEmpty(objNotificationItemVM.NotificationSectionTitle) == false;
+                                objNotificationItemVM.NotificationSectionDescription = entityDetailObj.description;
+                                objNotificationItemVM.EntityAuthor = entityDetailObj.entityAuthor;
+                                objNotificationItemVM.EntityID = entityDetailObj.entityId;
+                                objNotificationItemVM.EntityTitle = entityDetailObj.entityTitle;
+                                objNotificationItemVM.EntityDescription = entityDetailObj.entityDescription;
+                                if (entityDetailObj.ToString().Contains("object_id"))
+                                    objNotificationItemVM.ObjectID = entityDetailObj.object_id;
+                                else
+                                    objNotificationItemVM.ObjectID = string.Empty;
+                                objNotificationItemVM.EntitySectionVisibility = string.IsNullOrEmpty(objNotificationItemVM.EntityID) == false;
+                            }
+                            objNotificationItemVM.ThumbnailPath = string.IsNullOrEmpty(objNotificationItemVM.EntityID) ? "" : Config.GridThumbnailPath + objNotificationItemVM.EntityID + utils.CommonUtil.ConcatenateString(".", "png");
+                            objNotificationItemVM.DateVisibility = true;
+                            if (first != null)
+                            {
+                                if (first.Created.Day == objNotificationItemVM.Created.Day && first.Created.Month == objNotificationItemVM.Created.Month && first.Created.Year == objNotificationItemVM.Created.Year)
+                                    objNotificationItemVM.DateVisibility = false;
+                            }
+                            first = objNotificationItemVM;
+                            DicideActionVisibility(objNotificationItemVM);
+                            AddNotification(objNotificationItemVM);
+                        }
+                    }
+                }
+            }
+
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using evranex.com.magic.model;
+using evranex.com.magic.vo;
+using evranex.com.magic.view;
+using evranex.com.magic.config;
+using System.IO;
+using MvvmFoundation.Wpf;
+using System.Windows;
+using MessageBoxButton = evranex.com.magic.view.MessageBoxButton;
+using Ionic.Zip;
+using evranex.com.magic.components;
+using evranex.com.magic.util;
+using MessageBox = evranex.com.magic.view.MessageBox;
+
+namespace evranex.com.magic.vm
+{
+    public partial class ProductResourcesManager
+    {
+        private void CreateProductResourceList(dynamic dynObj)
+        {
+            if (dynObj.Count == 0 || dynObj.Count == null)
+            {
+                ServiceManager.Instance.GetProductResourcesSubmitToTeacherInfo(_objProductViewModel.ID, LoginVM.Instance.Token, LoginVM.Instance.UserName);
+                return;
+            }
+
+            _objProductResourcesList.Clear();
+            foreach (var productObj in dynObj)
+            {
+                ProductResource _objProductResource = new ProductResource();
+                _objProductResource.FileDownloadPath = productObj.audioPath.ToString().Trim();
+                _objProductResource.FileCheckSum = productObj.checksum.ToString().Trim();
+                _objProductResource.ObjectID = productObj.object_id.ToString().Trim();
+                _objProductResource.PageTitle = productObj.page_title.ToString().Trim();
+                _objProductResource.ProductID = productObj.product_id.ToString().Trim();
+                _objProductResource.UserID = productObj.userName.ToString().Trim();
+                string strLocalFileName = Path.GetFileName(productObj.audioPath.ToString());
+                strLocalFileName = strLocalFileName.Substring(0,strLocalFileName.IndexOf(".wav")+4);
+                string strProductFolder = productObj.product_id.ToString();
+                string strUserFolder = productObj.userName.ToString();
+                if (!IsSingleFolderName(strProductFolder) || !IsSingleFolderName(strUserFolder))
+                {
+                    continue;
+                }
+                _objProductResource.FileLocalPath = Config.ProductSessionDataPath + strProductFolder + "\\UserData\\" + strUserFolder + "\\AudioRecordings\\" + strLocalFileName ;
+                _objProductResourcesList.Add(new KeyValuePair<string, ProductResource>(productObj.audioPath.ToString(), _objProductResource));
+            }
+            ServiceManager.Instance.GetProductResourcesSubmitToTeacherInfo(_objProductViewModel.ID, LoginVM.Instance.Token, LoginVM.Instance.UserName);
+
+        }
+
+        private static bool IsSingleFolderName(string name)
+        {
+            return !string.IsNullOrEmpty(name) && name != "." && name != ".."
+                && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
+        }
+    }  
+}

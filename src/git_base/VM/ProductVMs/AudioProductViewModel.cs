@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+using evranex.com.magic.vo;
+using evranex.com.utils;
+using evranex.com.magic.config;
+
+namespace evranex.com.magic.vm
+{
+    public class AudioProductViewModel : ProductViewModel
+    {
+        public AudioProductViewModel(Product objProduct) : base(objProduct)
+        {
+           
+        }
+
+        protected override void OnUnzipComplete()
+        {
+           
+            StringBuilder filePathBuilder = new StringBuilder();
+            filePathBuilder.Append(Config.ProductLocalFilePath);
+            filePathBuilder.Append(ID);
+            filePathBuilder.Append("\\");
+            filePathBuilder.Append(ID);
+
+            string encryptedMp3File = filePathBuilder.ToString() + CommonUtil.ConcatenateString(".", "mp3");
+            string decryptedMP3 = filePathBuilder.ToString() + "_decoded.mp3";
+            string ptrDecoded = filePathBuilder.ToString() + "_decoded.ogg";            
+            string encryptedOggFile = filePathBuilder.ToString() + CommonUtil.ConcatenateString(".", "ogg");
+
+            try
+            {
+                SecurityVM.Instance.ContentSecurer.DeccryptFile(encryptedMp3File, decryptedMP3, Key);
+            }
+            catch
+            {
+            }
+
+            if (!File.Exists(ptrDecoded))
+            {                
+                Mp3ToOggConverter.Convert(decryptedMP3, ptrDecoded);
+                
+                try
+                {
+                    SecurityVM.Instance.ContentSecurer.EncryptFile(ptrDecoded, encryptedOggFile, Key);                    
+                }
+                catch
+                {
+                }
+
+                File.Delete(decryptedMP3);
+                File.Delete(ptrDecoded);                
+            }
+
+           
+            base.OnUnzipComplete();
+        }
+    }
+}

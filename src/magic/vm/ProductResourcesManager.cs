@@ -1,0 +1,103 @@
+using evranex.com.magic.config;
+using evranex.com.magic.events;
+using evranex.com.magic.interfaces;
+using evranex.com.magic.model;
+using evranex.com.magic.obj;
+using evranex.com.magic.actionobj.submitresource;
+using evranex.com.utils;
+using evranex.com.magic.actionobj;
+using evranex.com.magic.controls;
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using evranex.com.magic.objects;
+using evranex.com.magic.mediafiles;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace evranex.com.magic.vm
+{
+    public partial class ProductResourcesManager
+    {
+        public void UpdateResourceSubmitStatus(string strData)
+        {
+            bool blnRresult = false;
+            dynamic objData = null;
+
+            string path = string.Empty;
+            string source = string.Empty;
+
+            try
+            {
+                objData = JsonConvert.DeserializeObject(strData);
+                source = Config.ProductSessionDataPath + _objProductViewModel.ID + @"\UserData\" + LoginVM.Instance.UserName + @"\AudioRecordings\";
+                if (objData.resourceType.Value.Equals(2))
+                {
+                    DirectoryInfo di = new DirectoryInfo(source);
+                    FileInfo[] files = di.GetFiles();
+
+                    foreach (FileInfo fl in files)
+                    {
+
+                        bool tempfileName = (Path.GetFileNameWithoutExtension(fl.FullName).Contains("_TempFile_") ? true : false);
+                        if (objData.resourceType.Value.Equals(2) && tempfileName && Path.GetFileNameWithoutExtension(fl.FullName).Contains(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString()))
+                        {
+                            _iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(fl.FullName).Replace(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString(), "").Replace("_TempFile_", "").Replace(Path.GetExtension(fl.FullName), ""));
+                        }
+                    }
+                    path = objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_" + (_iCount) + ".wav";
+                    if (!IsRecordingPathInsideFolder(source, source + path))
+                    {
+                        throw new UnauthorizedAccessException("Recording path is outside the recordings folder.");
+                    }
+                }
+
+                if (objData.resourceType.Value.Equals(2))
+                {
+                    blnRresult = DatabaseManager.Instance.UpdateResourceSubmitStatus(LoginVM.Instance.UserName, _objProductViewModel.ID, objData.objectID.ToString(), objData.hotspotId.ToString(), objData.status.ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                blnRresult = false;
+                HandleException.ExceptionLogging(Config.LogFile, "ProductResourcesManager : DeleteResourceFile() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+            finally
+            {
+                EventHandler<ReaderResponseEventArgs> handler = ResponseEvent;
+                if (handler != null)
+                {
+                    ReaderResponseEventArgs @event = new ReaderResponseEventArgs();
+                    if (blnRresult && objData.resourceType.Value.Equals(2))
+                    {
+                        @event.Data = "{\"object\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":\"" + LoginVM.Instance.UserName + "\",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(source + path) + "\",\"object_id\":" + objData.objectID.ToString() + ",\"hotspotId\":" + objData.hotspotId.ToString() + ",\"audioPath\":\"" + "file:///" + source.Replace("\\", "\\\\") + path + "\",\"page_title\":\"" + objData.pageTitle.ToString() + "\",\"product_id\":" + _objProductViewModel.ID + "}]}}";
+                        JsonConvert.DeserializeObject(@event.Data);
+                    }
+                    else if (!blnRresult)
+                    {
+                        @event.Data = "{\"object\":{\"code\":202,\"diagMessage\":\"Unsaved\"}}";
+                    }
+                    else
+                    {
+                        @event.Data = "{\"object\":{\"code\":404,\"diagMessage\":\"Failure\"}}";
+                    }
+                    @event.ResponseFunction = objData.responseFunction;
+                    handler(this, @event);
+
+                    objData = null;
+                    source = string.Empty;
+                }
+            }
+        }
+
+        private static bool IsRecordingPathInsideFolder(string folder, string file)
+        {
+            string baseFull = Path.GetFullPath(folder);
+            if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            {
+                baseFull += Path.DirectorySeparatorChar;
+            }
+            return Path.GetFullPath(file).StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}
