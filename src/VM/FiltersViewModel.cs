@@ -288,7 +288,7 @@ namespace evranex.com.magic.vm
                                      if (objContentFilter.id != "teacherResources" || !objContentFilter.title.ToString().ToLower().Contains("resource"))
                                      {
                                          bFlag = true;
-                                         FilterViewModel objFilter = new FilterViewModel(typeof(FilterViewModel), objContentFilter, bFlag);
+                                         FilterViewModel objFilter = new FilterViewModel(objContentFilter, bFlag);
                                          objFilter.CheckClearAllVisibility += OnCheckClearAllVisibility;
                                          _objAllFilterChild.Insert(iIndex++, objFilter);
                                      }
@@ -309,7 +309,7 @@ namespace evranex.com.magic.vm
                             bFlag = false;
 
                             dynamic objContentFilters = JsonConvert.DeserializeObject("{\"filterList\":[{\"id\":\"Downloaded\",\"name\":\"Downloaded\",\"range\":\"Downloaded\"},{\"id\":\"PendingDownload\",\"name\":\"Pending Download\",\"range\":\"PendingDownload\"}],\"id\":\"DownloadStatus\",\"title\":\"Download Status\"}");
-                            FilterViewModel objFilter = new FilterViewModel(typeof(FilterViewModel), objContentFilters, bFlag);
+                            FilterViewModel objFilter = new FilterViewModel(objContentFilters, bFlag);
                             objFilter.CheckClearAllVisibility += OnCheckClearAllVisibility;
                             _objAllFilterChild.Insert(iIndex++, objFilter);
                         }

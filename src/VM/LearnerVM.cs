@@ -6,11 +6,9 @@ using System.Windows.Controls;
 using Newtonsoft.Json;
 
 using evranex.com.utils;
-using MVMFwCommands = MvvmFoundation.Wpf.DelegateCommand;
 using evranex.com.magic.model;
 using evranex.com.magic.enums;
 using evranex.com.magic.config;
-using evranex.com.magic.vm.PageViews;
 using evranex.com.magic.vm.Analytics;
 using evranex.com.magic.events;
 

@@ -1,5 +1,4 @@
 using MvvmFoundation.Wpf;
-using evranex.com.resources;
 using evranex.com.magic.model;
 using evranex.com.magic.config;
 using System.Windows;
@@ -26,8 +25,8 @@ namespace evranex.com.magic.vm
                 objDynamic.SpanishLanguageVisibilty.visibilty.Value,
                 objDynamic.UrduLanguageVisibilty.visibilty.Value);
             MultiLanguageViewModel.Instance.CreateView();
-            if (myEvent!=null)
-                myEvent(null, null);
+            if (LoadLanguages!=null)
+                LoadLanguages(null, null);
         }
     }
 }

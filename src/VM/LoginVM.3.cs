@@ -4,10 +4,7 @@ using Ionic.Zip;
 using evranex.com.magic.config;
 using evranex.com.magic.model;
 using evranex.com.magic.vm.Analytics;
-using evranex.com.model;
-using evranex.com.model.Import;
 using evranex.com.utils;
-using evranex.com.vm;
 using evranex.Properties;
 using MvvmFoundation.Wpf;
 using Newtonsoft.Json;
@@ -63,7 +60,7 @@ namespace evranex.com.magic.vm
                         if (CommonUtil._bPersistentLogIn)
                             HideLoginScreen();
                         else
-                            DispatchEvent(kf);
+                            DispatchEvent(LoginSuccess);
 
                         MainViewModel.Instance.BaseUserManager = new TeacherAndSchoolAdminVM();
                     }
@@ -95,7 +92,7 @@ namespace evranex.com.magic.vm
                         if (CommonUtil._bPersistentLogIn)
                             HideLoginScreen();
                         else
-                            DispatchEvent(kf);
+                            DispatchEvent(LoginSuccess);
 
                         MainViewModel.Instance.BaseUserManager = new LearnerVM();
                         MainViewModel.Instance.BaseUserManager.PrepareView();
@@ -119,7 +116,7 @@ namespace evranex.com.magic.vm
                         if (CommonUtil._bPersistentLogIn)
                             HideLoginScreen();
                         else
-                            DispatchEvent(kf);
+                            DispatchEvent(LoginSuccess);
 
                         MainViewModel.Instance.BaseUserManager = new TeacherAndSchoolAdminVM();
                     }

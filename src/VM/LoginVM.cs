@@ -103,7 +103,7 @@ namespace evranex.com.magic.vm
                 MainViewModel.Instance.PopupManager.PopupMessage = Properties.Resources.THUMBNAILS_FETCHED_MSG;
                 MainViewModel.Instance.PopupManager.DisplayMessagePopup = true;
 
-                EventHandler eh = kl;
+                EventHandler eh = Focusmanagaerlogin;
                 if (eh != null)
                 {
                     eh(this, new EventArgs());
@@ -168,7 +168,7 @@ namespace evranex.com.magic.vm
                 UserErrorVisibililty = false;
                 PasswordErrorVisibililty = false;
 
-                EventHandler eh = kp;
+                EventHandler eh = Animationfocus;
                 if (eh != null)
                 {
                     eh(this, new EventArgs());
@@ -220,7 +220,7 @@ namespace evranex.com.magic.vm
                 {
                     MainViewModel.Instance.PopupManager.PopupMessage = Properties.Resources.READER_VERSION_CHECKING_MSG;
                     MainViewModel.Instance.PopupManager.DisplayMessagePopup = true;
-                    EventHandler eh = kl;
+                    EventHandler eh = Focusmanagaerlogin;
                     if (eh != null)
                     {
                         eh(this, new EventArgs());

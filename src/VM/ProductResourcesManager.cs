@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 
 using evranex.com.magic.config;
 using evranex.com.utils;
-using evranex.com.model;
 
 namespace evranex.com.magic.vm
 {

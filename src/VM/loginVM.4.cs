@@ -1,28 +1,14 @@
 using System;
-using model;
 using MvvmFoundation.Wpf;
 using System.Windows.Forms;
-using model.lps.process;
-using nlogger;
-using model.logger;
 using System.Windows;
-using model.util;
-using model.dis.process;
-using model.metadata;
 using FocusVMLib;
-using tincan;
-using tincan.local;
 using HtmlAgilityPack;
-using tincan.verbs;
-using tincan.model;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using model.internalservice;
 using WinInterop = System.Windows.Interop;
 
-using evranex.com.csecure.utils;
 using System.Windows.Media.Animation;
-using magic.classes;
 using System.Speech;
 using NAudio.Wave;
 using csecure;

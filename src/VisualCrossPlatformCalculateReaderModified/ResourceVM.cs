@@ -11,7 +11,6 @@ namespace evranex.com.magic.vm
     using System.Windows;
     using evranex.com.magic.config;
     using evranex.Properties;
-    using evranex.com.magic.json;
 
     /// <summary>
     /// ViewModel class for Resource View

@@ -3,13 +3,8 @@ using System;
 using System.Linq;
 using evranex.com.magic.config;
 using evranex.com.magic.view;
-using evranex.com.ux.innovator.webservice;
-using evranex.com.lib;
 using Action = System.Action;
-using evranex.com.audit;
 using evranex.com.magic.model;
-using evranex.com.exceptions;
-using evranex.com.services;
 namespace evranex.com.magic.vm
 {
     public partial class NotificationItemsVM : ObservableObject

@@ -7,7 +7,6 @@ using evranex.com.magic.model;
 using evranex.com.magic.config;
 using evranex.com.magic.events;
 using evranex.com.magic.vm.externalComponents;
-using sharedLib.utils;
 using FocusVMLib;
 
 namespace evranex.com.magic.vm
@@ -54,7 +53,7 @@ namespace evranex.com.magic.vm
 
             InternalBrowserManager.Instance.NavigateToURL(loginURL);
 
-            DespatchCleverLogInButtonClickEvent(kh);
+            DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
         }
 
         private void OnGarletixLoginReceived(object sender, RestServiceResponseEventArgs e)
@@ -68,11 +67,11 @@ namespace evranex.com.magic.vm
                         if (response.redirectUrl != null)
                         {
                             processingGarletixSSO = true;
-                            UserErrorGarletixVisibililty = false;
+                            UserErrorCampionVisibililty = false;
                             string url = response.redirectUrl.Value;
                             ScreenVisibility = Visibility.Hidden;
                             ClearGeckoHistory();
-                            checkGarletixUser = false;
+                            checkCampionUser = false;
                             if (ComponentVisibilityManager.Instance.UserInfoVisibility)
                             {
                                 ComponentVisibilityManager.Instance.UserInfoVisibility = false;
@@ -86,7 +85,7 @@ namespace evranex.com.magic.vm
                             }
                             #endregion
                             InternalBrowserManager.Instance.NavigateToURL(url);
-                            DespatchCleverLogInButtonClickEvent(kh);
+                            DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
                             
                             string[] parameters = url.Split('&');
                             string[] exKey = parameters[4].Split('=');
@@ -105,13 +104,13 @@ namespace evranex.com.magic.vm
                 case (int)GarletixResponse.INCORRECT:
                     {
                         ForgotPasswordErrorMsg = Properties.Resources.INCORRECT_USER_NAME_EMAIL_ID_ERROR;
-                        UserErrorGarletixVisibililty = true;
-                        EventHandler userError = kt;
+                        UserErrorCampionVisibililty = true;
+                        EventHandler userError = campionusererror;
                         if (userError != null)
                         {
                             userError(this, new EventArgs());
                         }
-                        UserName = GarletixUserName;
+                        UserName = CampionUserName;
                         RaiseMoveFocus("UserName");
                     }
                     break;
@@ -119,16 +118,16 @@ namespace evranex.com.magic.vm
                 case (int)GarletixResponse.USERNOTFOUND: // UserName not avaliable
                     {
                         ComponentVisibilityManager.Instance.GarletixLogInVisibility = false;
-                        GarletixErrorvsibility = true;
-                        EventHandler loginError = kq;
+                        CampionErrorvsibility = true;
+                        EventHandler loginError = campioncodefour;
                         if (loginError != null)
                         {
                             loginError(this, new EventArgs());
                         }
                         ScreenVisibility = Visibility.Visible;
                         ReLogInVisibility = false;
-                        Instance.UserName = Instance.GarletixUserName;
-                        Instance.GarletixUserName = "";
+                        Instance.UserName = Instance.CampionUserName;
+                        Instance.CampionUserName = "";
                         RaiseMoveFocus("Password");
                     }
                     break;

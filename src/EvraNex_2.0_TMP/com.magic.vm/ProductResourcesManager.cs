@@ -3,7 +3,6 @@ using evranex.com.magic.events;
 using evranex.com.magic.model;
 using evranex.com.magic.vo;
 using evranex.com.utils;
-using EvraNex.SharedLib.vm;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -429,7 +428,7 @@ namespace evranex.com.magic.vm
 
         private void UnblockReaderUI(bool bCloseBrowser)
         {
-            EventHandler<MReadBrowserEventArgs> handler = mj;
+            EventHandler<MReadBrowserEventArgs> handler = UnblockUI;
             if (handler != null)
             {
                 MReadBrowserEventArgs args = new MReadBrowserEventArgs();

@@ -5,7 +5,6 @@ using evranex.com.magic.constants;
 using evranex.com.magic.model;
 using evranex.com.magic.vo;
 using evranex.com.magic.vo.backgroundTasks;
-using evranex.com.magic.vo.log;
 using evranex.com.utils;
 using MvvmFoundation.Wpf;
 using System;
@@ -23,7 +22,6 @@ using System.Threading;
 using evranex.com.magic.enums;
 using System.Diagnostics;
 using System.Windows.Forms;
-using evranex.com.magic.vm.coachMark;
 using Application = System.Windows.Application;
 
 namespace evranex.com.magic.vm

@@ -47,7 +47,7 @@ namespace evranex.com.magic.vm
 
                 ComponentVisibilityManager.Instance.CompanyScreenVisibility = false;
 
-                EventHandler objEventHandler = km;
+                EventHandler objEventHandler = CompanyRedirection;
                 if (objEventHandler != null)
                 { 
                     objEventHandler(this, new EventArgs());
@@ -68,7 +68,7 @@ namespace evranex.com.magic.vm
             if (objRespose.code.Value == 3505)
             {
                 UserErrorCompany = true;
-                EventHandler objEventHandler2 = kr;
+                EventHandler objEventHandler2 = InvalidCompanyName;
                 if (objEventHandler2 != null)
                 {
                     objEventHandler2(this, new EventArgs());
@@ -99,7 +99,7 @@ namespace evranex.com.magic.vm
                 InternalBrowserManager.Instance.NavigateToURL(Config.DRAROVOCleverURL);
 
                 // Launching custom browser
-                DespatchCleverLogInButtonClickEvent(kh);
+                DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
             }
         } // End of OnDRAROVOCleverLogIn()
 
@@ -127,7 +127,7 @@ namespace evranex.com.magic.vm
                 InternalBrowserManager.Instance.NavigateToURL(strURL);
 
                 // Launching custom browser
-                DespatchCleverLogInButtonClickEvent(kh);
+                DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
             }
         } // End of OnCleverWebLogIn()
 
@@ -156,7 +156,7 @@ namespace evranex.com.magic.vm
                     .Replace("[CLIENT_ID]", Config.SalesForceSSOClientID));
 
                 // Launching custom browser
-                DespatchCleverLogInButtonClickEvent(kh);
+                DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
             }
         } // End of OnSalesForceSSOLogin()
 

@@ -1,4 +1,3 @@
-using evranex.com.magic.callback;
 using evranex.com.magic.config;
 using evranex.com.magic.constants;
 using evranex.com.magic.events;
@@ -10,27 +9,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using XFramework;
 using System.Windows.Forms;
 using System.Web;
 using evranex.Properties;
 using evranex.com.magic.vm;
-using evranex.cdm_api;
-using evranex.com.utils.threads;
-using focus.com.offlineutlis;
-using mpfoundation.com.exceptions;
-using evranex.com.utils.Encryption;
-using evranex.com.magic.utils;
 using Ionic.Zip;
-using csharp.com.drm.models;
-using evranex.com.helper;
-using evranex.com.utils.ServiceManager;
 using System.CodeDom.Compiler;
 using System.Runtime.CompilerServices;
 using System.Data.Common;
 using Microsoft.Win32;
 using NAudio.Wave;
-using csharp.com.panopto.api;
 
 
 
@@ -144,7 +132,7 @@ namespace evranex.com.magic.vm
             }
             finally
             {
-                EventHandler<ReaderResponseEventArgs> handler = mi;
+                EventHandler<ReaderResponseEventArgs> handler = InvokeReaderMethodWithProductResourceData;
                 if (handler != null)
                 {
                     ReaderResponseEventArgs args = new ReaderResponseEventArgs();

@@ -2,22 +2,14 @@ using System;
 using System.Windows;
 using System.Security;
 
-using evranex.com.core;
 using evranex.com.magic.vo;
-using evranex.com.magic.view.control;
 using evranex.com.utils;
 using evranex.com.magic.model;
-using evranex.com.magic.service;
 using evranex.com.magic.config;
 using System.IO;
-using evranex.com.audio;
-using evranex.com.magic.model.service;
-using evranex.com.progress;
-using evranex.com.magic.ApplicationController;
 using System.Windows.Resources;
 using System.Diagnostics;
 using HtmlAgilityPack;
-using evranex.com.utils.encryption;
 
 using MvvmFoundation.Wpf;
 using FocusVMLib;

@@ -9,7 +9,6 @@ using System.Windows;
 using evranex.com.magic.config;
 using evranex.com.magic.events;
 using evranex.com.magic.model;
-using evranex.com.magic.Version;
 using evranex.com.magic.vm.Analytics;
 using evranex.com.magic.vm.externalComponents;
 using evranex.com.utils;

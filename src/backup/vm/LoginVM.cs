@@ -3,14 +3,9 @@ using System.Data.SqlClient;
 using System.Net.NetworkInformation;
 
 using evranex.com.magic.config;
-using evranex.com.magic.dbaccess;
-using evranex.com.magic.entity;
 
 using evranex.com.utils;
-using evranex.com.logger;
 using evranex.Properties;
-using evranex.com.magic.sync;
-using evranex.com.lti;
 
 using MvvmFoundation.Wpf;
 
@@ -18,24 +13,15 @@ using FocusVMLib;
 using System.Windows.Controls;
 using System.Windows;
 
-using evranex.com.win32util;
 
-using evranex.com.culture;
 using Ionic.Zip;
-using evranex.com.magic.csecure;
 using Newtonsoft.Json;
-using evranex.com.magic.modules;
 
-using evranex.com.magic.decomission;
 using System.Windows.Threading;
 
-using evranex.com.magic.vm.groupshelf;
 
-using evranex.com.magic.vm.notificationsview;
 
 using NAudio.Wave;
-using evranex.com.magic.ind.vm;
-using evranex.com.magic.ind.vm.assessment;
 
 namespace evranex.com.magic.vm
 {

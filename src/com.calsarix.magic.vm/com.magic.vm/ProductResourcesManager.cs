@@ -41,7 +41,6 @@ using System.Security.AccessControl;
 using System.Security;
 
 
-using evranex.com.csecure;
 
 namespace evranex.com.magic.vm {
     public partial class ProductResourcesManager {
@@ -61,7 +60,7 @@ namespace evranex.com.magic.vm {
             }
 
             if (!String.IsNullOrEmpty(ProductResourcesDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesData) && !String.IsNullOrEmpty(ProductResourcesTeacherSubmissionDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesTecherSubmissionData)) {
-                EventHandler<ReaderResponseEventArgs> handler = mi;
+                EventHandler<ReaderResponseEventArgs> handler = InvokeReaderMethodWithProductResourceData;
                 if (handler != null) {
                     ReaderResponseEventArgs args = new ReaderResponseEventArgs();
                     args.Data = _strProductResourcesData;
@@ -85,7 +84,7 @@ namespace evranex.com.magic.vm {
                 UnblockReaderUI(false);
             }
             else if (!(isLearner && Config.SyncProductResources) && !String.IsNullOrEmpty(ProductResourcesTeacherSubmissionDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesTecherSubmissionData)) {
-                EventHandler<ReaderResponseEventArgs> handler = mi;
+                EventHandler<ReaderResponseEventArgs> handler = InvokeReaderMethodWithProductResourceData;
                 if (handler != null) {
                     ReaderResponseEventArgs args = new ReaderResponseEventArgs();
                     args.Data = _strProductResourcesTecherSubmissionData;
@@ -102,7 +101,7 @@ namespace evranex.com.magic.vm {
                 UnblockReaderUI(false);
             }
             else if (!String.IsNullOrEmpty(ProductResourcesDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesData) && !Config.SyncProductResourcesTeacherSubmission) {
-                EventHandler<ReaderResponseEventArgs> handler = mi;
+                EventHandler<ReaderResponseEventArgs> handler = InvokeReaderMethodWithProductResourceData;
                 if (handler != null) {
                     ReaderResponseEventArgs args = new ReaderResponseEventArgs();
                     args.Data = _strProductResourcesData;
@@ -407,7 +406,7 @@ namespace evranex.com.magic.vm {
             }
             finally {
                 if (!String.IsNullOrEmpty(strResponseFunction)) {
-                    EventHandler<ReaderResponseEventArgs> handler = this.mi;
+                    EventHandler<ReaderResponseEventArgs> handler = this.InvokeReaderMethodWithProductResourceData;
                     if (handler != null) {
                         ReaderResponseEventArgs args = new ReaderResponseEventArgs();
                         if (bStatus) {

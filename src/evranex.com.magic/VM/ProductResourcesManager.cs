@@ -7,11 +7,7 @@ using evranex.com.magic.config;
 using System.IO;
 using MvvmFoundation.Wpf;
 using System.Windows;
-using MessageBoxButton = evranex.com.magic.view.MessageBoxButton;
 using Ionic.Zip;
-using evranex.com.magic.components;
-using evranex.com.magic.util;
-using MessageBox = evranex.com.magic.view.MessageBox;
 
 namespace evranex.com.magic.vm
 {

@@ -7,19 +7,14 @@ using MvvmFoundation.Wpf;
 using evranex.com.magic.model;
 using evranex.com.magic.enums;
 using System.Net.NetworkInformation;
-using WPF.JoshSmith.ServiceProviders.UI;
 using System.Collections.Concurrent;
 using evranex.Properties;
 using Newtonsoft.Json;
 using evranex.com.magic.config;
-using evranex.com.magic.events.EventArgs;
 using Microsoft.CSharp.RuntimeBinder;
 using evranex.com.utils;
 using evranex.com.magic.vm.externalComponents;
-using evranex.com.magic.vm.FactoryVM;
 using evranex.com.magic.vo;
-using evranex.com.magic.business;
-using evranex.com.magic.common;
 using FocusVMLib;
 using evranex.com.magic.events;
 #endregion Usings
@@ -351,7 +346,7 @@ namespace evranex.com.magic.vm
             UserName = string.Empty;
             Password = string.Empty;
 
-            if (kn != null) kn(this, new EventArgs());
+            if (Errfocus != null) Errfocus(this, new EventArgs());
 
             LogInErrorVisibililty = true;
             LogInErrorMsg = _strErrorCode + Resources.INVALID_USER_CREDENTIALS;
@@ -365,7 +360,7 @@ namespace evranex.com.magic.vm
 
             LogInErrorVisibililty = true;
             LogInErrorMsg = _strErrorCode + Resources.INVALID_USERNAME;
-            if (kn != null) kn(this, new EventArgs());
+            if (Errfocus != null) Errfocus(this, new EventArgs());
         }
 
         private void OnInvalidPassword()
@@ -374,7 +369,7 @@ namespace evranex.com.magic.vm
             Password = string.Empty;
             LogInErrorVisibililty = true;
             LogInErrorMsg = _strErrorCode + Resources.INVALID_PASSWORD;
-            if (kn != null) kn(this, new EventArgs());
+            if (Errfocus != null) Errfocus(this, new EventArgs());
         }
         private void OnSynchronizeError(object sender, SynchronizeErrorEventArgs e)
         {
@@ -425,7 +420,7 @@ namespace evranex.com.magic.vm
             ScreenVisibility = Visibility.Hidden;
             string strCleverURL = Config.CleverURL.Replace("[REDIRECT_URI]", Config.CleverRedirectURI);
             InternalBrowserManager.Instance.NavigateToURL(strCleverURL);
-            DespatchCleverLogInButtonClickEvent(kh);
+            DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
         }
 
         private void OnClassLinkLogIn()
@@ -447,14 +442,14 @@ namespace evranex.com.magic.vm
             string strMagicWithClassLink = "https://launchpad.classlink.com/oauth2/v2/auth?scope=full&redirect_uri=http%3A%2F%2Fportal.example%2FclassLink%2FdeviceLogin.htm&client_id=YOUR_CLASSLINK_CLIENT_ID&response_type=code";
 
             InternalBrowserManager.Instance.NavigateToURL(strMagicWithClassLink);
-            DespatchCleverLogInButtonClickEvent(kh);
+            DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
         }
 
         private void OnGarletixLogin()
         {
-            if (!string.IsNullOrEmpty(GarletixUserName))
+            if (!string.IsNullOrEmpty(CampionUserName))
             {
-                string strURlWithParams = Config.DomainURL + "api/garletixsso/security/usercheck.json?username=" + GarletixUserName + "&isDevice=true&version=2.0";
+                string strURlWithParams = Config.DomainURL + "api/garletixsso/security/usercheck.json?username=" + CampionUserName + "&isDevice=true&version=2.0";
                 bool blnNetwork = MainViewModel.Instance.PingNetwork();
                 if(!blnNetwork)
                 {

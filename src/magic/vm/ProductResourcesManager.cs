@@ -2,16 +2,10 @@ using evranex.com.magic.config;
 using evranex.com.magic.events;
 using evranex.com.magic.interfaces;
 using evranex.com.magic.model;
-using evranex.com.magic.obj;
-using evranex.com.magic.actionobj.submitresource;
 using evranex.com.utils;
-using evranex.com.magic.actionobj;
-using evranex.com.magic.controls;
 using Newtonsoft.Json;
 using System;
 using System.IO;
-using evranex.com.magic.objects;
-using evranex.com.magic.mediafiles;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -64,7 +58,7 @@ namespace evranex.com.magic.vm
             }
             finally
             {
-                EventHandler<ReaderResponseEventArgs> handler = ResponseEvent;
+                EventHandler<ReaderResponseEventArgs> handler = InvokeReaderMethodWithProductResourceData;
                 if (handler != null)
                 {
                     ReaderResponseEventArgs @event = new ReaderResponseEventArgs();

@@ -9,7 +9,6 @@ using evranex.com.magic.config;
 using evranex.com.magic.backgroundTasks;
 using evranex.com.magic.model;
 using evranex.com.magic.vo.backgroundTasks;
-using evranex.vm;
 using evranex.com.magic.events;
 using evranex.com.magic.vo;
 

@@ -13,17 +13,11 @@ namespace evranex.com.magic.vm
     {
         #region Data Model
 
-        private ServiceManager _objServiceManager = null;
 
         #endregion
 
         #region Public Properties
 
-        public static LoginVM Instance
-        {
-            get;
-            private set;
-        }
 
         #endregion
 

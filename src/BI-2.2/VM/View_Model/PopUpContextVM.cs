@@ -9,10 +9,8 @@ using evranex.com.utils;
 using evranex.com.magic.enums;
 using evranex.com.magic.model;
 using System.Windows.Threading;
-using evranex.com.magic.model.Classes.DataAccess;
 using System.Windows.Controls.Primitives;
 using Ionic.Zip;
-using evranex.com.magic.model.Classes.Business_Logic;
 
 namespace evranex.com.magic.vm
 {

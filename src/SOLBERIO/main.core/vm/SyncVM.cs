@@ -15,16 +15,8 @@ using evranex.com.magic.config;
 using evranex.com.magic.model;
 using evranex.com.magic.enums;
 using evranex.com.magic.vo;
-using evranex.com.database.vo;
 using evranex.com.utils;
-using evranex.com.encryption;
-using evranex.com.csecure;
-using evranex.com.magic.settings;
-using evranex.com.magic.controls;
-using evranex.com.updater;
-using evranex.com.tincanstatement;
 using System.Speech.Synthesis;
-using evranex.com.magic.download;
 
 namespace evranex.com.magic.vm
 {

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using FocusVMLib;
-using evranex.com.magic.ddi;
-using evranex.com.magic.webservices;
 using evranex.com.magic.model;
 using evranex.com.magic.constants;
 using evranex.com.magic.config;
@@ -11,13 +9,10 @@ using Newtonsoft.Json;
 using System.Windows.Controls;
 using System.Data.Linq;
 using MvvmFoundation.Wpf;
-using evranex.com.magic.vm.threads;
-using evranex.com.controls;
 using evranex.com.magic.enums;
 using evranex.com.utils;
 using System.Windows.Threading;
 using evranex.com.magic.events;
-using evranex.com.magic.webservices.Results;
 using evranex.Properties;
 using System.Windows.Interop;
 
@@ -188,7 +183,7 @@ namespace evranex.com.magic.vm {
         /// <param name="focusedProperty"></param>
         public void RaiseMoveFocus(string focusedProperty)
         {
-            EventHandler<MoveFocusEventArgs> moveFocus = this.ke;
+            EventHandler<MoveFocusEventArgs> moveFocus = this.MoveFocus;
             if (moveFocus != null) {
                 MoveFocusEventArgs foucsMoveEvent = new MoveFocusEventArgs(focusedProperty);
                 moveFocus(this, foucsMoveEvent);

@@ -7,12 +7,10 @@ using System.Data;
 using System.Windows;
 using System.Windows.Media;
 
-using evranex.com.core.pedagogical;
 using evranex.com.utils;
 using evranex.com.magic.config;
 using evranex.com.magic.events;
 using evranex.com.magic.model;
-using evranex.com.magic.util;
 using evranex.com.magic.vo;
 
 using NAudio.Wave;

@@ -111,12 +111,12 @@ namespace evranex.com.magic.vm
             }
             finally
             {
-                if (mi != null)
+                if (InvokeReaderMethodWithProductResourceData != null)
                 {
                     ReaderResponseEventArgs evnt = new ReaderResponseEventArgs();
                     evnt.Data = (isSuccess) ? "{\"object\":{\"code\":200,\"diagMessage\":\"Success\"}}" : "{\"object\":{\"code\":404,\"diagMessage\":\"Failure\"}}";
                     evnt.ResponseFunction = eventData.responseFunction;
-                    mi(this, evnt);
+                    InvokeReaderMethodWithProductResourceData(this, evnt);
                 }
             }
         }

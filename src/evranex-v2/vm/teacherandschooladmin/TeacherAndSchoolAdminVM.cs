@@ -10,7 +10,6 @@ using evranex.com.magic.enums;
 using System.Diagnostics;
 using System.Data.Linq;
 using evranex.com.magic.events;
-using evranex.com.magic.tincanapi;
 using Newtonsoft.Json;
 using evranex.com.magic.vm;
 using evranex.Properties;

@@ -9,18 +9,9 @@ using Newtonsoft.Json;
 
 using MvvmFoundation.Wpf;
 using evranex.com;
-using evranex.com.magic.ent;
 using evranex.com.magic.model;
-using evranex.com.magic.sv;
-using evranex.com.search.vm;
-using evranex.com.qsync;
-using evranex.com.user.vm;
 using evranex.com.utils;
-using evranex.com.accelorate.vm;
-using evranex.com.crypto;
-using evranex.com.magic.converter;
 using FocusVMLib;
-using evranex.com.magic.wire;
 
 namespace evranex.com.magic.vm
 {

@@ -1,6 +1,5 @@
 using evranex.com.magic.config;
 using evranex.com.magic.events;
-using evranex.com.magic.loggingconstants;
 using evranex.com.magic.model;
 using evranex.com.utils;
 using Newtonsoft.Json;
@@ -150,7 +149,7 @@ namespace evranex.com.magic.vm
             finally
             {
 
-                if (null != ResponseHandler)
+                if (null != InvokeReaderMethodWithProductResourceData)
                 {
                     var event_parameters = new ReaderResponseEventArgs();
                     string createdBy = string.Empty;
@@ -175,7 +174,7 @@ namespace evranex.com.magic.vm
 
                     event_parameters.ResponseFunction = obj.responseFunction;
 
-                    ResponseHandler(this, event_parameters);
+                    InvokeReaderMethodWithProductResourceData(this, event_parameters);
 
                     obj = null;
                     strAudioFilePath = string.Empty;

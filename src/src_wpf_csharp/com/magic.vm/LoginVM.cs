@@ -6,10 +6,6 @@ using FocusVMLib;
 using HtmlAgilityPack;
 using evranex.com.magic.view;
 using evranex.com.utils;
-using evranex.com.magic.view.constants;
-using evranex.com.magic.metrics;
-using evranex.com.magic.tincan;
-using evranex.com.magic.view.manager;
 using MvvmFoundation.Wpf;
 using csecure;
 

@@ -1,4 +1,3 @@
-using lorletro.com.elms;
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -12,27 +11,17 @@ using evranex.com.magic.model;
 using evranex.com.magic.vo;
 using System.Windows.Threading;
 using evranex.com.magic.events;
-using evranex.com.magic.util;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using evranex.com.magic.common;
 using NAudio.Dmo;
-using evranex.magic.resources;
 using FocusVMLib;
 using System.Timers;
-using lorletro.com.elms.view;
 using System.Linq.Expressions;
-using mynotification;
-using lorletro.com.elms.util;
 using System.Net.Http;
 using Ionic.Zip;
-using evranex.com.magic.csecure;
-using evranex.com.magic.events.handler;
 using System.Management;
 using System.Security.Principal;
 using System.Net.Http.Headers;
-using evranex.com.magic.extended.utils;
-using evranex.com.magic.csecure.aes;
 namespace evranex.com.magic.vm
 {
     public partial class LoginVM : ObservableObject, IFocusMover
@@ -133,7 +122,7 @@ namespace evranex.com.magic.vm
             _objServiceManager.OnExternalLinkResponseReceived += OnExternalLinkResponseReceived;
             _objServiceManager.OnTenantDomainConfigInfoReceived += OnTenantDomainConfigInfoReceived;
             _objServiceManager.OnTenantModuleConfigInfoReceived += OnTenantModuleConfigInfoReceived;
-            _objServiceManager.GetCampionCheckResponseReceived += OnCampionLoginReceived;
+            _objServiceManager.GetCampionCheckResponseReceived += OnGarletixLoginReceived;
             _objServiceManager.GetCompanyResponseReceived += OnCompanyDetailsReceived;
         }
 
@@ -296,7 +285,7 @@ namespace evranex.com.magic.vm
             {
                 if (_cmdCampionLogin == null)
                     _cmdCampionLogin = new evranex.com.magic.commands.DelegateCommand
-                    (new Action(OnCampionLogin), () => _bAllowLogin);
+                    (new Action(OnGarletixLogin), () => _bAllowLogin);
                 return _cmdCampionLogin;
             }
         }
@@ -330,7 +319,7 @@ namespace evranex.com.magic.vm
             {
                 if (_cmdTCMCleverLogIn == null)
                     _cmdTCMCleverLogIn = new evranex.com.magic.commands.DelegateCommand
-                    (new Action(OnTCMCleverLogIn), () => _bAllowLogin);
+                    (new Action(OnDRAROVOCleverLogIn), () => _bAllowLogin);
                 return _cmdTCMCleverLogIn;
             }
         }

@@ -11,7 +11,6 @@ using System.IO;
 using System.Windows.Controls;
 using System.Timers;
 using FocusVMLib;
-using evranex.com.constants;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -29,7 +28,7 @@ namespace evranex.com.magic.vm
                 ForgotPasswordSuccessVisibility = false;
                 ForgotPasswordSuccessMsg = string.Empty;
                 ForgotPasswordErrorMsg = evranex.Properties.Resources.INTERNET_UNAVAILABLE;
-                ko?.Invoke(this, new EventArgs());
+                ForgotErrfocus?.Invoke(this, new EventArgs());
             }
             else if (string.IsNullOrEmpty(UserNameEmailId))
             {
@@ -37,7 +36,7 @@ namespace evranex.com.magic.vm
                 ForgotPasswordSuccessVisibility = false;
                 ForgotPasswordSuccessMsg = string.Empty;
                 ForgotPasswordErrorMsg = evranex.Properties.Resources.USER_NAME_EMAIL_ID_BLANK_ERROR;
-                ko?.Invoke(this, new EventArgs());
+                ForgotErrfocus?.Invoke(this, new EventArgs());
             }
             else
             {
@@ -83,7 +82,7 @@ namespace evranex.com.magic.vm
                     ForgotPasswordErrorMsg = evranex.Properties.Resources.INCORRECT_USER_NAME_EMAIL_ID_ERROR;
                     ForgotPasswordErrorVisibility = true;
                     ForgotPasswordSuccessVisibility = false;
-                    ko?.Invoke(this, new EventArgs());
+                    ForgotErrfocus?.Invoke(this, new EventArgs());
 
 
                     break;
@@ -93,7 +92,7 @@ namespace evranex.com.magic.vm
                     ForgotPasswordErrorMsg = Errors.GetMessage(12, "COD500: ", UserType.Student);
                     ForgotPasswordErrorVisibility = true;
                     ForgotPasswordSuccessVisibility = false;
-                    ko?.Invoke(this, new EventArgs());
+                    ForgotErrfocus?.Invoke(this, new EventArgs());
 
                     break;
             }
@@ -134,7 +133,7 @@ namespace evranex.com.magic.vm
             EventHandler e = null;
             if (_module.Equals("sapphire"))
             {
-                e = kk;
+                e = OnTokenValidated;
             }
             else if(ProcessingCleverLogIn || ProcessingSalesForceSSOLogIn || ProcessingGoogleLogIn || ProcessingClassLinkLogIn || _module.Equals("sync"))
             {

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using evranex.com.utils;
 using Ionic.Zip;
 using evranex.com.magic.model;
-using TinCanAPILibrary;
 using MvvmFoundation.Wpf;
 using FocusVMLib;
 using Newtonsoft.Json;

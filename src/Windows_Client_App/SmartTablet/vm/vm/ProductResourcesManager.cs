@@ -5,20 +5,12 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
 using System.Windows;
-using evranex.com.magic.models;
-using evranex.com.magic.util;
-using evranex.com.magic.vm.util;
 using evranex.com.magic.vo;
 using Ionic.Zip;
-using evranex.com.magic.progressview;
-using evranex.com.vo;
 using NAudio.Wave;
 using System.Data.SqlClient;
 using evranex.com.magic.config;
 using MvvmFoundation.Wpf;
-using evranex.com.magic.ui;
-using evranex.com.magic.util.sound;
-using evranex.com.vo.util;
 
 #endregion
 

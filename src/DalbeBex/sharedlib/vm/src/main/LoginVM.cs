@@ -2,12 +2,10 @@ using FocusVMLib;
 using evranex.com.magic.config;
 using evranex.com.magic.enums;
 using evranex.com.magic.events;
-using evranex.com.magic.jsonparser;
 using evranex.com.magic.model;
 using evranex.com.magic.view;
 using evranex.com.magic.vm.externalComponents;
 using evranex.com.utils;
-using model;
 using MvvmFoundation.Wpf;
 using System;
 using System.Collections.Generic;
@@ -36,7 +34,7 @@ namespace evranex.com.magic.vm
             }
 
             // Dispatches LogOut Event
-            DispatchEvent(kg);
+            DispatchEvent(OnLogout);
             SyncVM.Instance.SyncFlag = false;
 
             // Hides Library, Book Info, Notification,Privacy policy and LanConfigInfo  components
@@ -51,11 +49,11 @@ namespace evranex.com.magic.vm
 
             ComponentVisibilityManager.Instance.AssessmentButtonVisibility = false; //Hide Assessment Button
             ComponentVisibilityManager.Instance.GarletixLogInVisibility = true;
-            Instance.GarletixUserName = string.Empty;
-            GarletixErrorvsibility = false;
-            if (ks != null)
+            Instance.CampionUserName = string.Empty;
+            CampionErrorvsibility = false;
+            if (campioncodefour1 != null)
             {
-                ks(this, new EventArgs());
+                campioncodefour1(this, new EventArgs());
             }
             // Clear Geckofx history
             ClearGeckoHistory();
@@ -71,7 +69,7 @@ namespace evranex.com.magic.vm
             _strErrorCode = string.Empty;
             CleverAccessCode = string.Empty;
             ClassLinkAccessCode = string.Empty;
-            GarletixAccessCode = string.Empty;
+            CampionAccessCode = string.Empty;
             LogLoginLogoutEvent(Analytics.Verbs.Logout, "logout");
             AllowLogin = true;
 
@@ -96,7 +94,7 @@ namespace evranex.com.magic.vm
             {
                 File.Delete(Config.FilterInfo);
             }
-            Instance.checkGarletixUser = false;
+            Instance.checkCampionUser = false;
             ScreenVisibility = Visibility.Visible;
             // Forces Garbage Collection
             GC.Collect();
@@ -130,7 +128,7 @@ namespace evranex.com.magic.vm
                 Password = String.Empty;
                 UserTypeInJSON = string.Empty;
                 ScreenType = string.Empty;
-                GarletixUserName = string.Empty;
+                CampionUserName = string.Empty;
                 ReLogInVisibility = false;
             }
             else
@@ -139,7 +137,7 @@ namespace evranex.com.magic.vm
                 OnSubmit();
             }
 
-            Instance.GarletixUserName = string.Empty;
+            Instance.CampionUserName = string.Empty;
         }
 
         /// <summary>
@@ -213,7 +211,7 @@ namespace evranex.com.magic.vm
                 ScreenVisibility = Visibility.Hidden;
                 // Send thumbnail message to all users except indie user
                 DisplayThumbnailFetchedMsg();
-                DispatchEvent(kf);
+                DispatchEvent(LoginSuccess);
             }
             ReLogInVisibility = false;
         }
@@ -333,7 +331,7 @@ namespace evranex.com.magic.vm
         public void OnGarletixCodeReceived(string strResponse)
         {
             HideCleverLogInScreen();
-            GarletixAccessCode = strResponse;
+            CampionAccessCode = strResponse;
             CommonUtil._strGarletixResponseData = strResponse;
             AllowLogin = false;
             GetTenantModuleConfigInfo();
@@ -375,7 +373,7 @@ namespace evranex.com.magic.vm
         public void OnTallyCodeReceived(string strResponse)
         {
             HideCleverLogInScreen();
-            GarletixAccessCode = strResponse;
+            CampionAccessCode = strResponse;
             CommonUtil._strTallySSOResponseData = strResponse;
             AllowLogin = false;
             GetTenantModuleConfigInfo();
@@ -396,9 +394,9 @@ namespace evranex.com.magic.vm
         /// </summary>
         public void ClearGeckoHistory()
         {
-            if (kj != null)
+            if (OnClearHistory != null)
             {
-                kj(this, new EventArgs());
+                OnClearHistory(this, new EventArgs());
             }
         }
 

@@ -1,7 +1,6 @@
 using evranex.com.magic.config;
 using evranex.com.magic.events;
 using evranex.com.magic.model;
-using evranex.com.magic.vm.MagicApp;
 using evranex.com.utils;
 using MvvmFoundation.Wpf;
 using Newtonsoft.Json;
@@ -9,10 +8,7 @@ using System;
 using System.Windows;
 using System.Windows.Threading;
 using FocusVMLib;
-using evranex.com.magic.vm.AppLogin;
 using System.Dynamic;
-using evranex.com.magic.model.SyncModel;
-using sharedlib.util;
 
 
 
@@ -20,24 +16,8 @@ namespace evranex.com.magic.vm
 {
     public partial class LoginVM : ObservableObject, IFocusMover
     {
-        ServiceManager _objServiceManager = null;
-        public bool ProcessingCleverLogIn = false;
-        public bool ProcessingClassLinkLogIn = false;
-        public bool ProcessingGoogleLogIn = false;
         public bool processingGarletixSSO = false;
-        public bool ProcessingSalesForceSSOLogIn = false;
-        public bool ProcessingTallySSOLogIn = false;
         #region Properties
-        public static LoginVM Instance
-        {
-            get
-            {
-                return LoginInstance;
-            }
-        }
-
-        public string UserName { get; set; }
-        public string Password { get; set; }
         #endregion
         private void OnTenantModuleConfigInfoReceived(object sender, RestServiceResponseEventArgs e)
         {
@@ -109,7 +89,7 @@ namespace evranex.com.magic.vm
                     }
                     else if (!string.IsNullOrEmpty(CommonUtil._strGarletixResponseData))
                     {
-                        ServiceManager.Instance.GetToken(GarletixAccessCode, GarletixAccessCode, "", "", "", CommonUtil._strGarletixResponseData, "", "", "");
+                        ServiceManager.Instance.GetToken(CampionAccessCode, CampionAccessCode, "", "", "", CommonUtil._strGarletixResponseData, "", "", "");
                         CommonUtil._strGarletixResponseData = "";
                     }  
                     else if (!string.IsNullOrEmpty(CommonUtil._strGoogleResponseData))

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using evranex.com.magic.vm;
-using evranex.com.magic.UserControls;
-using evranex.com.magic.m;
 using Newtonsoft.Json;
 
 namespace evranex.com.magic.vm

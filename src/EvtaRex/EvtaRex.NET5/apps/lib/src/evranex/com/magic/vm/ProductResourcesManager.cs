@@ -1,7 +1,6 @@
 using System;
 using evranex.com.magic.events;
 using evranex.com.magic.model;
-using evranex.com.magic.modules.reporting;
 using evranex.com.magic.vo;
 using Newtonsoft.Json;
 using WMPLib;
@@ -40,7 +39,7 @@ namespace evranex.com.magic.vm
             }
             finally
             {
-                EventHandler<ReaderResponseEventArgs> handler = _responseHandler;
+                EventHandler<ReaderResponseEventArgs> handler = InvokeReaderMethodWithProductResourceData;
                 
                 if (null != handler)
                 {
