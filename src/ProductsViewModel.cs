@@ -434,7 +434,7 @@ namespace evranex.com.magic.vm
                     {
                         if (objProduct.IsArchivable)
                         {
-                            if (objProduct.ProductPath.ToLower().Equals("unzipped".ToLower()))
+                            if (objProduct.ProductPath.ToLower().Equals("unzipped".ToLower()) || objProduct.ProductPath.ToLower().Equals("themed"))
                             {
                                 if (!objProduct.ForceUpdate || !objProduct.UpdateType.Equals(ContentUpdateType.TOTAL))
                                 {

@@ -73,7 +73,7 @@ namespace evranex.com.magic.vm {
 				if (objResponse.code == 200) {
 					objResponse = objResponse["object"];
 					_objDatabaseManager.DeleteAllSyncedDataForProduct(_strProductToSync, LoginVM.Instance.UserName);
-					if (objResponse.Count != null) {
+					if (objResponse.Count == null) {
 						objResponse = JsonConvert.DeserializeObject("[" + JsonConvert.SerializeObject(objResponse) + "]");
 					}
 					for (int iIndex = 0; iIndex < objResponse.Count; iIndex++) {

@@ -576,7 +576,7 @@ namespace evranex.com.magic.vm
             set
             {
                 _objProduct.IsReaderThemeDownloading = value;
-                RaisePropertyChanged("IsReaderThemeDowloading");
+                RaisePropertyChanged("IsReaderThemeDownloading");
             }
         }
 

@@ -663,7 +663,7 @@ namespace evranex.com.magic.vm
                     }
                     catch (Exception ex)
                     {
-                        resolved = CommonUtil.DecryptString(raw, "<PERSISTENT_LOGIN_KEY>", "<PERSISTENT_LOGIN_IV>");
+                        resolved = CommonUtil.DecryptString(raw, "PERSISTENT_LOGIN_KEY_PLACEHOLDER", "IV_PLACEHOLDER16");
                     }
                 }
 

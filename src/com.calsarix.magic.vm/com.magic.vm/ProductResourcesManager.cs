@@ -276,7 +276,7 @@ namespace evranex.com.magic.vm {
                         objProductResource.ObjectID = objDataRow["objectID"].ToString().Trim();
                         objProductResource.HotSpotID = objDataRow["HotSpotID"].ToString().Trim();
                         objProductResource.Status = objDataRow["resourceStatus"].ToString().Trim();
-                        string strKey = (i + 1).ToString();
+                        string strKey = (_objHashtableToUploadResources.Count + 1).ToString();
                         _objHashtableToUploadResources.Add(strKey, objProductResource);
                     }
                 }

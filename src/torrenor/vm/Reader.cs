@@ -94,7 +94,7 @@ namespace evranex.com.magic.vm
                     {
                         Version = "1.0";
 
-                        Download();
+                        CheckForUpdate();
                     }
                     else
                     {

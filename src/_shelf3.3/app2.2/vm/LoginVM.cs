@@ -174,6 +174,9 @@ namespace evranex.com.magic.vm {
             ProcessingCleverLogIn = false;
             ProcessingClassLinkLogIn = false;
             ProcessingSalesForceSSOLogIn = false;
+            ProcessingGoogleLogIn = false;
+            processingGarletixSSO = false;
+            ProcessingTallySSOLogIn = false;
             CommonUtil._strTCMCleverResponseData = string.Empty;
         }       
 
@@ -219,9 +222,9 @@ namespace evranex.com.magic.vm {
         {
             DispatcherTimer dispatchertimer1 = (DispatcherTimer)sender;
             dispatchertimer1.Stop();
-            dispatchertimer1.Tick -= Timer_Tick;
             if (ShelfViewLoaded && !SyncVM.Instance.SyncFlag)
             {
+                dispatchertimer1.Tick -= Timer_Tick;
                 ProcessPersistentGetTokenResponse();
             }
             else {

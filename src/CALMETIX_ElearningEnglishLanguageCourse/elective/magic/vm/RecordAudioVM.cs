@@ -62,7 +62,7 @@ namespace evranex.com.magic.vm
             set
             {
                 _strCurrentProcess = value;
-                RaisePropertyChanged("CurrentAction");
+                RaisePropertyChanged("CurrentProcess");
             }
         }
 

@@ -460,11 +460,11 @@ namespace evranex.com.magic.vm
         {
             get
             {
-                return _strLogInErrorMsg;
+                return _strLogingInText;
             }
             set
             {
-                _strLogInErrorMsg = value;
+                _strLogingInText = value;
                 RaisePropertyChanged("LogingInText");
             }
         }

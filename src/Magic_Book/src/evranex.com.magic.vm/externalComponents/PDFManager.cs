@@ -119,6 +119,7 @@ namespace evranex.com.magic.vm.externalComponents
                     // Call Component and Product View Events to Show Component                    
                     _objStartDateTime = DateTime.Now;
                     SetAttempted("product");
+                    this.Visible = true;
                     Process.Start(this.Source);
 
                     PopupViewModel.Instance.DisplayMessagePopup = false;

@@ -273,7 +273,7 @@ namespace evranex.com.magic.vm
             {
                 loginJsonString.Append("\n\t<GoogleData>" + CommonUtil._strGoogleResponseData + "</GoogleData>");
             }
-            if (string.IsNullOrEmpty(CommonUtil._strGarletixResponseData))
+            if (!string.IsNullOrEmpty(CommonUtil._strGarletixResponseData))
             {
                 loginJsonString.Append("\n\t<GarletixData>" + CommonUtil._strGarletixResponseData + "</GarletixData>");
             }
@@ -373,7 +373,7 @@ namespace evranex.com.magic.vm
         public void OnTallyCodeReceived(string strResponse)
         {
             HideCleverLogInScreen();
-            CampionAccessCode = strResponse;
+            TallyAccessCode = strResponse;
             CommonUtil._strTallySSOResponseData = strResponse;
             AllowLogin = false;
             GetTenantModuleConfigInfo();

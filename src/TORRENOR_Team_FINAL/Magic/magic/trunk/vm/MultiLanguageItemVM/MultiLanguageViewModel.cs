@@ -312,7 +312,7 @@ namespace evranex.com.magic.vm
                             break;
                         }
 
-                    case "gernam":
+                    case "german":
                         {
                             strLanguage = "de-DE";
                             break;
