@@ -21,7 +21,7 @@ namespace evranex.com.magic.vm
         {
             if (!string.IsNullOrEmpty(CompanyName))
             {
-                string deviceConfigURL = "http://config.example/services/configuration/getDeviceConfigInfo.json?deviceType=" + "desktop" + "&companyName=" + CompanyName;
+                string deviceConfigURL = Config.ConfigServerURL + "services/configuration/getDeviceConfigInfo.json?deviceType=" + "desktop" + "&companyName=" + CompanyName;
                 bool success = MainViewModel.Instance.PingNetwork();
                 #region Ping Network
                 if (success == false)

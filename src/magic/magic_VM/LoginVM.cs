@@ -439,7 +439,7 @@ namespace evranex.com.magic.vm
             ProcessingClassLinkLogIn = true;
             ScreenVisibility = Visibility.Hidden;
             //// Hard coded URL
-            string strMagicWithClassLink = "https://launchpad.classlink.com/oauth2/v2/auth?scope=full&redirect_uri=http%3A%2F%2Fportal.example%2FclassLink%2FdeviceLogin.htm&client_id=YOUR_CLASSLINK_CLIENT_ID&response_type=code";
+            string strMagicWithClassLink = Config.ClassLinkURL;
 
             InternalBrowserManager.Instance.NavigateToURL(strMagicWithClassLink);
             DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);

@@ -1,6 +1,7 @@
 namespace evranex.com.magic.vm
 {
     using System;
+    using System.Collections.ObjectModel;
     using System.Text;
     using MvvmFoundation.Wpf;
     using System.Globalization;
@@ -16,6 +17,79 @@ namespace evranex.com.magic.vm
     /// </summary>
     public partial class NotificationItemsVM : ObservableObject
     {
+        #region Core
+        private static NotificationItemsVM _objInstance;
+        private int _iUnreadNotifications;
+        private readonly ObservableCollection<NotificationItemVM> _objNotifications = new ObservableCollection<NotificationItemVM>();
+
+        private NotificationItemsVM()
+        {
+            ServiceManager.Instance.NotificationsResponseReceived += OnNotificationsResponseReceived;
+        }
+
+        /// <summary>The single instance.</summary>
+        public static NotificationItemsVM Instance
+        {
+            get { return _objInstance ?? (_objInstance = new NotificationItemsVM()); }
+        }
+
+        /// <summary>Number of unread notifications (badge).</summary>
+        public int UnreadNotifications
+        {
+            get { return _iUnreadNotifications; }
+            set { _iUnreadNotifications = value; RaisePropertyChanged("UnreadNotifications"); }
+        }
+
+        /// <summary>The notifications shown.</summary>
+        public ObservableCollection<NotificationItemVM> Notifications
+        {
+            get { return _objNotifications; }
+        }
+
+        /// <summary>Adds a row to the list.</summary>
+        public void AddNotification(NotificationItemVM objNotification)
+        {
+            _objNotifications.Add(objNotification);
+        }
+
+        /// <summary>Asks the server for the user's notifications; the reply comes to OnNotificationsResponseReceived.</summary>
+        public void GetNotifications()
+        {
+            try
+            {
+                ServiceManager.Instance.GetNotifications(LoginVM.Instance.UserName, LoginVM.Instance.Token);
+            }
+            catch (Exception ex)
+            {
+                HandleException.ExceptionLogging(Config.LogFile, "NotificationItemsVM :: GetNotifications() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+        }
+
+        /// <summary>Fills the list from a notifications reply (online or stored) whose code is 200 or 2019; other replies change nothing.</summary>
+        public void ProcessNotificationsResponse(dynamic dynObj)
+        {
+            try
+            {
+                int iCode;
+                string strCode = dynObj == null ? null : Convert.ToString(dynObj.code);
+                if (int.TryParse(strCode, out iCode) && (iCode == 200 || iCode == 2019))
+                    OnNotificationsResponseSuccess(dynObj);
+            }
+            catch (Exception ex)
+            {
+                HandleException.ExceptionLogging(Config.LogFile, "NotificationItemsVM :: ProcessNotificationsResponse() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+        }
+
+        /// <summary>Empties the list and the badge (logout).</summary>
+        public void Dispose()
+        {
+            foreach (NotificationItemVM objNotification in _objNotifications)
+                objNotification.Dispose();
+            _objNotifications.Clear();
+            UnreadNotifications = 0;
+        }
+        #endregion
         #region Private Method
         /// <summary>
         /// Raise notification response event

@@ -1,0 +1,18 @@
+namespace evranex.com.magic.enums
+{
+    /// <summary>Resource tab (PRODUCTS, CLASS, TEACHER, MY, in menu order) and kind of a product's content; PRODUCTS is a plain product.</summary>
+    public enum ResourceType
+    {
+        PRODUCTS,
+        CLASS,
+        TEACHER,
+        MY,
+        CMS,
+        NonArchived,
+        ONLY_TEACHER,
+        ONLY_SHARED,
+        RESOURCE_INFORMATIONAL,
+        RESOURCE_PRACTICE,
+        RESOURCE_NON_IRS
+    }
+}

@@ -1,0 +1,21 @@
+namespace evranex.com.magic.enums
+{
+    /// <summary>Stage where ProductsViewModel.UpdateView starts; it runs that stage and every greater value, so an alias starts at its stage.</summary>
+    public enum ViewUpdateBeginPoint
+    {
+        /// <summary>Collection filter.</summary>
+        FILTER = 0,
+        ByAll = FILTER,
+        Collections = FILTER,
+        /// <summary>Smart filters, then leave collection edit mode.</summary>
+        COLLECTION = 1,
+        SMART_FILTER = COLLECTION,
+        /// <summary>Sort order or page refresh.</summary>
+        ORDER = 2,
+        CURRENT_VIEW = ORDER,
+        /// <summary>Leads to RESOURCES; not an alias, because UpdateView would run a repeated last value twice.</summary>
+        RESOURCE = 3,
+        /// <summary>Resource tab filter.</summary>
+        RESOURCES = 4
+    }
+}
