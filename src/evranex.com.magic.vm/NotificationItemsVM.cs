@@ -41,7 +41,7 @@ namespace evranex.com.magic.vm
                     string strDate = dynObj.notifications.createdOn.ToString();
                     DateTime date;
                     DateTime.TryParse(strDate, out date);
-                    date = TimeZoneInfo.ConvertTime(date, TimeZoneInfo.Local);
+                    date = TimeZoneInfo.ConvertTimeFromUtc(date, TimeZoneInfo.Local);
                     objNotificationItemVM.Created = date;
                     try
                     {
@@ -53,7 +53,7 @@ namespace evranex.com.magic.vm
                     }
                     try
                     {
-                        var hour = objNotificationItemVM.Created.Hour <= 12 ? objNotificationItemVM.Created.Hour.ToString() : (objNotificationItemVM.Created.Hour - 12).ToString();
+                        var hour = ((objNotificationItemVM.Created.Hour + 11) % 12 + 1).ToString();
                         hour = hour.ToString().Length == 1 ? "0" + hour : hour;
                         var minute = objNotificationItemVM.Created.Minute.ToString();
                         minute = minute.ToString().Length == 1 ? "0" + minute : minute;
@@ -142,7 +142,7 @@ namespace evranex.com.magic.vm
                             }
                             try
                             {
-                                var hour = objNotificationItemVM.Created.Hour <= 12 ? objNotificationItemVM.Created.Hour.ToString() : (objNotificationItemVM.Created.Hour - 12).ToString();
+                                var hour = ((objNotificationItemVM.Created.Hour + 11) % 12 + 1).ToString();
                                 hour = hour.ToString().Length == 1 ? "0" + hour : hour;
                                 var minute = objNotificationItemVM.Created.Minute.ToString();
                                 minute = minute.ToString().Length == 1 ? "0" + minute : minute;

@@ -422,14 +422,15 @@ namespace evranex.stubs
             return Zip("reader", Path.Combine(_strData, "reader"), "", new Dictionary<string, string> { ["sapphire/version.xml"] = strXml });
         }
 
-        /// <summary>MD5 over the folder's files in ordinal order of their relative paths (content bytes only), lower-case hex.</summary>
+        /// <summary>As CommonUtil.CalculateMd5ForFolder: per file in ordinal order of its '/' relative path, that path's UTF-8 bytes then the file's bytes.</summary>
         private static string FolderMd5(string strFolder)
         {
             using (var md5 = MD5.Create())
             {
-                foreach (string f in Directory.GetFiles(strFolder, "*", SearchOption.AllDirectories).OrderBy(x => x.Substring(strFolder.Length).Replace('\\', '/'), StringComparer.Ordinal))
+                foreach (string strRel in Directory.GetFiles(strFolder, "*", SearchOption.AllDirectories).Select(x => x.Substring(strFolder.Length + 1).Replace('\\', '/')).OrderBy(x => x, StringComparer.Ordinal))
                 {
-                    byte[] b = System.IO.File.ReadAllBytes(f);
+                    byte[] n = Encoding.UTF8.GetBytes(strRel), b = System.IO.File.ReadAllBytes(Path.Combine(strFolder, strRel));
+                    md5.TransformBlock(n, 0, n.Length, null, 0);
                     md5.TransformBlock(b, 0, b.Length, null, 0);
                 }
                 md5.TransformFinalBlock(new byte[0], 0, 0);

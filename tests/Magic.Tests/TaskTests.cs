@@ -38,8 +38,6 @@ namespace Magic.Tests
             objSecurer.SetMasterKey("task-tests-master-key", false);
             _objDb.SetContentSecurer(objSecurer);
             _objDb.OpenConnection();
-            // Tasks raise their events on the SynchronizationContext they were created on: none here, so in order on their worker.
-            SynchronizationContext.SetSynchronizationContext(null);
         }
 
         public void Dispose()
@@ -48,6 +46,12 @@ namespace Magic.Tests
         }
 
         #region -- helpers --
+        /// <summary>Tasks raise their events on the SynchronizationContext they were created on: none here (xunit sets one per test), so in order on their worker.</summary>
+        private static void NoContext()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+        }
+
         private static void Wait(WaitHandle objDone)
         {
             Assert.True(objDone.WaitOne(20000), "the task did not finish within 20 s");
@@ -94,6 +98,7 @@ namespace Magic.Tests
         [Fact]
         public void ProductZipDownloadsAndExtractsAndARefusedOrBadZipIsKept()
         {
+            NoContext();
             string strToken = Token();
             string strZip = Config.ProductLocalFilePath + "1001.zip";
             Directory.CreateDirectory(Config.ProductLocalFilePath);
@@ -124,6 +129,7 @@ namespace Magic.Tests
         [Fact]
         public void RecordingUploadIsListedDownloadResumesAfterCancelAndDeleteRemovesIt()
         {
+            NoContext();
             string strToken = Token();
             string strFolder = Path.Combine(Config.DataFolder, "REC");
             string strWav = Path.Combine(strFolder, "page1.wav");
@@ -187,6 +193,7 @@ namespace Magic.Tests
         [Fact]
         public void ExpiredProductsAreRemovedAndCurrentOnesKept()
         {
+            NoContext();
             foreach (string strID in new[] { "31", "32" })
             {
                 _objDb.SaveProduct(new Product { ID = strID, Name = "P" + strID, SysDate = "01-01-2026 00:00:00",
@@ -215,6 +222,7 @@ namespace Magic.Tests
         [Fact]
         public void StoredStatementsAreSentAndMarkedAndRefusedOnesKept()
         {
+            NoContext();
             string strID = Guid.NewGuid().ToString();
             string strStatement = new JObject { ["id"] = strID, ["actor"] = new JObject { ["name"] = "alice" }, ["verb"] = new JObject { ["id"] = "attempted" } }.ToString();
             _objDb.InsertTincanTransaction(new TinCanTransaction { ID = strID, Data = strStatement, AdditionalInfo = "product" });
