@@ -1,6 +1,6 @@
 // Stand-in for the tenant's content and LMS server (device/tenant config, sign-in, products and their files, notifications,
 // recordings, annotations, reader and app updates, PSS, xAPI LRS). It answers what ServiceManager and the transfers send, computed
-// from the JSON files in data/ and from what clients posted (kept under the work folder). The contract is /tmp/coord/api.md.
+// from the JSON files in data/ and from what clients posted (kept under the work folder); its routes are the table in ContentServer.Api.cs.
 // Run: mono Server.exe [port=8085] [dataFolder=<exe>/data] [workFolder=<exe>/work]; in tests: new ContentServer(data, work).Start(port).
 using System;
 using System.Collections.Generic;
