@@ -133,6 +133,10 @@ namespace evranex.com.magic.vm
             {
                 FiltersViewModel.Instance.CheckForFilters();
             }
+            else
+            {
+                FiltersViewModel.Instance.PopulatePersistentFilterInfo();
+            }
 
             GetVisibilityvalues();
 

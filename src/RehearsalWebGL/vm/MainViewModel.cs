@@ -767,8 +767,8 @@ namespace evranex.com.magic.vm
                                         case "googledata":
                                             CommonUtil._strGoogleResponseData = elementData;
                                             break;
-                                        case "campiondata":
-                                            CommonUtil._strCampionResponseData = elementData;
+                                        case "garletixdata":
+                                            CommonUtil._strGarletixResponseData = elementData;
                                             break;
                                         case "tallydata":
                                             CommonUtil._strTallySSOResponseData = elementData;

@@ -64,6 +64,7 @@ namespace evranex.com.magic.vm
             bool enableUpdateShelf = APP_OBJECT.StudentSortByVisibility.visibilty.Value || APP_OBJECT.TeacherSortByVisibility.visibilty.Value;
 
             Config.UpdateSortVisibilty(enableUpdateShelf, APP_OBJECT.ProductOrderSortVisibilty.visibilty.Value, APP_OBJECT.TitleSortVisibilty.visibilty.Value, APP_OBJECT.LexileSortVisibilty.visibilty.Value, APP_OBJECT.RecentSortVisibilty.visibilty.Value);
+            SortingVM.Instance.RepopulateSortList();
 
             CreateMultilanguageView(APP_OBJECT);
 

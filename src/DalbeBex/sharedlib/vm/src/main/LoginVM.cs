@@ -374,6 +374,7 @@ namespace evranex.com.magic.vm
         {
             HideCleverLogInScreen();
             TallyAccessCode = strResponse;
+            ProcessingTallySSOLogIn = true;
             CommonUtil._strTallySSOResponseData = strResponse;
             AllowLogin = false;
             GetTenantModuleConfigInfo();

@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+
+using evranex.com.magic;
+using evranex.com.magic.config;
+using evranex.com.magic.enums;
+using evranex.com.magic.events;
+using evranex.com.magic.model;
+using evranex.com.magic.vm;
+using evranex.com.magic.vo;
+using evranex.com.utils;
+using Xunit;
+
+namespace Magic.Tests
+{
+    /// <summary>The sign-in jobs (issue 9, jobs 1-9) where their path loads under Mono. Most of them run through LoginVM and
+    /// MainViewModel, which cannot load there (a System.Windows.Visibility field); see the closing note of issue 9.</summary>
+    [Collection("Database")]
+    public class LoginJobTests : IDisposable
+    {
+        private readonly DatabaseManager _objDb = DatabaseManager.Instance;
+
+        public LoginJobTests()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            _objDb.CloseAllConnections();
+            Config.DataFolder = Path.Combine(Path.GetTempPath(), "magic-login-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Config.DataFolder);
+            _objDb.SetContentSecurer(SecurityVM.Instance.ContentSecurer);
+            _objDb.OpenConnection();
+            // SecurityVM's master-key reply handler cannot run under Mono (Application.Current) and would stop the other handlers.
+            ServiceManager.Instance.OnMasterKeyReceived -= (EventHandler<RestServiceResponseEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<RestServiceResponseEventArgs>),
+                SecurityVM.Instance, typeof(SecurityVM).GetMethod("OnMasterKeyReceived", BindingFlags.Instance | BindingFlags.NonPublic));
+        }
+
+        public void Dispose()
+        {
+            CommonUtil._bPersistentLogIn = false;
+            SecurityVM.Instance.ContentSecurer.SetMasterKey(null, false);
+            _objDb.CloseAllConnections();
+            Directory.Delete(Config.DataFolder, true);
+        }
+
+        private static Product Book(string strID, string strTitle)
+        {
+            return new Product
+            {
+                ID = strID, Name = strTitle, Author = "A. Writer", Type = ProductType.PDF, ResourceType = ResourceType.PRODUCTS,
+                SysDate = "12-01-2026 10:00:00", SubStartDate = "12-01-2026 10:00:00", SubExpiryDate = "12-01-2030 10:00:00",
+                ModifiedDate = "12-01-2026 10:00:00", ProductPath = "", Key = "content-key"
+            };
+        }
+
+        /// <summary>Job 5, skip sign-in / read-only mode: the library the view loads for the anonymous user (LibraryLoaded runs
+        /// PrepareView, then SyncVM.OnSyncComlete, which cannot load) shows the products kept in the local store, without a server.</summary>
+        [Fact]
+        public void SkipSignInShowsTheStoredProductsOnTheShelf()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            SecurityVM.Instance.ContentSecurer.SetMasterKey("anonymous-shelf-key", false);
+            _objDb.SaveProduct(Book("login-anon-1", "Stored Book"));
+            _objDb.SaveProduct(Book("login-anon-2", "Read Book"));
+            _objDb.UpdateIsProductDownloaded("login-anon-2", "YES", 10, 10, null);
+
+            AnonymousUserVM objUser = new AnonymousUserVM();
+            int iAdded = 0;
+            objUser.ProductsAdded += (s, e) => iAdded++;
+            ProductsViewModel objShelf = ProductsViewModel.Instance;
+            try
+            {
+                objUser.PrepareView();
+
+                Assert.Equal(1, iAdded);
+                List<ProductViewModel> lstMine = objShelf.Products.Where(p => p.ID.StartsWith("login-anon-")).OrderBy(p => p.ID).ToList();
+                Assert.Equal(new[] { "Stored Book", "Read Book" }, lstMine.Select(p => p.Name));
+                Assert.Equal(new[] { false, true }, lstMine.Select(p => p.IsDownloaded));
+            }
+            finally
+            {
+                List<ProductViewModel> lstAll = (List<ProductViewModel>)typeof(ProductsViewModel)
+                    .GetField("_lstAllProducts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(objShelf);
+                foreach (ProductViewModel objProduct in lstAll.Where(p => p.ID.StartsWith("login-anon-")).ToList())
+                {
+                    lstAll.Remove(objProduct);
+                    objShelf.Products.Remove(objProduct);
+                }
+            }
+        }
+
+        /// <summary>Job 7, stay signed in, at the next start (MainViewModel.init with the persistent file): the master key is the one
+        /// stored by the previous session, not asked from the server, so the stored library decrypts offline.</summary>
+        [Fact]
+        public void StaySignedInStartUsesTheStoredMasterKey()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            csecure.com.security.SecurityManager objSecurer = SecurityVM.Instance.ContentSecurer;
+            objSecurer.SetMasterKey("kept-master-key", false);
+            _objDb.SaveMasterKey(objSecurer.EncryptKey("kept-master-key"));
+            _objDb.SaveProduct(Book("login-kept-1", "Kept Book"));
+            objSecurer.SetMasterKey(null, false);
+            CommonUtil._bPersistentLogIn = true;
+
+            int iSynced = 0;
+            EventHandler objHandler = (s, e) => iSynced++;
+            SecurityVM.Instance.KeySyncProcessComplete += objHandler;
+            try
+            {
+                SecurityVM.Instance.GetMasterKey();
+            }
+            finally
+            {
+                SecurityVM.Instance.KeySyncProcessComplete -= objHandler;
+            }
+
+            Assert.Equal(1, iSynced);
+            string strStoredTitle = _objDb.FetchAllProducts().Tables["Products"].Rows[0]["Title"].ToString();
+            Assert.NotEqual("Kept Book", strStoredTitle);
+            Assert.Equal("Kept Book", objSecurer.DecryptString(strStoredTitle));
+        }
+    }
+}

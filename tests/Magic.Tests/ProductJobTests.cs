@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+
+using csecure.com.security;
+using evranex.com.magic;
+using evranex.com.magic.config;
+using evranex.com.magic.enums;
+using evranex.com.magic.events;
+using evranex.com.magic.model;
+using evranex.com.magic.vm;
+using evranex.com.magic.vo;
+using evranex.com.utils;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Magic.Tests
+{
+    /// <summary>The library jobs from the view models' entry points (ProductsViewModel, ProductViewModel commands, LearnerVM, ArchiveVM),
+    /// against the stand-in server and a fresh data folder.</summary>
+    [Collection("Database")]
+    public class ProductJobTests : IClassFixture<ContentServerFixture>, IDisposable
+    {
+        private readonly ContentServerFixture _objServer;
+        private readonly DatabaseManager _objDb = DatabaseManager.Instance;
+        private readonly ProductsViewModel _objLibrary;
+
+        /// <summary>LoginVM cannot load under Mono. Once its load has failed, the methods that name it compile and fail only where they
+        /// reach it; before that, the first such method to compile fails whole (e.g. LearnerVM.OnSynchronizeComplete, base part included).</summary>
+        static ProductJobTests()
+        {
+            try
+            {
+                RuntimeHelpers.RunClassConstructor(typeof(ProductsViewModel).Assembly.GetType("evranex.com.magic.vm.LoginVM").TypeHandle);
+            }
+            catch (TypeLoadException) { }
+        }
+
+        public ProductJobTests(ContentServerFixture objServer)
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            _objServer = objServer;
+            Config.ServerURL = objServer.URL;
+            _objDb.CloseAllConnections();
+            Config.DataFolder = Path.Combine(objServer.Folder, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Config.DataFolder);
+            SecurityManager objSecurer = SecurityVM.Instance.ContentSecurer;
+            objSecurer.SetMasterKey("product-tests-master-key", false);
+            _objDb.SetContentSecurer(objSecurer);
+            ServiceManager.Instance.SetContentSecurer(objSecurer);
+            _objDb.OpenConnection();
+            _objLibrary = ProductsViewModel.Instance;
+            _objLibrary.SetToMode(ProductMode.LIB);
+            ClearLibrary();
+        }
+
+        public void Dispose()
+        {
+            ClearLibrary();
+            _objDb.CloseAllConnections();
+            // SecurityVM hooks OnMasterKeyReceived for good; its handler reaches Application.Current and would stop the later subscribers.
+            ServiceManager.Instance.OnMasterKeyReceived -= (EventHandler<RestServiceResponseEventArgs>)Delegate.CreateDelegate(
+                typeof(EventHandler<RestServiceResponseEventArgs>), SecurityVM.Instance, "OnMasterKeyReceived");
+        }
+
+        #region -- helpers --
+        /// <summary>Stands for the UI thread's dispatcher: runs what the tasks send or post at once, as the current context, and keeps what
+        /// it throws. The completions end in ArchiveVM.OnArchiveProductsComplete (LoginVM), ProductViewModel.OnReaderThemeUnzipComplete
+        /// (Application.Current) and ProductsViewModel.UpdateView (System.Windows.Visibility), which cannot run under Mono.</summary>
+        private sealed class UIContext : SynchronizationContext
+        {
+            public readonly List<Exception> Errors = new List<Exception>();
+            public int Calls;
+
+            public override void Post(SendOrPostCallback objCallback, object objState)
+            {
+                Send(objCallback, objState);
+            }
+
+            public override void Send(SendOrPostCallback objCallback, object objState)
+            {
+                SynchronizationContext objPrevious = Current;
+                SetSynchronizationContext(this);
+                try
+                {
+                    objCallback(objState);
+                }
+                catch (Exception ex)
+                {
+                    lock (Errors)
+                        Errors.Add(ex);
+                }
+                finally
+                {
+                    SetSynchronizationContext(objPrevious);
+                    Interlocked.Increment(ref Calls);
+                }
+            }
+
+            /// <summary>Runs objAction with this context current (the tasks it starts capture it).</summary>
+            public void Run(Action objAction)
+            {
+                SetSynchronizationContext(this);
+                try
+                {
+                    objAction();
+                }
+                finally
+                {
+                    SetSynchronizationContext(null);
+                }
+            }
+
+            /// <summary>Only the Mono load failures named above were thrown.</summary>
+            public void AssertOnlyLoadFailures()
+            {
+                lock (Errors)
+                    Assert.All(Errors, ex => Assert.True(ex is TypeLoadException || ex is FileNotFoundException || ex is BadImageFormatException, ex.ToString()));
+            }
+        }
+
+        /// <summary>Empties the shelf (ProductsViewModel.Reset, the program's way, reaches MainViewModel).</summary>
+        private void ClearLibrary()
+        {
+            _objLibrary.Products.Clear();
+            ((List<ProductViewModel>)typeof(ProductsViewModel).GetField("_lstAllProducts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_objLibrary)).Clear();
+        }
+
+        private static void WaitFor(Func<bool> objCondition)
+        {
+            for (int i = 0; i < 400 && !objCondition(); i++)
+                Thread.Sleep(50);
+            Assert.True(objCondition(), "not reached within 20 s");
+        }
+
+        private JToken Post(string strMethod, NameValueCollection objFields)
+        {
+            using (WebClient objClient = new WebClient())
+                return JToken.Parse(Encoding.UTF8.GetString(objClient.UploadValues(_objServer.URL + "api/" + strMethod, objFields)));
+        }
+
+        /// <summary>A downloaded, extracted ("themed") product as the library loads it from the database: its row, its files, its tile.</summary>
+        private ProductViewModel Installed(string strID, Action<Product> objSet = null)
+        {
+            Product objProduct = new Product { ID = strID, Name = "P" + strID, Type = ProductType.PDF, IsDownloaded = true, IsArchivable = true,
+                                               IsProductExtracted = true, ProductPath = "themed", DownloadedSize = 10, TotalSize = 10, DownloadedPercentage = 100 };
+            if (objSet != null)
+                objSet(objProduct);
+            _objDb.SaveProduct(objProduct);
+            if (objProduct.IsDownloaded)
+            {
+                _objDb.UpdateIsProductDownloaded(strID, "YES", 10, 10, null);
+                _objDb.UpdateIsProductUpzipped(strID, "YES", "themed");
+                Directory.CreateDirectory(Config.ProductLocalFilePath + strID);
+                File.WriteAllText(Path.Combine(Config.ProductLocalFilePath + strID, strID + ".pdf"), "content");
+            }
+            _objLibrary.AddProduct(objProduct);
+            return _objLibrary.Products.Single(p => p.ID == strID);
+        }
+
+        private DataRow Row(string strID)
+        {
+            return _objDb.GetProductInfo(strID).Tables["Products"].Rows[0];
+        }
+        #endregion
+
+        [Fact]
+        public void SyncedProductsOfTheUserAreListedOnce()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            string strToken = (string)Post("GetToken", new NameValueCollection { { "userName", "alice" }, { "password", "alice123" } })["token"];
+            JToken objList = Post("GetLearnerProducts", new NameValueCollection { { "userName", "alice" }, { "token", strToken }, { "sapphireVersion", "1.0" } });
+
+            // The stay-signed-in form of the constructor: the online one fetches the reader config with LoginVM.Token.
+            bool bPersistent = CommonUtil._bPersistentLogIn, bExternal = ComponentVisibilityManager.Instance.ShowExternalResources;
+            CommonUtil._bPersistentLogIn = true;
+            LearnerVM objLearner = new LearnerVM();
+            CommonUtil._bPersistentLogIn = bPersistent;
+            AutoResetEvent objAdded = new AutoResetEvent(false);
+            objLearner.ProductsAdded += (s, e) => objAdded.Set();
+            ComponentVisibilityManager.Instance.ShowExternalResources = false;
+            try
+            {
+                // What LearnerVM.OnLearnerProductsResponseSuccess does with the reply (it reads LoginVM.UserName); a second sync adds nothing.
+                for (int i = 0; i < 2; i++)
+                {
+                    ServiceManager.Instance.ActivateLearnerProducts(objList, "alice");
+                    Assert.True(objAdded.WaitOne(20000), "no ProductsAdded within 20 s");
+                }
+            }
+            finally
+            {
+                ComponentVisibilityManager.Instance.ShowExternalResources = bExternal;
+                objLearner.Dispose();
+            }
+
+            // 1004 is a link: external resources are hidden.
+            Assert.Equal(new[] { "1001", "1002", "1003", "1005" }, _objLibrary.Products.Select(p => p.ID).OrderBy(s => s));
+            ProductViewModel objBook = _objLibrary.Products.Single(p => p.ID == "1001");
+            Assert.Equal("The Little Lighthouse", objBook.Name);
+            Assert.Equal(ProductType.EPUB, objBook.Type);
+            Assert.Equal("T1", objBook.ReaderThemeID);
+            Assert.False(objBook.IsDownloaded);
+        }
+
+        [Fact]
+        public void StaleReaderThemeIsDownloadedAndExtracted()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            ProductViewModel objBook = Installed("1001", p => { p.Type = ProductType.EPUB; p.ReaderThemeID = "T1"; p.ReaderThemeVersion = "3"; });
+            List<string> lstChanged = new List<string>();
+            objBook.PropertyChanged += (s, e) => { lock (lstChanged) lstChanged.Add(e.PropertyName); };
+
+            UIContext objUI = new UIContext();
+            objUI.Run(_objLibrary.DownloadReaderThemes);
+            string strTheme = Config.ReaderThemePath + "T1";
+            WaitFor(() => File.Exists(Path.Combine(strTheme, "theme.css")) && !File.Exists(strTheme + ".zip"));
+
+            // Slip 11: the flag's change is announced under its own name, set at the start and cleared at the end of the download.
+            lock (lstChanged)
+                Assert.Equal(new[] { "IsReaderThemeDownloading", "IsReaderThemeDownloading" }, lstChanged.Where(s => s.StartsWith("IsReaderTheme")));
+            Assert.False(objBook.IsReaderThemeDownloading);
+            objUI.AssertOnlyLoadFailures();
+        }
+
+        [Fact]
+        public void ArchiveRemovesTheSelectedDownloadedContentAndKeepsTheTiles()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            ProductViewModel objThemed = Installed("51"), objUnselected = Installed("52"), objNotDownloaded = Installed("53", p => p.IsDownloaded = false);
+            objThemed.Selected = true;
+            objNotDownloaded.Selected = true;
+
+            UIContext objUI = new UIContext();
+            objUI.Run(() => ArchiveVM.Instance.ArchiveClick.Execute(null));
+            WaitFor(() => objUI.Calls >= 2);
+
+            // An archive cut short ("archiving") is taken up again when the library loads the product.
+            ProductViewModel objResumed = null;
+            objUI.Run(() => objResumed = Installed("54", p => p.ProductPath = "archiving"));
+            WaitFor(() => objUI.Calls >= 4);
+            Assert.False(Directory.Exists(Config.ProductLocalFilePath + "54") || objResumed.IsDownloaded);
+
+            // Slip 8: a finished ("themed") product is archived; one not downloaded is deselected.
+            Assert.False(Directory.Exists(Config.ProductLocalFilePath + "51"));
+            Assert.Equal("NO", Row("51")["IsDownloaded"]);
+            Assert.False(objThemed.IsDownloaded || objThemed.IsProductExtracted || objThemed.Selected);
+            Assert.Equal(-1, objThemed.TotalSize);
+            Assert.False(objNotDownloaded.Selected);
+            Assert.True(Directory.Exists(Config.ProductLocalFilePath + "52"));
+            Assert.Equal("YES", Row("52")["IsDownloaded"]);
+            Assert.True(objUnselected.IsDownloaded);
+            Assert.Contains(_objLibrary.Products, p => p.ID == "51");
+            objUI.AssertOnlyLoadFailures();
+        }
+
+        [Fact]
+        public void ContentUpdatesArchiveTheOldContentFirst()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            ProductViewModel objForced = Installed("61", p => p.ForceUpdate = true), objOptional = Installed("62", p => p.OptionalUpdate = true);
+
+            // Forced: a click on the tile; optional: the upgrade button.
+            UIContext objUI = new UIContext();
+            objUI.Run(() =>
+            {
+                objForced.SelectProduct.Execute(null);
+                objOptional.UpgradeProduct.Execute(null);
+            });
+            WaitFor(() => objUI.Calls >= 4);
+
+            foreach (ProductViewModel objTile in new[] { objForced, objOptional })
+            {
+                Assert.False(Directory.Exists(Config.ProductLocalFilePath + objTile.ID));
+                Assert.Equal("archiving", _objDb.ContentSecurer.DecryptString(Row(objTile.ID)["ProductPath"].ToString()));
+                Assert.False(objTile.IsDownloaded || objTile.ForceUpdate || objTile.OptionalUpdate);
+            }
+            Assert.Equal(ContentUpdateType.ForceUpdate, objForced.UpdateType);
+            Assert.Equal(ContentUpdateType.OptionalUpdate, objOptional.UpdateType);
+
+            // An archive that failed gives the tile back with its update still pending.
+            objForced.ForceUpdateOnArchiveComplete(true);
+            Assert.True(objForced.ForceUpdate && !objForced.OptionalUpdate);
+            Assert.Equal(100, objForced.DownloadedPercentage);
+            objUI.AssertOnlyLoadFailures();
+        }
+    }
+}
