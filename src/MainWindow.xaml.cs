@@ -99,6 +99,9 @@ namespace evranex
             if (e.PropertyName != "BaseUserManager" || objUser == null)
                 return;
             ComponentVisibilityManager.Instance.LibraryVisibility = true;
+            // ResourceVM reads the signed-in user type when it is built: bound only once there is one.
+            if (LoginVM.Instance.UserTypeInJSON != null && lstResources.GetBindingExpression(ItemsControl.ItemsSourceProperty) == null)
+                lstResources.SetBinding(ItemsControl.ItemsSourceProperty, "ResourceViewModel.Items");
             objUser.ProductsAdded += (s, a) => MainViewModel.Instance.LoadHelpBook();
             Dispatcher.BeginInvoke(new Action(objUser.LibraryLoaded));
         }

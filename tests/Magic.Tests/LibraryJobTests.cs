@@ -21,7 +21,10 @@ namespace Magic.Tests
     /// <summary>
     /// Library jobs (filters, sort, collections, language, notifications) from where the program starts them, through the view models,
     /// against the stand-in server and a fresh database. Under Mono a view refresh ends in a TypeLoadException (ProductViewModel.Visible
-    /// is a PresentationCore type): what a job stores or orders before that refresh is checked.
+    /// is a PresentationCore type): what a job stores or orders before that refresh is checked. Not here, as they cannot load under Mono:
+    /// resource tabs (ResourceVM's constructor reads LoginVM.UserTypeInJSON), marking notifications read (NotificationItemVM.OnClick and
+    /// OnReadAllClick pass LoginVM.UserName/Token), assessment counts and portal (AssessmentManager.ProcessGetAssessmentAssignmentCountResponse
+    /// and OpenAssessment reach MainViewModel), filtering by an option (FilterViewModel.FilterList sets ProductViewModel.Visible).
     /// </summary>
     [Collection("Database")]
     public class LibraryJobTests : IClassFixture<ContentServerFixture>, IDisposable
