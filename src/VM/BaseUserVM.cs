@@ -200,6 +200,7 @@ namespace evranex.com.magic.vm
             objProduct.ReaderThemeVersion = objRow["ReaderThemeVersion"].ToString();
             objProduct.ThumbnailVersion = objRow["ThumbnailVersion"].ToString();
             objProduct.ProductOrder = objRow["ProductOrder"].ToString();
+            objProduct.Parent = objRow["Parent"].ToString();
 
             objProduct.IsDownloaded = objRow["IsDownloaded"].ToString() == "YES";
             objProduct.DownloadedSize = double.TryParse(Decode("downloaded"), out dDownloaded) ? dDownloaded : 0;

@@ -25,7 +25,7 @@ CREATE TABLE IF NOT EXISTS Products (PRODUCTID TEXT PRIMARY KEY, Title TEXT, Aut
   RenderMetadata TEXT, downloaded TEXT, ProductType TEXT, LaunchToolId TEXT, LaunchToolType TEXT, modified_date TEXT, ProductAuth TEXT,
   SysDate TEXT, SubStartDate TEXT, SubExpiryDate TEXT, ProductPath TEXT, OptionalUpdate TEXT, ForceUpdate TEXT, KeyWords TEXT,
   ResourceType TEXT, IsDownloaded TEXT, TotalSize TEXT, IsUnzipped TEXT, Version TEXT, ReaderThemeID TEXT, ReaderThemeVersion TEXT,
-  ThumbnailVersion TEXT, ProductOrder TEXT);
+  ThumbnailVersion TEXT, ProductOrder TEXT, Parent TEXT);
 CREATE TABLE IF NOT EXISTS ReaderThemeInfo (ReaderThemeID TEXT PRIMARY KEY, ReaderThemeVersion TEXT);
 CREATE TABLE IF NOT EXISTS product_collection (collection_id INTEGER PRIMARY KEY AUTOINCREMENT, collection_name TEXT NOT NULL,
   Is_Editable INTEGER NOT NULL DEFAULT 1);
@@ -397,7 +397,7 @@ CREATE TABLE IF NOT EXISTS AnnotationFilesDataTeacherSubmission (userID TEXT, pr
         }
 
         /// <summary>Metadata from the server: the encrypted columns but the download state, plus the plain columns SecurityVM does not
-        /// re-encrypt (Version, ReaderThemeID, ReaderThemeVersion, ThumbnailVersion, ProductOrder).</summary>
+        /// re-encrypt (Version, ReaderThemeID, ReaderThemeVersion, ThumbnailVersion, ProductOrder, Parent).</summary>
         private void WriteProduct(string strMethod, Product objProduct, bool bOptionalUpdate, bool bForceUpdate, bool bInsertMissing)
         {
             try
@@ -410,6 +410,7 @@ CREATE TABLE IF NOT EXISTS AnnotationFilesDataTeacherSubmission (userID TEXT, pr
                 objColumns["ReaderThemeVersion"] = objProduct.ReaderThemeVersion;
                 objColumns["ThumbnailVersion"] = objProduct.ThumbnailVersion;
                 objColumns["ProductOrder"] = objProduct.ProductOrder;
+                objColumns["Parent"] = objProduct.Parent;
                 lock (_objLock)
                 {
                     Dictionary<string, object> objUpdate = objColumns.Where(c => c.Key != "downloaded" && c.Key != "ProductPath" && c.Key != "modified_date")

@@ -194,6 +194,7 @@ namespace evranex.com.magic.model
             objProduct.ReaderThemeID = (string)objItem["readerThemeId"];
             objProduct.ReaderThemeVersion = (string)objItem["readerThemeVersion"];
             objProduct.ThumbnailVersion = (string)objItem["thumbnailVersion"];
+            objProduct.Parent = (string)objItem["parent"] ?? string.Empty;
             objProduct.ThumbnailHeight = (int?)objItem["thumbnailHeight"] ?? 0;
             objProduct.ThumbnailWidth = (int?)objItem["thumbnailWidth"] ?? 0;
             objProduct.GridImagePath = (string)objItem["gridThumbnailPath"];

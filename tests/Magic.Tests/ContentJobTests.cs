@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Windows.Threading;
 
 using csecure.com.security;
 using evranex.com.magic.config;
@@ -88,6 +89,17 @@ namespace Magic.Tests
             Wait(objDone);
         }
 
+        /// <summary>Runs this thread's dispatcher (DispatcherTimers tick) until objDone holds or iMilliseconds pass.</summary>
+        private static void Pump(Func<bool> objDone, int iMilliseconds)
+        {
+            DispatcherFrame objFrame = new DispatcherFrame();
+            DateTime dtEnd = DateTime.UtcNow.AddMilliseconds(iMilliseconds);
+            DispatcherTimer objPoll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+            objPoll.Tick += (s, e) => { if (objDone() || DateTime.UtcNow > dtEnd) objFrame.Continue = false; };
+            objPoll.Start();
+            Dispatcher.PushFrame(objFrame);
+            objPoll.Stop();
+        }
         #endregion
 
         /// <summary>Job 23: statements the reader and HTML content hand over (a statement, or the content's transactionID/data wrapper) are
@@ -180,6 +192,43 @@ namespace Magic.Tests
             string strServer = Post("SyncProductDataWithServer", new NameValueCollection { { "userName", "alice" }, { "productId", "1001" } }).ToString();
             Assert.Contains(strMark, strServer);
             Assert.Contains(strAuto, strServer);
+        }
+
+        /// <summary>Job 26, the 24-hour sync once the reader is updated: a missing or empty sync-time file is written with the time now and a
+        /// recent one is left alone. (The sync itself, from the button, an old file or CheckForForceSync, cannot run here: SyncVM.Sync reads
+        /// MainViewModel.Instance.PopupManager and CheckForForceSync LoginVM.Instance.ScreenVisibility.)</summary>
+        [Fact]
+        public void AutoSyncKeepsARecentSyncTimeAndWritesAMissingOne()
+        {
+            NoContext();
+            bool bReaderUpdated = ReaderUpdater.Instance.ReaderUpdateProcessCompleted;
+            try
+            {
+                ReaderUpdater.Instance.ReaderUpdateProcessCompleted = true;
+                Directory.CreateDirectory(Config.UserResourcePath);
+                string strRecent = DateTime.UtcNow.AddHours(-1).ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                File.WriteAllText(Config.SyncTimeFilePath, strRecent);
+                SyncVM.Instance.CheckLastSync();
+                Pump(() => false, 1200);
+                Assert.Equal(strRecent, File.ReadAllText(Config.SyncTimeFilePath));
+                Assert.False(SyncVM.Instance.SyncFlag);
+
+                foreach (bool bEmpty in new[] { true, false })
+                {
+                    if (bEmpty)
+                        File.WriteAllText(Config.SyncTimeFilePath, "");
+                    else
+                        File.Delete(Config.SyncTimeFilePath);
+                    SyncVM.Instance.CheckLastSync();
+                    Pump(() => File.Exists(Config.SyncTimeFilePath) && File.ReadAllText(Config.SyncTimeFilePath) != "", 5000);
+                    DateTime dtSaved = DateTime.ParseExact(File.ReadAllText(Config.SyncTimeFilePath), "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    Assert.True(Math.Abs((DateTime.UtcNow - dtSaved).TotalMinutes) < 1);
+                }
+            }
+            finally
+            {
+                ReaderUpdater.Instance.ReaderUpdateProcessCompleted = bReaderUpdated;
+            }
         }
 
         /// <summary>Job 28 from the replies ReaderConfig's callbacks get (its Fetch methods read LoginVM.Instance.Token/UserName): the reader

@@ -202,8 +202,9 @@ namespace Magic.Tests
                 objLearner.Dispose();
             }
 
-            // 1004 is a link: external resources are hidden.
-            Assert.Equal(new[] { "1001", "1002", "1003", "1005" }, _objLibrary.Products.Select(p => p.ID).OrderBy(s => s));
+            // 1004 and 3002 are links: external resources are hidden; 3002 is stored under its folder 3001.
+            Assert.Equal(new[] { "1001", "1002", "1003", "1005", "3001" }, _objLibrary.Products.Select(p => p.ID).OrderBy(s => s));
+            Assert.Equal("3001", DatabaseManager.Instance.GetProductInfo("3002").Tables["Products"].Rows[0]["Parent"].ToString());
             ProductViewModel objBook = _objLibrary.Products.Single(p => p.ID == "1001");
             Assert.Equal("The Little Lighthouse", objBook.Name);
             Assert.Equal(ProductType.EPUB, objBook.Type);
