@@ -38,7 +38,6 @@ namespace evranex.com.utils
         public static string _strDRAROVOCleverResponseData;
         public static string _strSalesForceSSOResponseData;
         public static string _strGoogleResponseData;
-        public static string _strCampionResponseData;
         public static string _strGarletixResponseData;
         public static string _strTallySSOResponseData;
         public static string _strClassLinkResponseData;
