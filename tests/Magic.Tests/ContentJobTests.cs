@@ -7,11 +7,9 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 using System.Windows.Threading;
 
-using csecure.com.security;
 using evranex.com.magic.config;
 using evranex.com.magic.constants;
 using evranex.com.magic.enums;
@@ -21,6 +19,7 @@ using evranex.com.magic.vm;
 using evranex.com.magic.vm.Analytics;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
@@ -37,18 +36,12 @@ namespace Magic.Tests
 
         public ContentJobTests(ContentServerFixture objServer)
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            NoContext();
             _objSM = ServiceManager.Instance;
             _objServer = objServer;
             Config.ServerURL = objServer.URL;
             Config.Tenant = "magic";
-            _objDb.CloseAllConnections();
-            Config.DataFolder = Path.Combine(objServer.Folder, Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Config.DataFolder);
-            SecurityManager objSecurer = new SecurityManager(Config.ApplicationSecurityType);
-            objSecurer.SetMasterKey("content-tests-master-key", false);
-            _objDb.SetContentSecurer(objSecurer);
-            _objDb.OpenConnection();
+            FreshDatabase(objServer.Folder, Securer("content-tests-master-key"));
         }
 
         public void Dispose()
@@ -58,28 +51,6 @@ namespace Magic.Tests
         }
 
         #region -- helpers --
-        /// <summary>Singletons and tasks capture the SynchronizationContext they start on: none here (xunit sets one per test).</summary>
-        private static void NoContext()
-        {
-            SynchronizationContext.SetSynchronizationContext(null);
-        }
-
-        private static void Wait(WaitHandle objDone)
-        {
-            Assert.True(objDone.WaitOne(20000), "no reply within 20 s");
-        }
-
-        private JToken Post(string strMethod, NameValueCollection objFields)
-        {
-            using (WebClient objClient = new WebClient())
-                return JToken.Parse(Encoding.UTF8.GetString(objClient.UploadValues(_objServer.URL + "api/" + strMethod, objFields)));
-        }
-
-        private string Token()
-        {
-            return (string)Post("GetToken", new NameValueCollection { { "userName", "alice" }, { "password", "alice123" } })["token"];
-        }
-
         /// <summary>Hands a ServiceManager reply to the view model's private reply handler (what its public method's callback does) and waits for it.</summary>
         private static void Reply(Action<Action<dynamic>> objCall, object objVM, string strHandler, Func<object, object[]> objArgs = null)
         {

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using System.Threading;
 
 using evranex.com.magic.config;
@@ -15,6 +12,7 @@ using evranex.com.magic.vm;
 using evranex.com.magic.vo;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
@@ -29,18 +27,12 @@ namespace Magic.Tests
     [Collection("Database")]
     public class LibraryJobTests : IClassFixture<ContentServerFixture>, IDisposable
     {
-        private readonly ContentServerFixture _objServer;
         private readonly DatabaseManager _objDb = DatabaseManager.Instance;
 
         public LibraryJobTests(ContentServerFixture objServer)
         {
-            _objServer = objServer;
             Config.ServerURL = objServer.URL;
-            _objDb.CloseAllConnections();
-            Config.DataFolder = Path.Combine(objServer.Folder, Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Config.DataFolder);
-            _objDb.SetContentSecurer(null);
-            _objDb.OpenConnection();
+            FreshDatabase(objServer.Folder, null);
         }
 
         public void Dispose()
@@ -49,13 +41,6 @@ namespace Magic.Tests
         }
 
         #region -- helpers --
-        private string Token()
-        {
-            using (WebClient objClient = new WebClient())
-                return (string)JToken.Parse(Encoding.UTF8.GetString(objClient.UploadValues(_objServer.URL + "api/GetToken",
-                    new NameValueCollection { { "userName", "alice" }, { "password", "alice123" } })))["token"];
-        }
-
         /// <summary>Asks for the filters as FiltersViewModel.CheckForFilters does and waits until the view model has handled the reply.</summary>
         private static void FetchFilters(string strToken)
         {
@@ -65,7 +50,7 @@ namespace Magic.Tests
             try
             {
                 ServiceManager.Instance.GetFilterInfoFromServer(strToken);
-                Assert.True(objDone.WaitOne(20000), "no filter reply within 20 s");
+                Wait(objDone);
             }
             finally
             {
@@ -97,7 +82,7 @@ namespace Magic.Tests
         [Fact]
         public void FilterRepliesAreCachedAndAnExpiredReplyKeepsTheCache()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            NoContext();
             FiltersViewModel objFilters = FiltersViewModel.Instance;
             objFilters.NoFilterVisibility = true;
             FetchFilters(Token());

@@ -14,6 +14,7 @@ using evranex.com.magic.vm;
 using evranex.com.magic.vo;
 using evranex.com.utils;
 using Xunit;
+using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
@@ -26,12 +27,8 @@ namespace Magic.Tests
 
         public LoginJobTests()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
-            _objDb.CloseAllConnections();
-            Config.DataFolder = Path.Combine(Path.GetTempPath(), "magic-login-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Config.DataFolder);
-            _objDb.SetContentSecurer(SecurityVM.Instance.ContentSecurer);
-            _objDb.OpenConnection();
+            NoContext();
+            FreshDatabase(Path.Combine(Path.GetTempPath(), "magic-login"), SecurityVM.Instance.ContentSecurer);
             // SecurityVM's master-key reply handler cannot run under Mono (Application.Current) and would stop the other handlers.
             ServiceManager.Instance.OnMasterKeyReceived -= (EventHandler<RestServiceResponseEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<RestServiceResponseEventArgs>),
                 SecurityVM.Instance, typeof(SecurityVM).GetMethod("OnMasterKeyReceived", BindingFlags.Instance | BindingFlags.NonPublic));
@@ -60,7 +57,7 @@ namespace Magic.Tests
         [Fact]
         public void SkipSignInShowsTheStoredProductsOnTheShelf()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            NoContext();
             SecurityVM.Instance.ContentSecurer.SetMasterKey("anonymous-shelf-key", false);
             _objDb.SaveProduct(Book("login-anon-1", "Stored Book"));
             _objDb.SaveProduct(Book("login-anon-2", "Read Book"));
@@ -96,7 +93,7 @@ namespace Magic.Tests
         [Fact]
         public void StaySignedInStartUsesTheStoredMasterKey()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            NoContext();
             csecure.com.security.SecurityManager objSecurer = SecurityVM.Instance.ContentSecurer;
             objSecurer.SetMasterKey("kept-master-key", false);
             _objDb.SaveMasterKey(objSecurer.EncryptKey("kept-master-key"));

@@ -4,10 +4,8 @@ using System.Collections.Specialized;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Threading;
 
 using csecure.com.security;
@@ -21,6 +19,7 @@ using evranex.com.magic.vo;
 using evranex.com.utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
@@ -29,7 +28,6 @@ namespace Magic.Tests
     [Collection("Database")]
     public class ProductJobTests : IClassFixture<ContentServerFixture>, IDisposable
     {
-        private readonly ContentServerFixture _objServer;
         private readonly DatabaseManager _objDb = DatabaseManager.Instance;
         private readonly ProductsViewModel _objLibrary;
 
@@ -46,17 +44,12 @@ namespace Magic.Tests
 
         public ProductJobTests(ContentServerFixture objServer)
         {
-            SynchronizationContext.SetSynchronizationContext(null);
-            _objServer = objServer;
+            NoContext();
             Config.ServerURL = objServer.URL;
-            _objDb.CloseAllConnections();
-            Config.DataFolder = Path.Combine(objServer.Folder, Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Config.DataFolder);
             SecurityManager objSecurer = SecurityVM.Instance.ContentSecurer;
             objSecurer.SetMasterKey("product-tests-master-key", false);
-            _objDb.SetContentSecurer(objSecurer);
+            FreshDatabase(objServer.Folder, objSecurer);
             ServiceManager.Instance.SetContentSecurer(objSecurer);
-            _objDb.OpenConnection();
             _objLibrary = ProductsViewModel.Instance;
             _objLibrary.SetToMode(ProductMode.LIB);
             ClearLibrary();
@@ -141,12 +134,6 @@ namespace Magic.Tests
             Assert.True(objCondition(), "not reached within 20 s");
         }
 
-        private JToken Post(string strMethod, NameValueCollection objFields)
-        {
-            using (WebClient objClient = new WebClient())
-                return JToken.Parse(Encoding.UTF8.GetString(objClient.UploadValues(_objServer.URL + "api/" + strMethod, objFields)));
-        }
-
         /// <summary>A downloaded, extracted ("themed") product as the library loads it from the database: its row, its files, its tile.</summary>
         private ProductViewModel Installed(string strID, Action<Product> objSet = null)
         {
@@ -175,8 +162,8 @@ namespace Magic.Tests
         [Fact]
         public void SyncedProductsOfTheUserAreListedOnce()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
-            string strToken = (string)Post("GetToken", new NameValueCollection { { "userName", "alice" }, { "password", "alice123" } })["token"];
+            NoContext();
+            string strToken = Token();
             JToken objList = Post("GetLearnerProducts", new NameValueCollection { { "userName", "alice" }, { "token", strToken }, { "sapphireVersion", "1.0" } });
 
             // The stay-signed-in form of the constructor: the online one fetches the reader config with LoginVM.Token.
@@ -193,7 +180,7 @@ namespace Magic.Tests
                 for (int i = 0; i < 2; i++)
                 {
                     ServiceManager.Instance.ActivateLearnerProducts(objList, "alice");
-                    Assert.True(objAdded.WaitOne(20000), "no ProductsAdded within 20 s");
+                    Wait(objAdded);
                 }
             }
             finally
@@ -215,7 +202,7 @@ namespace Magic.Tests
         [Fact]
         public void StaleReaderThemeIsDownloadedAndExtracted()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            NoContext();
             ProductViewModel objBook = Installed("1001", p => { p.Type = ProductType.EPUB; p.ReaderThemeID = "T1"; p.ReaderThemeVersion = "3"; });
             List<string> lstChanged = new List<string>();
             objBook.PropertyChanged += (s, e) => { lock (lstChanged) lstChanged.Add(e.PropertyName); };
@@ -235,7 +222,7 @@ namespace Magic.Tests
         [Fact]
         public void ArchiveRemovesTheSelectedDownloadedContentAndKeepsTheTiles()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            NoContext();
             ProductViewModel objThemed = Installed("51"), objUnselected = Installed("52"), objNotDownloaded = Installed("53", p => p.IsDownloaded = false);
             objThemed.Selected = true;
             objNotDownloaded.Selected = true;
@@ -266,7 +253,7 @@ namespace Magic.Tests
         [Fact]
         public void ContentUpdatesArchiveTheOldContentFirst()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
+            NoContext();
             ProductViewModel objForced = Installed("61", p => p.ForceUpdate = true), objOptional = Installed("62", p => p.OptionalUpdate = true);
 
             // Forced: a click on the tile; optional: the upgrade button.

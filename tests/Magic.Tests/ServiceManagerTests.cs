@@ -3,7 +3,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 
 using csecure.com.security;
@@ -12,37 +11,12 @@ using evranex.com.magic.events;
 using evranex.com.magic.model;
 using evranex.com.magic.vo;
 using evranex.com.utils;
-using evranex.stubs;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
-    /// <summary>Starts the stand-in content server once for the ServiceManager tests.</summary>
-    public class ContentServerFixture : IDisposable
-    {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "magic-sm-" + Guid.NewGuid().ToString("N"));
-        public readonly string URL;
-        private readonly ContentServer _objServer;
-
-        public ContentServerFixture()
-        {
-            TcpListener objProbe = new TcpListener(IPAddress.Loopback, 0);
-            objProbe.Start();
-            int iPort = ((IPEndPoint)objProbe.LocalEndpoint).Port;
-            objProbe.Stop();
-            _objServer = new ContentServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), Path.Combine(Folder, "work"));
-            _objServer.Start(iPort);
-            URL = "http://127.0.0.1:" + iPort + "/";
-        }
-
-        public void Dispose()
-        {
-            _objServer.Stop();
-            Directory.Delete(Folder, true);
-        }
-    }
-
     /// <summary>ServiceManager against the stand-in server, as the view models call it: one test per conversation with its error paths.</summary>
     [Collection("Database")]
     public class ServiceManagerTests : IClassFixture<ContentServerFixture>, IDisposable
@@ -56,14 +30,9 @@ namespace Magic.Tests
             _objServer = objServer;
             Config.ServerURL = objServer.URL;
             Config.AppID = "MAGIC-DESKTOP";
-            _objDb.CloseAllConnections();
-            Config.DataFolder = Path.Combine(objServer.Folder, Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Config.DataFolder);
-            SecurityManager objSecurer = new SecurityManager(Config.ApplicationSecurityType);
-            objSecurer.SetMasterKey("service-tests-master-key", false);
-            _objDb.SetContentSecurer(objSecurer);
+            SecurityManager objSecurer = Securer("service-tests-master-key");
+            FreshDatabase(objServer.Folder, objSecurer);
             _objSM.SetContentSecurer(objSecurer);
-            _objDb.OpenConnection();
         }
 
         public void Dispose()

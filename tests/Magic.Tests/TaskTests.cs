@@ -6,10 +6,8 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Threading;
 
-using csecure.com.security;
 using evranex.com.magic.backgroundTasks;
 using evranex.com.magic.config;
 using evranex.com.magic.model;
@@ -17,6 +15,7 @@ using evranex.com.magic.vo;
 using evranex.com.magic.vo.backgroundTasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
@@ -31,13 +30,7 @@ namespace Magic.Tests
         {
             _objServer = objServer;
             Config.ServerURL = objServer.URL;
-            _objDb.CloseAllConnections();
-            Config.DataFolder = Path.Combine(objServer.Folder, Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Config.DataFolder);
-            SecurityManager objSecurer = new SecurityManager(Config.ApplicationSecurityType);
-            objSecurer.SetMasterKey("task-tests-master-key", false);
-            _objDb.SetContentSecurer(objSecurer);
-            _objDb.OpenConnection();
+            FreshDatabase(objServer.Folder, Securer("task-tests-master-key"));
         }
 
         public void Dispose()
@@ -46,28 +39,6 @@ namespace Magic.Tests
         }
 
         #region -- helpers --
-        /// <summary>Tasks raise their events on the SynchronizationContext they were created on: none here (xunit sets one per test), so in order on their worker.</summary>
-        private static void NoContext()
-        {
-            SynchronizationContext.SetSynchronizationContext(null);
-        }
-
-        private static void Wait(WaitHandle objDone)
-        {
-            Assert.True(objDone.WaitOne(20000), "the task did not finish within 20 s");
-        }
-
-        private JToken Post(string strMethod, NameValueCollection objFields)
-        {
-            using (WebClient objClient = new WebClient())
-                return JToken.Parse(Encoding.UTF8.GetString(objClient.UploadValues(_objServer.URL + "api/" + strMethod, objFields)));
-        }
-
-        private string Token()
-        {
-            return (string)Post("GetToken", new NameValueCollection { { "userName", "alice" }, { "password", "alice123" } })["token"];
-        }
-
         /// <summary>Runs one download to its end (cancelling at the first progress when asked); returns the completed args and, in objParams, the last progress.</summary>
         private static FileDownloadCompletedEventArgs Download(DownloadFileAsyncExtended objClient, string strURL, string strPath, bool bResume,
                                                                bool bCancelOnFirstProgress, out DownloadParams objParams)
