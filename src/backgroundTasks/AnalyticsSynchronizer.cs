@@ -54,10 +54,7 @@ namespace evranex.com.magic.backgroundTasks
         {
             if (objCallback == null)
                 return;
-            if (_objContext != null)
-                _objContext.Post(p => objCallback(objResult), null);
-            else
-                objCallback(objResult);
+            CommonUtil.RunOn(_objContext, () => objCallback(objResult));
         }
     }
 }

@@ -33,10 +33,7 @@ namespace evranex.com.magic.backgroundTasks
                 }
                 if (objCallback == null)
                     return;
-                if (objContext != null)
-                    objContext.Post(p => objCallback("AnnotationsSynchronizer"), null);
-                else
-                    objCallback("AnnotationsSynchronizer");
+                CommonUtil.RunOn(objContext, () => objCallback("AnnotationsSynchronizer"));
             });
         }
     }

@@ -57,10 +57,7 @@ namespace evranex.com.magic.backgroundTasks
                 }
                 if (objCallback == null)
                     return;
-                if (_objContext != null)
-                    _objContext.Post(p => objCallback("DeleteExpiredProducts"), null);
-                else
-                    objCallback("DeleteExpiredProducts");
+                CommonUtil.RunOn(_objContext, () => objCallback("DeleteExpiredProducts"));
             });
         }
 

@@ -136,10 +136,7 @@ namespace evranex.com.magic.vo
         /// <summary>Raises an event on the thread that created this client when it had a SynchronizationContext, else here.</summary>
         private void Raise(Action objRaise)
         {
-            if (_objContext != null)
-                _objContext.Post(o => objRaise(), null);
-            else
-                objRaise();
+            CommonUtil.RunOn(_objContext, objRaise);
         }
         #endregion
     }

@@ -65,10 +65,7 @@ namespace evranex.com.magic.model
                 }
                 if (objResult == null)
                     return;
-                if (_objContext != null)
-                    _objContext.Post(p => objResult(this, EventArgs.Empty), null);
-                else
-                    objResult(this, EventArgs.Empty);
+                CommonUtil.RunOn(_objContext, () => objResult(this, EventArgs.Empty));
             });
         }
     }

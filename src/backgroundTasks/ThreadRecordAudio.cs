@@ -1,5 +1,6 @@
 using System.Threading;
 using evranex.com.magic.vm;
+using evranex.com.utils;
 
 namespace evranex.com.magic.backgroundTasks
 {
@@ -20,10 +21,7 @@ namespace evranex.com.magic.backgroundTasks
                 RecordAudioVM.Instance.TimeElapsedInRecording++;
             }
 
-            if (_objContext != null)
-                _objContext.Post(p => RecordAudioVM.Instance.OnStopRecordingAudio(true), null);
-            else
-                RecordAudioVM.Instance.OnStopRecordingAudio(true);
+            CommonUtil.RunOn(_objContext, () => RecordAudioVM.Instance.OnStopRecordingAudio(true));
         }
     }
 }

@@ -33,10 +33,7 @@ namespace evranex.com.magic.backgroundTasks
                 }
                 if (objCallback == null)
                     return;
-                if (_objContext != null)
-                    _objContext.Post(p => objCallback(), null);
-                else
-                    objCallback();
+                CommonUtil.RunOn(_objContext, objCallback);
             });
         }
     }

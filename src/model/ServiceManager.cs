@@ -195,10 +195,7 @@ namespace evranex.com.magic.model
                     HandleException.ExceptionLogging(Config.LogFile, "ServiceManager :: Dispatch() " + ex.Message, ex.StackTrace, Config.WriteLog);
                 }
             };
-            if (_objContext != null)
-                _objContext.Post(objCallback, null);
-            else
-                objCallback(null);
+            CommonUtil.RunOn(_objContext, () => objCallback(null));
         }
 
         /// <summary>Raises a reply event with the response and the caller's completion handler.</summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using evranex.com.magic.config;
 using evranex.com.magic.vo;
 using ViewMessageBox = evranex.com.magic.view.MessageBox;
@@ -55,6 +56,15 @@ namespace evranex.com.utils
         #region Strings
 
         /// <summary>Joins the parts.</summary>
+        /// <summary>Runs objAction through objContext (the context of the thread that started the work) when there is one, else here.</summary>
+        public static void RunOn(SynchronizationContext objContext, Action objAction)
+        {
+            if (objContext != null)
+                objContext.Post(p => objAction(), null);
+            else
+                objAction();
+        }
+
         public static string ConcatenateString(params string[] arrParts)
         {
             return string.Concat(arrParts);
