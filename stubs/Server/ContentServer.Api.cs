@@ -1,4 +1,4 @@
-// The stand-in server's endpoints: api/<ServiceManager method>, api/<Config URL member>, sign-in pages, LRS (see /tmp/coord/api.md).
+// The stand-in server's endpoints: api/<ServiceManager method>, api/<Config URL member>, the sign-in providers' pages and the LRS.
 using System;
 using System.Collections.Generic;
 using System.IO;

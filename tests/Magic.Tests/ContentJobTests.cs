@@ -23,7 +23,7 @@ using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
-    /// <summary>Jobs 23-36 (analytics, annotations, sync, reader config, profile photo, LAN settings, PSS) through the first-commit view
+    /// <summary>The content jobs (analytics, annotations, sync, reader config, profile photo, LAN settings, PSS) through the first-commit view
     /// models that load under Mono, against the stand-in server and a fresh data folder. Where a job's entry point reads LoginVM or
     /// MainViewModel (which cannot load here), the test starts at the ServiceManager reply handler that entry point hands over.</summary>
     [Collection("Database")]
@@ -73,7 +73,7 @@ namespace Magic.Tests
         }
         #endregion
 
-        /// <summary>Job 23: statements the reader and HTML content hand over (a statement, or the content's transactionID/data wrapper) are
+        /// <summary>Analytics: statements the reader and HTML content hand over (a statement, or the content's transactionID/data wrapper) are
         /// stored and sent to the LRS by the sync process, which reports each one and the end. (StatementGenerator builds none here:
         /// CreateProductActivity and CreateLogInOutStatement read LoginVM.Instance.UserTypeInJSON.)</summary>
         [Fact]
@@ -115,9 +115,9 @@ namespace Magic.Tests
             }
         }
 
-        /// <summary>Job 24: the reader's bridge calls save an annotation (reply to its function with the transaction id), fetch it back
+        /// <summary>Annotations: the reader's bridge calls save an annotation (reply to its function with the transaction id), fetch it back
         /// (a page bookmark gets its strip id and title) and find the auto-bookmark; the auto sync uploads the unsynced ones and marks them
-        /// synced. (The product sync reply, issue 10 slip 9, cannot run here: OnSyncProductDataWithServerResponseReceived reads
+        /// synced. (The product sync reply cannot run here: OnSyncProductDataWithServerResponseReceived reads
         /// LoginVM.Instance.UserName before it wraps the server's annotations.)</summary>
         [Fact]
         public void AnnotationsAreSavedFetchedForTheReaderAndSyncedWithTheServer()
@@ -165,7 +165,7 @@ namespace Magic.Tests
             Assert.Contains(strAuto, strServer);
         }
 
-        /// <summary>Job 26, the 24-hour sync once the reader is updated: a missing or empty sync-time file is written with the time now and a
+        /// <summary>Data sync, the 24-hour sync once the reader is updated: a missing or empty sync-time file is written with the time now and a
         /// recent one is left alone. (The sync itself, from the button, an old file or CheckForForceSync, cannot run here: SyncVM.Sync reads
         /// MainViewModel.Instance.PopupManager and CheckForForceSync LoginVM.Instance.ScreenVisibility.)</summary>
         [Fact]
@@ -202,7 +202,7 @@ namespace Magic.Tests
             }
         }
 
-        /// <summary>Job 28 from the replies ReaderConfig's callbacks get (its Fetch methods read LoginVM.Instance.Token/UserName): the reader
+        /// <summary>Reader config, Nuclei visibility and LRS details from the replies ReaderConfig's callbacks get (its Fetch methods read LoginVM.Instance.Token/UserName): the reader
         /// config is saved and the tenant's audio-recording switch applied, the Nuclei visibility is stored and written into the saved
         /// config, the LRS details are kept; refused requests change nothing.</summary>
         [Fact]
@@ -243,7 +243,7 @@ namespace Magic.Tests
             }
         }
 
-        /// <summary>Job 33, the fetch replies WebCamManager handles: no image on the server clears ProfileImageFlag; an uploaded one is
+        /// <summary>Profile photo, the fetch replies WebCamManager handles: no image on the server clears ProfileImageFlag; an uploaded one is
         /// saved and sets it and ProfileImageDownloadComplete. (Upload and fetch start in OnUploadProfileImageButtonClick and
         /// FetchProfileImage, which read LoginVM.Instance.UserName.)</summary>
         [Fact]
@@ -275,7 +275,7 @@ namespace Magic.Tests
             }
         }
 
-        /// <summary>Job 35: the LAN content-server settings the view saves are read back at the next start; a file without the three keys
+        /// <summary>LAN settings: the LAN content-server settings the view saves are read back at the next start; a file without the three keys
         /// changes nothing, and reading always closes the settings view.</summary>
         [Fact]
         public void LanSettingsAreSavedAndReadBack()
@@ -306,7 +306,7 @@ namespace Magic.Tests
             }
         }
 
-        /// <summary>Job 36 from the provider-info reply (Open, GetPssDetails, OnSave and Launch read LoginVM.Instance.Token): the credentials
+        /// <summary>PSS tools, from the provider-info reply (Open, GetPssDetails, OnSave and Launch read LoginVM.Instance.Token): the credentials
         /// saved for a PSS tool fill the popup, which is shown and then closed by the view.</summary>
         [Fact]
         public void PssToolShowsTheSavedProviderCredentials()
@@ -337,8 +337,8 @@ namespace Magic.Tests
             Assert.False(objPss.PssPopupVisibility);
         }
 
-        /// <summary>Job 25's duration (ProductResourcesManager.FindAudioDuration, which cannot load here) reads durationString from
-        /// WMPLib; issue 10 slip 14: the hand-written interfaces must be called by dispatch id, not by a vtable slot they do not declare.</summary>
+        /// <summary>An audio recording's duration (ProductResourcesManager.FindAudioDuration, which cannot load here) reads durationString from
+        /// WMPLib: the hand-written interfaces must be called by dispatch id, not by a vtable slot they do not declare.</summary>
         [Fact]
         public void MediaDurationIsReadByDispatchId()
         {

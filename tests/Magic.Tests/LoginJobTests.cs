@@ -18,8 +18,8 @@ using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
-    /// <summary>The sign-in jobs (issue 9, jobs 1-9) where their path loads under Mono. Most of them run through LoginVM and
-    /// MainViewModel, which cannot load there (a System.Windows.Visibility field); see the closing note of issue 9.</summary>
+    /// <summary>The sign-in jobs where their path loads under Mono. Most of them run through LoginVM and
+    /// MainViewModel, which cannot load there (a System.Windows.Visibility field).</summary>
     [Collection("Database")]
     public class LoginJobTests : IDisposable
     {
@@ -52,7 +52,7 @@ namespace Magic.Tests
             };
         }
 
-        /// <summary>Job 5, skip sign-in / read-only mode: the library the view loads for the anonymous user (LibraryLoaded runs
+        /// <summary>Skip sign-in / read-only mode: the library the view loads for the anonymous user (LibraryLoaded runs
         /// PrepareView, then SyncVM.OnSyncComlete, which cannot load) shows the products kept in the local store, without a server.</summary>
         [Fact]
         public void SkipSignInShowsTheStoredProductsOnTheShelf()
@@ -88,7 +88,7 @@ namespace Magic.Tests
             }
         }
 
-        /// <summary>Job 7, stay signed in, at the next start (MainViewModel.init with the persistent file): the master key is the one
+        /// <summary>Stay signed in, at the next start (MainViewModel.init with the persistent file): the master key is the one
         /// stored by the previous session, not asked from the server, so the stored library decrypts offline.</summary>
         [Fact]
         public void StaySignedInStartUsesTheStoredMasterKey()

@@ -212,7 +212,7 @@ namespace Magic.Tests
             string strTheme = Config.ReaderThemePath + "T1";
             WaitFor(() => File.Exists(Path.Combine(strTheme, "theme.css")) && !File.Exists(strTheme + ".zip"));
 
-            // Slip 11: the flag's change is announced under its own name, set at the start and cleared at the end of the download.
+            // The flag's change is announced under its own name, set at the start and cleared at the end of the download.
             lock (lstChanged)
                 Assert.Equal(new[] { "IsReaderThemeDownloading", "IsReaderThemeDownloading" }, lstChanged.Where(s => s.StartsWith("IsReaderTheme")));
             Assert.False(objBook.IsReaderThemeDownloading);
@@ -237,7 +237,7 @@ namespace Magic.Tests
             WaitFor(() => objUI.Calls >= 4);
             Assert.False(Directory.Exists(Config.ProductLocalFilePath + "54") || objResumed.IsDownloaded);
 
-            // Slip 8: a finished ("themed") product is archived; one not downloaded is deselected.
+            // A finished ("themed") product is archived; one not downloaded is deselected.
             Assert.False(Directory.Exists(Config.ProductLocalFilePath + "51"));
             Assert.Equal("NO", Row("51")["IsDownloaded"]);
             Assert.False(objThemed.IsDownloaded || objThemed.IsProductExtracted || objThemed.Selected);
