@@ -28,6 +28,8 @@ namespace evranex.com.magic.model
         public event EventHandler<RestServiceResponseEventArgs> FetchProfileImageResponseReceived;
         /// <summary>Reply of GetNotifications.</summary>
         public event EventHandler<RestServiceResponseEventArgs> NotificationsResponseReceived;
+        /// <summary>Reply of UpdateNotificationMarkasAllReadStatus.</summary>
+        public event EventHandler<RestServiceResponseEventArgs> NotificationMarkAllReadResponseReceived;
         /// <summary>The profile image was saved to Config.ProfileImagePath.</summary>
         public event EventHandler ProfileImageDownloadComplete;
         #endregion
@@ -72,7 +74,7 @@ namespace evranex.com.magic.model
         /// <summary>Marks all notifications read.</summary>
         public void UpdateNotificationMarkasAllReadStatus(string userName, string token)
         {
-            Request("UpdateNotificationMarkasAllReadStatus", null, "userName", userName, "token", token);
+            Request("UpdateNotificationMarkasAllReadStatus", objReply => Raise(NotificationMarkAllReadResponseReceived, objReply, null), "userName", userName, "token", token);
         }
 
         /// <summary>Uploads annotations (a JSON array); the reply event carries objOnComplete.</summary>

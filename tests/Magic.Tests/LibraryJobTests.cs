@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 using evranex.com.magic.config;
@@ -10,6 +12,7 @@ using evranex.com.magic.events;
 using evranex.com.magic.model;
 using evranex.com.magic.vm;
 using evranex.com.magic.vo;
+using evranex.com.utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Magic.Tests.TestSupport;
@@ -264,6 +267,53 @@ namespace Magic.Tests
             }
             objList.ProcessNotificationsResponse(JToken.Parse("{\"code\": 0}"));
             Assert.Equal(1, objList.UnreadNotifications);
+        }
+
+        [Fact]
+        public void MarkAllReadShowsEveryRowReadOnlyOnceTheServerAccepts()
+        {
+            NoContext();
+            // LoginVM cannot load under Mono. Once its load has failed, the stored copy is updated and only its save to the stay-signed-in file fails.
+            try
+            {
+                RuntimeHelpers.RunClassConstructor(typeof(NotificationItemsVM).Assembly.GetType("evranex.com.magic.vm.LoginVM").TypeHandle);
+            }
+            catch (TypeLoadException) { }
+            NotificationItemsVM objList = NotificationItemsVM.Instance;
+            string strToken = Token();
+            NameValueCollection objFields = new NameValueCollection { { "token", strToken } };
+            JToken objNotifications = Post("GetNotifications", objFields);
+            objList.ProcessNotificationsResponse(objNotifications);
+            CommonUtil._strNotificationsResponse = objNotifications.ToString();
+            Assert.Equal(2, objList.UnreadNotifications);
+
+            // As "Mark all as read" sends it; the test's handler runs after the list's.
+            Action<string> objMarkAll = strWithToken =>
+            {
+                ManualResetEvent objDone = new ManualResetEvent(false);
+                EventHandler<RestServiceResponseEventArgs> objHandler = (s, e) => objDone.Set();
+                ServiceManager.Instance.NotificationMarkAllReadResponseReceived += objHandler;
+                try
+                {
+                    ServiceManager.Instance.UpdateNotificationMarkasAllReadStatus("alice", strWithToken);
+                    Wait(objDone);
+                }
+                finally
+                {
+                    ServiceManager.Instance.NotificationMarkAllReadResponseReceived -= objHandler;
+                }
+            };
+            objMarkAll("expired-token");
+            Assert.Equal(2, objList.UnreadNotifications);
+            Assert.All(objList.Notifications, n => Assert.False(n.Read));
+
+            objMarkAll(strToken);
+            Assert.Equal(0, objList.UnreadNotifications);
+            Assert.Equal(2, objList.Notifications.Count(n => n.Read));
+            JToken objStored = JToken.Parse(CommonUtil._strNotificationsResponse);
+            Assert.Equal("0", (string)objStored["readUnreadCount"]);
+            Assert.All(objStored["notifications"], n => Assert.True((bool)n["isread"]));
+            Assert.Equal(0, (int)Post("GetNotifications", objFields)["readUnreadCount"]);
         }
     }
 }

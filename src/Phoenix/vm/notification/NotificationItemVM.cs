@@ -241,9 +241,6 @@ namespace evranex.com.magic.vm
                 DisableMarkAllAsRead(null, null);
 
             ServiceManager.Instance.UpdateNotificationMarkasAllReadStatus(LoginVM.Instance.UserName, LoginVM.Instance.Token);
-
-            //Update data in persistant file
-            UpdatePersistentData();
         }
 
         private void UpdatePersistentData()

@@ -25,6 +25,7 @@ namespace evranex.com.magic.vm
         private NotificationItemsVM()
         {
             ServiceManager.Instance.NotificationsResponseReceived += OnNotificationsResponseReceived;
+            ServiceManager.Instance.NotificationMarkAllReadResponseReceived += OnMarkAllReadResponseReceived;
         }
 
         /// <summary>The single instance.</summary>
@@ -124,6 +125,31 @@ namespace evranex.com.magic.vm
             catch (Exception ex)
             {
                 HandleException.ExceptionLogging(Config.LogFile, "OnNotificationsResponseReceived() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
+        }
+
+        /// <summary>
+        /// Once the server has marked every notification read: every row shows read, the badge 0, and the stored copy matches
+        /// </summary>
+        /// <param name="sender">Object raising the event</param>
+        /// <param name="e">Event data of type RestServiceResponseEventArgs</param>
+        private void OnMarkAllReadResponseReceived(object sender, RestServiceResponseEventArgs e)
+        {
+            try
+            {
+                int iCode;
+                string strCode = e.Response == null ? null : Convert.ToString(e.Response.code);
+                if (!int.TryParse(strCode, out iCode) || iCode != 200)
+                    return;
+                foreach (NotificationItemVM objNotification in _objNotifications)
+                    objNotification.Read = true;
+                UnreadNotifications = 0;
+                if (_objNotifications.Count > 0)
+                    _objNotifications[0].UpdatePersistentDataInOfflineMode();
+            }
+            catch (Exception ex)
+            {
+                HandleException.ExceptionLogging(Config.LogFile, "NotificationItemsVM :: OnMarkAllReadResponseReceived() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
         }
 
