@@ -1,5 +1,6 @@
 using System;
 using MvvmFoundation.Wpf;
+using evranex.com.magic.config;
 
 namespace evranex.com.magic.vm
 {
@@ -111,12 +112,13 @@ namespace evranex.com.magic.vm
 
         #region Public Methods
 
-        /// <summary>Shows the given product in the panel.</summary>
+        /// <summary>Shows the given product in the panel and opens the panel.</summary>
         public void InitiateValues(ProductViewModel objProductVM)
         {
             _objProductVM = objProductVM;
             RaisePropertyChanged("ProductVM");
             ApplyStyles();
+            ComponentVisibilityManager.Instance.BookInfoVisibility = true;
         }
 
         /// <summary>Re-reads the shown product's state (e.g. after it was archived).</summary>

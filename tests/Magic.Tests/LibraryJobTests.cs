@@ -244,9 +244,11 @@ namespace Magic.Tests
 
             NotificationItemVM objProductRow = objList.Notifications[0];
             Shelve("note-1", "Noted", "");
+            ComponentVisibilityManager.Instance.BookInfoVisibility = false;
             ActionableObjectManager.Instance.PerformAction("Product", objProductRow.NotificationType, objProductRow.EntityID, objProductRow.EntityID, objProductRow.Title, objProductRow.ObjectID);
             Assert.Equal("7", ProductsViewModel.Instance.ObjectID);
             Assert.Equal("note-1", BookInfoViewModel.Instance.ProductVM.ID);
+            Assert.True(ComponentVisibilityManager.Instance.BookInfoVisibility);
 
             string strZone = Environment.GetEnvironmentVariable("TZ");
             Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
