@@ -284,7 +284,7 @@ namespace evranex.com.magic.config
             AccountPanelVisibility = bAccount;
         }
 
-        /// <summary>Shelf components of the tenant: resource tabs, student analytics, product expiry text; the other options drive no flag.</summary>
+        /// <summary>Shelf components of the tenant: resource tabs, settings (the LAN content server), student analytics, product expiry text; the other options drive no flag.</summary>
         public static void UpdateShelfComponentVisbility(bool bClassResources, bool bTeacherResources, bool bMyResources, bool bFilters, bool bSettings,
             bool bStudentAnalytics, bool bNameAndProfilePic, bool bInkPad, bool bPollView, bool bShelf, bool bNameAndProfilePic2, bool bAssignmentView, bool bProductExpiryText)
         {
@@ -292,6 +292,7 @@ namespace evranex.com.magic.config
             objCVM.ClassResourceVisibility = bClassResources;
             objCVM.TeacherResourceVisibility = bTeacherResources;
             objCVM.MyResourceVisibility = bMyResources;
+            objCVM.LanPopupVisibility = bSettings;
             objCVM.ProductExpiryTextVisibility = bProductExpiryText;
             AnalyticsButtonVisibilityLearner = bStudentAnalytics;
             AnalyticsButtonVisibilityIndLearner = bStudentAnalytics;
