@@ -69,6 +69,7 @@ namespace evranex.stubs
             foreach (string s in SIGN_IN) d[s] = SignIn;
             foreach (string s in REDIRECTS) d[s] = r => Page("Signed in", "<p>code=<span id=\"code\">" + WebUtility.HtmlEncode(r["code"]) + "</span></p>");
             foreach (string s in PAGES) d[s] = ToolPage;
+            d["AdminURL"] = AdminPage;
             return d;
         }
 
@@ -203,6 +204,20 @@ namespace evranex.stubs
         {
             if (r.Fields.ContainsKey("token") && Auth(r["token"]) == null) return Page("Session expired", "", 401);
             return Page(r.Path, "<ul>" + string.Concat(r.Fields.Where(kv => kv.Key != "token" && kv.Key != "j_password").Select(kv => "<li>" + WebUtility.HtmlEncode(kv.Key + " = " + kv.Value) + "</li>")) + "</ul>");
+        }
+
+        /// <summary>The admin site: with j_username/j_password it signs the user in (a wrong password is refused) and shows the user's details,
+        /// with the account page (the user's subscriptions) for landingPage accountdetail.htm, else the other fields it was sent.</summary>
+        private Reply AdminPage(Request r)
+        {
+            if (r["j_username"] == null && r["j_password"] == null) return ToolPage(r);
+            JObject u = User(r["j_username"]);
+            if (u == null || (string)u["password"] != r["j_password"]) return Page("Sign in", "<p id=\"error\">Wrong user name or password</p>", 401);
+            string strUser = "<dl id=\"user\">" + string.Concat(new[] { "userName", "firstName", "lastName", "email", "type" }.Select(s => "<dt>" + s + "</dt><dd>" + WebUtility.HtmlEncode((string)u[s]) + "</dd>")) + "</dl>";
+            if (r["landingPage"] != "accountdetail.htm")
+                return Page("Admin", strUser + "<ul>" + string.Concat(r.Fields.Where(kv => kv.Key != "j_username" && kv.Key != "j_password").Select(kv => "<li>" + WebUtility.HtmlEncode(kv.Key + " = " + kv.Value) + "</li>")) + "</ul>");
+            return Page("Account", strUser + "<ul id=\"subscriptions\">" + string.Concat(u["products"].Select(p => new { p, c = Product((string)p["id"]) }).Where(x => x.c != null)
+                .Select(x => "<li>" + WebUtility.HtmlEncode((string)x.c["title"] + ": " + x.p["subStartDate"] + " to " + x.p["subExpiryDate"]) + "</li>")) + "</ul>");
         }
 
         #endregion
