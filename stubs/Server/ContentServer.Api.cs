@@ -289,30 +289,42 @@ namespace evranex.stubs
             return r["resourceType"] == "2" ? r["objectId"] + "-" + r["hotSpotId"] : r["objectId"];
         }
 
+        /// <summary>The uploaded file's own name (the multipart part's file name without its folders); null when the upload names none.</summary>
+        private static string UploadName(Request r)
+        {
+            string s = r.ContentType.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) ? Encoding.UTF8.GetString(r.Body, 0, Math.Min(r.Body.Length, 4096)) : "";
+            int i = s.IndexOf("filename=\"", StringComparison.OrdinalIgnoreCase), j = i < 0 ? -1 : s.IndexOf('"', i + 10);
+            string strName = j < 0 ? "" : Path.GetFileName(s.Substring(i + 10, j - i - 10).Replace('\\', '/'));
+            return strName == "" ? null : strName;
+        }
+
         private Reply UploadRecording(Request r)
         {
             JObject u = Auth(r["token"]);
             if (u == null) return Expired();
             if (string.IsNullOrEmpty(r["productId"]) || string.IsNullOrEmpty(r["objectId"])) return Err(400, 400, "productId and objectId required");
-            string strUser = (string)u["userName"], strName = Safe(RecordingName(r)), strWav = WorkPath("recordings", strUser, r["productId"], strName + ".wav");
+            // The recording's entry is keyed by its object (and hot spot); its file keeps the name it was uploaded with.
+            string strUser = (string)u["userName"], strMeta = WorkPath("recordings", strUser, r["productId"], Safe(RecordingName(r)) + ".json");
+            string strFile = Safe(UploadName(r) ?? Path.GetFileNameWithoutExtension(strMeta) + ".wav"), strWav = Path.Combine(Path.GetDirectoryName(strMeta), strFile);
             byte[] b = Upload(r);
+            if (System.IO.File.Exists(strMeta)) System.IO.File.Delete(Path.Combine(Path.GetDirectoryName(strMeta), (string)ReadWork(strMeta, null)["file"]));
             System.IO.File.WriteAllBytes(strWav, b);
-            WriteWork(Path.ChangeExtension(strWav, ".json"), JObject.FromObject(new
+            WriteWork(strMeta, JObject.FromObject(new
             {
                 object_id = r["objectId"], page_title = r["pageTitle"], product_id = r["productId"], userName = strUser, resourceType = r["resourceType"] ?? "1",
-                hotspotId = r["hotSpotId"], status = r["status"], action = r["action"]
+                hotspotId = r["hotSpotId"], status = r["status"], action = r["action"], file = strFile
             }));
-            return Json(new { code = 200, audioPath = r.Base + "files/recordings/" + Safe(strUser) + "/" + Safe(r["productId"]) + "/" + strName + ".wav", checksum = Md5(b) });
+            return Json(new { code = 200, audioPath = r.Base + "files/recordings/" + Safe(strUser) + "/" + Safe(r["productId"]) + "/" + strFile, checksum = Md5(b) });
         }
 
         private Reply DeleteRecording(Request r)
         {
             JObject u = Auth(r["token"]);
             if (u == null) return Expired();
-            string strWav = WorkPath("recordings", (string)u["userName"], r["productId"], Safe(RecordingName(r)) + ".wav");
-            if (!System.IO.File.Exists(strWav)) return Err(404, 404, "No such recording");
-            System.IO.File.Delete(strWav);
-            System.IO.File.Delete(Path.ChangeExtension(strWav, ".json"));
+            string strMeta = WorkPath("recordings", (string)u["userName"], r["productId"], Safe(RecordingName(r)) + ".json");
+            if (!System.IO.File.Exists(strMeta)) return Err(404, 404, "No such recording");
+            System.IO.File.Delete(Path.Combine(Path.GetDirectoryName(strMeta), (string)ReadWork(strMeta, null)["file"]));
+            System.IO.File.Delete(strMeta);
             return Json(new { code = 200 });
         }
 
@@ -327,12 +339,13 @@ namespace evranex.stubs
             {
                 var m = JObject.Parse(System.IO.File.ReadAllText(f));
                 if ((string)m["resourceType"] != strType) continue;
-                string strWav = Path.ChangeExtension(f, ".wav");
-                m["audioPath"] = r.Base + "files/recordings/" + Safe(strUser) + "/" + Safe(r["productId"]) + "/" + Path.GetFileName(strWav);
+                string strWav = Path.Combine(strDir, (string)m["file"]);
+                m["audioPath"] = r.Base + "files/recordings/" + Safe(strUser) + "/" + Safe(r["productId"]) + "/" + (string)m["file"];
                 m["checksum"] = Md5(System.IO.File.ReadAllBytes(strWav));
                 if (strType == "1") { m.Remove("hotspotId"); m.Remove("status"); }
                 m.Remove("resourceType");
                 m.Remove("action");
+                m.Remove("file");
                 lst.Add(m);
             }
             return Json(new { audio = new { code = 200 }, pageLevelResponseSOList = new { audio = lst } });
