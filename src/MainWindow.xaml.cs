@@ -59,6 +59,8 @@ namespace evranex
             AnalyticsManager.Instance.TransactionSynchronized += (s, e) => { if (_bReaderOpen) Script("transactionSynchronized", e.Transaction.ID); };
             objMain.RecordAudioVM.AttachAudio += (s, e) => { Script("attachAudio", e.AudioPath); Ui(() => brdRecorder.Visibility = Visibility.Collapsed); };
             objMain.RecordAudioVM.PropertyChanged += OnRecorderPropertyChanged;
+            // The browser is a native window drawn over any WPF element: hidden (page kept) while the recorder shows over the reader.
+            brdRecorder.IsVisibleChanged += (s, e) => browser.Visibility = brdRecorder.IsVisible ? Visibility.Hidden : Visibility.Visible;
 
             Reader.ConfirmReaderDownload += OnConfirmReaderDownload;
             AppUpgrade.Instance.AppUpgradeConfirmationFromUser += OnAppUpgradeConfirmation;
@@ -214,7 +216,8 @@ namespace evranex
 
         private void OnLoadCompleted(object sender, NavigationEventArgs e) { MainViewModel.Instance.ShowBrowerNavigatingLoader = false; }
 
-        /// <summary>MReadManager: opens the downloaded reader (Config.MreadReaderPath) on the decrypted book.</summary>
+        /// <summary>MReadManager: opens the downloaded reader (Config.MreadReaderPath) on the decrypted book, with the book's extracted reader
+        /// theme; first this book's unsynced annotations go up and the server's copy comes down (both complete offline too).</summary>
         private void OnLaunchBook(object sender, LaunchBookEventArgs e)
         {
             if (OffUi(() => OnLaunchBook(sender, e)))
@@ -223,10 +226,14 @@ namespace evranex
             {
                 _strBookFile = SecurityVM.Instance.CreateDecryptedFile(Path.Combine(Config.ProductLocalFilePath, e.ID, e.ID + ".html"), e.Key);
                 string strPage = new Uri(Path.Combine(Config.MreadReaderPath, "web", "index.html")).AbsoluteUri;
+                string strTheme = Path.Combine(Config.ReaderThemePath, e.strReaderThemeID ?? "");
                 _bReaderOpen = true;
                 MainViewModel.Instance.HeaderTitle = e.Title;
-                browser.Navigate(strPage + "?book=" + Uri.EscapeDataString(new Uri(_strBookFile).AbsoluteUri) + "&id=" + Uri.EscapeDataString(e.ID)
-                    + "&user=" + Uri.EscapeDataString(LoginVM.Instance.UserName ?? "") + "&title=" + Uri.EscapeDataString(e.Title ?? ""));
+                string strURL = strPage + "?book=" + Uri.EscapeDataString(new Uri(_strBookFile).AbsoluteUri) + "&id=" + Uri.EscapeDataString(e.ID)
+                    + "&user=" + Uri.EscapeDataString(LoginVM.Instance.UserName ?? "") + "&title=" + Uri.EscapeDataString(e.Title ?? "")
+                    + (!string.IsNullOrEmpty(e.strReaderThemeID) && Directory.Exists(strTheme) ? "&theme=" + Uri.EscapeDataString(new Uri(strTheme).AbsoluteUri) : "");
+                AnnotationsManager.Instance.UpdateProductDataOnServer(e.ID, new Action(() => AnnotationsManager.Instance.SyncProductDataWithServer(e.ID,
+                    new Action(() => Ui(() => { if (_bReaderOpen) browser.Navigate(strURL); })))));
             }
             catch (Exception ex)
             {

@@ -3,6 +3,7 @@ using evranex.com.magic.enums;
 using evranex.com.magic.events;
 using evranex.com.magic.vm;
 using evranex.com.magic.vm.Analytics;
+using evranex.com.magic.vm.externalComponents;
 
 namespace evranex.com.magic.view
 {
@@ -13,6 +14,15 @@ namespace evranex.com.magic.view
     [ComVisible(true)]
     public class ReaderBridge
     {
+        #region Fields
+        private string _strBookID;
+        #endregion
+
+        #region Constructor
+        /// <summary>Remembers the book MReadManager opens: its recordings are synced when the reader closes it.</summary>
+        public ReaderBridge() { MReadManager.Instance.LaunchBookEvent += (s, e) => _strBookID = e.ID; }
+        #endregion
+
         #region Annotations
         public void SaveDataInProductsInfoTable(string strData) { AnnotationsManager.Instance.SaveDataInProductsInfoTable(strData); }
         public void UpdateDataInProductsInfoTable(string strData) { AnnotationsManager.Instance.UpdateDataInProductsInfoTable(strData); }
@@ -47,8 +57,8 @@ namespace evranex.com.magic.view
         public void PerformAction(string strMappingName, string strActionType, string strID, string strEntityID, string strTitle, string strObjectID) { ActionableObjectManager.Instance.PerformAction(strMappingName, strActionType, strID, strEntityID, strTitle, strObjectID); }
         public void ShowRecorder(string strAssignmentID) { MainViewModel.Instance.RecordAudioVM.ShowRecorder(strAssignmentID); }
         public void PlayAttachedAudio(string strAudioFilePath) { MainViewModel.Instance.RecordAudioVM.PlayAttachedAudio(strAudioFilePath); }
-        /// <summary>Closes the reader or page: back to the library.</summary>
-        public void CloseBook() { ComponentViewManager.ShowComponent(Component.Library); }
+        /// <summary>Closes the reader: syncs the book's recordings; their UnblockUI (CloseBrowser) returns to the library.</summary>
+        public void CloseBook() { ProductResourcesManager.Instance.SyncProductResources(_strBookID, null); }
         #endregion
     }
 }
