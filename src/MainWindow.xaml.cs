@@ -344,6 +344,14 @@ namespace evranex
         }
 
         private void OnLogout(object sender, RoutedEventArgs e) { LoginVM.Instance.Logout(false); }
+
+        /// <summary>Tally sign-in, as the other providers' commands start theirs: its page's code comes back through SignInCode ("tally").</summary>
+        private void OnTallyLogIn(object sender, RoutedEventArgs e)
+        {
+            LoginVM.Instance.ProcessingTallySSOLogIn = true;
+            LoginVM.Instance.ScreenVisibility = Visibility.Hidden;
+            InternalBrowserManager.Instance.NavigateToURL(Config.TallyURL);
+        }
         #endregion
 
         #region Header and library buttons

@@ -187,7 +187,7 @@ namespace evranex.com.magic.vm
         private void UpdateUserNamePassword(dynamic dynObj)
         {
             if (ProcessingCleverLogIn || ProcessingSalesForceSSOLogIn ||
-                ComponentVisibilityManager.Instance.CampionLogInVisibility ||
+                processingGarletixSSO ||
                 ProcessingGoogleLogIn ||
                 ProcessingClassLinkLogIn)
             {

@@ -11,8 +11,8 @@ namespace evranex.com.magic.config
 
         private bool _bAccessibility;
         private bool _bShowLoginScreen = true;
-        private bool _bCompanyScreenVisibility;
-        private bool _bCampionLogInVisibility;
+        private bool _bCompanyScreenVisibility = true;
+        private bool _bCampionLogInVisibility = true;
         private bool _bGoogleLogInVisibility;
         private bool _bUserInfoVisibility;
         private bool _bLogoVisibility;
@@ -85,9 +85,9 @@ namespace evranex.com.magic.config
         public bool Accessibility { get { return _bAccessibility; } set { Set(ref _bAccessibility, value, nameof(Accessibility)); } }
         /// <summary>The login form is shown once the readers are up to date.</summary>
         public bool ShowLoginScreen { get { return _bShowLoginScreen; } set { Set(ref _bShowLoginScreen, value, nameof(ShowLoginScreen)); } }
-        /// <summary>Company (tenant) lookup screen.</summary>
+        /// <summary>Company (tenant) lookup screen: shown from the start until a company is found.</summary>
         public bool CompanyScreenVisibility { get { return _bCompanyScreenVisibility; } set { Set(ref _bCompanyScreenVisibility, value, nameof(CompanyScreenVisibility)); } }
-        /// <summary>Campion (Garletix) sign-in is offered.</summary>
+        /// <summary>Campion (Garletix) sign-in is offered: from the start, as a logout leaves it.</summary>
         public bool CampionLogInVisibility { get { return _bCampionLogInVisibility; } set { Set(ref _bCampionLogInVisibility, value, nameof(CampionLogInVisibility)); RaisePropertyChanged(nameof(GarletixLogInVisibility)); } }
         /// <summary>The same flag as CampionLogInVisibility (Garletix and Campion are one sign-on).</summary>
         public bool GarletixLogInVisibility { get { return _bCampionLogInVisibility; } set { CampionLogInVisibility = value; } }

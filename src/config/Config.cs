@@ -18,6 +18,7 @@ namespace evranex.com.magic.config
 
         /// <summary>Sign-in and lookup addresses read from App.config by Load(); null means the default built from ServerURL.</summary>
         private static string _strConfigServerURL, _strClassLinkURL, _strCleverURL, _strDRAROVOCleverURL, _strGoogleLoginURL, _strSalesForceSSOURL;
+        private static string _strTallyURL;
 
         #endregion
 
@@ -143,6 +144,8 @@ namespace evranex.com.magic.config
         public static string GoogleLoginRedirectURL => Api("GoogleLoginRedirectURL");
         public static string SalesForceSSOURL => _strSalesForceSSOURL ?? Api("SalesForceSSOURL?" + SSO_QUERY);
         public static string SalesForceSSORedirectURL => Api("SalesForceSSORedirectURL");
+        /// <summary>Tally's sign-in page; its redirect_uri receives the code.</summary>
+        public static string TallyURL => _strTallyURL ?? Api("TallyURL?redirect_uri=" + Api("SignInDone"));
 
         private const string RESOURCE_QUERY = "token=[TOKEN]&productId=[PRODUCTID]&objectId=[OBJECT_ID]&pageTitle=[PAGE_TITLE]&resourceType=[RESOURCE_TYPE]&action=[ACTION]";
         private const string SSO_QUERY = "redirect_uri=[REDIRECT_URI]&response_type=[RESPONSE_TYPE]&client_id=[CLIENT_ID]";
@@ -241,6 +244,7 @@ namespace evranex.com.magic.config
             _strDRAROVOCleverURL = Setting(objSettings, "DRAROVOCleverURL");
             _strGoogleLoginURL = Setting(objSettings, "GoogleLoginURL");
             _strSalesForceSSOURL = Setting(objSettings, "SalesForceSSOURL");
+            _strTallyURL = Setting(objSettings, "TallyURL");
         }
 
         /// <summary>The setting's value, or null when it is missing or empty.</summary>
