@@ -144,13 +144,15 @@ namespace evranex
             }
         }
 
-        /// <summary>Back to the library; a sign-in page closed before login goes back to the login screen.</summary>
+        /// <summary>Back to the library; a sign-in page closed before login goes back to the login screen, with no sign-in in progress.</summary>
         private void OnLibrary(object sender, RoutedEventArgs e)
         {
             if (!ComponentVisibilityManager.Instance.LibraryVisibility && LoginVM.Instance.ScreenVisibility != Visibility.Visible)
             {
                 _strRedirect = null;
                 LoginVM.Instance.HideCleverLogInScreen();
+                LoginVM objLogin = LoginVM.Instance;
+                objLogin.ProcessingCleverLogIn = objLogin.ProcessingClassLinkLogIn = objLogin.ProcessingSalesForceSSOLogIn = objLogin.ProcessingGoogleLogIn = objLogin.processingGarletixSSO = objLogin.ProcessingTallySSOLogIn = false;
             }
             else
                 ComponentViewManager.ShowComponent(MagicComponent.Library);

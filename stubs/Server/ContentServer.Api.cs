@@ -119,6 +119,7 @@ namespace evranex.stubs
                 string strCode = _dicCodes.Keys.FirstOrDefault(c => c == r["userName"] || lstSso.Any(s => s.Contains(c)));
                 if (strCode == null) return Err(401, 3001, "Unknown sign-in code");
                 u = User(_dicCodes[strCode]);
+                _dicCodes.Remove(strCode);
             }
             else
             {

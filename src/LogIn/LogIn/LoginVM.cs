@@ -220,6 +220,7 @@ namespace evranex.com.magic.vm
             CommonUtil._strNotificationsResponse = String.Empty;
             CommonUtil._strExternalLinkInfo = String.Empty;
             CommonUtil._strCleverResponseData = String.Empty;
+            CommonUtil._strClassLinkResponseData = String.Empty;
             CommonUtil._strGoogleResponseData = String.Empty;
             CommonUtil._strGarletixResponseData = String.Empty;
             CommonUtil._strDRAROVOCleverResponseData = String.Empty;
