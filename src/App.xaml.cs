@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using evranex.com.magic.config;
 using evranex.com.magic.vm;
 
 namespace evranex
@@ -14,6 +15,9 @@ namespace evranex
         {
             base.OnStartup(e);
             MainViewModel objMain = MainViewModel.Instance;
+            // A read-only start shows the stored library at once (MainViewModel asks the server for no key then): the stored key decrypts it.
+            if (Config.ReadOnlyMode)
+                SecurityVM.Instance.GetMasterKey();
             LoginVM.Instance.ExitApplicationEvent += OnExitApplication;
             AppUpgrade.Instance.ExitApplicationEvent += OnExitApplication;
             evranex.MainWindow objWindow = new evranex.MainWindow { DataContext = objMain };

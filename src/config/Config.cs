@@ -155,7 +155,7 @@ namespace evranex.com.magic.config
         #region Flags
 
         public static bool WriteLog { get; set; } = true;
-        /// <summary>Not-for-resale mode: no login, content and key from the local store.</summary>
+        /// <summary>Not-for-resale mode: no login, content and key from the local store (App.config "ReadOnlyMode", read by Load()).</summary>
         public static bool ReadOnlyMode { get; set; }
         public static bool ReadOnlyModeDebug { get; set; }
         public static bool AnalyticsEnabled { get; set; } = true;
@@ -238,6 +238,7 @@ namespace evranex.com.magic.config
             Tenant = objSettings["Tenant"] ?? Tenant;
             AppID = objSettings["AppID"] ?? AppID;
             DeviceType = objSettings["DeviceType"] ?? DeviceType;
+            ReadOnlyMode = "true".Equals(objSettings["ReadOnlyMode"], StringComparison.OrdinalIgnoreCase);
             _strConfigServerURL = Setting(objSettings, "ConfigServerURL");
             _strClassLinkURL = Setting(objSettings, "ClassLinkURL");
             _strCleverURL = Setting(objSettings, "CleverURL");

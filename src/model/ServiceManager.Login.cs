@@ -92,10 +92,10 @@ namespace evranex.com.magic.model
             }, "token", token, "tenantVersion", tenantVersion, "schoolVersion", schoolVersion);
         }
 
-        /// <summary>Asks for the tenant's content master key.</summary>
+        /// <summary>Asks for the tenant's content master key; OnMasterKeyReceived comes also without a reply (Response null), so the stored key is used.</summary>
         public void GetMasterKey()
         {
-            Request("GetMasterKey", objReply => Raise(OnMasterKeyReceived, objReply, null));
+            RequestURL(Config.ServerURL + "api/GetMasterKey", Form(), FORM, objReply => Raise(OnMasterKeyReceived, objReply, null), true);
         }
         #endregion
     }

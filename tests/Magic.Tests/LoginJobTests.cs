@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 
@@ -86,6 +88,35 @@ namespace Magic.Tests
                     objShelf.Products.Remove(objProduct);
                 }
             }
+        }
+
+        /// <summary>Skip sign-in without the server: MainViewModel's master-key request still answers (with no response), so
+        /// SecurityVM.OnMasterKeyReceived (which cannot run under Mono) falls back to the stored key instead of waiting for ever.</summary>
+        [Fact]
+        public void MasterKeyRequestAnswersWhenTheServerIsDown()
+        {
+            NoContext();
+            TcpListener objProbe = new TcpListener(IPAddress.Loopback, 0);
+            objProbe.Start();
+            string strServerURL = Config.ServerURL;
+            Config.ServerURL = "http://127.0.0.1:" + ((IPEndPoint)objProbe.LocalEndpoint).Port + "/";
+            objProbe.Stop();
+
+            ManualResetEvent objDone = new ManualResetEvent(false);
+            object objResponse = "none";
+            EventHandler<RestServiceResponseEventArgs> objHandler = (s, e) => { objResponse = e.Response; objDone.Set(); };
+            ServiceManager.Instance.OnMasterKeyReceived += objHandler;
+            try
+            {
+                ServiceManager.Instance.GetMasterKey();
+                Wait(objDone);
+            }
+            finally
+            {
+                ServiceManager.Instance.OnMasterKeyReceived -= objHandler;
+                Config.ServerURL = strServerURL;
+            }
+            Assert.Null(objResponse);
         }
 
         /// <summary>Stay signed in, at the next start (MainViewModel.init with the persistent file): the master key is the one
