@@ -146,13 +146,15 @@ namespace evranex
             }
         }
 
-        /// <summary>Back to the library; a sign-in page closed before login goes back to the login screen.</summary>
+        /// <summary>Back to the library; a sign-in page closed before login goes back to the login screen, with no sign-in in progress.</summary>
         private void OnLibrary(object sender, RoutedEventArgs e)
         {
             if (!ComponentVisibilityManager.Instance.LibraryVisibility && LoginVM.Instance.ScreenVisibility != Visibility.Visible)
             {
                 _strRedirect = null;
                 LoginVM.Instance.HideCleverLogInScreen();
+                LoginVM objLogin = LoginVM.Instance;
+                objLogin.ProcessingCleverLogIn = objLogin.ProcessingClassLinkLogIn = objLogin.ProcessingSalesForceSSOLogIn = objLogin.ProcessingGoogleLogIn = objLogin.processingGarletixSSO = objLogin.ProcessingTallySSOLogIn = false;
             }
             else
                 ComponentViewManager.ShowComponent(MagicComponent.Library);
@@ -351,6 +353,14 @@ namespace evranex
         }
 
         private void OnLogout(object sender, RoutedEventArgs e) { LoginVM.Instance.Logout(false); }
+
+        /// <summary>Tally sign-in, as the other providers' commands start theirs: its page's code comes back through SignInCode ("tally").</summary>
+        private void OnTallyLogIn(object sender, RoutedEventArgs e)
+        {
+            LoginVM.Instance.ProcessingTallySSOLogIn = true;
+            LoginVM.Instance.ScreenVisibility = Visibility.Hidden;
+            InternalBrowserManager.Instance.NavigateToURL(Config.TallyURL);
+        }
         #endregion
 
         #region Header and library buttons
