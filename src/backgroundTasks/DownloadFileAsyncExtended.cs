@@ -29,8 +29,8 @@ namespace evranex.com.magic.vo
         #endregion
 
         #region Methods
-        /// <summary>Starts the download; bResume keeps a partial file, bCreateDirectory creates the target folder, iRetries resumes after a failure.</summary>
-        public void DowloadFileAsync(string strURL, string strFilePath, object objUserToken, bool bResume, bool bCreateDirectory = false,
+        /// <summary>Starts the download; bResume keeps a partial file, bCreateDirectory (unless false) creates the target folder, iRetries resumes after a failure.</summary>
+        public void DowloadFileAsync(string strURL, string strFilePath, object objUserToken, bool bResume, bool bCreateDirectory = true,
                                      int iRetries = 0, NetworkCredential objCredential = null)
         {
             cancelDownload = false;

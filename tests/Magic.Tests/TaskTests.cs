@@ -71,8 +71,8 @@ namespace Magic.Tests
         {
             NoContext();
             string strToken = Token();
+            // Into a fresh data folder: the download creates the Products folder.
             string strZip = Config.ProductLocalFilePath + "1001.zip";
-            Directory.CreateDirectory(Config.ProductLocalFilePath);
             DownloadFileAsyncExtended objClient = new DownloadFileAsyncExtended { ProgressUpdateFrequency = DownloadFileAsyncExtended.UpdateFrequency.BUFFER_100KB };
 
             DownloadParams objParams;
