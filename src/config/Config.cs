@@ -48,6 +48,8 @@ namespace evranex.com.magic.config
         public static string DomainURL { get; set; } = "";
         /// <summary>Content path of a LAN content server (none by default).</summary>
         public static string LocalContentPath { get; set; } = "";
+        /// <summary>Host whose name lookup tells that the network is up (App.config "PingHost"; first commit: www.google.com).</summary>
+        public static string PingHost { get; set; } = "127.0.0.1";
         public static string ApplicationName { get; } = "Magic";
         public static string SupportEmail { get; } = "support@magic.example";
         /// <summary>Culture used when the user chose no language.</summary>
@@ -226,7 +228,7 @@ namespace evranex.com.magic.config
 
         #region Load and updates
 
-        /// <summary>Reads App.config appSettings: ServerURL (default http://127.0.0.1:8085/), Tenant, AppID, DeviceType and the sign-in/lookup hosts.</summary>
+        /// <summary>Reads App.config appSettings: ServerURL (default http://127.0.0.1:8085/), Tenant, AppID, DeviceType, PingHost and the sign-in/lookup hosts.</summary>
         public static void Load()
         {
             NameValueCollection objSettings = ConfigurationManager.AppSettings;
@@ -235,6 +237,7 @@ namespace evranex.com.magic.config
             Tenant = objSettings["Tenant"] ?? Tenant;
             AppID = objSettings["AppID"] ?? AppID;
             DeviceType = objSettings["DeviceType"] ?? DeviceType;
+            PingHost = objSettings["PingHost"] ?? PingHost;
             _strConfigServerURL = Setting(objSettings, "ConfigServerURL");
             _strClassLinkURL = Setting(objSettings, "ClassLinkURL");
             _strCleverURL = Setting(objSettings, "CleverURL");

@@ -944,7 +944,7 @@ namespace evranex.com.magic.vm
         {
             try
             {
-                System.Net.Dns.GetHostEntry("www.google.com");
+                System.Net.Dns.GetHostEntry(Config.PingHost);
                 return true;
             }
             catch (Exception eX)
