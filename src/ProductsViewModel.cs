@@ -1211,6 +1211,11 @@ namespace evranex.com.magic.vm
                         ShowChildProduct(objProductViewModel.ID);
                         break;
                     }
+                case ProductType.EXTERNAL_APP:
+                    {
+                        InternalBrowserManager.Instance.NavigateToURL(Config.StudentPortalURLBase + "/help.html");
+                        break;
+                    }
                 default:
                     break;
             }

@@ -47,6 +47,8 @@ namespace evranex.com.magic.view
         public void PerformAction(string strMappingName, string strActionType, string strID, string strEntityID, string strTitle, string strObjectID) { ActionableObjectManager.Instance.PerformAction(strMappingName, strActionType, strID, strEntityID, strTitle, strObjectID); }
         public void ShowRecorder(string strAssignmentID) { MainViewModel.Instance.RecordAudioVM.ShowRecorder(strAssignmentID); }
         public void PlayAttachedAudio(string strAudioFilePath) { MainViewModel.Instance.RecordAudioVM.PlayAttachedAudio(strAudioFilePath); }
+        /// <summary>The audio player page's file: the one AudioManager decrypted.</summary>
+        public string AudioPath() { return evranex.com.magic.vm.externalComponents.AudioManager.Instance.AudioPath; }
         /// <summary>Closes the reader or page: back to the library.</summary>
         public void CloseBook() { ComponentViewManager.ShowComponent(Component.Library); }
         #endregion
