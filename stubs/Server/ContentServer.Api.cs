@@ -224,6 +224,7 @@ namespace evranex.stubs
             return p == null ? Err(404, 404, "Unknown product") : Json(new { code = 200, product = p });
         }
 
+        /// <summary>Records a finished download under its user, with the catalogue version it got.</summary>
         private Reply DownloadComplete(Request r)
         {
             JToken o;
@@ -233,6 +234,7 @@ namespace evranex.stubs
             if (u == null) return Expired();
             string strPath = WorkPath("downloads", u["userName"] + ".json");
             var a = (JArray)ReadWork(strPath, new JArray());
+            d["version"] = (string)Product((string)d["productId"])?["version"];
             a.Add(d);
             WriteWork(strPath, a);
             return Json(new { code = 200 });
@@ -441,7 +443,7 @@ namespace evranex.stubs
             return Json(new { status = new { code = 200 }, data = new { updaterequire = Older(r["version"], strLatest) ? "true" : "false", packageUrl = r.Base + "files/app/Installer.zip", latestVersion = strLatest } });
         }
 
-        /// <summary>PSS: whether the user saved credentials for a tool (infoAvailable), or the saved credentials.</summary>
+        /// <summary>PSS: whether the user saved credentials for a tool (infoAvailable), or the saved credentials (empty when none yet).</summary>
         private Reply Pss(Request r, bool bDetails)
         {
             const string W = "externalToolValueServiceRes";
@@ -449,7 +451,6 @@ namespace evranex.stubs
             if (u == null) return Expired(W);
             JToken saved = ReadWork(WorkPath("pss", u["userName"] + ".json"), new JObject())[r["toolId"] ?? ""];
             if (!bDetails) return Json(new JObject { [W] = new JObject { ["code"] = 200, ["infoAvailable"] = saved != null } });
-            if (saved == null) return Err(404, 404, "No saved credentials", W);
             JObject p = Data("products").Children<JObject>().FirstOrDefault(x => (string)x["launchToolId"] == r["toolId"]);
             return Json(new JObject
             {
@@ -458,7 +459,7 @@ namespace evranex.stubs
                     ["code"] = 200,
                     ["thirdPartyUserInfoVO"] = new JObject
                     {
-                        ["providerUserName"] = saved["providerUserName"], ["providerUserPassword"] = saved["providerUserPassword"], ["tenantId"] = Tenant["tenant"],
+                        ["providerUserName"] = (string)saved?["providerUserName"] ?? "", ["providerUserPassword"] = (string)saved?["providerUserPassword"] ?? "", ["tenantId"] = Tenant["tenant"],
                         ["toolName"] = p == null ? "" : (string)p["title"], ["toolType"] = p == null ? "" : (string)p["launchToolType"]
                     }
                 }

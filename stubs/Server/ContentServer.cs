@@ -330,18 +330,22 @@ namespace evranex.stubs
             return Path.Combine(_strData, "content", Safe(strId));
         }
 
-        /// <summary>The product zip: folder &lt;id&gt;/ with the files named &lt;id&gt;.* encrypted with the product's key.</summary>
+        /// <summary>The product zip: folder &lt;id&gt;/ with the files named &lt;id&gt;.* encrypted with the product's key (documents, which
+        /// DocumentManager starts as they lie, stay plain).</summary>
         private byte[] ProductZip(string strId)
         {
             string strKey = (string)Product(strId)["key"];
+            bool bDocument = new[] { "WORD", "EXCEL", "PPT" }.Contains((string)Product(strId)["type"]);
             return Zip("product:" + strId, ContentFolder(strId), strId + "/", null,
-                (name, data) => Path.GetFileNameWithoutExtension(name) == strId ? Encrypt(data, strKey) : data);
+                (name, data) => Path.GetFileNameWithoutExtension(name) == strId && !bDocument ? Encrypt(data, strKey) : data);
         }
 
-        /// <summary>The user's catalogue entries (product JSON merged with the user's subscription dates).</summary>
+        /// <summary>The user's catalogue entries (product JSON merged with the user's subscription dates); an update is offered when the
+        /// catalogue's version is newer than the one the user last downloaded, forced when the entry says forceUpdate.</summary>
         private List<JObject> Products(JObject objUser, string strBase)
         {
             var lst = new List<JObject>();
+            var objDownloads = (JArray)ReadWork(WorkPath("downloads", objUser["userName"] + ".json"), new JArray());
             foreach (JObject objSub in objUser["products"].Children<JObject>())
             {
                 string strId = (string)objSub["id"];
@@ -355,8 +359,10 @@ namespace evranex.stubs
                 o["sysDate"] = Now().ToString(DATE_FORMAT);
                 o["subStartDate"] = objSub["subStartDate"];
                 o["subExpiryDate"] = objSub["subExpiryDate"];
-                o["optionalUpdate"] = false;
-                o["forceUpdate"] = false;
+                string strDownloaded = (string)objDownloads.LastOrDefault(d => (string)d["productId"] == strId)?["version"];
+                bool bNewer = strDownloaded != null && Older(strDownloaded, (string)p["version"]);
+                o["optionalUpdate"] = bNewer;
+                o["forceUpdate"] = bNewer && ((bool?)p["forceUpdate"] ?? false);
                 o["totalSize"] = bContent ? ProductZip(strId).Length : 0;
                 lst.Add(o);
             }

@@ -61,7 +61,7 @@ namespace Magic.Tests
         }
 
         /// <summary>Runs this thread's dispatcher (DispatcherTimers tick) until objDone holds or iMilliseconds pass.</summary>
-        private static void Pump(Func<bool> objDone, int iMilliseconds)
+        internal static void Pump(Func<bool> objDone, int iMilliseconds)
         {
             DispatcherFrame objFrame = new DispatcherFrame();
             DateTime dtEnd = DateTime.UtcNow.AddMilliseconds(iMilliseconds);
@@ -335,6 +335,32 @@ namespace Magic.Tests
             Assert.True(iShown == 1 && objPss.PssPopupVisibility);
             objPss.OnClosePopup();
             Assert.False(objPss.PssPopupVisibility);
+        }
+
+        /// <summary>A PSSX tool the user saved nothing for yet (alice's 1014, tool 78): the provider-info reply opens the popup that asks
+        /// for the credentials, with empty ones and the tool's name and type.</summary>
+        [Fact]
+        public void PssxToolWithNothingSavedAsksForTheCredentials()
+        {
+            NoContext();
+            string strToken = Token();
+            PssViewModel objPss = PssViewModel.Instance;
+            int iShown = 0;
+            EventHandler objShown = (s, e) => iShown++;
+            objPss.DisplayPssxPopUpView += objShown;
+            try
+            {
+                Reply(cb => _objSM.GetuserProviderInfo(Config.GetPssURL.Replace("[TOOLID]", "78").Replace("[TOKEN]", strToken), cb),
+                      objPss, "ProcessUserProviderInfo", r => new object[] { "1014", r, "78" });
+            }
+            finally
+            {
+                objPss.DisplayPssxPopUpView -= objShown;
+            }
+            Assert.Equal("1014 78   PSSX", string.Join(" ", objPss.ID, objPss.LaunchToolId, objPss.ProviderUserName, objPss.ProviderPassword, objPss.ToolType));
+            Assert.Contains("Math Practice Portal", objPss.HeaderText);
+            Assert.True(iShown == 1 && objPss.PssxPopupVisibility);
+            objPss.OnClosePopup();
         }
 
         /// <summary>An audio recording's duration (ProductResourcesManager.FindAudioDuration, which cannot load here) reads durationString from

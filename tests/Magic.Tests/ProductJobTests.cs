@@ -4,9 +4,12 @@ using System.Collections.Specialized;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Threading;
 
 using csecure.com.security;
 using evranex.com.magic;
@@ -17,6 +20,7 @@ using evranex.com.magic.model;
 using evranex.com.magic.vm;
 using evranex.com.magic.vo;
 using evranex.com.utils;
+using evranex.stubs;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Magic.Tests.TestSupport;
@@ -189,8 +193,9 @@ namespace Magic.Tests
                 objLearner.Dispose();
             }
 
-            // 1004 and 3002 are links: external resources are hidden; 3002 is stored under its folder 3001.
-            Assert.Equal(new[] { "1001", "1002", "1003", "1005", "3001" }, _objLibrary.Products.Select(p => p.ID).OrderBy(s => s));
+            // 1004 and 3002 are links, 1014 a PSSX tool: external resources are hidden; 3002 is stored under its folder 3001.
+            Assert.Equal(new[] { "1001", "1002", "1003", "1005", "1006", "1007", "1008", "1009", "1010", "1011", "1012", "1013", "3001" },
+                         _objLibrary.Products.Select(p => p.ID).OrderBy(s => s));
             Assert.Equal("3001", DatabaseManager.Instance.GetProductInfo("3002").Tables["Products"].Rows[0]["Parent"].ToString());
             ProductViewModel objBook = _objLibrary.Products.Single(p => p.ID == "1001");
             Assert.Equal("The Little Lighthouse", objBook.Name);
@@ -279,6 +284,72 @@ namespace Magic.Tests
             Assert.True(objForced.ForceUpdate && !objForced.OptionalUpdate);
             Assert.Equal(100, objForced.DownloadedPercentage);
             objUI.AssertOnlyLoadFailures();
+        }
+
+        /// <summary>Content updates: the server keeps the version each finished download got (the report ProductViewModel sends); once the
+        /// catalogue publishes a newer one, the product data offers the update (forced where the entry says so), and opening the product
+        /// from the reader (LaunchPage) raises the matching prompt. A server of its own, on a copy of the stand-in's data.</summary>
+        [Fact]
+        public void NewerCatalogueVersionsOfferUpdatesThatTheReaderRaises()
+        {
+            NoContext();
+            string strData = Path.Combine(Path.GetTempPath(), "magic-updates-" + Guid.NewGuid().ToString("N")), strServerURL = Config.ServerURL;
+            Directory.CreateDirectory(strData);
+            foreach (string strFile in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), "*.json"))
+                File.Copy(strFile, Path.Combine(strData, Path.GetFileName(strFile)));
+            TcpListener objProbe = new TcpListener(IPAddress.Loopback, 0);
+            objProbe.Start();
+            int iPort = ((IPEndPoint)objProbe.LocalEndpoint).Port;
+            objProbe.Stop();
+            ContentServer objServer = new ContentServer(strData, Path.Combine(strData, "work"));
+            objServer.Start(iPort);
+            Config.ServerURL = "http://127.0.0.1:" + iPort + "/";
+            EventHandler objOnOptional = null, objOnForced = null;
+            try
+            {
+                string strToken = Token();
+                using (WebClient objClient = new WebClient())
+                    foreach (string strID in new[] { "1001", "1002", "1011" })
+                        objClient.UploadString(Config.DownloadCompeteStatusURL, "{\"object\":{\"downloadStatus\":\"COMPLETED\", \"productId\": " + strID + ", \"token\": \"" + strToken + "\"}}");
+                JArray objCatalogue = JArray.Parse(File.ReadAllText(Path.Combine(strData, "products.json")));
+                foreach (JToken objEntry in objCatalogue.Where(p => (string)p["id"] == "1002" || (string)p["id"] == "1011"))
+                    objEntry["version"] = "2";
+                objCatalogue.Single(p => (string)p["id"] == "1011")["forceUpdate"] = true;
+                File.WriteAllText(Path.Combine(strData, "products.json"), objCatalogue.ToString());
+
+                Dictionary<string, ProductViewModel> dicTiles = new Dictionary<string, ProductViewModel>();
+                foreach (string strID in new[] { "1001", "1002", "1011" })
+                {
+                    Product objData = null;
+                    ManualResetEvent objGot = new ManualResetEvent(false);
+                    ServiceManager.Instance.GetProductData(strID, "alice", p => { objData = p; objGot.Set(); });
+                    Wait(objGot);
+                    dicTiles[strID] = Installed(strID, p => { p.OptionalUpdate = objData.OptionalUpdate; p.ForceUpdate = objData.ForceUpdate; });
+                }
+                Assert.False(dicTiles["1001"].OptionalUpdate || dicTiles["1001"].ForceUpdate);
+                Assert.True(dicTiles["1002"].OptionalUpdate && !dicTiles["1002"].ForceUpdate);
+                Assert.True(dicTiles["1011"].ForceUpdate);
+
+                object objOptional = null, objForced = null;
+                objOnOptional = (s, e) => objOptional = s;
+                objOnForced = (s, e) => objForced = s;
+                _objLibrary.ProductOptionalUpdate += objOnOptional;
+                _objLibrary.ProductForceUpdate += objOnForced;
+                _objLibrary.LaunchPage("1002", "1");
+                ContentJobTests.Pump(() => objOptional != null, 10000);
+                _objLibrary.LaunchPage("1011", "1");
+                ContentJobTests.Pump(() => objForced != null, 10000);
+                Assert.Same(dicTiles["1002"], objOptional);
+                Assert.Same(dicTiles["1011"], objForced);
+            }
+            finally
+            {
+                _objLibrary.ProductOptionalUpdate -= objOnOptional;
+                _objLibrary.ProductForceUpdate -= objOnForced;
+                Config.ServerURL = strServerURL;
+                objServer.Stop();
+                Directory.Delete(strData, true);
+            }
         }
     }
 }
