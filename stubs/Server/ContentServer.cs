@@ -400,7 +400,7 @@ namespace evranex.stubs
                             new Dictionary<string, string> { ["version.json"] = new JObject { ["version"] = m["version"] }.ToString() }), "application/zip");
                     }
                 case "app":
-                    return File(Zip("app", Path.Combine(_strData, "app"), "", new Dictionary<string, string> { ["Installer/installer.exe"] = "stand-in installer " + Tenant["appVersion"] }), "application/zip");
+                    return File(Zip("app", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app"), ""), "application/zip");
                 case "recordings":
                 case "profiles":
                     {

@@ -235,6 +235,17 @@ namespace Magic.Tests
             }
         }
 
+        /// <summary>The app upgrade check as AppUpgrade.CheckForAppUpgrade makes it (Major.Minor.Build of the program): the program is the
+        /// version the tenant lists, so no upgrade is offered at start.</summary>
+        [Fact]
+        public async Task ProgramIsTheTenantsAppVersion()
+        {
+            Version objVersion = typeof(evranex.com.magic.vm.AppUpgrade).Assembly.GetName().Version;
+            JToken objReply = (JToken)await Callback(cb => _objSM.ValidateLatestAppVersionFromServer(objVersion.Major + "." + objVersion.Minor + "." + objVersion.Build, cb));
+            Assert.Equal(200, Code(objReply["status"]));
+            Assert.Equal("false", (string)objReply["data"]["updaterequire"]);
+        }
+
         [Fact]
         public async Task ProfileImageIsSavedOrReportedMissing()
         {
