@@ -49,6 +49,8 @@ namespace evranex.com.magic.config
         public static string DomainURL { get; set; } = "";
         /// <summary>Content path of a LAN content server (none by default).</summary>
         public static string LocalContentPath { get; set; } = "";
+        /// <summary>Host whose name lookup tells that the network is up (App.config "PingHost"; first commit: www.google.com).</summary>
+        public static string PingHost { get; set; } = "127.0.0.1";
         public static string ApplicationName { get; } = "Magic";
         public static string SupportEmail { get; } = "support@magic.example";
         /// <summary>Culture used when the user chose no language.</summary>
@@ -98,6 +100,8 @@ namespace evranex.com.magic.config
         public static string UserProfileImage => DataFolder + "UserProfileImage";
         /// <summary>HTML audio player shipped with the program.</summary>
         public static string AudioPlayerPath => ApplicationPath + S + "AudioPlayer" + S + "index.html";
+        /// <summary>The program's help page, opened by the Help tile.</summary>
+        public static string HelpPath => ApplicationPath + S + "Help" + S + "index.html";
         /// <summary>The Windows user's folder: &lt;data&gt;Users\&lt;user name with . as _&gt;\ (callers strip "&lt;user&gt;\" to find pre-per-user files).</summary>
         public static string UserResourcePath => DataFolder + "Users" + S + Environment.UserName.Replace(".", "_") + S;
         public static string FilterInfo => UserResourcePath + "FilterInfo.json";
@@ -229,7 +233,7 @@ namespace evranex.com.magic.config
 
         #region Load and updates
 
-        /// <summary>Reads App.config appSettings: ServerURL (default http://127.0.0.1:8085/), Tenant, AppID, DeviceType and the sign-in/lookup hosts.</summary>
+        /// <summary>Reads App.config appSettings: ServerURL (default http://127.0.0.1:8085/), Tenant, AppID, DeviceType, PingHost and the sign-in/lookup hosts.</summary>
         public static void Load()
         {
             NameValueCollection objSettings = ConfigurationManager.AppSettings;
@@ -239,6 +243,7 @@ namespace evranex.com.magic.config
             AppID = objSettings["AppID"] ?? AppID;
             DeviceType = objSettings["DeviceType"] ?? DeviceType;
             ReadOnlyMode = "true".Equals(objSettings["ReadOnlyMode"], StringComparison.OrdinalIgnoreCase);
+            PingHost = objSettings["PingHost"] ?? PingHost;
             _strConfigServerURL = Setting(objSettings, "ConfigServerURL");
             _strClassLinkURL = Setting(objSettings, "ClassLinkURL");
             _strCleverURL = Setting(objSettings, "CleverURL");
