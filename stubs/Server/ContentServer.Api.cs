@@ -81,7 +81,8 @@ namespace evranex.stubs
             if (parts[0] == "files") return Files(r);
             if (parts[0] == "signin" || r.Path == "oauth2/v2/auth") return SignIn(r);
             if (r.Path == "services/configuration/getDeviceConfigInfo.json") return DeviceConfig(r);
-            if (r.Path == "register.htm" || r.Path == "security/user/userlogin.htm") return ToolPage(r);
+            if (r.Path == "register.htm") return ToolPage(r);
+            if (r.Path == "security/user/userlogin.htm") return UserLogin(r);
             return Err(404, 404, "No such endpoint: " + r.Path);
         }
 
@@ -219,6 +220,15 @@ namespace evranex.stubs
                 return Page("Admin", strUser + "<ul>" + string.Concat(r.Fields.Where(kv => kv.Key != "j_username" && kv.Key != "j_password").Select(kv => "<li>" + WebUtility.HtmlEncode(kv.Key + " = " + kv.Value) + "</li>")) + "</ul>");
             return Page("Account", strUser + "<ul id=\"subscriptions\">" + string.Concat(u["products"].Select(p => new { p, c = Product((string)p["id"]) }).Where(x => x.c != null)
                 .Select(x => "<li>" + WebUtility.HtmlEncode((string)x.c["title"] + ": " + x.p["subStartDate"] + " to " + x.p["subExpiryDate"]) + "</li>")) + "</ul>");
+        }
+
+        /// <summary>The tenant's user login page (security/user/userlogin.htm?username=): asks for the user's password and goes on to the
+        /// admin site's landingPage, where AdminPage checks it.</summary>
+        private Reply UserLogin(Request r)
+        {
+            return Page("Sign in", "<form method=\"post\" action=\"" + WebUtility.HtmlEncode(r.Base + "api/AdminURL?tenant=" + Tenant["tenant"]) + "\"><input name=\"j_username\" value=\""
+                + WebUtility.HtmlEncode(r["username"] ?? "") + "\"><input name=\"j_password\" type=\"password\"><input type=\"hidden\" name=\"landingPage\" value=\""
+                + WebUtility.HtmlEncode(r["landingPage"] ?? "") + "\"><button type=\"submit\">Sign in</button></form>");
         }
 
         #endregion
