@@ -139,7 +139,7 @@ namespace evranex.com.magic.vm
             this._objItems = new List<ResourceItemVM>();
 
             userType = LoginVM.Instance.UserTypeInJSON.ToUpper();
-            foreach (ResourceType objType in Enum.GetValues(typeof(ResourceType)))
+            foreach (ResourceType objType in Enum.GetValues(typeof(ResourceType)).Cast<ResourceType>().Distinct())
             {
                 bool isVisible = false;
                 string resourceTitle = string.Empty; ;

@@ -1,10 +1,11 @@
 namespace evranex.com.magic.enums
 {
-    /// <summary>Resource tab (PRODUCTS, CLASS, TEACHER, MY, in menu order) and kind of a product's content; PRODUCTS is a plain product.</summary>
+    /// <summary>Resource tab (PRODUCTS, CLASS, TEACHER, MY, in menu order) and kind of a product's content; PRODUCTS, a plain product
+    /// (a learner's shelf), is the Class tab.</summary>
     public enum ResourceType
     {
         PRODUCTS,
-        CLASS,
+        CLASS = PRODUCTS,
         TEACHER,
         MY,
         CMS,

@@ -13,8 +13,8 @@ namespace evranex.com.magic.enums
         /// <summary>Sort order or page refresh.</summary>
         ORDER = 2,
         CURRENT_VIEW = ORDER,
-        /// <summary>Leads to RESOURCES; not an alias, because UpdateView would run a repeated last value twice.</summary>
-        RESOURCE = 3,
+        /// <summary>A resource tab: starts at the smart filters, which show the products an earlier tab hid, through RESOURCES.</summary>
+        RESOURCE = COLLECTION,
         /// <summary>Resource tab filter.</summary>
         RESOURCES = 4
     }
