@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using evranex.com.magic.config;
 using evranex.com.magic.enums;
@@ -6,6 +7,7 @@ using evranex.com.magic.model;
 using evranex.com.magic.vo;
 using evranex.com.utils;
 using MvvmFoundation.Wpf;
+using Newtonsoft.Json;
 
 namespace evranex.com.magic.vm
 {
@@ -201,6 +203,7 @@ namespace evranex.com.magic.vm
             objProduct.ThumbnailVersion = objRow["ThumbnailVersion"].ToString();
             objProduct.ProductOrder = objRow["ProductOrder"].ToString();
             objProduct.Parent = objRow["Parent"].ToString();
+            objProduct.ListProductFilters = JsonConvert.DeserializeObject<List<ProductFilters>>(objRow["ProductFilters"].ToString()) ?? new List<ProductFilters>();
 
             objProduct.IsDownloaded = objRow["IsDownloaded"].ToString() == "YES";
             objProduct.DownloadedSize = double.TryParse(Decode("downloaded"), out dDownloaded) ? dDownloaded : 0;
@@ -211,6 +214,13 @@ namespace evranex.com.magic.vm
             objProduct.IsArchivable = true;
             objProduct.CollectionChangable = true;
             objProduct.ShowReadingLevelInfo = true;
+            // A folder has no content: like the link and tool types, it is installed as it is, so a click opens it.
+            if (objProduct.Type == ProductType.FOLDER)
+            {
+                objProduct.IsDownloaded = objProduct.IsProductExtracted = true;
+                objProduct.IsArchivable = false;
+                objProduct.DownloadedPercentage = 100;
+            }
             return objProduct;
         }
 

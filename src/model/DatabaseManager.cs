@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 
 using csecure.com.security;
 using evranex.com.magic.config;
@@ -25,7 +26,7 @@ CREATE TABLE IF NOT EXISTS Products (PRODUCTID TEXT PRIMARY KEY, Title TEXT, Aut
   RenderMetadata TEXT, downloaded TEXT, ProductType TEXT, LaunchToolId TEXT, LaunchToolType TEXT, modified_date TEXT, ProductAuth TEXT,
   SysDate TEXT, SubStartDate TEXT, SubExpiryDate TEXT, ProductPath TEXT, OptionalUpdate TEXT, ForceUpdate TEXT, KeyWords TEXT,
   ResourceType TEXT, IsDownloaded TEXT, TotalSize TEXT, IsUnzipped TEXT, Version TEXT, ReaderThemeID TEXT, ReaderThemeVersion TEXT,
-  ThumbnailVersion TEXT, ProductOrder TEXT, Parent TEXT);
+  ThumbnailVersion TEXT, ProductOrder TEXT, Parent TEXT, ProductFilters TEXT);
 CREATE TABLE IF NOT EXISTS ReaderThemeInfo (ReaderThemeID TEXT PRIMARY KEY, ReaderThemeVersion TEXT);
 CREATE TABLE IF NOT EXISTS product_collection (collection_id INTEGER PRIMARY KEY AUTOINCREMENT, collection_name TEXT NOT NULL,
   Is_Editable INTEGER NOT NULL DEFAULT 1);
@@ -397,7 +398,7 @@ CREATE TABLE IF NOT EXISTS AnnotationFilesDataTeacherSubmission (userID TEXT, pr
         }
 
         /// <summary>Metadata from the server: the encrypted columns but the download state, plus the plain columns SecurityVM does not
-        /// re-encrypt (Version, ReaderThemeID, ReaderThemeVersion, ThumbnailVersion, ProductOrder, Parent).</summary>
+        /// re-encrypt (Version, ReaderThemeID, ReaderThemeVersion, ThumbnailVersion, ProductOrder, Parent, ProductFilters as JSON).</summary>
         private void WriteProduct(string strMethod, Product objProduct, bool bOptionalUpdate, bool bForceUpdate, bool bInsertMissing)
         {
             try
@@ -411,6 +412,7 @@ CREATE TABLE IF NOT EXISTS AnnotationFilesDataTeacherSubmission (userID TEXT, pr
                 objColumns["ThumbnailVersion"] = objProduct.ThumbnailVersion;
                 objColumns["ProductOrder"] = objProduct.ProductOrder;
                 objColumns["Parent"] = objProduct.Parent;
+                objColumns["ProductFilters"] = JsonConvert.SerializeObject(objProduct.ListProductFilters);
                 lock (_objLock)
                 {
                     Dictionary<string, object> objUpdate = objColumns.Where(c => c.Key != "downloaded" && c.Key != "ProductPath" && c.Key != "modified_date")

@@ -176,7 +176,7 @@ namespace evranex.com.magic.model
             return DateTime.TryParseExact(strDate, DATE_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.None, out dtDate);
         }
 
-        /// <summary>Builds a Product from the server's product JSON.</summary>
+        /// <summary>Builds a Product from the server's product JSON; "filters" maps a filter group's id to the product's values in it ("v1,v2").</summary>
         private static Product ToProduct(JToken objItem)
         {
             Product objProduct = new Product();
@@ -195,6 +195,8 @@ namespace evranex.com.magic.model
             objProduct.ReaderThemeVersion = (string)objItem["readerThemeVersion"];
             objProduct.ThumbnailVersion = (string)objItem["thumbnailVersion"];
             objProduct.Parent = (string)objItem["parent"] ?? string.Empty;
+            foreach (JProperty objFilter in (objItem["filters"] as JObject ?? new JObject()).Properties())
+                objProduct.ListProductFilters.Add(new ProductFilters { Name = objFilter.Name, ListRange = ((string)objFilter.Value).Split(',').ToList() });
             objProduct.ThumbnailHeight = (int?)objItem["thumbnailHeight"] ?? 0;
             objProduct.ThumbnailWidth = (int?)objItem["thumbnailWidth"] ?? 0;
             objProduct.GridImagePath = (string)objItem["gridThumbnailPath"];

@@ -280,5 +280,40 @@ namespace Magic.Tests
             Assert.Equal(100, objForced.DownloadedPercentage);
             objUI.AssertOnlyLoadFailures();
         }
+
+        /// <summary>A sync puts on the shelf what the library view reads: an item of resource type PRODUCTS and the folder on the Class
+        /// tab a learner's shelf selects (the folder's child under it, for the folder view), each product's values per filter group, and
+        /// the folder installed as it is, so that a click opens it instead of downloading.</summary>
+        [Fact]
+        public void SyncedProductsCarryTheirTabFilterValuesAndOpenableFolders()
+        {
+            NoContext();
+            JToken objList = Post("GetLearnerProducts", new NameValueCollection { { "userName", "alice" }, { "token", Token() }, { "sapphireVersion", "1.0" } });
+            bool bPersistent = CommonUtil._bPersistentLogIn;
+            CommonUtil._bPersistentLogIn = true;
+            LearnerVM objLearner = new LearnerVM();
+            CommonUtil._bPersistentLogIn = bPersistent;
+            AutoResetEvent objAdded = new AutoResetEvent(false);
+            objLearner.ProductsAdded += (s, e) => objAdded.Set();
+            try
+            {
+                ServiceManager.Instance.ActivateLearnerProducts(objList, "alice");
+                Wait(objAdded);
+            }
+            finally
+            {
+                objLearner.Dispose();
+            }
+
+            Dictionary<string, ProductViewModel> dicShelf = _objLibrary.Products.ToDictionary(p => p.ID);
+            Assert.Equal(ResourceType.CLASS, dicShelf["1001"].ResourceType);
+            Assert.Equal(ResourceType.CLASS, dicShelf["3001"].ResourceType);
+            Assert.True(dicShelf["3002"].ResourceType == ResourceType.CMS && dicShelf["3002"].Parent == "3001");
+            Func<string, IEnumerable<string>> Filters = strID => dicShelf[strID].ListProductFilters.Select(f => f.Name + ":" + string.Join(",", f.ListRange));
+            Assert.Equal(new[] { "1:1,2", "2:0" }, Filters("1001"));
+            Assert.Equal(new[] { "1:3,5", "2:900" }, Filters("1002"));
+            ProductViewModel objFolder = dicShelf["3001"];
+            Assert.True(objFolder.IsDownloaded && objFolder.IsProductExtracted && !objFolder.IsArchivable);
+        }
     }
 }
