@@ -29,6 +29,8 @@ namespace evranex
         #region Fields
         private string _strRedirect, _strProvider, _strBookFile;
         private bool _bReaderOpen, _bClosing;
+        /// <summary>The header buttons an opened product switches off, as the signed-in user's library first showed them.</summary>
+        private bool[] _arrHeader;
         #endregion
 
         #region Constructor
@@ -68,6 +70,7 @@ namespace evranex
             objProducts.CloseBrowserInstance += (s, e) => Ui(() => browser.Navigate(InternalBrowserManager.ABOUT_BLANK));
             objProducts.ProductsDownloadCancelled += (s, e) => Ui(Close);
             ProductsViewModel.DisplayBookInfo += (s, e) => Ui(() => ComponentVisibilityManager.Instance.BookInfoVisibility = true);
+            ProductViewModel.Download_Completed += (s, e) => Ui(() => { if (LibraryShown()) objProducts.GetProductsOnDownloadCompleted(); });
 
             objLogin.MoveFocus += OnMoveFocus;
             objLogin.PropertyChanged += (s, e) => { if (e.PropertyName == "Password" && string.IsNullOrEmpty(objLogin.Password) && pwdLogin.Password.Length > 0) pwdLogin.Clear(); };
@@ -92,18 +95,56 @@ namespace evranex
         #endregion
 
         #region Start-up, library and window
-        /// <summary>A new user view model (login, skip, read-only start): the library is shown, so it loads; the help tile joins each filled shelf.</summary>
+        /// <summary>A new user view model (login, skip, read-only start): the library is shown, so it loads, then its header; the help tile joins
+        /// each filled shelf.</summary>
         private void OnMainPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             BaseUserVM objUser = MainViewModel.Instance.BaseUserManager;
             if (e.PropertyName != "BaseUserManager" || objUser == null)
                 return;
             ComponentVisibilityManager.Instance.LibraryVisibility = true;
-            // ResourceVM reads the signed-in user type when it is built: bound only once there is one.
+            // ResourceVM reads the signed-in user type when it is built: bound only once there is one, rebuilt for each later user.
             if (LoginVM.Instance.UserTypeInJSON != null && lstResources.GetBindingExpression(ItemsControl.ItemsSourceProperty) == null)
                 lstResources.SetBinding(ItemsControl.ItemsSourceProperty, "ResourceViewModel.Items");
+            else if (LoginVM.Instance.UserTypeInJSON != null)
+                ResourceVM.Instance.RepopulateResourceList();
             objUser.ProductsAdded += (s, a) => MainViewModel.Instance.LoadHelpBook();
-            Dispatcher.BeginInvoke(new Action(objUser.LibraryLoaded));
+            _arrHeader = null;
+            Dispatcher.BeginInvoke(new Action(() => { objUser.LibraryLoaded(); ShowLibrary(); _arrHeader = HeaderButtons(null); }));
+        }
+
+        /// <summary>The library is shown again (after sign-in, the Library button, a closed product or book info): the header buttons an opened
+        /// product switched off come back, then ProductsViewModel shows the library's header and shelf (or the open folder).</summary>
+        private void ShowLibrary()
+        {
+            if (!LibraryShown())
+                return;
+            HeaderButtons(_arrHeader);
+            ProductsViewModel.Instance.GetProductsOnBackToLibraryByBookInfo();
+        }
+
+        /// <summary>A signed-in user's library is up (ProductsViewModel's library view reads the user type).</summary>
+        private static bool LibraryShown()
+        {
+            return ComponentVisibilityManager.Instance.LibraryVisibility && !string.IsNullOrEmpty(LoginVM.Instance.UserTypeInJSON);
+        }
+
+        /// <summary>The header buttons an opened product switches off (assessments, assignments, notifications, teacher notifications, sync,
+        /// admin): sets them from arrValues when given; returns them.</summary>
+        private static bool[] HeaderButtons(bool[] arrValues)
+        {
+            ComponentVisibilityManager objCVM = ComponentVisibilityManager.Instance;
+            if (arrValues != null)
+            {
+                objCVM.AssessmentButtonVisibility = arrValues[0];
+                objCVM.AssignmentButtonVisibility = arrValues[1];
+                objCVM.NotificationVisibility = arrValues[2];
+                objCVM.TeacherNotificationVisibility = arrValues[3];
+                objCVM.SyncVisibility = arrValues[4];
+                objCVM.AdminButtonVisible = arrValues[5];
+            }
+            return new[] { objCVM.AssessmentButtonVisibility, objCVM.AssignmentButtonVisibility, objCVM.NotificationVisibility,
+                objCVM.TeacherNotificationVisibility, objCVM.SyncVisibility, objCVM.AdminButtonVisible };
         }
 
         private void OnActivated(object sender, EventArgs e)
@@ -124,7 +165,7 @@ namespace evranex
             }
         }
 
-        /// <summary>ComponentViewManager: shows one component (browser, reader, video, lock screen) over the library.</summary>
+        /// <summary>ComponentViewManager: shows one component (browser, reader, video, lock screen) over the library, or the library again.</summary>
         private void ShowComponent(MagicComponent objType)
         {
             if (OffUi(() => ShowComponent(objType)))
@@ -142,6 +183,8 @@ namespace evranex
                 MainViewModel.Instance.HeaderTitle = null;
                 try { if (File.Exists(_strBookFile)) File.Delete(_strBookFile); } catch (IOException) { }
             }
+            if (objType == MagicComponent.Library)
+                ShowLibrary();
         }
 
         /// <summary>Back to the library; a sign-in page closed before login goes back to the login screen.</summary>
@@ -365,7 +408,8 @@ namespace evranex
             ComponentVisibilityManager.Instance.BookInfoVisibility = true;
         }
 
-        private void OnCloseBookInfo(object sender, RoutedEventArgs e) { ComponentVisibilityManager.Instance.BookInfoVisibility = false; }
+        private void OnCloseBookInfo(object sender, RoutedEventArgs e) { ComponentVisibilityManager.Instance.BookInfoVisibility = false; ShowLibrary(); }
+        private void OnFolderBack(object sender, RoutedEventArgs e) { ProductsViewModel.Instance.GetProductsOnBackToLibrary(); }
         private void OnCloseCollectionPopup(object sender, RoutedEventArgs e) { PopupViewModel.Instance.ShowHideCollectionPopup = false; }
 
         /// <summary>A notification's action: marks it read and opens what it names (ActionableObjectManager).</summary>

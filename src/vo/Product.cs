@@ -20,13 +20,13 @@ namespace evranex.com.magic.vo
         public string ID { get; set; }
         public ProductType Type { get; set; }
         public ResourceType ResourceType { get; set; }
-        public string Name { get; set; }
-        public string Author { get; set; }
-        public string Description { get; set; }
+        public string Name { get; set; } = string.Empty;
+        public string Author { get; set; } = string.Empty;
+        public string Description { get; set; } = string.Empty;
         public string Publisher { get; set; }
-        public string KeyWords { get; set; }
-        public string ISBN10 { get; set; }
-        public string ISBN13 { get; set; }
+        public string KeyWords { get; set; } = string.Empty;
+        public string ISBN10 { get; set; } = string.Empty;
+        public string ISBN13 { get; set; } = string.Empty;
         public string Genre { get; set; }
         public string Language { get; set; }
         public string BookType { get; set; }
