@@ -5,7 +5,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -20,7 +19,6 @@ using evranex.com.magic.model;
 using evranex.com.magic.vm;
 using evranex.com.magic.vo;
 using evranex.com.utils;
-using evranex.stubs;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Magic.Tests.TestSupport;
@@ -297,13 +295,8 @@ namespace Magic.Tests
             Directory.CreateDirectory(strData);
             foreach (string strFile in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), "*.json"))
                 File.Copy(strFile, Path.Combine(strData, Path.GetFileName(strFile)));
-            TcpListener objProbe = new TcpListener(IPAddress.Loopback, 0);
-            objProbe.Start();
-            int iPort = ((IPEndPoint)objProbe.LocalEndpoint).Port;
-            objProbe.Stop();
-            ContentServer objServer = new ContentServer(strData, Path.Combine(strData, "work"));
-            objServer.Start(iPort);
-            Config.ServerURL = "http://127.0.0.1:" + iPort + "/";
+            ContentServerFixture objServer = new ContentServerFixture(strData);
+            Config.ServerURL = objServer.URL;
             EventHandler objOnOptional = null, objOnForced = null;
             try
             {
@@ -347,7 +340,7 @@ namespace Magic.Tests
                 _objLibrary.ProductOptionalUpdate -= objOnOptional;
                 _objLibrary.ProductForceUpdate -= objOnForced;
                 Config.ServerURL = strServerURL;
-                objServer.Stop();
+                objServer.Dispose();
                 Directory.Delete(strData, true);
             }
         }

@@ -22,13 +22,16 @@ namespace Magic.Tests
         public readonly string URL;
         private readonly ContentServer _objServer;
 
-        public ContentServerFixture()
+        public ContentServerFixture() : this(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")) { }
+
+        /// <summary>A server on the given data folder (a test's own copy, to change).</summary>
+        internal ContentServerFixture(string strData)
         {
             TcpListener objProbe = new TcpListener(IPAddress.Loopback, 0);
             objProbe.Start();
             int iPort = ((IPEndPoint)objProbe.LocalEndpoint).Port;
             objProbe.Stop();
-            _objServer = new ContentServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), Path.Combine(Folder, "work"));
+            _objServer = new ContentServer(strData, Path.Combine(Folder, "work"));
             _objServer.Start(iPort);
             URL = "http://127.0.0.1:" + iPort + "/";
         }
