@@ -407,7 +407,12 @@ namespace evranex
         #endregion
 
         #region Header and library buttons
-        private void OnSync(object sender, RoutedEventArgs e) { SyncVM.Instance.Sync(); }
+        /// <summary>Sync asks the server again, also in a restored session, whose stored list only its start loads.</summary>
+        private void OnSync(object sender, RoutedEventArgs e)
+        {
+            CommonUtil._bPersistentLogIn = false;
+            SyncVM.Instance.Sync();
+        }
         private void OnAssessments(object sender, RoutedEventArgs e) { AssessmentManager.Instance.OpenAssessment(); }
         private void OnAccount(object sender, RoutedEventArgs e) { AccountPanelManager.Instance.OpenAccountPanel(); }
         private void OnAdmin(object sender, RoutedEventArgs e) { AdminPanelManager.Instance.OpenAdminPanel(); }

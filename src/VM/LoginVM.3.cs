@@ -189,7 +189,7 @@ namespace evranex.com.magic.vm
             if (ProcessingCleverLogIn || ProcessingSalesForceSSOLogIn ||
                 processingGarletixSSO ||
                 ProcessingGoogleLogIn ||
-                ProcessingClassLinkLogIn)
+                ProcessingClassLinkLogIn || ProcessingTallySSOLogIn)
             {
                 UserName = dynObj.userName;
 

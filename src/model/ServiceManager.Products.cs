@@ -31,7 +31,7 @@ namespace evranex.com.magic.model
         public event EventHandler SavePersistentLogInData;
         /// <summary>Stored products have expired against the server date.</summary>
         public event EventHandler DeleteExpiredProducts;
-        /// <summary>The server ended the session.</summary>
+        /// <summary>The server ended the session (not during a sync: that renews the token).</summary>
         public event EventHandler<LogOutEventArgs> LogOut;
         #endregion
 
@@ -83,7 +83,7 @@ namespace evranex.com.magic.model
                 {
                     string strMessage = (string)objReply["message"];
                     if (iCode == 10000)
-                        Dispatch(() => { if (LogOut != null) LogOut(this, new LogOutEventArgs { Message = strMessage }); });
+                        Dispatch(() => { if (LogOut != null && !Syncing) LogOut(this, new LogOutEventArgs { Message = strMessage }); });
                     else
                         RaiseSynchronizeError(strMessage ?? "The product list could not be fetched (code " + iCode + ").");
                     return;

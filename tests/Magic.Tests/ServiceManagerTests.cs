@@ -154,10 +154,21 @@ namespace Magic.Tests
                 _objSM.LogOut += objLogOutHandler;
                 _objSM.ActivateTeacherProducts("tom", "expired", "1.0");
                 Assert.False(string.IsNullOrEmpty(await Within(objLogOut.Task)));
+
+                // During a sync an expired token is renewed, not logged out: the list's 10000 ends nothing.
+                objLogOut = new TaskCompletionSource<string>();
+                objDone = new TaskCompletionSource<string>();
+                _objSM.Syncing = true;
+                _objSM.ActivateTeacherProducts("tom", "expired", "1.0");
+                _objSM.ActivateTeacherProducts("tom", strTeacher, "1.0");
+                await Within(objDone.Task);
+                await Task.Delay(500);
+                Assert.False(objLogOut.Task.IsCompleted);
                 _objSM.LogOut -= objLogOutHandler;
             }
             finally
             {
+                _objSM.Syncing = false;
                 _objSM.HideLogInScreenEvent -= objHide;
                 _objSM.DeleteExpiredProducts -= objExpired;
                 _objSM.SynchronizeComplete -= objSynced;
