@@ -753,6 +753,7 @@ namespace evranex.com.magic.vm
                                                                                         && !objTemp.Type.Equals(ProductType.EXTERNAL_RESOURCE)
                                                                                         && !objTemp.Type.Equals(ProductType.LINK_TYPE)
                                                                                         && !objTemp.Type.Equals(ProductType.LTI_TOOL)
+                                                                                        && !objTemp.Type.Equals(ProductType.EXTERNAL_APP)
                                                                                         && !objTemp.ResourceType.Equals(ResourceType.CMS));
             foreach (ProductViewModel objProduct in lstReaderThemes)
             {

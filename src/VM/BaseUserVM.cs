@@ -218,6 +218,7 @@ namespace evranex.com.magic.vm
             if (objProduct.Type == ProductType.FOLDER)
             {
                 objProduct.IsDownloaded = objProduct.IsProductExtracted = true;
+                objProduct.ProductPath = "themed";
                 objProduct.IsArchivable = false;
                 objProduct.DownloadedPercentage = 100;
             }

@@ -299,7 +299,7 @@ namespace evranex.stubs
             }
         }
 
-        /// <summary>Zips a data folder under a root folder name; extra entries and a per-file transform may be given. Cached per server run.</summary>
+        /// <summary>Zips a data folder under a root folder name; extra entries and a per-file transform may be given. Cached per server run under its key, which names the version of a reader, theme or module.</summary>
         private byte[] Zip(string strCacheKey, string strFolder, string strRoot, Dictionary<string, string> dicExtra = null, Func<string, byte[], byte[]> transform = null)
         {
             byte[] b;
@@ -396,7 +396,7 @@ namespace evranex.stubs
                     {
                         JToken m = Tenant["nuclei"].FirstOrDefault(x => (string)x["name"] == strId);
                         if (m == null) return Err(404, 404, "Unknown module");
-                        return File(Zip("nuclei:" + strId, Path.Combine(_strData, "nuclei", Safe(strId)), "",
+                        return File(Zip("nuclei:" + strId + ":" + m["version"], Path.Combine(_strData, "nuclei", Safe(strId)), "",
                             new Dictionary<string, string> { ["version.json"] = new JObject { ["version"] = m["version"] }.ToString() }), "application/zip");
                     }
                 case "app":
@@ -416,7 +416,7 @@ namespace evranex.stubs
         {
             JToken v = Tenant["themes"][strId ?? ""];
             if (v == null) return Err(404, 404, "Unknown theme");
-            return File(Zip("theme:" + strId, Path.Combine(_strData, "themes", Safe(strId)), "",
+            return File(Zip("theme:" + strId + ":" + v, Path.Combine(_strData, "themes", Safe(strId)), "",
                 new Dictionary<string, string> { ["theme.json"] = new JObject { ["id"] = strId, ["version"] = v }.ToString() }), "application/zip");
         }
 
@@ -425,7 +425,7 @@ namespace evranex.stubs
         {
             string strWeb = Path.Combine(_strData, "reader", "sapphire", "web");
             string strXml = "<?xml version=\"1.0\" encoding=\"utf-8\"?><reader><version>" + Tenant["readers"]["sapphire"] + "</version><md5>" + FolderMd5(strWeb) + "</md5></reader>";
-            return Zip("reader", Path.Combine(_strData, "reader"), "", new Dictionary<string, string> { ["sapphire/version.xml"] = strXml });
+            return Zip("reader:" + Tenant["readers"]["sapphire"], Path.Combine(_strData, "reader"), "", new Dictionary<string, string> { ["sapphire/version.xml"] = strXml });
         }
 
         /// <summary>As CommonUtil.CalculateMd5ForFolder: per file in ordinal order of its '/' relative path, that path's UTF-8 bytes then the file's bytes.</summary>

@@ -207,6 +207,7 @@ namespace Magic.Tests
         {
             NoContext();
             ProductViewModel objBook = Installed("1001", p => { p.Type = ProductType.EPUB; p.ReaderThemeID = "T1"; p.ReaderThemeVersion = "3"; });
+            ProductViewModel objHelp = Installed("help", p => p.Type = ProductType.EXTERNAL_APP);
             List<string> lstChanged = new List<string>();
             objBook.PropertyChanged += (s, e) => { lock (lstChanged) lstChanged.Add(e.PropertyName); };
 
@@ -219,6 +220,8 @@ namespace Magic.Tests
             lock (lstChanged)
                 Assert.Equal(new[] { "IsReaderThemeDownloading", "IsReaderThemeDownloading" }, lstChanged.Where(s => s.StartsWith("IsReaderTheme")));
             Assert.False(objBook.IsReaderThemeDownloading);
+            // The help tile, an external app, has no theme to fetch: it stays ready to open.
+            Assert.False(objHelp.IsPreProcessing);
             objUI.AssertOnlyLoadFailures();
         }
 
@@ -377,7 +380,7 @@ namespace Magic.Tests
             Assert.Equal(new[] { "1:1,2", "2:0" }, Filters("1001"));
             Assert.Equal(new[] { "1:3,5", "2:900" }, Filters("1002"));
             ProductViewModel objFolder = dicShelf["3001"];
-            Assert.True(objFolder.IsDownloaded && objFolder.IsProductExtracted && !objFolder.IsArchivable);
+            Assert.True(objFolder.IsDownloaded && objFolder.IsProductExtracted && !objFolder.IsArchivable && objFolder.ProductPath == "themed");
         }
     }
 }
