@@ -91,7 +91,10 @@ namespace evranex
             SortingVM.RepopulateSortView += (s, e) => Refresh(lstSort);
             ResourceVM.RepopulateResourceView += (s, e) => Refresh(lstResources);
             MultiLanguageViewModel.PopulateMultilanguageView += (s, e) => Refresh(lstLanguage);
-            NotificationItemVM.DisableMarkAllAsRead += (s, e) => Ui(() => btnMarkAll.IsEnabled = NotificationItemsVM.Instance.UnreadNotifications > 0);
+            // Mark all as read is enabled while something is unread: after a read and whenever the count changes (the server's reply to Mark all).
+            EventHandler objMarkAll = (s, e) => Ui(() => btnMarkAll.IsEnabled = NotificationItemsVM.Instance.UnreadNotifications > 0);
+            NotificationItemVM.DisableMarkAllAsRead += objMarkAll;
+            NotificationItemsVM.Instance.PropertyChanged += (s, e) => { if (e.PropertyName == "UnreadNotifications") objMarkAll(s, e); };
             WebCamManager.Instance.LoadProfileImage += (s, e) => Ui(LoadProfileImage);
         }
         #endregion
@@ -510,8 +513,11 @@ namespace evranex
         private void OnRecordReplay(object sender, RoutedEventArgs e) { MainViewModel.Instance.RecordAudioVM.OnReplayAudio(); }
         private void OnRecordAttach(object sender, RoutedEventArgs e) { MainViewModel.Instance.RecordAudioVM.OnAttachAudio(); }
 
+        /// <summary>Closes the recorder; a running recording is stopped first, as the Stop button does.</summary>
         private void OnRecorderClose(object sender, RoutedEventArgs e)
         {
+            if (MainViewModel.Instance.RecordAudioVM.StartRecordingVisibility)
+                MainViewModel.Instance.RecordAudioVM.OnStopRecordingAudio();
             MainViewModel.Instance.RecordAudioVM.ResetRecorderView();
             brdRecorder.Visibility = Visibility.Collapsed;
         }

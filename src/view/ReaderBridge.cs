@@ -58,7 +58,7 @@ namespace evranex.com.magic.view
         public void ShowRecorder(string strAssignmentID) { MainViewModel.Instance.RecordAudioVM.ShowRecorder(strAssignmentID); }
         public void PlayAttachedAudio(string strAudioFilePath) { MainViewModel.Instance.RecordAudioVM.PlayAttachedAudio(strAudioFilePath); }
         /// <summary>The audio player page's file: the one AudioManager decrypted.</summary>
-        public string AudioPath() { return evranex.com.magic.vm.externalComponents.AudioManager.Instance.AudioPath; }
+        public string AudioPath() { return AudioManager.Instance.AudioPath; }
         /// <summary>Closes the reader: syncs the book's recordings; their UnblockUI (CloseBrowser) returns to the library.</summary>
         public void CloseBook() { ProductResourcesManager.Instance.SyncProductResources(_strBookID, null); }
         #endregion
