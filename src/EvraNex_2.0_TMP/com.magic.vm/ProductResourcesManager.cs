@@ -267,7 +267,7 @@ namespace evranex.com.magic.vm
                 if (param.ReceivedByte == param.TotalByte && param.TotalByte != 0)
                 {
                     KeyValuePair<string, ProductResource> Item = _objList.Find(
-                        item => item.Value.FileDownloadPath.ToString() == param.Uri.ToString());
+                        item => item.Value.FileDownloadPath.ToString() == param.Uri.OriginalString);
                     if (String.IsNullOrEmpty(Item.Value.HotSpotID))
                     {
                         DatabaseManager.Instance.InsertProductResourcesData(Item.Value.UserID, Item.Value.ProductID,
@@ -299,13 +299,18 @@ namespace evranex.com.magic.vm
                 }
                 else
                 {
-                    DownloadProductResource(param.Uri.ToString(), param.Path, param.ExtraInfo);
+                    DownloadProductResource(param.Uri.OriginalString, param.Path, param.ExtraInfo);
                 }
             }
             catch (Exception ex)
             {
                 HandleException.ExceptionLogging(Config.LogFile,
                     "ProductResourcesManager : DownloadCompleted() " + ex.Message, ex.StackTrace, Config.WriteLog);
+                if (_objList.Count == ++_iTotalFilesDownloaded)
+                {
+                    _objList.Clear();
+                    PrepareJSON();
+                }
             }
         }
 
@@ -340,11 +345,12 @@ namespace evranex.com.magic.vm
                     if (bNotDeleted)
                     {
                         Hashtable _Hashtable = new Hashtable();
+                        string _TempFile = objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString() + "_TempFile_";
                         foreach (FileInfo file in Files)
                         {
-                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString())))
+                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).StartsWith(_TempFile, StringComparison.Ordinal)))
                             {
-                                iLastInstanceNo = Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Replace(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString(), "").Replace("_TempFile_", ""));
+                                iLastInstanceNo = Math.Max(iLastInstanceNo, Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Substring(_TempFile.Length)));
                             }
                         }
                         _Hashtable.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + ".wav"));
@@ -362,7 +368,7 @@ namespace evranex.com.magic.vm
             }
             catch (Exception ex)
             {
-                JsonConvert.SerializeObject(_hashtableList);
+                _strProductResourcesData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + JsonConvert.SerializeObject(_hashtableList) + "}}";
                 HandleException.ExceptionLogging(Config.LogFile,
                     "ProductResourcesManager : PrepareProductResourcesJSON() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
@@ -395,9 +401,9 @@ namespace evranex.com.magic.vm
                         foreach (FileInfo file in Files)
                         {
                             _TempFile = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"].ToString() + "-" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"].ToString() + "_TempFile_";
-                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains(_TempFile)))
+                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).StartsWith(_TempFile, StringComparison.Ordinal)))
                             {
-                                iLastInstanceNo = Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Replace(_TempFile, ""));
+                                iLastInstanceNo = Math.Max(iLastInstanceNo, Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Substring(_TempFile.Length)));
                             }
                         }
                         _Hashtable.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + System.IO.Path.GetExtension(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString())));
@@ -420,7 +426,7 @@ namespace evranex.com.magic.vm
             }
             catch (Exception ex)
             {
-                _strProductResourcesTecherSubmissionData = JsonConvert.SerializeObject(_hashtableList);
+                _strProductResourcesTecherSubmissionData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + JsonConvert.SerializeObject(_hashtableList) + "}}";
                 HandleException.ExceptionLogging(Config.LogFile,
                     "ProductResourcesManager : PrepareProductResourceTeacherSubmissionJSON() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }

@@ -74,22 +74,18 @@ namespace evranex.com.magic.vm
                 {
                     if (jSon.resourceType.Value.Equals(1)
                         && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains("_TempFile_")
-                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains(jSon.pageTitle.ToString()))
+                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).StartsWith(jSon.pageTitle.ToString() + "_TempFile_", StringComparison.Ordinal))
                     {
                         strExtention = Path.GetExtension(filesInfo.FullName);
-                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Replace(jSon.pageTitle.ToString(), "")
-                            .Replace("_TempFile_", "")
-                                .Replace(Path.GetExtension(filesInfo.FullName), ""));
+                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "_TempFile_").Length));
                         _iCount = iCount > _iCount ? iCount : _iCount;
                     }
                     else if (jSon.resourceType.Value.Equals(2)
                         && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains("_TempFile_")
-                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains(jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString()))
+                        && Path.GetFileNameWithoutExtension(filesInfo.FullName).StartsWith(jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_", StringComparison.Ordinal))
                     {
                         strExtention = Path.GetExtension(filesInfo.FullName);
-                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Replace(jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString(), "")
-                            .Replace("_TempFile_", "")
-                                .Replace(Path.GetExtension(filesInfo.FullName), ""));
+                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_").Length));
                         _iCount = iCount > _iCount ? iCount : _iCount;
                     }
                 }
@@ -124,7 +120,7 @@ namespace evranex.com.magic.vm
             catch (Exception ex)
             {
                 bSuccess = false;
-                if (ex.Message.Substring(0,ex.Message.IndexOf(" ",0)) == "BadDeviceId")
+                if (ex.Message.Split(' ')[0] == "BadDeviceId")
                 {
                     CommonUtil.ShowMessage(Resources.MIC_NOT_DETECTED);
                 }
@@ -137,7 +133,7 @@ namespace evranex.com.magic.vm
                 {
                     ReaderResponseEventArgs args = new ReaderResponseEventArgs();
                     args.Data = bSuccess ? "{\"object\":{\"code\":200,\"diagMessage\":\"Success\"}}" : "{\"object\":{\"code\":404,\"diagMessage\":\"Failure\"}}";
-                    args.ResponseFunction = jSon.responseFunction;
+                    args.ResponseFunction = null != jSon ? jSon.responseFunction : null;
                     handler(this, args);
                 }
             }

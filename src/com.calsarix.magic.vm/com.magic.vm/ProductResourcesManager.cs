@@ -194,10 +194,10 @@ namespace evranex.com.magic.vm {
                     try {
                         int iVersion = 0;
                         foreach (System.IO.FileInfo fileInfo1 in files) {
-                            bool bMatchFileName = Path.GetFileNameWithoutExtension(fileInfo1.FullName).Contains(Path.GetFileNameWithoutExtension(fileInfo.FullName));
+                            bool bMatchFileName = Path.GetFileNameWithoutExtension(fileInfo1.FullName).StartsWith(Path.GetFileNameWithoutExtension(fileInfo.FullName) + "_TempFile_", StringComparison.Ordinal);
                             if (Path.GetFileNameWithoutExtension(fileInfo1.FullName).Contains("_TempFile_")) {
                                 if (bMatchFileName) {
-                                    iVersion = Convert.ToInt32(Path.GetFileNameWithoutExtension(fileInfo1.FullName).Replace(Path.GetFileNameWithoutExtension(fileInfo.FullName), "").Replace("_TempFile_", "").Replace("wav",""));
+                                    iVersion = Math.Max(iVersion, Convert.ToInt32(Path.GetFileNameWithoutExtension(fileInfo1.FullName).Substring(Path.GetFileNameWithoutExtension(fileInfo.FullName).Length + "_TempFile_".Length)));
                                 }
                             }
                         }
@@ -376,6 +376,7 @@ namespace evranex.com.magic.vm {
                          case "replay":
                              if (objMediaPlayer != null) {
                                  objMediaPlayer.Play();
+                                 objMediaPlayer.MediaEnded -= new EventHandler(background_MediaEnded);
                                  objMediaPlayer.MediaEnded += new EventHandler(background_MediaEnded);
                              }
                              break;

@@ -32,7 +32,7 @@ namespace evranex.com.magic.vm
                 _objProductResource.ProductID = productObj.product_id.ToString().Trim();
                 _objProductResource.UserID = productObj.userName.ToString().Trim();
                 string strLocalFileName = Path.GetFileName(productObj.audioPath.ToString());
-                strLocalFileName = strLocalFileName.Substring(0,strLocalFileName.IndexOf(".wav")+4);
+                strLocalFileName = strLocalFileName.Split('?')[0];
                 string strProductFolder = productObj.product_id.ToString();
                 string strUserFolder = productObj.userName.ToString();
                 if (!IsSingleFolderName(strProductFolder) || !IsSingleFolderName(strUserFolder))

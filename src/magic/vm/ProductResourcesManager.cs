@@ -16,6 +16,7 @@ namespace evranex.com.magic.vm
         public void UpdateResourceSubmitStatus(string strData)
         {
             bool blnRresult = false;
+            int iCount = 0;
             dynamic objData = null;
 
             string path = string.Empty;
@@ -34,12 +35,16 @@ namespace evranex.com.magic.vm
                     {
 
                         bool tempfileName = (Path.GetFileNameWithoutExtension(fl.FullName).Contains("_TempFile_") ? true : false);
-                        if (objData.resourceType.Value.Equals(2) && tempfileName && Path.GetFileNameWithoutExtension(fl.FullName).Contains(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString()))
+                        if (objData.resourceType.Value.Equals(2) && tempfileName && Path.GetFileNameWithoutExtension(fl.FullName).StartsWith(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_", StringComparison.Ordinal))
                         {
-                            _iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(fl.FullName).Replace(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString(), "").Replace("_TempFile_", "").Replace(Path.GetExtension(fl.FullName), ""));
+                            iCount = Math.Max(iCount, Convert.ToInt32(Path.GetFileNameWithoutExtension(fl.FullName).Substring((objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_").Length)));
                         }
                     }
-                    path = objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_" + (_iCount) + ".wav";
+                    if (iCount == 0)
+                    {
+                        throw new FileNotFoundException("No recording of this hot spot in the recordings folder.");
+                    }
+                    path = objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_" + (iCount) + ".wav";
                     if (!IsRecordingPathInsideFolder(source, source + path))
                     {
                         throw new UnauthorizedAccessException("Recording path is outside the recordings folder.");
@@ -64,7 +69,7 @@ namespace evranex.com.magic.vm
                     ReaderResponseEventArgs @event = new ReaderResponseEventArgs();
                     if (blnRresult && objData.resourceType.Value.Equals(2))
                     {
-                        @event.Data = "{\"object\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":\"" + LoginVM.Instance.UserName + "\",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(source + path) + "\",\"object_id\":" + objData.objectID.ToString() + ",\"hotspotId\":" + objData.hotspotId.ToString() + ",\"audioPath\":\"" + "file:///" + source.Replace("\\", "\\\\") + path + "\",\"page_title\":\"" + objData.pageTitle.ToString() + "\",\"product_id\":" + _objProductViewModel.ID + "}]}}";
+                        @event.Data = "{\"object\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":" + JsonConvert.ToString(LoginVM.Instance.UserName) + ",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(source + path) + "\",\"object_id\":" + objData.objectID.ToString() + ",\"hotspotId\":" + objData.hotspotId.ToString() + ",\"audioPath\":" + JsonConvert.ToString("file:///" + source + path) + ",\"page_title\":" + JsonConvert.ToString(objData.pageTitle.ToString()) + ",\"product_id\":" + _objProductViewModel.ID + "}]}}";
                         JsonConvert.DeserializeObject(@event.Data);
                     }
                     else if (!blnRresult)
@@ -75,7 +80,7 @@ namespace evranex.com.magic.vm
                     {
                         @event.Data = "{\"object\":{\"code\":404,\"diagMessage\":\"Failure\"}}";
                     }
-                    @event.ResponseFunction = objData.responseFunction;
+                    @event.ResponseFunction = null != objData ? objData.responseFunction : null;
                     handler(this, @event);
 
                     objData = null;

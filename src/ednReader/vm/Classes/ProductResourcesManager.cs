@@ -115,7 +115,7 @@ namespace evranex.com.magic.vm
                 {
                     ReaderResponseEventArgs evnt = new ReaderResponseEventArgs();
                     evnt.Data = (isSuccess) ? "{\"object\":{\"code\":200,\"diagMessage\":\"Success\"}}" : "{\"object\":{\"code\":404,\"diagMessage\":\"Failure\"}}";
-                    evnt.ResponseFunction = eventData.responseFunction;
+                    evnt.ResponseFunction = null != eventData ? eventData.responseFunction : null;
                     InvokeReaderMethodWithProductResourceData(this, evnt);
                 }
             }

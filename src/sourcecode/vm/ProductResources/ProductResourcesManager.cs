@@ -90,18 +90,18 @@ namespace evranex.com.magic.vm
                 }
                 else if (obj.resourceType.Value.Equals(2))
                 {
+                    // Content submissions
+                    strnewAudioFileName = obj.pageTitle.ToString() + "-" + obj.hotspotId.ToString() + "_TempFile_" + _iCount + "." + "wav";
+                    strAudioFileName = obj.pageTitle.ToString() + "-" + obj.hotspotId.ToString() + "." + "wav";
+                    EnsurePathInFolder(strAudioFilePath, strnewAudioFileName);
+                    EnsurePathInFolder(strAudioFilePath, strAudioFileName);
+
                     if (true == Config.ReadOnlyMode)
                     {
                         isDBUpdated = true;
                     }
                     else
                     {
-                        // Content submissions
-                        strnewAudioFileName = obj.pageTitle.ToString() + "-" + obj.hotspotId.ToString() + "_TempFile_" + _iCount + "." + "wav";
-                        strAudioFileName = obj.pageTitle.ToString() + "-" + obj.hotspotId.ToString() + "." + "wav";
-                        EnsurePathInFolder(strAudioFilePath, strnewAudioFileName);
-                        EnsurePathInFolder(strAudioFilePath, strAudioFileName);
-
                         // Fetch existing content submission
                         DataSet ds3 = DatabaseManager.Instance.FetchProductResourcesTeacherSubmission(LoginVM.Instance.UserName, _objProductViewModel.ID, obj.objectID.ToString(), obj.hotspotId.ToString(), obj.pageTitle.ToString(), obj.resourceType.ToString());
                         for (var i = 0; i < ds3.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; i++)
@@ -156,11 +156,11 @@ namespace evranex.com.magic.vm
                     createdBy = Config.ReadOnlyMode ? "null" : LoginVM.Instance.UserName;
                     if (isDBUpdated && isFileSaved && obj.resourceType.Value.Equals(1))
                     {
-                        event_parameters.Data = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":\"" + createdBy + "\",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(strAudioFilePath + strnewAudioFileName) + "\",\"object_id\":" + obj.objectID.ToString() + ",\"audioPath\":\"file:///" + strAudioFilePath.Replace(@"\", @"\\") + strnewAudioFileName + "\",\"page_title\":\"" + obj.pageTitle.ToString() + "\",\"product_id\":" + _objProductViewModel.ID + "}]}}";
+                        event_parameters.Data = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":" + JsonConvert.ToString(createdBy) + ",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(strAudioFilePath + strnewAudioFileName) + "\",\"object_id\":" + obj.objectID.ToString() + ",\"audioPath\":" + JsonConvert.ToString("file:///" + strAudioFilePath + strnewAudioFileName) + ",\"page_title\":" + JsonConvert.ToString(obj.pageTitle.ToString()) + ",\"product_id\":" + _objProductViewModel.ID + "}]}}";
                     }
                     else if (isDBUpdated && isFileSaved && obj.resourceType.Value.Equals(2))
                     {
-                        event_parameters.Data = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":\"" + createdBy + "\",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(strAudioFilePath + strnewAudioFileName) + "\",\"object_id\":" + obj.objectID.ToString() + ",\"hotspotId\":" + obj.hotspotId.ToString() + ",\"audioPath\":\"file:///" + strAudioFilePath.Replace(@"\", @"\\") + strnewAudioFileName + "\",\"page_title\":\"" + obj.pageTitle.ToString() + "\",\"product_id\":" + _objProductViewModel.ID + "}]}}";
+                        event_parameters.Data = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":" + JsonConvert.ToString(createdBy) + ",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(strAudioFilePath + strnewAudioFileName) + "\",\"object_id\":" + obj.objectID.ToString() + ",\"hotspotId\":" + obj.hotspotId.ToString() + ",\"audioPath\":" + JsonConvert.ToString("file:///" + strAudioFilePath + strnewAudioFileName) + ",\"page_title\":" + JsonConvert.ToString(obj.pageTitle.ToString()) + ",\"product_id\":" + _objProductViewModel.ID + "}]}}";
                         JsonConvert.DeserializeObject(event_parameters.Data);
                     }
                     else if (!isFileSaved)

@@ -273,6 +273,7 @@ namespace evranex.com.magic.vm
                                             background.Play();
 
                                             StopPauseAudioPlayTimer(strAction.ToLower());
+                                            background.MediaEnded -= new EventHandler(background_MediaEnded);
                                             background.MediaEnded += new EventHandler(background_MediaEnded);
                                             break;
                                         }
@@ -565,7 +566,7 @@ namespace evranex.com.magic.vm
                     PlayAudioGridVisibility = true;
                 }
                 Recording = false;
-                if (ex.Message.Substring(0, ex.Message.IndexOf(" ", 0)) == "BadDeviceId")
+                if (ex.Message.Split(' ')[0] == "BadDeviceId")
                 {
                     CommonUtil.ShowMessage(evranex.Properties.Resources.MIC_NOT_DETECTED);
                 }
@@ -672,7 +673,7 @@ namespace evranex.com.magic.vm
                     {
                         CurrentProcess = "play";
                         background = new System.Windows.Media.MediaPlayer();
-                        background.Open(new Uri(strAudioFilePath));
+                        background.Open(new Uri(_strAudioFile));
                         background.Play();
                         background.MediaEnded += new EventHandler(background_MediaEnded);
                         StopPauseAudioPlayTimer("play");

@@ -45,7 +45,7 @@ namespace evranex.com.magic.vm
                 productResource.Status = row.status.ToString().Trim();
 
                 string fileName = Path.GetFileName(row.audioPath.ToString());
-                fileName = fileName.Substring(0, fileName.IndexOf(Path.GetExtension(row.audioPath.ToString().Trim())) + 4);
+                fileName = fileName.Split('?')[0];
 
                 string localPath = Config.ProductSessionDataPath + row.product_id.ToString() + @"\UserData\" + row.userName.ToString() + @"\AudioRecordings\" +
                                    fileName;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using evranex.com.magic.events;
 using evranex.com.magic.model;
 using evranex.com.magic.vo;
@@ -30,8 +31,10 @@ namespace evranex.com.magic.vm
                 wmp = new WindowsMediaPlayer();
                 mediainfo = wmp.newMedia(audiofilepath);
                 string[] x = mediainfo.durationString.ToString().Split(':');
-                duration = Convert.ToInt32(x[0]) * 60;
-                duration += Convert.ToInt32(x[1]);
+                foreach (string strField in x)
+                {
+                    duration = duration * 60 + Convert.ToInt32(strField);
+                }
             }
             catch (Exception e)
             {
@@ -39,6 +42,10 @@ namespace evranex.com.magic.vm
             }
             finally
             {
+                if (wmp != null)
+                {
+                    Marshal.ReleaseComObject(wmp);
+                }
                 EventHandler<ReaderResponseEventArgs> handler = InvokeReaderMethodWithProductResourceData;
                 
                 if (null != handler)
