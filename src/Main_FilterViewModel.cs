@@ -1,6 +1,8 @@
 using evranex.com.magic.commands;
+using evranex.com.magic.config;
 using evranex.com.magic.enums;
 using evranex.com.magic.vo;
+using evranex.com.utils;
 using evranex.Properties;
 using MvvmFoundation.Wpf;
 using System;
@@ -51,9 +53,9 @@ namespace evranex.com.magic.vm
 
                 iIndex = 0;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                HandleException.ExceptionLogging(Config.LogFile, "FilterViewModel :: FilterViewModel() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
         }
 
@@ -359,6 +361,7 @@ namespace evranex.com.magic.vm
 
         public void OnSelectAllClick()
         {
+            DeselectAllFilterVisibility = true;
             SelectDeselectAllFilterVisibility();
         }
 

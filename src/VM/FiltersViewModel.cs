@@ -329,8 +329,10 @@ namespace evranex.com.magic.vm
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                iIndex = 0;
+                HandleException.ExceptionLogging(Config.LogFile, "FiltersViewModel :: PopulateFilterInfo() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
 
 

@@ -318,7 +318,7 @@ namespace evranex.com.magic.vm
             bool isVisible = false;
             if (resourceType == ResourceType.CLASS)
             {
-                isVisible = ComponentVisibilityManager.Instance.ClassResourceVisibility;
+                isVisible = ComponentVisibilityManager.Instance.ClassResourceVisibility || userType == "LEARNER" || userType == "IND_LEARNER";
             }
             else if (resourceType == ResourceType.TEACHER)
             {

@@ -131,7 +131,8 @@ namespace Magic.Tests
             List<AnnotationResponseEventArgs> lstReplies = new List<AnnotationResponseEventArgs>();
             EventHandler<AnnotationResponseEventArgs> objReply = (s, e) => lstReplies.Add(e);
             ManualResetEvent objUploaded = new ManualResetEvent(false);
-            EventHandler<RestServiceResponseEventArgs> objServerReply = (s, e) => objUploaded.Set();
+            int iUploads = 0;
+            EventHandler<RestServiceResponseEventArgs> objServerReply = (s, e) => { Interlocked.Increment(ref iUploads); objUploaded.Set(); };
             objAnnotations.SendData += objReply;
             try
             {
@@ -151,7 +152,9 @@ namespace Magic.Tests
 
                 _objSM.UpdateProductDataResponseRecieved += objServerReply;
                 objAnnotations.StartAutoSyncAnnotations();
+                objAnnotations.StartAutoSyncAnnotations();   // while the first sync runs: no second sync
                 Wait(objUploaded);
+                Thread.Sleep(1000);
             }
             finally
             {
@@ -159,6 +162,7 @@ namespace Magic.Tests
                 _objSM.UpdateProductDataResponseRecieved -= objServerReply;
             }
 
+            Assert.Equal(1, iUploads);
             Assert.Empty(_objDb.FetchDirtyDataOfAnnotation().Tables["ProductInformation"].Rows);
             string strServer = Post("SyncProductDataWithServer", new NameValueCollection { { "userName", "alice" }, { "productId", "1001" } }).ToString();
             Assert.Contains(strMark, strServer);

@@ -23,7 +23,7 @@ namespace Magic.Tests
     /// Library jobs (filters, sort, collections, language, notifications) from where the program starts them, through the view models,
     /// against the stand-in server and a fresh database. Under Mono a view refresh ends in a TypeLoadException (ProductViewModel.Visible
     /// is a PresentationCore type): what a job stores or orders before that refresh is checked. Not here, as they cannot load under Mono:
-    /// resource tabs (ResourceVM's constructor reads LoginVM.UserTypeInJSON), marking notifications read (NotificationItemVM.OnClick and
+    /// resource tabs (ResourceVM's constructor reads LoginVM.UserTypeInJSON), marking notifications read on the server (NotificationItemVM.OnClick and
     /// OnReadAllClick pass LoginVM.UserName/Token), assessment counts and portal (AssessmentManager.ProcessGetAssessmentAssignmentCountResponse
     /// and OpenAssessment reach MainViewModel), filtering by an option (FilterViewModel.FilterList sets ProductViewModel.Visible).
     /// </summary>
@@ -80,7 +80,7 @@ namespace Magic.Tests
         }
         #endregion
 
-        /// <summary>Only the cache runs under Mono: PopulateFilterInfo builds each group with a dynamic `new FilterViewModel(...)`, whose
+        /// <summary>Only the cache and a group built directly (its Select all) run under Mono: PopulateFilterInfo builds each group with a dynamic `new FilterViewModel(...)`, whose
         /// binding reflects FilterViewModel's members, and FilterDownload and its siblings return System.Windows.Visibility (PresentationCore).</summary>
         [Fact]
         public void FilterRepliesAreCachedAndAnExpiredReplyKeepsTheCache()
@@ -97,6 +97,12 @@ namespace Magic.Tests
             FetchFilters("expired");
             Assert.True(JToken.DeepEquals(objCached, JToken.Parse(File.ReadAllText(Config.FilterInfo))));
             objFilters.Filters.Clear();
+
+            // "Select all" in a partly selected group selects every option.
+            FilterViewModel objGroup = new FilterViewModel(objCached["userAccSrvRes"]["contentFilter"][0], true);
+            objGroup.FilterButtons[0].Selected = true;
+            UpToTheView(() => objGroup.SelectAll.Execute(null));
+            Assert.True(objGroup.FilterButtons.Count > 1 && objGroup.FilterButtons.All(b => b.Selected));
         }
 
         [Fact]
@@ -238,6 +244,11 @@ namespace Magic.Tests
                     objRow("External", "assessment", "evaluate-assessment", "T12:00:20"), objRow("external", "classes", "general", "T12:00:30")) + "]}"));
             Assert.Equal(3, objList.UnreadNotifications);
             Assert.Equal(new[] { "product-assign", "evaluate-assessment", "general" }, objList.Notifications.Select(n => n.ID));
+            // A row clicked twice is counted once (the click's report to the server then stops: LoginVM cannot load under Mono).
+            Record.Exception(() => RuntimeHelpers.RunClassConstructor(typeof(NotificationItemsVM).Assembly.GetType("evranex.com.magic.vm.LoginVM").TypeHandle));
+            for (int i = 0; i < 2; i++)
+                Record.Exception(() => objList.Notifications[2].Clicked.Execute(null));
+            Assert.Equal(2, objList.UnreadNotifications);
             Assert.Equal(new[] { true, true, false }, objList.Notifications.Select(n => n.ActionVisibility));
             Assert.Equal(new[] { true, false, false }, objList.Notifications.Select(n => n.DateVisibility));
             Assert.Equal(Config.GridThumbnailPath + "note-1.png", objList.Notifications[0].ThumbnailPath);

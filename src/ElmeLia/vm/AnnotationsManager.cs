@@ -138,6 +138,7 @@ namespace evranex.com.magic.vm {
 
 		private void OnCallBack(object obj) {
 			if (obj.GetType() == typeof(string)) {
+				_bSynchronizeInProgress = false;
 				_objTaskRepeater.Start();
 			}
 		}
@@ -278,8 +279,7 @@ namespace evranex.com.magic.vm {
 
 		public static Boolean HasProperty(dynamic obj, string name) {
 			try {
-				var value = obj[name];
-				return true;
+				return obj[name] != null;
 			} catch (KeyNotFoundException) {
 				return false;
 			}
@@ -325,7 +325,7 @@ namespace evranex.com.magic.vm {
 
 			if (_bProcessStarted && !_bSynchronizeInProgress) {
 				Synchronize(null, null);
-			} else {
+			} else if (!_bProcessStarted) {
 				_bProcessStarted = true;
 				_objTaskRepeater = new DispatcherTimer();
 				_objTaskRepeater.Interval = new TimeSpan(0, 2, 0);

@@ -574,30 +574,37 @@ namespace evranex.com.magic.vm
             string strLogFileBackUpPath = strFolderPath + "LogBackUp.txt";
             string strSapphireLogFileBackUpPath = strFolderPath + "SapphireLogBackUp.txt";
 
-            if (File.Exists(Config.LogFile))
+            try
             {
-                DateTime creationTime = File.GetCreationTime(Config.LogFile);
-                TimeSpan result = DateTime.Now.Subtract(creationTime);
-
-                if (result.TotalDays > 30)
+                if (File.Exists(Config.LogFile))
                 {
-                    if (File.Exists(strSapphireLogFileBackUpPath))
-                    {
-                        File.Delete(strSapphireLogFileBackUpPath);
-                    }
+                    DateTime creationTime = File.GetCreationTime(Config.LogFile);
+                    TimeSpan result = DateTime.Now.Subtract(creationTime);
 
-                    if (File.Exists(Config.SapphireLogFilePath))
+                    if (result.TotalDays > 30)
                     {
-                        File.Move(Config.SapphireLogFilePath, strSapphireLogFileBackUpPath);
-                    }
+                        if (File.Exists(strSapphireLogFileBackUpPath))
+                        {
+                            File.Delete(strSapphireLogFileBackUpPath);
+                        }
 
-                    if (File.Exists(strLogFileBackUpPath))
-                    {
-                        File.Delete(strLogFileBackUpPath);
-                    }
+                        if (File.Exists(Config.SapphireLogFilePath))
+                        {
+                            File.Move(Config.SapphireLogFilePath, strSapphireLogFileBackUpPath);
+                        }
 
-                    File.Move(Config.LogFile, strLogFileBackUpPath);
+                        if (File.Exists(strLogFileBackUpPath))
+                        {
+                            File.Delete(strLogFileBackUpPath);
+                        }
+
+                        File.Move(Config.LogFile, strLogFileBackUpPath);
+                    }
                 }
+            }
+            catch (Exception objException)
+            {
+                HandleException.ExceptionLogging(Config.LogFile, "MainViewModel :: ManageLogFiles() " + objException.Message, objException.StackTrace, Config.WriteLog);
             }
         }
 

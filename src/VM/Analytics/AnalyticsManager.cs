@@ -57,7 +57,7 @@ namespace evranex.com.magic.vm.Analytics
             {
                 Synchronize(null, null);
             }
-            else
+            else if (!_bProcessStarted)
             {
                 _bProcessStarted = true;
                 _objTaskRepeater = new DispatcherTimer();

@@ -222,8 +222,9 @@ namespace evranex.com.magic.vm
 
         private void OnClick()
         {
+            bool bWasRead = Read;
             Read = true;
-            if (NotificationItemsVM.Instance.UnreadNotifications > 0)
+            if (!bWasRead && NotificationItemsVM.Instance.UnreadNotifications > 0)
                 NotificationItemsVM.Instance.UnreadNotifications--;
 
             if (DisableMarkAllAsRead != null)

@@ -249,7 +249,7 @@ namespace evranex.com.magic.vm
                     blnSync = true;
                 }
 
-                dynamic objDeviceConfig = JsonConvert.DeserializeObject(CommonUtil._strDeviceConfigInfo);
+                dynamic objDeviceConfig = JsonConvert.DeserializeObject(CommonUtil._strDeviceConfigInfo ?? "");
                 if (objDeviceConfig == null || objDeviceConfig.code == 0)
                 {
                     Instance.Sync();
@@ -263,7 +263,7 @@ namespace evranex.com.magic.vm
                     blnSync = true;
                 }
                 
-                dynamic objTenantConfig = JsonConvert.DeserializeObject(CommonUtil._strTenantConfigInfo);
+                dynamic objTenantConfig = JsonConvert.DeserializeObject(CommonUtil._strTenantConfigInfo ?? "");
                 if (objTenantConfig == null || objTenantConfig.code == 0)
                 {
                     Instance.Sync();
@@ -328,6 +328,8 @@ namespace evranex.com.magic.vm
                 }
                 if (System.IO.File.Exists(Config.SyncTimeFilePath.Replace(System.Environment.UserName.Replace(".", "_") + "\\", "")))
                 {
+                    if (Config.SyncTimeFilePath != Config.SyncTimeFilePath.Replace(Environment.UserName.Replace(".", "_") + "\\", ""))
+                        DeleteLastSyncTimeFile();
                     System.IO.File.Move(Config.SyncTimeFilePath.Replace(Environment.UserName.Replace(".", "_") + "\\", ""), Config.SyncTimeFilePath);
                 }
                 sbSyncTime.Append(DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));

@@ -79,7 +79,7 @@ namespace evranex.com.magic.vm
 
                 // AssignmentQuestion actions
                 case "assignmentquestion":
-                    switch (item.NotificationType)
+                    switch (item.NotificationType.ToLower())
                     {
                         case "create-assignment":
                             item.ActionVisibility = true;

@@ -222,7 +222,7 @@ namespace evranex.com.magic.vm
                     }
                     else
                     {
-                        MultiLanguageItemViewModel objAppliedItem = MultiLanguageItems.Find(objItem => objItem.Language.ToString() == strLanguageName);
+                        MultiLanguageItemViewModel objAppliedItem = MultiLanguageItems.Find(objItem => objItem.Language.ToString() == strLanguageName) ?? MultiLanguageItems[0];
                         SetLanguage(objAppliedItem.Language.ToString(), false);
                     }
                 }
