@@ -1050,14 +1050,16 @@ namespace evranex.com.magic.vm
                         StringBuilder SB = new StringBuilder();
                         SB.Append(evranex.com.magic.config.Config.ProductLocalFilePath);
                         SB.Append(objProductViewModel.ID);
-                        SB.Append("/indexmb.html");
-                        objHtmlDoc.Load(SB.ToString());
+                        SB.Append("/indexmb.htm");
                         if (!File.Exists(SB.ToString()))
                         {
                             SB.Append("l");
                         }
+                        objHtmlDoc.Load(SB.ToString());
 
                         var elem = objHtmlDoc.GetElementbyId("windowCheck");
+                        if (elem != null)
+                            elem.Remove();
                         HtmlNode html = objHtmlDoc.DocumentNode.SelectSingleNode("//body");
 
                         var newNode = objHtmlDoc.CreateElement("script");
@@ -1103,14 +1105,16 @@ namespace evranex.com.magic.vm
                         StringBuilder SB = new StringBuilder();
                         SB.Append(evranex.com.magic.config.Config.ProductLocalFilePath);
                         SB.Append(objProductViewModel.ID);
-                        SB.Append("/indexmb.html");
-                        objHtmlDoc.Load(SB.ToString());
+                        SB.Append("/indexmb.htm");
                         if (!File.Exists(SB.ToString()))
                         {
                             SB.Append("l");
                         }
+                        objHtmlDoc.Load(SB.ToString());
 
                         var elem = objHtmlDoc.GetElementbyId("windowCheck");
+                        if (elem != null)
+                            elem.Remove();
                         HtmlNode html = objHtmlDoc.DocumentNode.SelectSingleNode("//body");
 
                         var newNode = objHtmlDoc.CreateElement("script");

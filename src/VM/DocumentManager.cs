@@ -43,7 +43,7 @@ namespace evranex.com.magic.vm
             foreach (string strfile in strFiles)
             {
                 string strExt = Path.GetExtension(strfile);
-                strExt = strExt.Replace(".", "");
+                strExt = strExt.Replace(".", "").ToLower();
                 switch (strExt)
                 {
                     case "doc":

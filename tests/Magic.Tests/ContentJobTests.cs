@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Threading;
 
+using evranex.com.magic;
 using evranex.com.magic.config;
 using evranex.com.magic.constants;
 using evranex.com.magic.enums;
@@ -239,6 +240,16 @@ namespace Magic.Tests
                 Assert.Null(objReaderConfig.LRSCOnfig);
                 Reply(cb => _objSM.FetchLRSDetailsJSON(strToken, cb), objReaderConfig, "ProcessLRSJSON");
                 Assert.Equal(_objServer.URL + "api/", (string)JObject.Parse(objReaderConfig.LRSCOnfig)["endpoint"]);
+
+                // A game hands them on in one script block however often it is launched (under Mono the first launch fails whole on
+                // ProductResourcesManager, the later ones at Open on LoginVM: neither can load here).
+                string strPage = Config.ProductLocalFilePath + "1008/indexmb.html";
+                Directory.CreateDirectory(Path.GetDirectoryName(strPage));
+                File.WriteAllText(strPage, "<html><body><p>Number Hunt</p></body></html>");
+                ProductViewModel objGame = new ProductViewModel(new evranex.com.magic.vo.Product { ID = "1008", Name = "Number Hunt", Type = ProductType.MGAME });
+                for (int i = 0; i < 3; i++)
+                    Assert.ThrowsAny<Exception>(() => typeof(ProductsViewModel).GetMethod("LaunchProduct", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ProductsViewModel.Instance, new object[] { objGame, EventArgs.Empty }));
+                Assert.Single(File.ReadAllText(strPage).Split(new[] { "window.scormData=" + objReaderConfig.LRSCOnfig }, StringSplitOptions.None).Skip(1));
             }
             finally
             {

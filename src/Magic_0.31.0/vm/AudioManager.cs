@@ -71,7 +71,7 @@ namespace evranex.com.magic.vm.externalComponents
                     evranex.com.magic.vm.PopupViewModel.Instance.DisplayMessagePopup = false;
                 }));
 
-                _objPlayAudio.Abort();
+                Thread.CurrentThread.Abort();
             });
             ComponentVisibilityManager.Instance.AssessmentButtonVisibility = false;
             ComponentVisibilityManager.Instance.SyncVisibility = false;

@@ -81,7 +81,7 @@ namespace evranex.com.magic.vm.externalComponents
             {
                 throw new ArgumentException("Invalid URL");
             }
-            else if (Network.IsAvailable == true || strURL == ABOUT_BLANK || tempUri.Scheme == Uri.UriSchemeFile)
+            else if (Network.IsAvailable == true || strURL == ABOUT_BLANK || tempUri.IsAbsoluteUri && tempUri.Scheme == Uri.UriSchemeFile)
             {
                 ComponentVisibilityManager.Instance.BrowserVisibility = true;
 

@@ -52,7 +52,8 @@ namespace evranex.com.magic.vm
             dynamic textObject = JsonConvert.DeserializeObject(strText);
             strText = textObject.text;
             Source = textObject.source;
-            _reader.Dispose();
+            _reader?.Dispose();
+            _reader = null;
             if (!string.IsNullOrEmpty(strText))
             {
                 _reader = new SpeechSynthesizer();
@@ -115,6 +116,7 @@ namespace evranex.com.magic.vm
             if (_reader != null)
             {
                 _reader.Dispose();
+                _reader = null;
                 string strFunction = "stopSpeaker";
                 string strData = "{\"object\":{\"code\":200,\"diagMessage\":\"Success\", \"source\":\"" + Source + "\"}}";
                 CallBackToSapphire(strFunction, strData);
@@ -129,7 +131,8 @@ namespace evranex.com.magic.vm
 
         public void ReadText(string strText)
         {
-            _reader.Dispose();
+            _reader?.Dispose();
+            _reader = null;
             if (!string.IsNullOrEmpty(strText))
             {
                 _reader = new SpeechSynthesizer();
@@ -144,6 +147,7 @@ namespace evranex.com.magic.vm
             if (_reader != null)
             {
                 _reader.Dispose();
+                _reader = null;
             }
         }
 

@@ -30,15 +30,19 @@ namespace evranex.com.magic.vm
             string ptrDecoded = filePathBuilder.ToString() + "_decoded.ogg";            
             string encryptedOggFile = filePathBuilder.ToString() + CommonUtil.ConcatenateString(".", "ogg");
 
+            bool bDecrypted = false;
             try
             {
                 SecurityVM.Instance.ContentSecurer.DeccryptFile(encryptedMp3File, decryptedMP3, Key);
+                bDecrypted = true;
             }
-            catch
+            catch (Exception ex)
             {
+                File.Delete(decryptedMP3);
+                HandleException.ExceptionLogging(Config.LogFile, "AudioProductViewModel :: OnUnzipComplete() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
 
-            if (!File.Exists(ptrDecoded))
+            if (bDecrypted && !File.Exists(ptrDecoded))
             {                
                 Mp3ToOggConverter.Convert(decryptedMP3, ptrDecoded);
                 
@@ -46,8 +50,9 @@ namespace evranex.com.magic.vm
                 {
                     SecurityVM.Instance.ContentSecurer.EncryptFile(ptrDecoded, encryptedOggFile, Key);                    
                 }
-                catch
+                catch (Exception ex)
                 {
+                    HandleException.ExceptionLogging(Config.LogFile, "AudioProductViewModel :: OnUnzipComplete() " + ex.Message, ex.StackTrace, Config.WriteLog);
                 }
 
                 File.Delete(decryptedMP3);

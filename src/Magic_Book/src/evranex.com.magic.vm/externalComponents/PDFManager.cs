@@ -125,7 +125,7 @@ namespace evranex.com.magic.vm.externalComponents
                     PopupViewModel.Instance.DisplayMessagePopup = false;
                 }));
 
-                this._objOpenPDF.Abort();
+                Thread.CurrentThread.Abort();
             });
 
             this._objOpenPDF.Start();
@@ -185,8 +185,15 @@ namespace evranex.com.magic.vm.externalComponents
                 // Set Status to hidden
                 this.Visible = false;
 
-                // Delete the decrypted PDF file
-                File.Delete(Source);
+                // Delete the decrypted PDF file (left for a later close while the external reader still holds it open)
+                try
+                {
+                    File.Delete(Source);
+                }
+                catch (Exception ex)
+                {
+                    HandleException.ExceptionLogging(config.Config.LogFile, "PDFManager :: OnShowComponentEvent() " + ex.Message, ex.StackTrace, config.Config.WriteLog);
+                }
             }
         }
 

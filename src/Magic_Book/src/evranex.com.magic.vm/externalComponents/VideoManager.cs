@@ -128,7 +128,7 @@ namespace evranex.com.magic.vm.externalComponents
                         PopupViewModel.Instance.DisplayMessagePopup = false;
                     }));
 
-                    this._objPlayVideo.Abort();
+                    Thread.CurrentThread.Abort();
                 });
 
                 ComponentVisibilityManager.Instance.AssessmentButtonVisibility = false;
