@@ -54,7 +54,7 @@ namespace evranex.com.magic.vo
             {
                 try
                 {
-                    if (bCreateDirectory)
+                    if (bCreateDirectory && !string.IsNullOrEmpty(Path.GetDirectoryName(strFilePath)))
                         Directory.CreateDirectory(Path.GetDirectoryName(strFilePath));
                     long lExisting = (bResume || iAttempt > 0) && File.Exists(strFilePath) ? new FileInfo(strFilePath).Length : 0;
                     HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create(strURL);

@@ -250,6 +250,14 @@ namespace Magic.Tests
                 for (int i = 0; i < 3; i++)
                     Assert.ThrowsAny<Exception>(() => typeof(ProductsViewModel).GetMethod("LaunchProduct", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ProductsViewModel.Instance, new object[] { objGame, EventArgs.Empty }));
                 Assert.Single(File.ReadAllText(strPage).Split(new[] { "window.scormData=" + objReaderConfig.LRSCOnfig }, StringSplitOptions.None).Skip(1));
+
+                // The Nuclei bundles the server lists: a bundle folder without its version file is downloaded again, and the process ends.
+                NucleiBundleVM objNuclei = NucleiBundleVM.Instance;
+                objNuclei.NucleiBundleDownloadProcessComplete = false;
+                Directory.CreateDirectory(Config.NucleiBundlePath + "nuclei\\mathtools");
+                Reply(cb => _objSM.GetNucleiInfoFromServer(cb), objNuclei, "ProcessResponse");
+                Pump(() => objNuclei.NucleiBundleDownloadProcessComplete, 10000);
+                Assert.True(objNuclei.NucleiBundleDownloadProcessComplete);
             }
             finally
             {

@@ -287,6 +287,28 @@ namespace Magic.Tests
             objUI.AssertOnlyLoadFailures();
         }
 
+        /// <summary>A product copied from the LAN content share: a pause ends the copy and gives its download slot back; the reader theme
+        /// copied after it leaves the product's sizes alone.</summary>
+        [Fact]
+        public void LanShareCopyFreesItsSlotOnPauseAndKeepsTheProductSizes()
+        {
+            NoContext();
+            ProductViewModel objTile = Installed("71", p => { p.IsDownloaded = false; p.ReaderThemeID = "T9"; });
+            string strShare = Path.Combine(Config.DataFolder, "share");
+            Directory.CreateDirectory(Path.Combine(strShare, "Themes"));
+            File.WriteAllBytes(Path.Combine(strShare, "71.zip"), new byte[3 << 20]);
+            File.WriteAllBytes(Path.Combine(strShare, "Themes", "T9.zip"), new byte[5]);
+            int iDownloading = ProductViewModel.TotalProductsDownloading++;
+            objTile.ProgressChanged += (d, b) => objTile.PauseDownload();
+            objTile.CopyContentFromLocalServer(Path.Combine(strShare, "71.zip"), Path.Combine(Config.DataFolder, "71.zip"));
+            Assert.Equal(iDownloading, ProductViewModel.TotalProductsDownloading);
+            Assert.True(objTile.IsPaused && !objTile.IsDownloaded && objTile.TotalSize == 3 << 20);
+
+            typeof(ProductViewModel).GetMethod("CopyThemeFromLocalContentServer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(objTile, new object[] { strShare });
+            Assert.True(File.Exists(Config.ReaderThemePath + "T9.zip"));
+            Assert.Equal(new double[] { 1 << 20, 3 << 20 }, new[] { objTile.DownloadedSize, objTile.TotalSize });
+        }
+
         /// <summary>Content updates: the server keeps the version each finished download got (the report ProductViewModel sends); once the
         /// catalogue publishes a newer one, the product data offers the update (forced where the entry says so), and opening the product
         /// from the reader (LaunchPage) raises the matching prompt. A server of its own, on a copy of the stand-in's data.</summary>

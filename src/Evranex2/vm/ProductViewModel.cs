@@ -1699,6 +1699,8 @@ namespace evranex.com.magic.vm
 
                 if (File.Exists(localSourceFilePath))
                 {
+                    _objDownloadClient.DownloadProgressChanged -= DownloadProgressChanged;
+                    _objDownloadClient.DownloadCompleted -= DownloadCompleted;
                     TotalSize = (new FileInfo(localSourceFilePath)).Length;
                     if (File.Exists(strFilePath))
                     {
@@ -1740,7 +1742,14 @@ namespace evranex.com.magic.vm
             byte[] buffer = new byte[1024 * 1024];
 
             CancelLocalFileDownload = false;
-            WriteContentInBuildPath(sourceFilePath, destFilePath, buffer);
+            try
+            {
+                WriteContentInBuildPath(sourceFilePath, destFilePath, buffer);
+            }
+            catch (Exception ex)
+            {
+                HandleException.ExceptionLogging(Config.LogFile, "ProductViewModel :: CopyContentFromLocalServer() " + ex.Message, ex.StackTrace, Config.WriteLog);
+            }
 
             IsDownloading = false;
             if (TotalSize > 0)
@@ -1758,6 +1767,7 @@ namespace evranex.com.magic.vm
             else
             {
                 IsDownloaded = false;
+                TotalProductsDownloading--;
             }
         }
 
@@ -1807,13 +1817,13 @@ namespace evranex.com.magic.vm
                 if (!Directory.Exists(Config.ReaderThemePath + ReaderThemeID) && File.Exists(localThemeFilePath))
                 {
                     File.Copy(localThemeFilePath, sourceThemeFilePath);
-                    TotalSize = (new FileInfo(localThemeFilePath)).Length;
+                    double dThemeSize = (new FileInfo(localThemeFilePath)).Length, dThemeCopied;
                     do
                     {
                         FileInfo readerThemeFileInfo = new FileInfo(sourceThemeFilePath);
-                        DownloadedSize = readerThemeFileInfo.Length;
+                        dThemeCopied = readerThemeFileInfo.Length;
                     }
-                    while (TotalSize != DownloadedSize);
+                    while (dThemeSize != dThemeCopied);
                     if (File.Exists(sourceThemeFilePath))
                     {
                         UnzipReaderTheme();

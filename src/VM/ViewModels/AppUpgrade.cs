@@ -107,7 +107,7 @@ namespace evranex.com.magic.vm
             _objTimer.Tick -= objTimer_Tick;
             _objTimer.Stop();
             if (AppUpgradeConfirmationFromUser != null) AppUpgradeConfirmationFromUser(this, new EventArgs());
-            else _objTimer.Start();
+            else { _objTimer.Tick += objTimer_Tick; _objTimer.Start(); }
         }
 
         private void objTimerShowView_Tick(object sender, EventArgs e)
@@ -121,7 +121,7 @@ namespace evranex.com.magic.vm
                     Directory.Delete(LocalRootPath, true);
                 OnInstallerDownloadError(this, new EventArgs());
             }
-            else _objTimer.Start();
+            else { _objTimer.Tick += objTimerShowView_Tick; _objTimer.Start(); }
         }
 
         private void OnUpdateComplete(Boolean bPackageDownloaded = false)
@@ -220,6 +220,9 @@ namespace evranex.com.magic.vm
             }
             catch (Exception e)
             {
+                _objDownloadClient.DownloadProgressChanged -= DownloadProgressChanged;
+                _objDownloadClient.DownloadCompleted -= DownloadCompleted;
+                OnUpdateError("COD500: " + Resources.ERROR_500_OTHERS);
                 HandleException.ExceptionLogging(Config.LogFile, "AppUpgrade :: StartDownload() " + e.Message, e.StackTrace, Config.WriteLog);
             }
         }
@@ -314,6 +317,8 @@ namespace evranex.com.magic.vm
                                 OnUpdateError("COD500: " + Resources.ERROR_500_OTHERS);
                         });
                     }
+                    else
+                        OnUpdateError("COD500: " + Resources.ERROR_500_OTHERS);
                 }
                 catch (Exception ex)
                 {
@@ -321,6 +326,8 @@ namespace evranex.com.magic.vm
                     HandleException.ExceptionLogging(Config.LogFile, "AppUpgrade :: Unzip() " + ex.Message, ex.StackTrace, Config.WriteLog);
                 }
             }
+            else
+                OnUpdateError("COD500: " + Resources.ERROR_500_OTHERS);
         }
 
         private void ExitApplication()

@@ -100,6 +100,7 @@ namespace evranex.com.magic.vm
             else {
                 if (ReaderUpdater.Instance.ReaderUpdateProcessCompleted)
                 {
+                    ((DispatcherTimer)sender).Stop();
                     PopupViewModel.Instance.PopupMessage = Resources.NUCLEI_BUNDLE_DOWNLOAD_MSG;
                     System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
                         delegate ()
@@ -158,6 +159,7 @@ namespace evranex.com.magic.vm
             {
                 HandleException.ExceptionLogging(Config.LogFile,
                     "NucleiBundleVM :: ProcessResponse() " + e.Message, e.StackTrace, Config.WriteLog);
+                OnNucleiBundleDownloadProcessComplete();
             }
         }
 
@@ -168,7 +170,7 @@ namespace evranex.com.magic.vm
 
             if (_lstTempKeyValuePair.Count > 0)
             {
-                if (Directory.Exists(Config.NucleiBundlePath + _lstTempKeyValuePair[0].Value.FolderStruncture))
+                if (File.Exists(Config.NucleiBundlePath + _lstTempKeyValuePair[0].Value.FolderStruncture + "\\version.json"))
                 {
                     StreamReader sr1 = new StreamReader(Config.NucleiBundlePath + _lstTempKeyValuePair[0].Value.FolderStruncture + "\\version.json");
                     string file = sr1.ReadToEnd();
@@ -271,7 +273,7 @@ namespace evranex.com.magic.vm
 
                 foreach (KeyValuePair<String, NucleiElementVO> objNucleiElementVO in _lstNucleiElement)
                 {
-                    if (Directory.Exists(Config.NucleiBundlePath + objNucleiElementVO.Value.FolderStruncture + "_old") && !objNucleiElementVO.Key.ToString().Equals(strNucleiBundleNotToBeRolledBack))
+                    if (Directory.Exists(Config.NucleiBundlePath + objNucleiElementVO.Value.FolderStruncture + "_old") && objNucleiElementVO.Key.ToString().Equals(strNucleiBundleNotToBeRolledBack))
                     {
                         if (Directory.Exists(Config.NucleiBundlePath + objNucleiElementVO.Value.FolderStruncture))
                         {
@@ -343,7 +345,10 @@ namespace evranex.com.magic.vm
             {
                 HandleException.ExceptionLogging(Config.LogFile,
                   "NucleiBundleVM :: StartNucleiBundleDownload() " + e.Message, e.StackTrace, Config.WriteLog);
+                _objNucleiDownloadClient.DownloadProgressChanged -= NucleiBundleDownloadProgressChanged;
+                _objNucleiDownloadClient.DownloadCompleted -= NucleiBundleDownloadCompleted;
                 ClearTempDirectories();
+                OnNucleiBundleDownloadProcessComplete();
             }
         }
 

@@ -254,6 +254,8 @@ namespace evranex.com.magic.vm
                             OnUpdateComplete();
                         });
                     }
+                    else
+                        OnUpdateComplete();
                 }
                 catch (Exception e)
                 {
@@ -261,6 +263,8 @@ namespace evranex.com.magic.vm
                     evranex.com.utils.HandleException.ExceptionLogging(Config.LogFile, "Reader :: Unzip() " + e.Message, e.StackTrace, Config.WriteLog);
                 }
             }
+            else
+                OnUpdateComplete();
         }
 
         private void CheckForUpdate()
@@ -299,6 +303,7 @@ namespace evranex.com.magic.vm
                     case 6002:
                     case 6003:
                     case 6004:
+                    default:
                         OnUpdateComplete();
                         break;
                 }
@@ -408,6 +413,7 @@ namespace evranex.com.magic.vm
             }
             catch (Exception e)
             {
+                OnUpdateComplete();
                 evranex.com.utils.HandleException.ExceptionLogging(Config.LogFile, "Reader :: StartDownload() " + e.Message, e.StackTrace, Config.WriteLog);
             }
         }

@@ -143,6 +143,7 @@ namespace evranex.com.magic.vm
                else
                    MainViewModel.Instance.PopupManager.DisplayMessagePopup = false;
                HandleException.ExceptionLogging(Config.LogFile, "ReaderUpdater :: DownloadLatestReader() " + ex.Message, ex.StackTrace, Config.WriteLog);
+               OnUpdateComplete(null, null);
            }
         }
         }
@@ -176,6 +177,8 @@ namespace evranex.com.magic.vm
         private void OnSynchronizeError(object sender, SynchronizeErrorEventArgs e)
         {
             ServiceManager.Instance.OnSynchronizeError -= new EventHandler<SynchronizeErrorEventArgs>(OnSynchronizeError);
+            _iNumReadersUpdates = 0;
+            ReaderUpdateProcessCompleted = true;
 
             if (CommonUtil._bPersistentLogIn)
                 PopupViewModel.Instance.HidePopUpMessage();
