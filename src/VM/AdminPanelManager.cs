@@ -93,7 +93,7 @@ namespace evranex.com.magic.vm
                 {
                     LoginVM.Instance.processingCampionSSO = false;
                     LoginVM.Instance.ProcessingGoogleLogIn = false;
-                    string strPrimaryURL = Config.DomainURL + "security/user/userlogin.htm?username=" + LoginVM.Instance.UserName;
+                    string strPrimaryURL = Config.DomainURL + "security/user/userlogin.htm?username=" + CommonUtil.UrlEncode(LoginVM.Instance.UserName);
 
                     StringBuilder strBuildAdditionalParameters = new StringBuilder();
                     strBuildAdditionalParameters.Append("&hideHeaderFooter=true");

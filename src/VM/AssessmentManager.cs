@@ -110,7 +110,7 @@ namespace evranex.com.magic.vm
                 {
                     LoginVM.Instance.processingGarletixSSO = false;
                     LoginVM.Instance.ProcessingGoogleLogIn = false;
-                    string strURL = Config.DomainURL + "security/user/userlogin.htm?username=" + LoginVM.Instance.UserName;
+                    string strURL = Config.DomainURL + "security/user/userlogin.htm?username=" + CommonUtil.UrlEncode(LoginVM.Instance.UserName);
                     
                     System.Text.StringBuilder strBuilderURL = new System.Text.StringBuilder();
                     if (LoginVM.Instance.UserTypeInJSON.Equals("IND_USER"))

@@ -311,6 +311,7 @@ namespace Magic.Tests
                 objLan.UserName = "lanuser";
                 objLan.Password = "lan\"pass";
                 objLan.CreateUpdatedUserLanConfigurationFile(objLan);
+                Assert.DoesNotContain("pass", File.ReadAllText(Config.LANContentServerFilePath));
                 objLan.LocalContentPath = objLan.UserName = objLan.Password = null;
                 objLan.Visibility = true;
                 objLan.ReadLanConfigurationFile(objLan);
@@ -383,6 +384,18 @@ namespace Magic.Tests
             Assert.Equal("1014 78   PSSX", string.Join(" ", objPss.ID, objPss.LaunchToolId, objPss.ProviderUserName, objPss.ProviderPassword, objPss.ToolType));
             Assert.Contains("Math Practice Portal", objPss.HeaderText);
             Assert.True(iShown == 1 && objPss.PssxPopupVisibility);
+            objPss.OnClosePopup();
+
+            // The service may answer null (not "") for credentials never saved: the same popup, with empty ones.
+            objPss.DisplayPssxPopUpView += objShown;
+            Reply(cb => _objSM.GetuserProviderInfo(Config.GetPssURL.Replace("[TOOLID]", "78").Replace("[TOKEN]", strToken), cb), objPss, "ProcessUserProviderInfo", r =>
+            {
+                JToken objInfo = ((JToken)r).SelectToken("externalToolValueServiceRes.thirdPartyUserInfoVO");
+                objInfo["providerUserName"] = objInfo["providerUserPassword"] = null;
+                return new object[] { "1014", r, "78" };
+            });
+            objPss.DisplayPssxPopUpView -= objShown;
+            Assert.True(iShown == 2 && objPss.ProviderUserName == "" && objPss.ProviderPassword == "");
             objPss.OnClosePopup();
         }
 

@@ -234,6 +234,15 @@ namespace Magic.Tests
                 bReadable = false;
             }
             Assert.False(bReadable);
+
+            // SecurityVM.CreateDecryptedFile (PDF, video, audio, book): a failed decryption leaves no partial file for the next opening.
+            TestSupport.NoContext();
+            string strSource = Path.Combine(_strFolder, Guid.NewGuid().ToString("N") + ".ogg");
+            File.Copy(strEncrypted, strSource);
+            evranex.com.magic.vm.SecurityVM.Instance.CreateDecryptedFile(strSource, "other-key");
+            string strOpened = evranex.com.magic.vm.SecurityVM.Instance.CreateDecryptedFile(strSource, "product-key");
+            Assert.Equal(File.ReadAllBytes(strPlain), File.ReadAllBytes(strOpened));
+            File.Delete(strOpened);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace evranex.com.magic.vm
         {
             if (!string.IsNullOrEmpty(CompanyName))
             {
-                string deviceConfigURL = Config.ConfigServerURL + "services/configuration/getDeviceConfigInfo.json?deviceType=" + "desktop" + "&companyName=" + CompanyName;
+                string deviceConfigURL = Config.ConfigServerURL + "services/configuration/getDeviceConfigInfo.json?deviceType=" + "desktop" + "&companyName=" + CommonUtil.UrlEncode(CompanyName);
                 bool success = MainViewModel.Instance.PingNetwork();
                 #region Ping Network
                 if (success == false)
@@ -80,6 +80,8 @@ namespace evranex.com.magic.vm
                             bool success = MainViewModel.Instance.PingNetwork();
                             if (success == false)
                             {
+                                processingGarletixSSO = false;
+                                ScreenVisibility = Visibility.Visible;
                                 CommonUtil.ShowMessage(Properties.Resources.INTERNET_UNAVAILABLE);
                                 return;
                             }

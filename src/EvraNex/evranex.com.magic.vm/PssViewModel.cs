@@ -581,10 +581,10 @@ namespace evranex.com.magic.vm
 
                 objDynamic = objDynamic.externalToolValueServiceRes;
 
-                string strProviderUserName = objDynamic.thirdPartyUserInfoVO.providerUserName.Value.ToString();
+                string strProviderUserName = Convert.ToString(objDynamic.thirdPartyUserInfoVO.providerUserName.Value);
                 strProviderUserName = string.IsNullOrEmpty(strProviderUserName) ? "" : strProviderUserName;
 
-                string strProviderPassword = objDynamic.thirdPartyUserInfoVO.providerUserPassword.Value.ToString();
+                string strProviderPassword = Convert.ToString(objDynamic.thirdPartyUserInfoVO.providerUserPassword.Value);
                 strProviderPassword = string.IsNullOrEmpty(strProviderPassword) ? "" : strProviderPassword;
 
                 if (objDynamic.code.Value.Equals(200))

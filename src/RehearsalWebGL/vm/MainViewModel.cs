@@ -683,7 +683,7 @@ namespace evranex.com.magic.vm
                         HandleException.ExceptionLogging(Config.LogFile, "Persitent OLD", "1.17 entry", Config.WriteLog);
                         isOldVersioned = true;
                     }
-                    writer.Write(resolved);
+                    writer.Write(CommonUtil.EncryptString(resolved, "PERSISTENT_LOGIN_KEY_PLACEHOLDER", "IV_PLACEHOLDER16"));
                     writer.Close();
 
                     SyncVM.Instance.SaveSyncFile = false;
@@ -692,7 +692,7 @@ namespace evranex.com.magic.vm
 
                     CommonUtil._bPersistentLogIn = true;
 
-                    XmlTextReader reader = new XmlTextReader(strPersistFile);
+                    XmlTextReader reader = new XmlTextReader(new StringReader(resolved));
 
                     reader.WhitespaceHandling = WhitespaceHandling.None;
 

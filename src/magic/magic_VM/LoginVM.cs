@@ -334,7 +334,7 @@ namespace evranex.com.magic.vm
             }
             else
             {
-                ComponentVisibilityManager.Instance.TeacherNotificationVisibility = true;
+                ComponentVisibilityManager.Instance.TeacherNotificationVisibility = bAllow;
             }
         }
         #endregion

@@ -41,8 +41,9 @@ namespace evranex.com.magic.vm
 						break;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                HandleException.ExceptionLogging(Config.LogFile, "LoginVM :: OnValidateTokenResponseReceived() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
         }
 

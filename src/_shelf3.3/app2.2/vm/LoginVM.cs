@@ -111,7 +111,7 @@ namespace evranex.com.magic.vm {
                         AllowLogin = true;
                         if (SyncVM.Instance.SyncFlag)
                         {
-                            CommonUtil.ShowMessage(LogInErrorMsg);
+                            CommonUtil.ShowMessage(ForgotPasswordErrorMsg);
                             LogInErrorVisibililty = false;
                             Logout(false);
                         }

@@ -47,9 +47,10 @@ namespace evranex.com.magic.vm
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                PopupViewModel.Instance.DisplaySplashScreenMessagePopup = false;
+                HandleException.ExceptionLogging(config.Config.LogFile, "LoginVM :: PopulateTenantDomainConfigInfo() " + ex.Message, ex.StackTrace, config.Config.WriteLog);
             }
         }
 

@@ -95,8 +95,10 @@ using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
                     if (!File.Exists(strTempFile))
                         _objContentSecurer.DeccryptFile(strInputPath, strTempFile, strKey); 
                 }
-                catch
+                catch (Exception ex)
                 {
+                    HandleException.ExceptionLogging(Config.LogFile, "SecurityVM :: CreateDecryptedFile() " + ex.Message, ex.StackTrace, Config.WriteLog);
+                    File.Delete(strTempFile);
                 }
                 return strTempFile;
             }
@@ -123,7 +125,7 @@ using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
                     {                  
                         if (file.FullName.Contains(filename + "_TempFile_"))
                         {
-                            filecount=Convert.ToInt32( file.FullName.Replace(strDirectory, "").Replace(Path.GetFileNameWithoutExtension(strFile) + "_TempFile_", "").Replace(extension,""));
+                            filecount=Math.Max(filecount, Convert.ToInt32( file.FullName.Replace(strDirectory, "").Replace(Path.GetFileNameWithoutExtension(strFile) + "_TempFile_", "").Replace(extension,"")));
                         }
                     }
                 }
@@ -219,7 +221,7 @@ using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
             {
                 string strMasterKeyStored = null;
                 DataSet objKeySet = DatabaseManager.Instance.GetMasterKey();
-                DataRowCollection objDataRows = objKeySet.Tables["Crypto"].Rows;
+                DataRowCollection objDataRows = objKeySet?.Tables["Crypto"].Rows;
     
                 if (objKeySet != null && objDataRows.Count > 0)
                 {

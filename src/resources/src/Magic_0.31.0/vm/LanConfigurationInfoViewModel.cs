@@ -82,7 +82,7 @@ namespace evranex.com.magic.vm
                 }
                 using (FileStream fs = File.Create(Config.LANContentServerFilePath))
                 {
-                    byte[] info = new UTF8Encoding(true).GetBytes(strJSON);
+                    byte[] info = new UTF8Encoding(true).GetBytes(CommonUtil.EncryptString(strJSON, "PERSISTENT_LOGIN_KEY_PLACEHOLDER", "IV_PLACEHOLDER16"));
                     fs.Write(info, 0, info.Length);
                 }
             }
@@ -108,7 +108,7 @@ namespace evranex.com.magic.vm
                         string strFileContent = sr.ReadToEnd();
                         if (!string.IsNullOrEmpty(strFileContent))
                         {
-                            Dictionary<string, string> dictionaryObj = JsonConvert.DeserializeObject<Dictionary<string, string>>(strFileContent);
+                            Dictionary<string, string> dictionaryObj = JsonConvert.DeserializeObject<Dictionary<string, string>>(strFileContent.StartsWith("{") ? strFileContent : CommonUtil.DecryptString(strFileContent, "PERSISTENT_LOGIN_KEY_PLACEHOLDER", "IV_PLACEHOLDER16"));
                             if (dictionaryObj.Count > 1)
                             {
                                 //Making sure the necessary keys exist

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
@@ -238,20 +239,20 @@ namespace evranex.com.magic.vm
             loginJsonString.Append("\n\t</Accessibility>");
             loginJsonString.Append("\n\t<DeviceConfigInfo>");
             CommonUtil._strDeviceConfigInfo = string.IsNullOrEmpty(CommonUtil._strDeviceConfigInfo) ? "{\"code\": 0}" : CommonUtil._strDeviceConfigInfo;
-            loginJsonString.Append(CommonUtil._strDeviceConfigInfo);
+            loginJsonString.Append(SecurityElement.Escape(CommonUtil._strDeviceConfigInfo));
             loginJsonString.Append("\n\t</DeviceConfigInfo>");
             loginJsonString.Append("\n\t<TenantConfigInfo>");
             CommonUtil._strTenantConfigInfo = string.IsNullOrEmpty(CommonUtil._strTenantConfigInfo) ? "{\"code\": 0}" : CommonUtil._strTenantConfigInfo;
-            loginJsonString.Append(CommonUtil._strTenantConfigInfo);
+            loginJsonString.Append(SecurityElement.Escape(CommonUtil._strTenantConfigInfo));
             loginJsonString.Append("\n\t</TenantConfigInfo>");
             loginJsonString.Append("\n\t<UserName>");
-            loginJsonString.Append(Instance.UserName + "</UserName>\n\t<Password>");
-            loginJsonString.Append(Instance.Password + "</Password>\n\t<UserDetails>");
+            loginJsonString.Append(SecurityElement.Escape(Instance.UserName) + "</UserName>\n\t<Password>");
+            loginJsonString.Append(SecurityElement.Escape(Instance.Password) + "</Password>\n\t<UserDetails>");
             HandleException.ExceptionLogging(Config.LogFile, "Persitent Password entry", "********", Config.WriteLog);
             CommonUtil._strUserDetails = string.IsNullOrEmpty(CommonUtil._strUserDetails) ? "{\"code\": 0}" : CommonUtil._strUserDetails;
-            loginJsonString.Append(CommonUtil._strUserDetails + "</UserDetails>\n\t<ExternalLinkInfo>");
+            loginJsonString.Append(SecurityElement.Escape(CommonUtil._strUserDetails) + "</UserDetails>\n\t<ExternalLinkInfo>");
             CommonUtil._strExternalLinkInfo = string.IsNullOrEmpty(CommonUtil._strExternalLinkInfo) ? "" : CommonUtil._strExternalLinkInfo;
-            loginJsonString.Append(CommonUtil._strExternalLinkInfo + "</ExternalLinkInfo>\n\t<ProductList>");
+            loginJsonString.Append(SecurityElement.Escape(CommonUtil._strExternalLinkInfo) + "</ExternalLinkInfo>\n\t<ProductList>");
             loginJsonString.Append(CommonUtil._strProducts + "</ProductList>\n\t<Notifications>");
             CommonUtil._strNotificationsResponse = string.IsNullOrEmpty(CommonUtil._strNotificationsResponse) ? "{\"code\": 0}" : CommonUtil._strNotificationsResponse;
             loginJsonString.Append(CommonUtil._strNotificationsResponse.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("'", "&apos;") + "</Notifications>");
@@ -277,7 +278,7 @@ namespace evranex.com.magic.vm
             {
                 loginJsonString.Append("\n\t<GarletixData>" + CommonUtil._strGarletixResponseData + "</GarletixData>");
             }
-            else if(!string.IsNullOrEmpty(CommonUtil._strSalesForceSSOResponseData))
+            if(!string.IsNullOrEmpty(CommonUtil._strSalesForceSSOResponseData))
             {
                 loginJsonString.Append("\n\t<SalesForceData>" + CommonUtil._strSalesForceSSOResponseData + "</SalesForceData>");
             }
@@ -356,7 +357,7 @@ namespace evranex.com.magic.vm
             HideCleverLogInScreen();
 
             string strAuthCode = strResponses.Find((strResponse) => strResponse.Contains("code="));
-            strAuthCode = strAuthCode.Replace("code=", "");
+            strAuthCode = strAuthCode?.Replace("code=", "");
 
             if (!string.IsNullOrEmpty(strAuthCode))
             {

@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Threading;
 using FocusVMLib;
 using System.Dynamic;
+using System.Text.RegularExpressions;
 
 
 
@@ -72,7 +73,7 @@ namespace evranex.com.magic.vm
                 {
                     if (!string.IsNullOrEmpty(CommonUtil._strCleverResponseData))
                     {
-                        ServiceManager.Instance.GetToken(CleverAccessCode, CleverAccessCode, CommonUtil._strCleverResponseData.Replace("{\"CleverResponse\": ", "").Replace("}}", "}"), "", "", "", "", "", "");
+                        ServiceManager.Instance.GetToken(CleverAccessCode, CleverAccessCode, Regex.Replace(CommonUtil._strCleverResponseData, "^\\{\"CleverResponse\": (.*)\\}$", "$1", RegexOptions.Singleline), "", "", "", "", "", "");
                     }
                     else if (!string.IsNullOrEmpty(CommonUtil._strClassLinkResponseData))
                     {
