@@ -56,7 +56,7 @@ namespace evranex.com.magic.vm {
 
             bool isLearner = false;
             if (!Config.ReadOnlyMode) {
-                isLearner = isLearner = (LoginVM.Instance.UserTypeInJSON.Equals("LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_USER")) ? true : false;
+                isLearner = (LoginVM.Instance.UserTypeInJSON.Equals("LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_USER")) ? true : false;
             }
 
             if (!String.IsNullOrEmpty(ProductResourcesDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesData) && !String.IsNullOrEmpty(ProductResourcesTeacherSubmissionDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesTecherSubmissionData)) {
