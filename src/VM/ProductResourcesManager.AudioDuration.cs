@@ -55,7 +55,6 @@ namespace evranex.com.magic.vm
                     if (success)
                     {
                         resEvt.Data = "{\"object\":{\"code\":200,\"diagMessage\":\"Success\"," +"\"duration\":\"" + duration.ToString() +"\"}}";
-                        dynamic deserializedJsons = JsonConvert.DeserializeObject(resEvt.Data);
                     }
                     else
                     {

@@ -34,10 +34,7 @@ namespace evranex.com.magic.vm
             ValidataProductResourcesList();
             ValidataProductResourcesTeacherSubmissionList();
 
-            IEnumerable<KeyValuePair<string, ProductResource>> list_immutable =
-                 _objProductResourcesList.Concat(_objProductResourcesTeacherSubmissionList);
-
-            _objList = list_immutable.ToList();
+            _objList = _objProductResourcesList.Concat(_objProductResourcesTeacherSubmissionList).ToList();
 
             for (int iLoop = 0; iLoop < _objList.Count; iLoop++)
             {
