@@ -30,8 +30,8 @@ namespace evranex.com.magic.vm
                 audiofilepath=deserializedJson.file.Value.Replace("file:///", "");
                 wmp = new WindowsMediaPlayer();
                 mediainfo = wmp.newMedia(audiofilepath);
-                string[] x = mediainfo.durationString.ToString().Split(':');
-                foreach (string strField in x)
+                string[] arrDurationParts = mediainfo.durationString.ToString().Split(':');
+                foreach (string strField in arrDurationParts)
                 {
                     duration = duration * 60 + Convert.ToInt32(strField);
                 }

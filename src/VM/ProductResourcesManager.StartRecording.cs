@@ -30,7 +30,7 @@ namespace evranex.com.magic.vm
         public void StartRecording(string strData) 
         {
             _iCount = 0;
-            int iCount = 0;
+            int iTakeNumber = 0;
             bool bSuccess = false;
             dynamic jSon = null;
 
@@ -77,16 +77,16 @@ namespace evranex.com.magic.vm
                         && Path.GetFileNameWithoutExtension(filesInfo.FullName).StartsWith(jSon.pageTitle.ToString() + "_TempFile_", StringComparison.Ordinal))
                     {
                         strExtention = Path.GetExtension(filesInfo.FullName);
-                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "_TempFile_").Length));
-                        _iCount = iCount > _iCount ? iCount : _iCount;
+                        iTakeNumber = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "_TempFile_").Length));
+                        _iCount = iTakeNumber > _iCount ? iTakeNumber : _iCount;
                     }
                     else if (jSon.resourceType.Value.Equals(2)
                         && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains("_TempFile_")
                         && Path.GetFileNameWithoutExtension(filesInfo.FullName).StartsWith(jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_", StringComparison.Ordinal))
                     {
                         strExtention = Path.GetExtension(filesInfo.FullName);
-                        iCount = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_").Length));
-                        _iCount = iCount > _iCount ? iCount : _iCount;
+                        iTakeNumber = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_").Length));
+                        _iCount = iTakeNumber > _iCount ? iTakeNumber : _iCount;
                     }
                 }
 

@@ -103,11 +103,11 @@ namespace evranex.com.magic.vm
                     else
                     {
                         // Fetch existing content submission
-                        DataSet ds3 = DatabaseManager.Instance.FetchProductResourcesTeacherSubmission(LoginVM.Instance.UserName, _objProductViewModel.ID, obj.objectID.ToString(), obj.hotspotId.ToString(), obj.pageTitle.ToString(), obj.resourceType.ToString());
-                        for (var i = 0; i < ds3.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; i++)
+                        DataSet dsTeacherSubmission = DatabaseManager.Instance.FetchProductResourcesTeacherSubmission(LoginVM.Instance.UserName, _objProductViewModel.ID, obj.objectID.ToString(), obj.hotspotId.ToString(), obj.pageTitle.ToString(), obj.resourceType.ToString());
+                        for (var i = 0; i < dsTeacherSubmission.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; i++)
                         {
-                            var actionType = ds3.Tables["AnnotationFilesDataTeacherSubmission"].Rows[i]["actionType"].ToString().Trim().ToUpper();
-                            var isDirty = ds3.Tables["AnnotationFilesDataTeacherSubmission"].Rows[i]["isDirty"].ToString().Trim().ToLower();
+                            var actionType = dsTeacherSubmission.Tables["AnnotationFilesDataTeacherSubmission"].Rows[i]["actionType"].ToString().Trim().ToUpper();
+                            var isDirty = dsTeacherSubmission.Tables["AnnotationFilesDataTeacherSubmission"].Rows[i]["isDirty"].ToString().Trim().ToLower();
                             isDBUpdated = DatabaseManager.Instance.UpdateProductResourceTeacherSubmission(LoginVM.Instance.UserName, _objProductViewModel.ID, obj.objectID.ToString(), obj.hotspotId.ToString(), obj.resourceType.ToString(), obj.actionType.ToString().Trim().ToUpper());
                         }
                     }

@@ -15,8 +15,8 @@ namespace evranex.com.magic.vm
     {
         public void UpdateResourceSubmitStatus(string strData)
         {
-            bool blnRresult = false;
-            int iCount = 0;
+            bool blnResult = false;
+            int iTakeNumber = 0;
             dynamic objData = null;
 
             string path = string.Empty;
@@ -34,17 +34,17 @@ namespace evranex.com.magic.vm
                     foreach (FileInfo fl in files)
                     {
 
-                        bool tempfileName = (Path.GetFileNameWithoutExtension(fl.FullName).Contains("_TempFile_") ? true : false);
-                        if (objData.resourceType.Value.Equals(2) && tempfileName && Path.GetFileNameWithoutExtension(fl.FullName).StartsWith(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_", StringComparison.Ordinal))
+                        bool isTempFile = (Path.GetFileNameWithoutExtension(fl.FullName).Contains("_TempFile_") ? true : false);
+                        if (objData.resourceType.Value.Equals(2) && isTempFile && Path.GetFileNameWithoutExtension(fl.FullName).StartsWith(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_", StringComparison.Ordinal))
                         {
-                            iCount = Math.Max(iCount, Convert.ToInt32(Path.GetFileNameWithoutExtension(fl.FullName).Substring((objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_").Length)));
+                            iTakeNumber = Math.Max(iTakeNumber, Convert.ToInt32(Path.GetFileNameWithoutExtension(fl.FullName).Substring((objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_").Length)));
                         }
                     }
-                    if (iCount == 0)
+                    if (iTakeNumber == 0)
                     {
                         throw new FileNotFoundException("No recording of this hot spot in the recordings folder.");
                     }
-                    path = objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_" + (iCount) + ".wav";
+                    path = objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_" + (iTakeNumber) + ".wav";
                     if (!IsRecordingPathInsideFolder(source, source + path))
                     {
                         throw new UnauthorizedAccessException("Recording path is outside the recordings folder.");
@@ -53,12 +53,12 @@ namespace evranex.com.magic.vm
 
                 if (objData.resourceType.Value.Equals(2))
                 {
-                    blnRresult = DatabaseManager.Instance.UpdateResourceSubmitStatus(LoginVM.Instance.UserName, _objProductViewModel.ID, objData.objectID.ToString(), objData.hotspotId.ToString(), objData.status.ToString());
+                    blnResult = DatabaseManager.Instance.UpdateResourceSubmitStatus(LoginVM.Instance.UserName, _objProductViewModel.ID, objData.objectID.ToString(), objData.hotspotId.ToString(), objData.status.ToString());
                 }
             }
             catch (Exception ex)
             {
-                blnRresult = false;
+                blnResult = false;
                 HandleException.ExceptionLogging(Config.LogFile, "ProductResourcesManager : DeleteResourceFile() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
             finally
@@ -67,12 +67,12 @@ namespace evranex.com.magic.vm
                 if (handler != null)
                 {
                     ReaderResponseEventArgs @event = new ReaderResponseEventArgs();
-                    if (blnRresult && objData.resourceType.Value.Equals(2))
+                    if (blnResult && objData.resourceType.Value.Equals(2))
                     {
                         @event.Data = "{\"object\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":[{\"userName\":" + JsonConvert.ToString(LoginVM.Instance.UserName) + ",\"checksum\":\"" + CommonUtil.CalculateMd5OfFile(source + path) + "\",\"object_id\":" + objData.objectID.ToString() + ",\"hotspotId\":" + objData.hotspotId.ToString() + ",\"audioPath\":" + JsonConvert.ToString("file:///" + source + path) + ",\"page_title\":" + JsonConvert.ToString(objData.pageTitle.ToString()) + ",\"product_id\":" + _objProductViewModel.ID + "}]}}";
                         JsonConvert.DeserializeObject(@event.Data);
                     }
-                    else if (!blnRresult)
+                    else if (!blnResult)
                     {
                         @event.Data = "{\"object\":{\"code\":202,\"diagMessage\":\"Unsaved\"}}";
                     }

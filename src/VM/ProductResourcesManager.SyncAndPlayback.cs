@@ -193,11 +193,11 @@ namespace evranex.com.magic.vm {
                 if (!Path.GetFileNameWithoutExtension(fileInfo.FullName).Contains("_TempFile_")) {
                     try {
                         int iVersion = 0;
-                        foreach (System.IO.FileInfo fileInfo1 in files) {
-                            bool bMatchFileName = Path.GetFileNameWithoutExtension(fileInfo1.FullName).StartsWith(Path.GetFileNameWithoutExtension(fileInfo.FullName) + "_TempFile_", StringComparison.Ordinal);
-                            if (Path.GetFileNameWithoutExtension(fileInfo1.FullName).Contains("_TempFile_")) {
+                        foreach (System.IO.FileInfo tempFileInfo in files) {
+                            bool bMatchFileName = Path.GetFileNameWithoutExtension(tempFileInfo.FullName).StartsWith(Path.GetFileNameWithoutExtension(fileInfo.FullName) + "_TempFile_", StringComparison.Ordinal);
+                            if (Path.GetFileNameWithoutExtension(tempFileInfo.FullName).Contains("_TempFile_")) {
                                 if (bMatchFileName) {
-                                    iVersion = Math.Max(iVersion, Convert.ToInt32(Path.GetFileNameWithoutExtension(fileInfo1.FullName).Substring(Path.GetFileNameWithoutExtension(fileInfo.FullName).Length + "_TempFile_".Length)));
+                                    iVersion = Math.Max(iVersion, Convert.ToInt32(Path.GetFileNameWithoutExtension(tempFileInfo.FullName).Substring(Path.GetFileNameWithoutExtension(fileInfo.FullName).Length + "_TempFile_".Length)));
                                 }
                             }
                         }
@@ -303,15 +303,15 @@ namespace evranex.com.magic.vm {
             }
         }
         
-        private void CheckForUplaodProcess(ProductViewModel objProductVM, bool bGerProductResources) {
+        private void CheckForUplaodProcess(ProductViewModel objProductVM, bool bGetProductResources) {
             // upload process
             if (_objHashtableToUploadResources.Count > 0 && Network.IsAvailable) {                
                 UploadProductResources();
             }
-            else if ((objProductVM != null) && Network.IsAvailable && bGerProductResources) {                
+            else if ((objProductVM != null) && Network.IsAvailable && bGetProductResources) {                
                 ServiceManager.Instance.GetProductResourcesInfo(_objProductViewModel.ID, LoginVM.Instance.Token);
             }
-            else if ((objProductVM != null) && Network.IsAvailable && !bGerProductResources) {
+            else if ((objProductVM != null) && Network.IsAvailable && !bGetProductResources) {
                 ServiceManager.Instance.GetProductResourcesSubmitToTeacherInfo(_objProductViewModel.ID, LoginVM.Instance.Token, LoginVM.Instance.UserName);
             }
             else if (objProductVM == null) {

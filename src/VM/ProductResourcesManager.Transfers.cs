@@ -53,7 +53,7 @@ namespace evranex.com.magic.vm
             bool matchPageTitle = false;
             bool matchFilePath = false;
             bool matchchecksum = false;
-            bool matchchecksumisDirty = false;
+            bool matchIsDirty = false;
 
             for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; irow++)
             {
@@ -61,19 +61,19 @@ namespace evranex.com.magic.vm
                 matchPageTitle = false;
                 matchFilePath = false;
                 matchchecksum = false;
-                matchchecksumisDirty = false;
+                matchIsDirty = false;
                 match = false;
                 for (int iprl = 0; iprl < _objProductResourcesTeacherSubmissionList.Count; iprl++)
                 {
                     matchPageTitle = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["pageTitle"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.PageTitle.ToString());
                     matchFilePath = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["fileLocalPath"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.FileLocalPath.ToString().Replace("\\", "/"));
                     matchchecksum = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["fileCheckSum"].ToString().Equals(_objProductResourcesTeacherSubmissionList[iprl].Value.FileCheckSum.ToString());
-                    matchchecksumisDirty = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["isDirty"].ToString().Trim().ToLower().Equals("true");
+                    matchIsDirty = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[irow]["isDirty"].ToString().Trim().ToLower().Equals("true");
                     if (matchPageTitle)
                     {
                         if (matchFilePath)
                         {
-                            if (matchchecksumisDirty)
+                            if (matchIsDirty)
                             {
                                 match = true;
                                 break;
@@ -98,7 +98,7 @@ namespace evranex.com.magic.vm
                 matchPageTitle = false;
                 matchFilePath = false;
                 matchchecksum = false;
-                matchchecksumisDirty = false;
+                matchIsDirty = false;
                 match = false;
                 for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows.Count; irow++)
                 {
@@ -140,13 +140,13 @@ namespace evranex.com.magic.vm
             bool matchPageTitle = false;
             bool matchFilePath = false;
             bool matchchecksum = false;
-            bool matchchecksumisDirty = false;
+            bool matchIsDirty = false;
             for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesData"].Rows.Count; irow++)
             {
                 matchPageTitle = false;
                 matchFilePath = false;
                 matchchecksum = false;
-                matchchecksumisDirty = false;
+                matchIsDirty = false;
 
                 match = false;
                 for (int iprl = 0; iprl < _objProductResourcesList.Count; iprl++)
@@ -154,12 +154,12 @@ namespace evranex.com.magic.vm
                     matchPageTitle = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["pageTitle"].ToString().Equals(_objProductResourcesList[iprl].Value.PageTitle.ToString());
                     matchFilePath = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["fileLocalPath"].ToString().Equals(_objProductResourcesList[iprl].Value.FileLocalPath.ToString().Replace("\\", "/"));
                     matchchecksum = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["fileCheckSum"].ToString().Equals(_objProductResourcesList[iprl].Value.FileCheckSum.ToString());
-                    matchchecksumisDirty = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["isDirty"].ToString().Trim().ToLower().Equals("true");
+                    matchIsDirty = objDataSet.Tables["AnnotationFilesData"].Rows[irow]["isDirty"].ToString().Trim().ToLower().Equals("true");
                     if (matchPageTitle)
                     {
                         if (matchFilePath)
                         {
-                            if (matchchecksumisDirty)
+                            if (matchIsDirty)
                             {
                                 match = true;
                                 break;
@@ -186,7 +186,7 @@ namespace evranex.com.magic.vm
                 matchPageTitle = false;
                 matchFilePath = false;
                 matchchecksum = false;
-                matchchecksumisDirty = false;
+                matchIsDirty = false;
                 match = false;
                 for (int irow = 0; irow < objDataSet.Tables["AnnotationFilesData"].Rows.Count; irow++)
                 {
