@@ -52,7 +52,7 @@ namespace evranex.com.magic.vm
 		private bool _bProductResourcesDataSent = false;
 
 		private List<DownloadFileAsyncExtended> _objWebClients = new List<DownloadFileAsyncExtended>();
-		private List<KeyValuePair<string, ProductResource>> _objList = new List<KeyValuePair<string, ProductResource>>();
+		private List<KeyValuePair<string, ProductResource>> _objResourcesToDownload = new List<KeyValuePair<string, ProductResource>>();
 		private List<KeyValuePair<string, ProductResource>> _objProductResourcesList = new List<KeyValuePair<string, ProductResource>>();
 		private List<KeyValuePair<string, ProductResource>> _objProductResourcesTeacherSubmissionList = new List<KeyValuePair<string, ProductResource>>();
 

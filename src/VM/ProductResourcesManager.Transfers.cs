@@ -34,14 +34,14 @@ namespace evranex.com.magic.vm
             ValidataProductResourcesList();
             ValidataProductResourcesTeacherSubmissionList();
 
-            _objList = _objProductResourcesList.Concat(_objProductResourcesTeacherSubmissionList).ToList();
+            _objResourcesToDownload = _objProductResourcesList.Concat(_objProductResourcesTeacherSubmissionList).ToList();
 
-            for (int iLoop = 0; iLoop < _objList.Count; iLoop++)
+            for (int iLoop = 0; iLoop < _objResourcesToDownload.Count; iLoop++)
             {
-                DownloadProductResource(_objList[iLoop].Value.FileDownloadPath, _objList[iLoop].Value.FileLocalPath,
-                    _objList[iLoop].Value.ProductID.ToString());
+                DownloadProductResource(_objResourcesToDownload[iLoop].Value.FileDownloadPath, _objResourcesToDownload[iLoop].Value.FileLocalPath,
+                    _objResourcesToDownload[iLoop].Value.ProductID.ToString());
             }
-            if (_objList.Count == 0)
+            if (_objResourcesToDownload.Count == 0)
                 PrepareJSON();
         }
 
@@ -263,7 +263,7 @@ namespace evranex.com.magic.vm
                 
                 if (param.ReceivedByte == param.TotalByte && param.TotalByte != 0)
                 {
-                    KeyValuePair<string, ProductResource> Item = _objList.Find(
+                    KeyValuePair<string, ProductResource> Item = _objResourcesToDownload.Find(
                         item => item.Value.FileDownloadPath.ToString() == param.Uri.OriginalString);
                     if (String.IsNullOrEmpty(Item.Value.HotSpotID))
                     {
@@ -280,17 +280,17 @@ namespace evranex.com.magic.vm
                                  Item.Value.FileCheckSum, "INSERT", "2", Item.Value.Status, "true");
                     }
 
-                    if (_objList.Count == ++_iTotalFilesDownloaded)
+                    if (_objResourcesToDownload.Count == ++_iTotalFilesDownloaded)
                     {
-                        _objList.Clear();
+                        _objResourcesToDownload.Clear();
                         PrepareJSON();
                     }
                 }
                 else if (param.ReceivedByte == param.TotalByte && param.TotalByte == 0)
                 {
-                    if (_objList.Count == ++_iTotalFilesDownloaded)
+                    if (_objResourcesToDownload.Count == ++_iTotalFilesDownloaded)
                     {
-                        _objList.Clear();
+                        _objResourcesToDownload.Clear();
                         PrepareJSON();
                     }
                 }
@@ -303,9 +303,9 @@ namespace evranex.com.magic.vm
             {
                 HandleException.ExceptionLogging(Config.LogFile,
                     "ProductResourcesManager : DownloadCompleted() " + ex.Message, ex.StackTrace, Config.WriteLog);
-                if (_objList.Count == ++_iTotalFilesDownloaded)
+                if (_objResourcesToDownload.Count == ++_iTotalFilesDownloaded)
                 {
-                    _objList.Clear();
+                    _objResourcesToDownload.Clear();
                     PrepareJSON();
                 }
             }
