@@ -30,7 +30,7 @@ namespace evranex.com.magic.vm
 
 		#region private variables - primitve data types
 		private int _iPlayAudioResourceType;
-		private int _iCount;
+		private int _iTakeNumber;
 		private int _iTotalProductResourcesUploaded;
 		private int _iTotalProductResourcesToUpload;
 		private int _iTotalFilesDownloaded;

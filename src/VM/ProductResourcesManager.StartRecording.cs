@@ -29,7 +29,7 @@ namespace evranex.com.magic.vm
 
         public void StartRecording(string strData) 
         {
-            _iCount = 0;
+            _iTakeNumber = 0;
             int iTakeNumber = 0;
             bool bSuccess = false;
             dynamic jSon = null;
@@ -78,7 +78,7 @@ namespace evranex.com.magic.vm
                     {
                         strExtention = Path.GetExtension(filesInfo.FullName);
                         iTakeNumber = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "_TempFile_").Length));
-                        _iCount = iTakeNumber > _iCount ? iTakeNumber : _iCount;
+                        _iTakeNumber = iTakeNumber > _iTakeNumber ? iTakeNumber : _iTakeNumber;
                     }
                     else if (jSon.resourceType.Value.Equals(2)
                         && Path.GetFileNameWithoutExtension(filesInfo.FullName).Contains("_TempFile_")
@@ -86,7 +86,7 @@ namespace evranex.com.magic.vm
                     {
                         strExtention = Path.GetExtension(filesInfo.FullName);
                         iTakeNumber = Convert.ToInt32(Path.GetFileNameWithoutExtension(filesInfo.FullName).Substring((jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_").Length));
-                        _iCount = iTakeNumber > _iCount ? iTakeNumber : _iCount;
+                        _iTakeNumber = iTakeNumber > _iTakeNumber ? iTakeNumber : _iTakeNumber;
                     }
                 }
 
@@ -95,11 +95,11 @@ namespace evranex.com.magic.vm
 
                 if (jSon.resourceType.Value.Equals(1))
                 {
-                    audioFilePath = jSon.pageTitle.ToString() + "_TempFile_" + ++(_iCount) + strExtention;
+                    audioFilePath = jSon.pageTitle.ToString() + "_TempFile_" + ++(_iTakeNumber) + strExtention;
                 }
                 else if (jSon.resourceType.Value.Equals(2))
                 {
-                    audioFilePath = jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_" + ++(_iCount) + strExtention;
+                    audioFilePath = jSon.pageTitle.ToString() + "-" + jSon.hotspotId.ToString() + "_TempFile_" + ++(_iTakeNumber) + strExtention;
                 }
 
                 string strFullSaveDir = Path.GetFullPath(strSavePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);

@@ -61,7 +61,7 @@ namespace evranex.com.magic.vm
                 isFileSaved = obj.save;
                 if (obj.resourceType.Value.Equals(1))
                 {
-                    strnewAudioFileName = obj.pageTitle.ToString() + "_TempFile_" + _iCount + "." + "wav";
+                    strnewAudioFileName = obj.pageTitle.ToString() + "_TempFile_" + _iTakeNumber + "." + "wav";
                     strAudioFileName = obj.pageTitle.ToString() + "." + "wav";
                     EnsurePathInFolder(strAudioFilePath, strnewAudioFileName);
                     EnsurePathInFolder(strAudioFilePath, strAudioFileName);
@@ -91,7 +91,7 @@ namespace evranex.com.magic.vm
                 else if (obj.resourceType.Value.Equals(2))
                 {
                     // Content submissions
-                    strnewAudioFileName = obj.pageTitle.ToString() + "-" + obj.hotspotId.ToString() + "_TempFile_" + _iCount + "." + "wav";
+                    strnewAudioFileName = obj.pageTitle.ToString() + "-" + obj.hotspotId.ToString() + "_TempFile_" + _iTakeNumber + "." + "wav";
                     strAudioFileName = obj.pageTitle.ToString() + "-" + obj.hotspotId.ToString() + "." + "wav";
                     EnsurePathInFolder(strAudioFilePath, strnewAudioFileName);
                     EnsurePathInFolder(strAudioFilePath, strAudioFileName);
