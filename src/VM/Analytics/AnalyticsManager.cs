@@ -77,19 +77,19 @@ namespace evranex.com.magic.vm.Analytics
         {
             try
             {
-                dynamic obj_Temp = JsonConvert.DeserializeObject(strData);
-                if (obj_Temp == null)
+                dynamic objData = JsonConvert.DeserializeObject(strData);
+                if (objData == null)
                     return;
 
                 TinCanTransaction objTransaction = new TinCanTransaction();
-                objTransaction.ID = obj_Temp.id;
+                objTransaction.ID = objData.id;
                 if (objTransaction.ID == null)
                 {
-                    objTransaction.ID = obj_Temp.transactionID;
-                    objTransaction.Data = obj_Temp.data;
+                    objTransaction.ID = objData.transactionID;
+                    objTransaction.Data = objData.data;
                 }
                 else
-                    objTransaction.Data = JsonConvert.SerializeObject(obj_Temp);
+                    objTransaction.Data = JsonConvert.SerializeObject(objData);
                 objTransaction.AdditionalInfo = strAdditionalInfo;
                 AddTransactionData(objTransaction);
             }
