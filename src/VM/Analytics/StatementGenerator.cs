@@ -113,8 +113,7 @@ namespace evranex.com.magic.vm.Analytics
 
         private Statement GenerateStatement(StatementVerb objVerb, Activity objActivity)
         {
-            var objStatement = new Statement(_objActor, objVerb, objActivity, _objContext);
-            return objStatement;
+            return new Statement(_objActor, objVerb, objActivity, _objContext);
         }
 
         private Activity CreateActivity(string strActivityID, string strActivityName, string strUserType, string strLogInOut)
@@ -187,8 +186,7 @@ namespace evranex.com.magic.vm.Analytics
             obj.version = "1.0.0";
             obj.timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
 
-            string strFinalString = JsonConvert.SerializeObject(obj);
-            return strFinalString;
+            return JsonConvert.SerializeObject(obj);
         }
     }
 }
