@@ -70,8 +70,8 @@ namespace evranex.com.magic.vm.Analytics
             if (objVerb != Verbs.Login && objVerb != Verbs.Logout)
                 throw new System.ArgumentException("Incorrect Verb. Verb must either be for login or logout");
 
-            var objActivity = this.CreateActivity(strActivityID, strActivityName, LoginVM.Instance.UserTypeInJSON.ToString().ToLower(), strLogInOut);
-            this.CreateContext(strActivityID, LoginVM.Instance.UserTypeInJSON.ToString().ToLower());
+            var objActivity = this.CreateActivity(strActivityID, strActivityName, LoginVM.Instance.UserTypeInJSON.ToLower(), strLogInOut);
+            this.CreateContext(strActivityID, LoginVM.Instance.UserTypeInJSON.ToLower());
 
             var objStatement = this.GenerateStatement(objVerb, objActivity);
             return this.CreateReturnString(objStatement);
@@ -158,7 +158,7 @@ namespace evranex.com.magic.vm.Analytics
 
             var extensions = new Dictionary<Uri, Object>
             {
-                {new Uri(ANALYTICS_NAMESPACE + "/UserType"), LoginVM.Instance.UserTypeInJSON.ToString().ToLower()},
+                {new Uri(ANALYTICS_NAMESPACE + "/UserType"), LoginVM.Instance.UserTypeInJSON.ToLower()},
                 {new Uri(ANALYTICS_NAMESPACE + "/AppName"), Config.ApplicationName},
                 {new Uri(ANALYTICS_NAMESPACE + "/DeviceType"), Config.DeviceType},
                 {new Uri(ANALYTICS_NAMESPACE + "/DeviceID"), Network.MACAddress}
