@@ -381,13 +381,13 @@ namespace evranex.com.magic.vm
             }
         }
 
-        private string _iTimeElapsedInPlaying;
+        private string _strTimeElapsedInPlaying;
         public string TimeElapsedInPlaying
         {
-            get { return _iTimeElapsedInPlaying; }
+            get { return _strTimeElapsedInPlaying; }
             set
             {
-                _iTimeElapsedInPlaying = value;
+                _strTimeElapsedInPlaying = value;
                 RaisePropertyChanged("TimeElapsedInPlaying");
             }
         }
