@@ -66,7 +66,7 @@ namespace evranex.com.magic.vm
             }
         }
 
-        private string _strAssignemtnID;
+        private string _strAssignmentID;
         private string _strUserDirectory = string.Empty;
         private string _strAudioFile = string.Empty;
         private string _strCurrentProcess = string.Empty;
@@ -537,7 +537,7 @@ namespace evranex.com.magic.vm
                     CommonUtil.createDirectory(_strUserDirectory);
                 }
 
-                string strAttachmentFile = CommonUtil.CreateFileName("ASGN-" + _strAssignemtnID, LoginVM.Instance.UserName, CommonUtil.ConcatenateString(".", "wav"));
+                string strAttachmentFile = CommonUtil.CreateFileName("ASGN-" + _strAssignmentID, LoginVM.Instance.UserName, CommonUtil.ConcatenateString(".", "wav"));
                 _strAudioFile = _strUserDirectory + "\\" + strAttachmentFile;
                 _objWaveFile = new WaveFileWriter(_strAudioFile, _objWaveInSource.WaveFormat);
                 _objWaveInSource.StartRecording();
@@ -639,7 +639,7 @@ namespace evranex.com.magic.vm
 
         public void ShowRecorder(string strAssignmentID)
         {
-            _strAssignemtnID = strAssignmentID;
+            _strAssignmentID = strAssignmentID;
             RecordAudioGridVisibility = true;
             PlayAudioGridVisibility = false;
             ShowAnimation = false;
