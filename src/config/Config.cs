@@ -49,7 +49,7 @@ namespace evranex.com.magic.config
         public static string DomainURL { get; set; } = "";
         /// <summary>Content path of a LAN content server (none by default).</summary>
         public static string LocalContentPath { get; set; } = "";
-        /// <summary>Host whose name lookup tells that the network is up (App.config "PingHost"; first commit: www.google.com).</summary>
+        /// <summary>Host whose name lookup tells that the network is up (App.config "PingHost"; on a live install: www.google.com).</summary>
         public static string PingHost { get; set; } = "127.0.0.1";
         public static string ApplicationName { get; } = "Magic";
         public static string SupportEmail { get; } = "support@magic.example";
@@ -118,7 +118,7 @@ namespace evranex.com.magic.config
         /// <summary>ServerURL + "api/" + strPath.</summary>
         private static string Api(string strPath) => ServerURL + "api/" + strPath;
 
-        /// <summary>Host of the company lookup (replaces http://config.example/).</summary>
+        /// <summary>Host of the company lookup (App.config "ConfigServerURL", else ServerURL).</summary>
         public static string ConfigServerURL => _strConfigServerURL ?? ServerURL;
         public static string AdminURL => Api("AdminURL?tenant=[TENANT]");
         public static string StudentPortalURLBase => Api("StudentPortalURLBase");

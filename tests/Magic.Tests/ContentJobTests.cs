@@ -24,7 +24,7 @@ using static Magic.Tests.TestSupport;
 
 namespace Magic.Tests
 {
-    /// <summary>The content jobs (analytics, annotations, sync, reader config, profile photo, LAN settings, PSS) through the first-commit view
+    /// <summary>The content jobs (analytics, annotations, sync, reader config, profile photo, LAN settings, PSS) through the view
     /// models that load under Mono, against the stand-in server and a fresh data folder. Where a job's entry point reads LoginVM or
     /// MainViewModel (which cannot load here), the test starts at the ServiceManager reply handler that entry point hands over.</summary>
     [Collection("Database")]
