@@ -55,7 +55,6 @@ namespace evranex.com.utils
 
         #region Strings
 
-        /// <summary>Joins the parts.</summary>
         /// <summary>Runs objAction through objContext (the context of the thread that started the work) when there is one, else here.</summary>
         public static void RunOn(SynchronizationContext objContext, Action objAction)
         {
@@ -65,6 +64,7 @@ namespace evranex.com.utils
                 objAction();
         }
 
+        /// <summary>Joins the parts.</summary>
         public static string ConcatenateString(params string[] arrParts)
         {
             return string.Concat(arrParts);
