@@ -211,7 +211,7 @@ namespace evranex.com.utils
         {
             try
             {
-                ShowOnUIThread(strMessage, (ViewMessageBoxButton)(int)objButton, objOnYes, objOnNo, objOnCancel);
+                ShowOnUIThread(strMessage, (ViewMessageBoxButton)objButton, objOnYes, objOnNo, objOnCancel);
             }
             catch (Exception ex)
             {
