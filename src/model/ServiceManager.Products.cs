@@ -82,7 +82,7 @@ namespace evranex.com.magic.model
                 if (iCode != 200)
                 {
                     string strMessage = (string)objReply["message"];
-                    if (iCode == 10000)
+                    if (iCode == (int)WebServiceResponseCodes.RefreshSession)
                         Dispatch(() => { if (LogOut != null && !Syncing) LogOut(this, new LogOutEventArgs { Message = strMessage }); });
                     else
                         RaiseSynchronizeError(strMessage ?? "The product list could not be fetched (code " + iCode + ").");
