@@ -27,7 +27,7 @@ namespace evranex.com.magic.vm
 
             string encryptedMp3File = filePathBuilder.ToString() + CommonUtil.ConcatenateString(".", "mp3");
             string decryptedMP3 = filePathBuilder.ToString() + "_decoded.mp3";
-            string ptrDecoded = filePathBuilder.ToString() + "_decoded.ogg";            
+            string decodedOggFile = filePathBuilder.ToString() + "_decoded.ogg";            
             string encryptedOggFile = filePathBuilder.ToString() + CommonUtil.ConcatenateString(".", "ogg");
 
             bool bDecrypted = false;
@@ -42,13 +42,13 @@ namespace evranex.com.magic.vm
                 HandleException.ExceptionLogging(Config.LogFile, "AudioProductViewModel :: OnUnzipComplete() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
 
-            if (bDecrypted && !File.Exists(ptrDecoded))
+            if (bDecrypted && !File.Exists(decodedOggFile))
             {                
-                Mp3ToOggConverter.Convert(decryptedMP3, ptrDecoded);
+                Mp3ToOggConverter.Convert(decryptedMP3, decodedOggFile);
                 
                 try
                 {
-                    SecurityVM.Instance.ContentSecurer.EncryptFile(ptrDecoded, encryptedOggFile, Key);                    
+                    SecurityVM.Instance.ContentSecurer.EncryptFile(decodedOggFile, encryptedOggFile, Key);                    
                 }
                 catch (Exception ex)
                 {
@@ -56,7 +56,7 @@ namespace evranex.com.magic.vm
                 }
 
                 File.Delete(decryptedMP3);
-                File.Delete(ptrDecoded);                
+                File.Delete(decodedOggFile);                
             }
 
            
