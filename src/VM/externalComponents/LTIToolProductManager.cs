@@ -17,7 +17,7 @@ namespace evranex.com.magic.vm.externalComponents
 
         private static LTIToolProductManager _objInstance = null;
         private DateTime _objStartDateTime;
-        private System.Threading.Thread _objOpenLinkTypeProduct = null;
+        private System.Threading.Thread _objOpenLTIToolProduct = null;
 
         #endregion // Variables
 
