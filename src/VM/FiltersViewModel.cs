@@ -265,7 +265,7 @@ namespace evranex.com.magic.vm
             try
             {
                 bool bFlag = true;
-                string strContent = objDynamic != null ? (string)objDynamic.ToString() : "";
+                string strContent = objDynamic != null ? objDynamic.ToString() : "";
 
 
                 if (!string.IsNullOrEmpty(strContent) && strContent.Contains("userAccSrvRes"))
@@ -278,7 +278,7 @@ namespace evranex.com.magic.vm
                              SaveFilterInfo(objDynamic.ToString()); //save the downloaded file in local folder
                          }
                          NoFilterVisibility = false;
-                         strContent = (string)objDynamic.userAccSrvRes.ToString();
+                         strContent = objDynamic.userAccSrvRes.ToString();
                          if (strContent.Contains("contentFilter"))
                          {
                              if (objDynamic.userAccSrvRes.contentFilter.Count != 0)
