@@ -1851,8 +1851,8 @@ namespace evranex.com.magic.vm
             try
             {
                 DownloadParams dParams = (DownloadParams)e.userToken;
-                dParams.TotalByte = (long)e.TotalBytesToReceive;
-                dParams.ReceivedByte = (long)e.BytesReceived;
+                dParams.TotalByte = e.TotalBytesToReceive;
+                dParams.ReceivedByte = e.BytesReceived;
                 DownloadedSize = dParams.ReceivedByte;
                 TotalSize = e.TotalBytesToReceive;
                 VerifyRequiredSpace();
@@ -2078,8 +2078,8 @@ namespace evranex.com.magic.vm
             try
             {
                 DownloadParams dParams = (DownloadParams)e.userToken;
-                dParams.TotalByte = (long)e.TotalBytesToReceive;
-                dParams.ReceivedByte = (long)e.BytesReceived;
+                dParams.TotalByte = e.TotalBytesToReceive;
+                dParams.ReceivedByte = e.BytesReceived;
             }
             catch (Exception ex)
             {
