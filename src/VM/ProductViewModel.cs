@@ -1940,7 +1940,7 @@ namespace evranex.com.magic.vm
                         }
                         else if (e.ErrorMessage != null && Network.IsAvailable && TotalProductsDownloading == 1)
                         {
-                            CommonUtil.ShowMessage(Errors.GetMessage(12, "COD106: ", LoginVM.Instance.UserInfo.Type));
+                            CommonUtil.ShowMessage(Errors.GetMessage((int)Errors.ErrorCodes.NO_RESPONSE, "COD106: ", LoginVM.Instance.UserInfo.Type));
                             HandleException.ExceptionLogging(Config.LogFile, "DownloadCompleted() " + e.ErrorMessage, String.Empty, Config.WriteLog);
                         }
                     }
