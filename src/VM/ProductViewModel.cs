@@ -1694,7 +1694,7 @@ namespace evranex.com.magic.vm
         {
             if (File.Exists(localContentPath + "\\" + ID + "." + "zip"))
             {
-                ThreadStart t1 = null;
+                ThreadStart copyContentStart = null;
                 String localSourceFilePath = localContentPath + "\\" + ID + "." + "zip";
 
                 if (File.Exists(localSourceFilePath))
@@ -1706,8 +1706,8 @@ namespace evranex.com.magic.vm
                     {
                         File.Delete(strFilePath);
                     }
-                    if (t1 == null)
-                        t1 = delegate ()
+                    if (copyContentStart == null)
+                        copyContentStart = delegate ()
                        {
 
                            CopyContentFromLocalServer(localSourceFilePath, strFilePath);
@@ -1723,8 +1723,8 @@ namespace evranex.com.magic.vm
                                _asyncResult = unzipAction.BeginInvoke(new AsyncCallback(unzipAction.EndInvoke), null);
                            }
                        };
-                    Thread t3 = new Thread(t1);
-                    t3.Start();
+                    Thread copyContentThread = new Thread(copyContentStart);
+                    copyContentThread.Start();
                 }
 
             }
