@@ -1551,10 +1551,10 @@ namespace evranex.com.magic.vm
 
                         if (System.Uri.IsWellFormedUriString(productServerPath, UriKind.Absolute))
                         {
-                            Uri invoiceUri = new Uri(productServerPath);
-                            if (Path.HasExtension(invoiceUri.AbsoluteUri))
+                            Uri productUri = new Uri(productServerPath);
+                            if (Path.HasExtension(productUri.AbsoluteUri))
                             {
-                                string productExtension = Path.GetExtension(invoiceUri.AbsoluteUri);
+                                string productExtension = Path.GetExtension(productUri.AbsoluteUri);
                                 String strFormatFolderPath = _strProductRootPath + ID;
 
                                 if (!Directory.Exists(strFormatFolderPath))
