@@ -2128,7 +2128,7 @@ namespace evranex.com.magic.vm
                 {
                     ShowAnimation = true;
                     bool bIsValidZip = ZipFile.CheckZip(strZipFilePath);
-                    FileInfo objFileInfo2 = new FileInfo(strZipFilePath);
+                    FileInfo objCheckedFileInfo = new FileInfo(strZipFilePath);
 
                     if (bIsValidZip)
                     {
@@ -2682,9 +2682,9 @@ namespace evranex.com.magic.vm
                                         TotalSize, "unzipping".ToLower());
 
                     bool bIsValidZip = ZipFile.CheckZip(zipFilePath);
-                    FileInfo fileInfoZip2 = new FileInfo(zipFilePath);
+                    FileInfo fileInfoCheckedZip = new FileInfo(zipFilePath);
 
-                    if (bIsValidZip && fileInfoZip2.Length == TotalSize)
+                    if (bIsValidZip && fileInfoCheckedZip.Length == TotalSize)
                     {
                         UnzipTaskVO objUnzipTaskVO = new UnzipTaskVO();
                         objUnzipTaskVO.ZipFilePath = zipFilePath;
