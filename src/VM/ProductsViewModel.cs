@@ -1571,7 +1571,7 @@ namespace evranex.com.magic.vm
         }
         private void TotalVisibleProductsOnShelf()
         {
-            bool _product = false;
+            bool bAnyProductVisible = false;
 
             foreach (ProductViewModel product in _objAllProducts)
             {
@@ -1583,13 +1583,13 @@ namespace evranex.com.magic.vm
                 {
                     if (product.Visible == Visibility.Visible)
                     {
-                        _product = true;
+                        bAnyProductVisible = true;
                     }
                 }
             }
 
             PopupViewModel.Instance.DisplayMessagePopup = false;
-            if (!_product)
+            if (!bAnyProductVisible)
             {
                 NoContent = true;
             }
