@@ -1238,8 +1238,8 @@ namespace evranex.com.magic.vm
         {
             if (this._objAllProducts != null && this._objAllProducts.Count > 0)
             {
-                List<ProductViewModel> _list = this._objAllProducts.ToList();
-                List<ProductViewModel> objList = _list.FindAll(objProduct => objProduct.ResourceType == ResourceType.CMS && objProduct.Parent == parentID);
+                List<ProductViewModel> lstProducts = this._objAllProducts.ToList();
+                List<ProductViewModel> objList = lstProducts.FindAll(objProduct => objProduct.ResourceType == ResourceType.CMS && objProduct.Parent == parentID);
                 if (objList != null && objList.Count > 0)
                 {
                     foreach (ProductViewModel item in this._objAllProducts)
@@ -1278,8 +1278,8 @@ namespace evranex.com.magic.vm
         {
             if (!string.IsNullOrEmpty(this.CurrentFolderProductId) && this._objAllProducts != null && this._objAllProducts.Count > 0)
             {
-                List<ProductViewModel> _list = this._objAllProducts.ToList();
-                ProductViewModel objProduct = _list.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
+                List<ProductViewModel> lstProducts = this._objAllProducts.ToList();
+                ProductViewModel objProduct = lstProducts.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
                 if (objProduct != null)
                 {
                     if (!string.IsNullOrEmpty(objProduct.Parent))
@@ -1302,8 +1302,8 @@ namespace evranex.com.magic.vm
             {
                 if (this._objAllProducts != null && this._objAllProducts.Count > 0)
                 {
-                    List<ProductViewModel> _list = this._objAllProducts.ToList();
-                    ProductViewModel objProduct = _list.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
+                    List<ProductViewModel> lstProducts = this._objAllProducts.ToList();
+                    ProductViewModel objProduct = lstProducts.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
                     if (objProduct != null)
                     {
                         if (!string.IsNullOrEmpty(objProduct.Parent))
@@ -1336,8 +1336,8 @@ namespace evranex.com.magic.vm
             {
                 if (this._objAllProducts != null && this._objAllProducts.Count > 0)
                 {
-                    List<ProductViewModel> _list = this._objAllProducts.ToList();
-                    ProductViewModel objProduct = _list.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
+                    List<ProductViewModel> lstProducts = this._objAllProducts.ToList();
+                    ProductViewModel objProduct = lstProducts.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
                     if (objProduct != null)
                     {
                         if (!string.IsNullOrEmpty(objProduct.Parent))
@@ -1364,8 +1364,8 @@ namespace evranex.com.magic.vm
             {
                 if (this._objAllProducts != null && this._objAllProducts.Count > 0)
                 {
-                    List<ProductViewModel> _list = this._objAllProducts.ToList();
-                    ProductViewModel objProduct = _list.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
+                    List<ProductViewModel> lstProducts = this._objAllProducts.ToList();
+                    ProductViewModel objProduct = lstProducts.Find(objTemp => objTemp.ID == this.CurrentFolderProductId);
                     if (objProduct != null)
                     {
                         if (!string.IsNullOrEmpty(objProduct.Parent))
