@@ -423,12 +423,12 @@ namespace evranex.com.magic.vm
             var iSelectedFilterGroup = 0;
             var iDontJoin = 0;
 
-            List<FilterButtonViewModel> _filterButtonsList;
+            List<FilterButtonViewModel> lstSelectedFilterButtons;
             foreach (var item in FiltersViewModel.Instance.Filters)
             {
-                _filterButtonsList = item._lstAllFilterButton.FindAll(objItem => (objItem.Selected == true));
+                lstSelectedFilterButtons = item._lstAllFilterButton.FindAll(objItem => (objItem.Selected == true));
 
-                if (_filterButtonsList.Count == item._lstAllFilterButton.Count)
+                if (lstSelectedFilterButtons.Count == item._lstAllFilterButton.Count)
                 {
                     item.DeselectAllFilterVisibility = true;
                 }
@@ -440,7 +440,7 @@ namespace evranex.com.magic.vm
                 lstFilterType = null;
                 lstFilterType = new List<string>();
 
-                foreach (FilterButtonViewModel objFilterButtonViewModel in _filterButtonsList)
+                foreach (FilterButtonViewModel objFilterButtonViewModel in lstSelectedFilterButtons)
                 {
                     lstFilterType = lstFilterType.Concat(objFilterButtonViewModel.ListFilterRange).ToList();
                 }
