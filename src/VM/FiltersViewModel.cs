@@ -158,14 +158,14 @@ namespace evranex.com.magic.vm
 
         public int iIndex;
 
-        private int _objSelectedFilterChild = new int();
+        private int _iSelectedFilters = new int();
 
         public int SelectedFilters
         {
-            get { return _objSelectedFilterChild; }
+            get { return _iSelectedFilters; }
             set
             {
-                _objSelectedFilterChild = value;
+                _iSelectedFilters = value;
             }
         }
 
