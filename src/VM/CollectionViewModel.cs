@@ -193,12 +193,12 @@ namespace evranex.com.magic.vm
         /// </summary>
         public void RaiseMoveFocus(string focusedProperty)
         {
-            EventHandler<MoveFocusEventArgs> tmp = MoveFocus;
+            EventHandler<MoveFocusEventArgs> handler = MoveFocus;
 
-            if (tmp != null)
+            if (handler != null)
             {
                 MoveFocusEventArgs e = new MoveFocusEventArgs(focusedProperty);
-                tmp(this, e);
+                handler(this, e);
             }
         }
     }
