@@ -142,7 +142,7 @@ namespace evranex.com.magic.vm
             foreach (ResourceType objType in Enum.GetValues(typeof(ResourceType)).Cast<ResourceType>().Distinct())
             {
                 bool isVisible = false;
-                string resourceTitle = string.Empty; ;
+                string resourceTitle = string.Empty;
                 switch (objType)
                 {
                     case ResourceType.CLASS:
