@@ -24,8 +24,8 @@ namespace evranex.com.magic.vm
         }
         public EventHandler AppUpgradeConfirmationFromUser;
         public EventHandler ExitApplicationEvent;
-        private static EventHandler fl;
-        public static event EventHandler appupgradefocus { add { fl += value; } remove { fl -= value; } }
+        private static EventHandler _objAppUpgradeFocus;
+        public static event EventHandler appupgradefocus { add { _objAppUpgradeFocus += value; } remove { _objAppUpgradeFocus -= value; } }
         public EventHandler OnInstallerDownloadError;
         public bool AppUpgradeProcessCompleted;
         public String ServerPath { get; private set; }
@@ -66,8 +66,8 @@ namespace evranex.com.magic.vm
                 {
                     PopupViewModel.Instance.DisplayMessagePopup = true;
                     PopupViewModel.Instance.PopupMessage = "Please wait while app is upgrading";
-                    if (fl != null)
-                        fl(this, new EventArgs());
+                    if (_objAppUpgradeFocus != null)
+                        _objAppUpgradeFocus(this, new EventArgs());
                     if (!SyncVM.Instance.SyncFlag)
                         SyncVM.Instance.Sync();
                 }
@@ -191,7 +191,7 @@ namespace evranex.com.magic.vm
             MainViewModel.Instance.PopupManager.PopupMessage = evranex.Properties.Resources.APP_UPGRADE_MSG_TEXT;
             PopupViewModel.Instance.ShowAnimation = false;
             PopupViewModel.Instance.ProgressBarVisibility = true;
-            if (fl != null) fl(this, new EventArgs());
+            if (_objAppUpgradeFocus != null) _objAppUpgradeFocus(this, new EventArgs());
 
 
             // Download the new setup
@@ -289,7 +289,7 @@ namespace evranex.com.magic.vm
             PopupViewModel.Instance.ShowAnimation = true;
             PopupViewModel.Instance.PopupMessage = Resources.APP_UNZIPPING_MSG;
             PopupViewModel.Instance.DisplayMessagePopup = true;
-            if (fl != null) fl(this, new EventArgs());
+            if (_objAppUpgradeFocus != null) _objAppUpgradeFocus(this, new EventArgs());
 
             string strZipPath = LocalRootPath + @"\Installer.zip";
             var objLocalInstaller = new FileInfo(strZipPath);
@@ -346,7 +346,7 @@ namespace evranex.com.magic.vm
 
                 MainViewModel.Instance.PopupManager.PopupMessage = evranex.Properties.Resources.APP_VERSION_CHECKING_MSG;
                 PopupViewModel.Instance.DisplayMessagePopup = true;
-                if (fl != null) fl(this,new EventArgs());
+                if (_objAppUpgradeFocus != null) _objAppUpgradeFocus(this,new EventArgs());
                 PopupViewModel.Instance.ShowAnimation = true;
                 PopupViewModel.Instance.ProgressBarVisibility = false;
 
