@@ -90,24 +90,24 @@ namespace evranex.com.magic.vm
 
                 dObjectResult = JsonConvert.DeserializeObject(dObjectResult.configReaderJson.Value);
 
-                dynamic dceenMaster = null;
+                dynamic dTenantConfig = null;
                 if (dObjectResult.Count > 0)
                 {
-                    foreach (dynamic aa in dObjectResult)
+                    foreach (dynamic dConfigEntry in dObjectResult)
                     {
-                        dceenMaster = aa[Config.Tenant];
-                        if (dceenMaster != null)
+                        dTenantConfig = dConfigEntry[Config.Tenant];
+                        if (dTenantConfig != null)
                         {
                             break;
                         }
                     }
 
-                    if (dceenMaster == null)
+                    if (dTenantConfig == null)
                     {
-                        foreach (dynamic aa in dObjectResult)
+                        foreach (dynamic dConfigEntry in dObjectResult)
                         {
-                            dceenMaster = aa["default"];
-                            if (dceenMaster != null)
+                            dTenantConfig = dConfigEntry["default"];
+                            if (dTenantConfig != null)
                             {
                                 break;
                             }
@@ -116,17 +116,17 @@ namespace evranex.com.magic.vm
                 }
                 else
                 {
-                    dceenMaster = dObjectResult[Config.Tenant];
-                    if (dceenMaster == null)
+                    dTenantConfig = dObjectResult[Config.Tenant];
+                    if (dTenantConfig == null)
                     {
-                        dceenMaster = dObjectResult["default"];
+                        dTenantConfig = dObjectResult["default"];
                     }
                 }
 
-                if (dceenMaster != null)
+                if (dTenantConfig != null)
                 {
                     //Audio recording
-                    Config.UpdateSyncProductResourcesStatus(dceenMaster.AudioRecording.enabled.Value);
+                    Config.UpdateSyncProductResourcesStatus(dTenantConfig.AudioRecording.enabled.Value);
                 }
             }
             catch (Exception ex)
