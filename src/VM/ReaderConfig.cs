@@ -197,8 +197,7 @@ namespace evranex.com.magic.vm
             {
                 if (objDynamic.code.Value == 200)
                 {
-                    var tmp = JsonConvert.SerializeObject(objDynamic);
-                    LRSCOnfig = tmp;
+                    LRSCOnfig = JsonConvert.SerializeObject(objDynamic);
                 }
                 else
                     return;
@@ -229,9 +228,7 @@ namespace evranex.com.magic.vm
 
                     dynamicResult[0].magic.Collaboration.enabled.Value = visibility;
                     
-                    var resultNewValue = JsonConvert.SerializeObject(dynamicResult);
-
-                    newObj.configReaderJson.Value = resultNewValue;
+                    newObj.configReaderJson.Value = JsonConvert.SerializeObject(dynamicResult);
 
                     File.Delete(Config.ReaderConfigFilePath +
                         GlobalConstants.READER_CONFIG_JSON_FILE_NAME);
