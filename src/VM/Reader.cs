@@ -321,23 +321,23 @@ namespace evranex.com.magic.vm
         {
             try
             {
-                string bDownloadableStatus = dynObj.isDownloadable.ToString();
+                string strDownloadableStatus = dynObj.isDownloadable.ToString();
                 ServerPath = dynObj.readerPath.ToString();
                 _strUpdatedVersion = dynObj.readerVersion.ToString();
                 #region Notify knowledge the latest version
-                if (bDownloadableStatus.ToUpper() == "true".ToUpper())
+                if (strDownloadableStatus.ToUpper() == "true".ToUpper())
                 {
-                    EventHandler confirmDelete = Reader.ConfirmReaderDownload;
-                    if (confirmDelete != null)
+                    EventHandler confirmDownload = Reader.ConfirmReaderDownload;
+                    if (confirmDownload != null)
                     {
                         Reader.ConfirmReaderDownload(this, new EventArgs());
                     }
                     else
                     {
-                        DispatcherTimer _objDispatcherTimer = new DispatcherTimer();
-                        _objDispatcherTimer.Interval = new TimeSpan(0, 0, 1);
-                        _objDispatcherTimer.Tick += new EventHandler(objDispatcherTimer_Tick);
-                        _objDispatcherTimer.Start();
+                        DispatcherTimer objDispatcherTimer = new DispatcherTimer();
+                        objDispatcherTimer.Interval = new TimeSpan(0, 0, 1);
+                        objDispatcherTimer.Tick += new EventHandler(objDispatcherTimer_Tick);
+                        objDispatcherTimer.Start();
                     }
                 }
                 else
@@ -356,16 +356,16 @@ namespace evranex.com.magic.vm
 
         private void objDispatcherTimer_Tick(object sender, EventArgs e)
         {
-            DispatcherTimer _objDispatcherTimer = (DispatcherTimer)sender;
-            _objDispatcherTimer.Stop();
-            EventHandler confirmDelete = Reader.ConfirmReaderDownload;
-            if (confirmDelete != null)
+            DispatcherTimer objDispatcherTimer = (DispatcherTimer)sender;
+            objDispatcherTimer.Stop();
+            EventHandler confirmDownload = Reader.ConfirmReaderDownload;
+            if (confirmDownload != null)
             {
-                _objDispatcherTimer.Tick -= new EventHandler(objDispatcherTimer_Tick);
+                objDispatcherTimer.Tick -= new EventHandler(objDispatcherTimer_Tick);
                 Reader.ConfirmReaderDownload(this, new EventArgs());
             }
             else
-                _objDispatcherTimer.Start();
+                objDispatcherTimer.Start();
         }
 
         private void OnUpdateComplete()
