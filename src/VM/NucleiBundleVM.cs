@@ -273,7 +273,7 @@ namespace evranex.com.magic.vm
 
                 foreach (KeyValuePair<String, NucleiElementVO> objNucleiElementVO in _lstNucleiElement)
                 {
-                    if (Directory.Exists(Config.NucleiBundlePath + objNucleiElementVO.Value.FolderStruncture + "_old") && objNucleiElementVO.Key.ToString().Equals(strNucleiBundleNotToBeRolledBack))
+                    if (Directory.Exists(Config.NucleiBundlePath + objNucleiElementVO.Value.FolderStruncture + "_old") && objNucleiElementVO.Key.Equals(strNucleiBundleNotToBeRolledBack))
                     {
                         if (Directory.Exists(Config.NucleiBundlePath + objNucleiElementVO.Value.FolderStruncture))
                         {

@@ -79,7 +79,7 @@ namespace evranex.com.magic.vm
                     if (File.Exists(filePath))
                     {
                         Version = ReadVersionInfoFromXML();
-                        if (Name.Trim().ToLower().Equals(Resources.SAPPHIRE.ToString().ToLower()))
+                        if (Name.Trim().ToLower().Equals(Resources.SAPPHIRE.ToLower()))
                         {
                             CheckForUpdate();
 
@@ -233,7 +233,7 @@ namespace evranex.com.magic.vm
                             if (File.Exists(strLocalXmlFilePath))
                             {
                                 Version = ReadVersionInfoFromXML();
-                                strMD5 = Name.Trim().ToLower().Equals(Resources.SAPPHIRE.ToString().ToLower()) ? evranex.com.utils.CommonUtil.CalculateMd5ForFolder(LocalRootPath + "\\web") : evranex.com.utils.CommonUtil.CalculateMd5ForFolder(LocalRootPath);
+                                strMD5 = Name.Trim().ToLower().Equals(Resources.SAPPHIRE.ToLower()) ? evranex.com.utils.CommonUtil.CalculateMd5ForFolder(LocalRootPath + "\\web") : evranex.com.utils.CommonUtil.CalculateMd5ForFolder(LocalRootPath);
 
                             }
                             if (string.IsNullOrEmpty(strMD5) || !strMD5.Equals(MD5CheckSum))
