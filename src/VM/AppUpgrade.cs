@@ -250,8 +250,6 @@ namespace evranex.com.magic.vm
             DownloadParams param = (DownloadParams)e.userToken;
             try
             {
-                DownloadFileAsyncExtended downloader = (DownloadFileAsyncExtended)sender;
-
                 System.Threading.Thread.Sleep(100);
 
                 _objDownloadClient.DownloadProgressChanged -= DownloadProgressChanged;

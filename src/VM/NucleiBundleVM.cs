@@ -373,7 +373,6 @@ namespace evranex.com.magic.vm
             DownloadParams objParams = (DownloadParams)e.userToken;
             try
             {
-                DownloadFileAsyncExtended objDownload = (DownloadFileAsyncExtended)sender;
                 Thread.Sleep(100);
                 _objNucleiDownloadClient.DownloadProgressChanged -= NucleiBundleDownloadProgressChanged;
                 _objNucleiDownloadClient.DownloadCompleted -= NucleiBundleDownloadCompleted;
@@ -402,7 +401,6 @@ namespace evranex.com.magic.vm
                 if (fileInfo.Exists)
                 {
                     bool IsZipFileValid = Ionic.Zip.ZipFile.CheckZip(strZipFilePath);
-                    FileInfo f = new FileInfo(strZipFilePath);
                     if (IsZipFileValid == true)
                     {
                         UnzipTaskVO objUnzipBundleTask = new UnzipTaskVO();

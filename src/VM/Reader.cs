@@ -69,8 +69,6 @@ namespace evranex.com.magic.vm
                 Reader.focusmanagerreader(this, new EventArgs());
 
 
-            string strResult = string.Empty;
-
             using (StreamReader streamReader = null)
             {
                 try
@@ -452,7 +450,6 @@ namespace evranex.com.magic.vm
             DownloadParams objUserToken = (DownloadParams)(e.userToken);
             try
             {
-                DownloadFileAsyncExtended objWebClientExtended = (DownloadFileAsyncExtended)sender;
                 //Eg: Simple solution :) Since X4Downloader UI thread is after settings all its values(filesize etc.) downloadfileAsync exits and eventhandler is a bit early cuating filesize to be false
                 System.Threading.Thread.Sleep(100);
 
