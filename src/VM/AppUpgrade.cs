@@ -75,7 +75,7 @@ namespace evranex.com.magic.vm
                 {
                     String strValue = dynObj["data"].updaterequire.ToString();
 
-                    Boolean bHasPackageUrl = dynObj["data"].ToString().ToLower().Contains("packageurl") ? true : false;
+                    Boolean bHasPackageUrl = dynObj["data"].ToString().ToLower().Contains("packageurl");
                     ServerPath = bHasPackageUrl ? dynObj["data"].packageUrl.ToString() : dynObj["data"].downloadurl.ToString();
 
                     if (strValue.ToUpper() == "true".ToUpper() && !String.IsNullOrEmpty(ServerPath))
