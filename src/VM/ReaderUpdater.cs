@@ -114,10 +114,10 @@ namespace evranex.com.magic.vm
                ServiceManager.Instance.OnSynchronizeError += new EventHandler<SynchronizeErrorEventArgs>(OnSynchronizeError);
 
                _lstAllReaders.Clear();
-               foreach (UpdatableReaders objReader in Enum.GetValues(typeof(UpdatableReaders)))
+               foreach (UpdatableReaders eReader in Enum.GetValues(typeof(UpdatableReaders)))
                {
                    Reader objObserverableReader = null;
-                   switch (objReader)
+                   switch (eReader)
                    {
                        case UpdatableReaders.SAPPHIRE:
                            objObserverableReader = new Reader(evranex.Properties.Resources.SAPPHIRE, Config.MreadReaderPath);
@@ -150,10 +150,10 @@ namespace evranex.com.magic.vm
 
         public void Readers()
         {
-            foreach (UpdatableReaders objReader in Enum.GetValues(typeof(UpdatableReaders)))
+            foreach (UpdatableReaders eReader in Enum.GetValues(typeof(UpdatableReaders)))
             {
                 Reader objObserverableReader = null;
-                switch (objReader)
+                switch (eReader)
                 {
                     case UpdatableReaders.SAPPHIRE:
                         objObserverableReader = new Reader(evranex.Properties.Resources.SAPPHIRE, Config.MreadReaderPath);
