@@ -24,7 +24,7 @@ namespace evranex.com.magic.vm
      */
     public class NucleiBundleVM
     {
-        private bool NuclieResponseReceive;
+        private bool _bNucleiResponseReceived;
         /*
          * @private
          * @variable : _objGetNucleiInfoTimer (Dispatcher Timer)
@@ -90,7 +90,7 @@ namespace evranex.com.magic.vm
          */
         private void GetNucleiInfoTimer_Tick(object sender, EventArgs e)
         {
-            if (_objGetNucleiInfoTimer != null&&NuclieResponseReceive == true)
+            if (_objGetNucleiInfoTimer != null&&_bNucleiResponseReceived == true)
             {
                 _objGetNucleiInfoTimer.Tick -= new EventHandler(GetNucleiInfoTimer_Tick);
                 _objGetNucleiInfoTimer.Stop();
@@ -136,7 +136,7 @@ namespace evranex.com.magic.vm
         {
             try
             {
-                NuclieResponseReceive = true;
+                _bNucleiResponseReceived = true;
                 if (objDynamic != null)
                 {
                     if (objDynamic.ToString().Contains("module"))
@@ -165,23 +165,23 @@ namespace evranex.com.magic.vm
 
         private void DownloadNucleiBundle(List<KeyValuePair<String, NucleiElementVO>> listKeyValuePair)
         {
-            List<KeyValuePair<String, NucleiElementVO>> _lstTempKeyValuePair = new List<KeyValuePair<string, NucleiElementVO>>();
-            _lstTempKeyValuePair = listKeyValuePair;
+            List<KeyValuePair<String, NucleiElementVO>> lstTempKeyValuePair = new List<KeyValuePair<string, NucleiElementVO>>();
+            lstTempKeyValuePair = listKeyValuePair;
 
-            if (_lstTempKeyValuePair.Count > 0)
+            if (lstTempKeyValuePair.Count > 0)
             {
-                if (File.Exists(Config.NucleiBundlePath + _lstTempKeyValuePair[0].Value.FolderStruncture + "\\version.json"))
+                if (File.Exists(Config.NucleiBundlePath + lstTempKeyValuePair[0].Value.FolderStruncture + "\\version.json"))
                 {
-                    StreamReader sr1 = new StreamReader(Config.NucleiBundlePath + _lstTempKeyValuePair[0].Value.FolderStruncture + "\\version.json");
-                    string file = sr1.ReadToEnd();
-                    sr1.Close();
+                    StreamReader objVersionReader = new StreamReader(Config.NucleiBundlePath + lstTempKeyValuePair[0].Value.FolderStruncture + "\\version.json");
+                    string file = objVersionReader.ReadToEnd();
+                    objVersionReader.Close();
                     dynamic oldModuleVersion = JsonConvert.DeserializeObject(file);
-                    if (oldModuleVersion.version.ToString().Equals(_lstTempKeyValuePair[0].Value.Version.ToString()))
+                    if (oldModuleVersion.version.ToString().Equals(lstTempKeyValuePair[0].Value.Version.ToString()))
                     {
-                        _lstTempKeyValuePair.Remove(_lstTempKeyValuePair.First());
-                        if (_lstTempKeyValuePair.Count > 0)
+                        lstTempKeyValuePair.Remove(lstTempKeyValuePair.First());
+                        if (lstTempKeyValuePair.Count > 0)
                         {
-                            DownloadNucleiBundle(_lstTempKeyValuePair);
+                            DownloadNucleiBundle(lstTempKeyValuePair);
                         }
                         else
                         {
@@ -460,7 +460,7 @@ namespace evranex.com.magic.vm
         */
         public void GetNucleiInfoFromServer()
         {
-            NuclieResponseReceive = false;
+            _bNucleiResponseReceived = false;
             if (CommonUtil._bPersistentLogIn || !Config.AllowNucleiBundleDownload)
             {
                 OnNucleiBundleDownloadProcessComplete();
