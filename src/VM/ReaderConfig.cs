@@ -83,10 +83,10 @@ namespace evranex.com.magic.vm
                 {
                  return;
                 }
-                string sLine = File.ReadAllText(Config.ReaderConfigFilePath +
+                string sConfigJson = File.ReadAllText(Config.ReaderConfigFilePath +
                           GlobalConstants.READER_CONFIG_JSON_FILE_NAME);
 
-                dynamic dObjectResult = JsonConvert.DeserializeObject(sLine);
+                dynamic dObjectResult = JsonConvert.DeserializeObject(sConfigJson);
 
                 dObjectResult = JsonConvert.DeserializeObject(dObjectResult.configReaderJson.Value);
 
@@ -220,9 +220,9 @@ namespace evranex.com.magic.vm
                 if (File.Exists(Config.ReaderConfigFilePath +
                            GlobalConstants.READER_CONFIG_JSON_FILE_NAME))
                 {
-                    string sLine = File.ReadAllText(Config.ReaderConfigFilePath +
+                    string sConfigJson = File.ReadAllText(Config.ReaderConfigFilePath +
                               GlobalConstants.READER_CONFIG_JSON_FILE_NAME);
-                    dynamic newObj = JsonConvert.DeserializeObject(sLine);
+                    dynamic newObj = JsonConvert.DeserializeObject(sConfigJson);
 
                     dynamic dynamicResult = JsonConvert.DeserializeObject(newObj.configReaderJson.Value);
 
