@@ -265,9 +265,9 @@ namespace evranex.com.magic.vm
                 {
                     PopupViewModel.Instance.DisplayMessagePopup = false;
                 }));
-                var a = UpdateLayOut;
-                if (a != null)
-                    a(this, new EventArgs());
+                var handler = UpdateLayOut;
+                if (handler != null)
+                    handler(this, new EventArgs());
             }
         }
 
@@ -295,9 +295,9 @@ namespace evranex.com.magic.vm
             {
                 PopupViewModel.Instance.DisplayMessagePopup = false;
             }));
-            var a = UpdateLayOut;
-            if (a != null)
-                a(this, new EventArgs());
+            var handler = UpdateLayOut;
+            if (handler != null)
+                handler(this, new EventArgs());
         }
 
         #endregion
