@@ -104,29 +104,29 @@ namespace evranex.com.magic.vm
                 }
                 else
                 {
-                    NotificationItemVM first = null;
+                    NotificationItemVM previous = null;
                     foreach (var obj in dynObj.notifications)
                     {
-                        dynamic notiOjb = obj;
-                        string notificationGroup = notiOjb.notificationGroup;
+                        dynamic dynNotification = obj;
+                        string notificationGroup = dynNotification.notificationGroup;
                         NotificationItemVM objNotificationItemVM;
                         if (notificationGroup.ToLower() == "external")
                         {
                             objNotificationItemVM = new NotificationItemVM();
-                            objNotificationItemVM.ID = notiOjb.notificationId;
-                            objNotificationItemVM.Description = notiOjb.description;
-                            objNotificationItemVM.Message = notiOjb.message;
-                            objNotificationItemVM.Type = notiOjb.notificationType;
-                            objNotificationItemVM.Read = (bool)notiOjb.isread;
-                            objNotificationItemVM.CreatedBy = notiOjb.creatorUserName;
-                            objNotificationItemVM.NotificationCategory = notiOjb.notificationCategory;
-                            objNotificationItemVM.Title = notiOjb.title;
+                            objNotificationItemVM.ID = dynNotification.notificationId;
+                            objNotificationItemVM.Description = dynNotification.description;
+                            objNotificationItemVM.Message = dynNotification.message;
+                            objNotificationItemVM.Type = dynNotification.notificationType;
+                            objNotificationItemVM.Read = (bool)dynNotification.isread;
+                            objNotificationItemVM.CreatedBy = dynNotification.creatorUserName;
+                            objNotificationItemVM.NotificationCategory = dynNotification.notificationCategory;
+                            objNotificationItemVM.Title = dynNotification.title;
                             if (objNotificationItemVM.Title.ToLower().Equals("collaboration"))
                                 objNotificationItemVM.MessageVisibility = true;
                             else
                                 objNotificationItemVM.MessageVisibility = false;
-                            objNotificationItemVM.NotificationType = notiOjb.notificationType;
-                            string strDate = notiOjb.createdOn.ToString();
+                            objNotificationItemVM.NotificationType = dynNotification.notificationType;
+                            string strDate = dynNotification.createdOn.ToString();
                             DateTime date;
                             DateTime.TryParse(strDate, out date);
                             TimeZoneInfo.ClearCachedData();
@@ -154,7 +154,7 @@ namespace evranex.com.magic.vm
                             {
                                 objNotificationItemVM.Time = "";
                             }
-                            var entityDetailObj = notiOjb["entityDetail"];
+                            var entityDetailObj = dynNotification["entityDetail"];
                             if (entityDetailObj == null)
                             {
                                 objNotificationItemVM.NotificationSectionID = "";
@@ -186,12 +186,12 @@ namespace evranex.com.magic.vm
                             }
                             objNotificationItemVM.ThumbnailPath = string.IsNullOrEmpty(objNotificationItemVM.EntityID) ? "" : Config.GridThumbnailPath + objNotificationItemVM.EntityID + utils.CommonUtil.ConcatenateString(".", "png");
                             objNotificationItemVM.DateVisibility = true;
-                            if (first != null)
+                            if (previous != null)
                             {
-                                if (first.Created.Day == objNotificationItemVM.Created.Day && first.Created.Month == objNotificationItemVM.Created.Month && first.Created.Year == objNotificationItemVM.Created.Year)
+                                if (previous.Created.Day == objNotificationItemVM.Created.Day && previous.Created.Month == objNotificationItemVM.Created.Month && previous.Created.Year == objNotificationItemVM.Created.Year)
                                     objNotificationItemVM.DateVisibility = false;
                             }
-                            first = objNotificationItemVM;
+                            previous = objNotificationItemVM;
                             DicideActionVisibility(objNotificationItemVM);
                             AddNotification(objNotificationItemVM);
                         }
