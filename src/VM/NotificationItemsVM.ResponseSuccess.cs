@@ -54,9 +54,9 @@ namespace evranex.com.magic.vm
                     try
                     {
                         var hour = ((objNotificationItemVM.Created.Hour + 11) % 12 + 1).ToString();
-                        hour = hour.ToString().Length == 1 ? "0" + hour : hour;
+                        hour = hour.Length == 1 ? "0" + hour : hour;
                         var minute = objNotificationItemVM.Created.Minute.ToString();
-                        minute = minute.ToString().Length == 1 ? "0" + minute : minute;
+                        minute = minute.Length == 1 ? "0" + minute : minute;
                         var timeZone = objNotificationItemVM.Created.Hour >= 12 ? "PM" : "AM";
                         objNotificationItemVM.Time = hour + ":" + minute + " " + timeZone;
                     }
@@ -143,9 +143,9 @@ namespace evranex.com.magic.vm
                             try
                             {
                                 var hour = ((objNotificationItemVM.Created.Hour + 11) % 12 + 1).ToString();
-                                hour = hour.ToString().Length == 1 ? "0" + hour : hour;
+                                hour = hour.Length == 1 ? "0" + hour : hour;
                                 var minute = objNotificationItemVM.Created.Minute.ToString();
-                                minute = minute.ToString().Length == 1 ? "0" + minute : minute;
+                                minute = minute.Length == 1 ? "0" + minute : minute;
                                 var timeZone = objNotificationItemVM.Created.Hour >= 12 ? "PM" : "AM";
 
                                 objNotificationItemVM.Time = hour + ":" + minute + " " + timeZone;

@@ -118,7 +118,7 @@ namespace evranex.com.magic.vm
                 //And Commonutils will no have loggedinUser and pasword
                 if (!SyncVM.Instance.SyncFlag || (SyncVM.Instance.SyncFlag && (e.Response.code.Value == 200 || e.Response.code.Value == 2019)))
                 {
-                    CommonUtil._strNotificationsResponse = Convert.ToString(strResponse);
+                    CommonUtil._strNotificationsResponse = strResponse;
                     LoginVM.Instance.SavePersistenLogInData();
                 }
             }
