@@ -16,7 +16,7 @@ namespace evranex.com.magic.vm
 {
     public class MultiLanguageViewModel : ObservableObject
     {
-        ObservableCollection<MultiLanguageItemViewModel> _objMultiLanguageItemViewModel = new ObservableCollection<MultiLanguageItemViewModel>();
+        ObservableCollection<MultiLanguageItemViewModel> _objOCMultiLanguageItems = new ObservableCollection<MultiLanguageItemViewModel>();
 
         bool _visibility = false;
 
@@ -63,7 +63,7 @@ namespace evranex.com.magic.vm
         {
             get
             {
-                return _objMultiLanguageItemViewModel;
+                return _objOCMultiLanguageItems;
             }
         }
 
@@ -180,7 +180,7 @@ namespace evranex.com.magic.vm
                     {
                         MultiLanguageItemViewModel objLanguageItem = new MultiLanguageItemViewModel(new LanguageItemVO() { Name = strName, Selected = false, Language = type });
                         _objMultiLanguageItems.Add(objLanguageItem);
-                        _objMultiLanguageItemViewModel.Insert(count++, objLanguageItem);
+                        _objOCMultiLanguageItems.Insert(count++, objLanguageItem);
                     }
 
                 }
@@ -381,7 +381,7 @@ namespace evranex.com.magic.vm
         /// </summary>
         public void CreateView()
         {
-            _objMultiLanguageItemViewModel.Clear();
+            _objOCMultiLanguageItems.Clear();
             _objMultiLanguageItems.Clear();
             CreateLanguagesList();
         }
