@@ -233,13 +233,13 @@ namespace evranex.com.magic.vm
             }
         }
 
-        private void UpdateSelectedLanguage(string strLanguages)
+        private void UpdateSelectedLanguage(string strLanguageName)
         {
-            string strLanguageCode = GetLanguageCode(strLanguages);
+            string strLanguageCode = GetLanguageCode(strLanguageName);
             if (!String.IsNullOrEmpty(strLanguageCode))
             {
                 DatabaseManager.Instance.DeleteLanguage();
-                DatabaseManager.Instance.InsertLanguage(strLanguageCode, strLanguages);
+                DatabaseManager.Instance.InsertLanguage(strLanguageCode, strLanguageName);
             }
         }
 
@@ -287,83 +287,83 @@ namespace evranex.com.magic.vm
             return strCurrentSelectedLanguage;
         }
 
-        public string GetLanguageCode(string strLanguages)
+        public string GetLanguageCode(string strLanguageName)
         {
-            string strLanguage = string.Empty;
+            string strLanguageCode = string.Empty;
             try
             {
-                switch (strLanguages.ToLower())
+                switch (strLanguageName.ToLower())
                 {
                     case "arebic":
                         {
-                            strLanguage = "ar-SA";
+                            strLanguageCode = "ar-SA";
                             break;
                         }
 
                     case "chinese":
                         {
-                            strLanguage = "zh-CN";
+                            strLanguageCode = "zh-CN";
                             break;
                         }
 
                     case "dutch":
                         {
-                            strLanguage = "nl-NL";
+                            strLanguageCode = "nl-NL";
                             break;
                         }
 
                     case "german":
                         {
-                            strLanguage = "de-DE";
+                            strLanguageCode = "de-DE";
                             break;
                         }
 
                     case "hindi":
                         {
-                            strLanguage = "hi-IN";
+                            strLanguageCode = "hi-IN";
                             break;
                         }
 
                     case "italian":
                         {
-                            strLanguage = "it-IT";
+                            strLanguageCode = "it-IT";
                             break;
                         }
 
                     case "japanese":
                         {
-                            strLanguage = "ja-JP";
+                            strLanguageCode = "ja-JP";
                             break;
                         }
 
                     case "korean":
                         {
-                            strLanguage = "ko-KR";
+                            strLanguageCode = "ko-KR";
                             break;
                         }
 
                     case "urdu":
                         {
-                            strLanguage = "ur-PK";
+                            strLanguageCode = "ur-PK";
                             break;
                         }
 
                     case "french":
                         {
-                            strLanguage = "fr-fr";
+                            strLanguageCode = "fr-fr";
                             break;
                         }
 
                     case "spanish":
                         {
-                            strLanguage = "es-ES";
+                            strLanguageCode = "es-ES";
                             break;
                         }
 
                     case "englishus":
                     default:
                         {
-                            strLanguage = "en-US";
+                            strLanguageCode = "en-US";
                             break;
                         }
                 }
@@ -373,7 +373,7 @@ namespace evranex.com.magic.vm
                 HandleException.ExceptionLogging(Config.LogFile, "MultiLanguageViewModel :: GetLanguageCode() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
 
-            return strLanguage;
+            return strLanguageCode;
         }
 
         /// <summary>
