@@ -249,7 +249,7 @@ namespace evranex.com.magic.vm
             {
                 objItem.Selected = false;
             }
-            MultiLanguageItemViewModel objCurrenLanguage = MultiLanguageItems.Find(objItem => objItem.Language.ToString().Equals(strSelectedLanguage.ToString()));
+            MultiLanguageItemViewModel objCurrenLanguage = MultiLanguageItems.Find(objItem => objItem.Language.ToString().Equals(strSelectedLanguage));
 
             if (objCurrenLanguage != null)
             {
