@@ -42,8 +42,7 @@ namespace evranex.com.magic.vm
             if (_lstActionableObjectMapping == null)
                 _lstActionableObjectMapping = new List<KeyValuePair<string, IActionableObject>>();
 
-            KeyValuePair<string, IActionableObject> temp = new KeyValuePair<string, IActionableObject>(strMappingName, objAO);
-            _lstActionableObjectMapping.Add(temp);
+            _lstActionableObjectMapping.Add(new KeyValuePair<string, IActionableObject>(strMappingName, objAO));
         }
 
         /// <summary>
