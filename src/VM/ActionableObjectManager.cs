@@ -50,10 +50,10 @@ namespace evranex.com.magic.vm
         /// </summary>
         public void PerformAction(string strMappingName, string strActionType, string strID, string strEntityID, string strTitle, string strObjectID)
         {
-            KeyValuePair<string, IActionableObject> temp = _lstActionableObjectMapping.Find(objTemp => objTemp.Key == strMappingName);
-            if (temp.Key != null)
+            KeyValuePair<string, IActionableObject> objMapping = _lstActionableObjectMapping.Find(objEntry => objEntry.Key == strMappingName);
+            if (objMapping.Key != null)
             {
-                IActionableObject objAO = temp.Value;
+                IActionableObject objAO = objMapping.Value;
                 switch (strActionType.ToLower())
                 {
                     case "edit-assignment":
