@@ -137,7 +137,7 @@ namespace evranex.com.magic.vm
                     }
 
                     //Open native assessment viewer and anylytic view
-                    InternalBrowserManager.Instance.NavigateToURL(strURL.ToString(), strBuilderURL.ToString());
+                    InternalBrowserManager.Instance.NavigateToURL(strURL, strBuilderURL.ToString());
                 }
                 else
                 {
