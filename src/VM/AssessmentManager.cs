@@ -100,10 +100,10 @@ namespace evranex.com.magic.vm
                 }
 
                 string currentLanguage = MultiLanguageViewModel.Instance.GetLanguage();
-                string tempLanguageCode = "";
+                string strLanguageCode = "";
                 if (!string.IsNullOrEmpty(currentLanguage))
                 {
-                    tempLanguageCode = MultiLanguageViewModel.Instance.GetLanguageCode(currentLanguage);
+                    strLanguageCode = MultiLanguageViewModel.Instance.GetLanguageCode(currentLanguage);
                 }
 
                 if (ComponentVisibilityManager.Instance.GarletixLogInVisibility || ComponentVisibilityManager.Instance.GoogleLogInVisibility)
@@ -130,10 +130,10 @@ namespace evranex.com.magic.vm
                         strBuilderURL.Append(strAssessmentID);
                     }
 
-                    if (!string.IsNullOrEmpty(tempLanguageCode))
+                    if (!string.IsNullOrEmpty(strLanguageCode))
                     {
                         strBuilderURL.Append("&lang=");
-                        strBuilderURL.Append(tempLanguageCode.Split('-')[0]);
+                        strBuilderURL.Append(strLanguageCode.Split('-')[0]);
                     }
 
                     //Open native assessment viewer and anylytic view
@@ -163,10 +163,10 @@ namespace evranex.com.magic.vm
                         strBuilderData.Append("?");
                         strBuilderData.Append(strAssessmentID);
                     }
-                    if (!string.IsNullOrEmpty(tempLanguageCode))
+                    if (!string.IsNullOrEmpty(strLanguageCode))
                     {
                         strBuilderData.Append("&lang=");
-                        strBuilderData.Append(tempLanguageCode.Split('-')[0]);
+                        strBuilderData.Append(strLanguageCode.Split('-')[0]);
                     }
 
                     System.Text.StringBuilder adminUrl = new System.Text.StringBuilder();
