@@ -63,8 +63,7 @@ namespace evranex.com.magic.vm
             _bLearnerProductsEventAdded = false;
             try
             {
-                dynamic objTemp = e.Response;
-                OnLearnerProductsResponseSuccess(objTemp);
+                OnLearnerProductsResponseSuccess(e.Response);
 
             }
             catch (Exception ex)
@@ -133,8 +132,7 @@ namespace evranex.com.magic.vm
 
             try
             {
-                DataSet dsTemp = DatabaseManager.Instance.GetProductInfo(strProductsList);
-                ProcessProductsInfoFromDatabase(dsTemp);
+                ProcessProductsInfoFromDatabase(DatabaseManager.Instance.GetProductInfo(strProductsList));
     
             }
             catch (Exception ex)
