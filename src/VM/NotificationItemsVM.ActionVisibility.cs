@@ -10,7 +10,7 @@ namespace evranex.com.magic.vm
 {
     public partial class NotificationItemsVM : ObservableObject
     {
-        private void DicideActionVisibility(NotificationItemVM item)
+        private void DecideActionVisibility(NotificationItemVM item)
         {
             item.ActionVisibility = false;
             switch (item.NotificationCategory.ToLower())

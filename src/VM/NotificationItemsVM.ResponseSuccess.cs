@@ -192,7 +192,7 @@ namespace evranex.com.magic.vm
                                     objNotificationItemVM.DateVisibility = false;
                             }
                             previous = objNotificationItemVM;
-                            DicideActionVisibility(objNotificationItemVM);
+                            DecideActionVisibility(objNotificationItemVM);
                             AddNotification(objNotificationItemVM);
                         }
                     }
