@@ -11,7 +11,7 @@ namespace evranex.com.magic.events
     {
         #region Variables
 
-        private static Component _comoponentType;
+        private static Component _componentType;
 
         #endregion // Variables
 
@@ -28,8 +28,8 @@ namespace evranex.com.magic.events
 
         public static Component ComponentType
         {
-            get { return _comoponentType; }
-            private set { _comoponentType = value; }
+            get { return _componentType; }
+            private set { _componentType = value; }
         }
 
         /// <summary>
