@@ -249,16 +249,16 @@ namespace evranex.com.magic.vm
             {
                 objItem.Selected = false;
             }
-            MultiLanguageItemViewModel objCurrenLanguage = MultiLanguageItems.Find(objItem => objItem.Language.ToString().Equals(strSelectedLanguage));
+            MultiLanguageItemViewModel objCurrentLanguage = MultiLanguageItems.Find(objItem => objItem.Language.ToString().Equals(strSelectedLanguage));
 
-            if (objCurrenLanguage != null)
+            if (objCurrentLanguage != null)
             {
-                objCurrenLanguage.Selected = true;
+                objCurrentLanguage.Selected = true;
             }
 
             if (bRestartApp)
             {
-                UpdateSelectedLanguage(objCurrenLanguage.Language.ToString());
+                UpdateSelectedLanguage(objCurrentLanguage.Language.ToString());
                 System.Diagnostics.Process.Start(Config.ApplicationPath + "\\" + Config.ApplicationName + ".exe");
                 Environment.Exit(0);
             }
