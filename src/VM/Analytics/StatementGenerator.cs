@@ -135,13 +135,12 @@ namespace evranex.com.magic.vm.Analytics
             };
 
             definition.Extensions = extensions;
-            Activity objActivity = new Activity()
+            return new Activity()
             {
                 Id = ANALYTICS_NAMESPACE + "/" + strActivityID,
                 Definition = definition,
                 ObjectType = strUserType
             };
-            return objActivity;
         }
 
         private Activity CreateProductActivity(string strProductID, string strProductTitle, string strTimeSpent = "")
@@ -170,13 +169,12 @@ namespace evranex.com.magic.vm.Analytics
             }
 
             definition.Extensions = extensions;
-            Activity objActivity = new Activity()
+            return new Activity()
             {
                 Id = ANALYTICS_NAMESPACE + "/" + strType + "/" + strProductID,
                 Definition = definition,
                 ObjectType = strType
             };
-            return objActivity;
         }
 
         private string CreateReturnString(Statement objStatement)
