@@ -24,13 +24,13 @@ namespace evranex.com.magic.vm
             _objProductResourcesList.Clear();
             foreach (var productObj in dynObj)
             {
-                ProductResource _objProductResource = new ProductResource();
-                _objProductResource.FileDownloadPath = productObj.audioPath.ToString().Trim();
-                _objProductResource.FileCheckSum = productObj.checksum.ToString().Trim();
-                _objProductResource.ObjectID = productObj.object_id.ToString().Trim();
-                _objProductResource.PageTitle = productObj.page_title.ToString().Trim();
-                _objProductResource.ProductID = productObj.product_id.ToString().Trim();
-                _objProductResource.UserID = productObj.userName.ToString().Trim();
+                ProductResource objProductResource = new ProductResource();
+                objProductResource.FileDownloadPath = productObj.audioPath.ToString().Trim();
+                objProductResource.FileCheckSum = productObj.checksum.ToString().Trim();
+                objProductResource.ObjectID = productObj.object_id.ToString().Trim();
+                objProductResource.PageTitle = productObj.page_title.ToString().Trim();
+                objProductResource.ProductID = productObj.product_id.ToString().Trim();
+                objProductResource.UserID = productObj.userName.ToString().Trim();
                 string strLocalFileName = Path.GetFileName(productObj.audioPath.ToString());
                 strLocalFileName = strLocalFileName.Split('?')[0];
                 string strProductFolder = productObj.product_id.ToString();
@@ -39,8 +39,8 @@ namespace evranex.com.magic.vm
                 {
                     continue;
                 }
-                _objProductResource.FileLocalPath = Config.ProductSessionDataPath + strProductFolder + "\\UserData\\" + strUserFolder + "\\AudioRecordings\\" + strLocalFileName ;
-                _objProductResourcesList.Add(new KeyValuePair<string, ProductResource>(productObj.audioPath.ToString(), _objProductResource));
+                objProductResource.FileLocalPath = Config.ProductSessionDataPath + strProductFolder + "\\UserData\\" + strUserFolder + "\\AudioRecordings\\" + strLocalFileName ;
+                _objProductResourcesList.Add(new KeyValuePair<string, ProductResource>(productObj.audioPath.ToString(), objProductResource));
             }
             ServiceManager.Instance.GetProductResourcesSubmitToTeacherInfo(_objProductViewModel.ID, LoginVM.Instance.Token, LoginVM.Instance.UserName);
 

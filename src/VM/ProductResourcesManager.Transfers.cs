@@ -263,21 +263,21 @@ namespace evranex.com.magic.vm
                 
                 if (param.ReceivedByte == param.TotalByte && param.TotalByte != 0)
                 {
-                    KeyValuePair<string, ProductResource> Item = _objResourcesToDownload.Find(
+                    KeyValuePair<string, ProductResource> objItem = _objResourcesToDownload.Find(
                         item => item.Value.FileDownloadPath.ToString() == param.Uri.OriginalString);
-                    if (String.IsNullOrEmpty(Item.Value.HotSpotID))
+                    if (String.IsNullOrEmpty(objItem.Value.HotSpotID))
                     {
-                        DatabaseManager.Instance.InsertProductResourcesData(Item.Value.UserID, Item.Value.ProductID,
-                                 Item.Value.ObjectID, "", Item.Value.PageTitle,
-                                 Item.Value.FileDownloadPath, Item.Value.FileLocalPath,
-                                 Item.Value.FileCheckSum, "INSERT", "1", "true");
+                        DatabaseManager.Instance.InsertProductResourcesData(objItem.Value.UserID, objItem.Value.ProductID,
+                                 objItem.Value.ObjectID, "", objItem.Value.PageTitle,
+                                 objItem.Value.FileDownloadPath, objItem.Value.FileLocalPath,
+                                 objItem.Value.FileCheckSum, "INSERT", "1", "true");
                     }
                     else
                     {
-                        DatabaseManager.Instance.InsertProductResourcesTeacherSubmissionData(Item.Value.UserID, Item.Value.ProductID,
-                                 Item.Value.ObjectID, Item.Value.HotSpotID, "", Item.Value.PageTitle,
-                                 Item.Value.FileDownloadPath, Item.Value.FileLocalPath,
-                                 Item.Value.FileCheckSum, "INSERT", "2", Item.Value.Status, "true");
+                        DatabaseManager.Instance.InsertProductResourcesTeacherSubmissionData(objItem.Value.UserID, objItem.Value.ProductID,
+                                 objItem.Value.ObjectID, objItem.Value.HotSpotID, "", objItem.Value.PageTitle,
+                                 objItem.Value.FileDownloadPath, objItem.Value.FileLocalPath,
+                                 objItem.Value.FileCheckSum, "INSERT", "2", objItem.Value.Status, "true");
                     }
 
                     if (_objResourcesToDownload.Count == ++_iTotalFilesDownloaded)
@@ -322,7 +322,7 @@ namespace evranex.com.magic.vm
         private void PrepareProductResourcesJSON()
         {
             int iLastInstanceNo = 0;
-            List<Hashtable> _hashtableList = new List<Hashtable>();
+            List<Hashtable> lstEntries = new List<Hashtable>();
             try
             {
                 string strUserName = LoginVM.Instance.UserName;
@@ -341,31 +341,31 @@ namespace evranex.com.magic.vm
 
                     if (bNotDeleted)
                     {
-                        Hashtable _Hashtable = new Hashtable();
-                        string _TempFile = objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString() + "_TempFile_";
+                        Hashtable objEntry = new Hashtable();
+                        string strTempFilePrefix = objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString() + "_TempFile_";
                         foreach (FileInfo file in Files)
                         {
-                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).StartsWith(_TempFile, StringComparison.Ordinal)))
+                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).StartsWith(strTempFilePrefix, StringComparison.Ordinal)))
                             {
-                                iLastInstanceNo = Math.Max(iLastInstanceNo, Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Substring(_TempFile.Length)));
+                                iLastInstanceNo = Math.Max(iLastInstanceNo, Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Substring(strTempFilePrefix.Length)));
                             }
                         }
-                        _Hashtable.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + ".wav"));
-                        _Hashtable.Add("checksum", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["fileChecksum"].ToString());
-                        _Hashtable.Add("object_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["objectID"]));
-                        _Hashtable.Add("page_title", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString());
-                        _Hashtable.Add("product_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["productID"]));
-                        _Hashtable.Add("userName", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["userID"].ToString());
-                        _hashtableList.Add(_Hashtable);
+                        objEntry.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + ".wav"));
+                        objEntry.Add("checksum", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["fileChecksum"].ToString());
+                        objEntry.Add("object_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["objectID"]));
+                        objEntry.Add("page_title", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["pageTitle"].ToString());
+                        objEntry.Add("product_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["productID"]));
+                        objEntry.Add("userName", objDataSet.Tables["AnnotationFilesData"].Rows[iRow]["userID"].ToString());
+                        lstEntries.Add(objEntry);
                     }
                 }
-                string strContent = JsonConvert.SerializeObject(_hashtableList);
+                string strContent = JsonConvert.SerializeObject(lstEntries);
                 _strProductResourcesData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + strContent + "}}";
 
             }
             catch (Exception ex)
             {
-                _strProductResourcesData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + JsonConvert.SerializeObject(_hashtableList) + "}}";
+                _strProductResourcesData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + JsonConvert.SerializeObject(lstEntries) + "}}";
                 HandleException.ExceptionLogging(Config.LogFile,
                     "ProductResourcesManager : PrepareProductResourcesJSON() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }
@@ -374,7 +374,7 @@ namespace evranex.com.magic.vm
         private void PrepareProductResourceTeacherSubmissionJSON()
         {
             int iLastInstanceNo = 0;
-            List<Hashtable> _hashtableList = new List<Hashtable>();
+            List<Hashtable> lstEntries = new List<Hashtable>();
             try
             {
                 string strUserName = LoginVM.Instance.UserName;
@@ -393,37 +393,37 @@ namespace evranex.com.magic.vm
 
                     if (bNotDeleted)
                     {
-                        Hashtable _Hashtable = new Hashtable();
-                        string _TempFile;
+                        Hashtable objEntry = new Hashtable();
+                        string strTempFilePrefix;
                         foreach (FileInfo file in Files)
                         {
-                            _TempFile = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"].ToString() + "-" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"].ToString() + "_TempFile_";
-                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).StartsWith(_TempFile, StringComparison.Ordinal)))
+                            strTempFilePrefix = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"].ToString() + "-" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"].ToString() + "_TempFile_";
+                            if (System.IO.Path.GetFileNameWithoutExtension(file.FullName).Contains("_TempFile_") && (System.IO.Path.GetFileNameWithoutExtension(file.FullName).StartsWith(strTempFilePrefix, StringComparison.Ordinal)))
                             {
-                                iLastInstanceNo = Math.Max(iLastInstanceNo, Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Substring(_TempFile.Length)));
+                                iLastInstanceNo = Math.Max(iLastInstanceNo, Convert.ToInt32(System.IO.Path.GetFileNameWithoutExtension(file.FullName).Substring(strTempFilePrefix.Length)));
                             }
                         }
-                        _Hashtable.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + System.IO.Path.GetExtension(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString())));
-                        _Hashtable.Add("checksum", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileChecksum"].ToString());
-                        _Hashtable.Add("hotspotId", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"]));
-                        _Hashtable.Add("object_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["objectID"]));
-                        _Hashtable.Add("page_title", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"].ToString());
-                        _Hashtable.Add("product_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["productID"]));
-                        _Hashtable.Add("resourceName", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"] + "-" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"] + System.IO.Path.GetExtension(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString()));
+                        objEntry.Add("audioPath", "file:///" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString().Replace("/", "\\").Replace(".wav", "_TempFile_" + iLastInstanceNo + System.IO.Path.GetExtension(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString())));
+                        objEntry.Add("checksum", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileChecksum"].ToString());
+                        objEntry.Add("hotspotId", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"]));
+                        objEntry.Add("object_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["objectID"]));
+                        objEntry.Add("page_title", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"].ToString());
+                        objEntry.Add("product_id", Convert.ToInt32(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["productID"]));
+                        objEntry.Add("resourceName", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["pageTitle"] + "-" + objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["HotSpotID"] + System.IO.Path.GetExtension(objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["fileLocalPath"].ToString()));
                         string status = objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["resourceStatus"].ToString();
                         status = string.IsNullOrEmpty(status) ? STR_STATUS_NOT_SUBMIT : status;
-                        _Hashtable.Add("status", status);
-                        _Hashtable.Add("userName", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["userID"].ToString());
-                        _hashtableList.Add(_Hashtable);
+                        objEntry.Add("status", status);
+                        objEntry.Add("userName", objDataSet.Tables["AnnotationFilesDataTeacherSubmission"].Rows[iRow]["userID"].ToString());
+                        lstEntries.Add(objEntry);
                     }
                 }
-                string strContentTeacherSubmission = JsonConvert.SerializeObject(_hashtableList);
+                string strContentTeacherSubmission = JsonConvert.SerializeObject(lstEntries);
                 _strProductResourcesTecherSubmissionData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + strContentTeacherSubmission + "}}";
 
             }
             catch (Exception ex)
             {
-                _strProductResourcesTecherSubmissionData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + JsonConvert.SerializeObject(_hashtableList) + "}}";
+                _strProductResourcesTecherSubmissionData = "{\"audio\":{\"code\":200,\"diagMessage\":\"Success\",\"pageLevelResponseSOList\":" + JsonConvert.SerializeObject(lstEntries) + "}}";
                 HandleException.ExceptionLogging(Config.LogFile,
                     "ProductResourcesManager : PrepareProductResourceTeacherSubmissionJSON() " + ex.Message, ex.StackTrace, Config.WriteLog);
             }

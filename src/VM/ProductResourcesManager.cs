@@ -13,8 +13,8 @@ namespace evranex.com.magic.vm
         {
             try
             {
-                dynamic _JsonData = JsonConvert.DeserializeObject(strData);
-                ProductResourcesDataResponseMethod = _JsonData.responseFunction.ToString();
+                dynamic objJsonData = JsonConvert.DeserializeObject(strData);
+                ProductResourcesDataResponseMethod = objJsonData.responseFunction.ToString();
                 SendProductResourcesData();
                 
             }
@@ -28,15 +28,15 @@ namespace evranex.com.magic.vm
         {
             try
             {
-                dynamic _JsonData = JsonConvert.DeserializeObject(strData);
-                string resourceType = _JsonData.resourceType;
+                dynamic objJsonData = JsonConvert.DeserializeObject(strData);
+                string resourceType = objJsonData.resourceType;
                 if (resourceType.Equals("1"))
                 {
-                    ProductResourcesDataResponseMethod = _JsonData.responseFunction.ToString();
+                    ProductResourcesDataResponseMethod = objJsonData.responseFunction.ToString();
                 }
                 else if(resourceType.Equals("2"))
                 {
-                    ProductResourcesTeacherSubmissionDataResponseMethod = _JsonData.responseFunction.ToString();
+                    ProductResourcesTeacherSubmissionDataResponseMethod = objJsonData.responseFunction.ToString();
                 }
                 SendProductResourcesData();
             }
@@ -48,10 +48,10 @@ namespace evranex.com.magic.vm
 
         public void PlayPauseReplayStopAudio(string strData)
         {
-            dynamic _JsonData = JsonConvert.DeserializeObject(strData);
+            dynamic objJsonData = JsonConvert.DeserializeObject(strData);
 
-            _iPlayAudioResourceType = (int)_JsonData.resourceType;
-            PlayPauseAudio(_JsonData.file.Value.Replace("file:///", ""), _JsonData.action.Value, _JsonData.responseFunction.Value);
+            _iPlayAudioResourceType = (int)objJsonData.resourceType;
+            PlayPauseAudio(objJsonData.file.Value.Replace("file:///", ""), objJsonData.action.Value, objJsonData.responseFunction.Value);
         }
     }
 }
