@@ -21,7 +21,6 @@ namespace evranex.com.magic.vm
             bool success=true;
             dynamic deserializedJson=null;
             string audiofilepath = string.Empty;
-            string strFilePath = string.Empty;
 
             try
             {
@@ -62,7 +61,6 @@ namespace evranex.com.magic.vm
                     }
                     resEvt.ResponseFunction = null != deserializedJson ? deserializedJson.responseFunction : null;
                     handler(this, resEvt);
-                    strFilePath = string.Empty;
                     audiofilepath = string.Empty;
                     deserializedJson = null;
                 }
