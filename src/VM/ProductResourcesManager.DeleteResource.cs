@@ -17,7 +17,6 @@ namespace evranex.com.magic.vm
             String strFilePath = String.Empty;
             bool isSuccess = false;
             dynamic eventData = null;
-            String strMsg = String.Empty;
             String ResourcePath = String.Empty;
             String strAudioFolder = String.Empty;
             try
