@@ -68,7 +68,7 @@ namespace evranex.com.magic.vm
                      UserInfo.Type = UserType.INDIVIDUAL_USER;
                     AssessmentManager.Instance.GetCount();
                     string test = AssessmentManager.Instance.UnreadAssessmentCount; //// to update the count
-                    AccountPanelManager.Instance.AccountVisibility = Config.AccountPanelVisibility; //// Bug- 5043
+                    AccountPanelManager.Instance.AccountVisibility = Config.AccountPanelVisibility;
                     ComponentVisibilityManager.Instance.AdminButtonVisible = false;
                     ComponentVisibilityManager.Instance.AssessmentButtonVisibility = false;
                     SetUserBasedAuthentication(strType);
@@ -77,7 +77,7 @@ namespace evranex.com.magic.vm
                 case "IND_TEACHER":
                     UserInfo.Type = UserType.INDIVIDUAL_USER;
                     ComponentVisibilityManager.Instance.AssessmentButtonVisibility = false;
-                    AccountPanelManager.Instance.AccountVisibility = Config.AccountPanelVisibility; //// Bug- 5043
+                    AccountPanelManager.Instance.AccountVisibility = Config.AccountPanelVisibility;
                     SetUserBasedAuthentication(strType);
                     break;
 
@@ -215,7 +215,7 @@ namespace evranex.com.magic.vm
                     SetResourceButtonVisibility(false, strUserType);
                     AssessmentManager.Instance.GetCount();
                     strCount = AssessmentManager.Instance.UnreadAssessmentCount; //// to update the count
-                    AccountPanelManager.Instance.AccountVisibility = Config.AccountPanelVisibility; //// Bug- 5043
+                    AccountPanelManager.Instance.AccountVisibility = Config.AccountPanelVisibility;
                     ComponentVisibilityManager.Instance.AdminButtonVisible = false;
                     if (strCount == "0")
                     {
@@ -404,7 +404,7 @@ namespace evranex.com.magic.vm
 
         private void OnCleverLogin()
         {
-            if(Network.IsAvailable == false) //// Bug 39363
+            if(Network.IsAvailable == false)
             {
                 
                 AllowLogin = true;
@@ -425,7 +425,7 @@ namespace evranex.com.magic.vm
 
         private void OnClassLinkLogIn()
         {
-            if (Network.IsAvailable == false) //// Bug 39363
+            if (Network.IsAvailable == false)
             {
                 AllowLogin = true;
                 RaiseMoveFocus("UserName");
