@@ -438,10 +438,8 @@ namespace evranex.com.magic.vm
 
             ProcessingClassLinkLogIn = true;
             ScreenVisibility = Visibility.Hidden;
-            //// Hard coded URL
-            string strMagicWithClassLink = Config.ClassLinkURL;
 
-            InternalBrowserManager.Instance.NavigateToURL(strMagicWithClassLink);
+            InternalBrowserManager.Instance.NavigateToURL(Config.ClassLinkURL);
             DespatchCleverLogInButtonClickEvent(OnCleverLogInButtonClick);
         }
 
