@@ -67,7 +67,7 @@ namespace evranex.com.magic.vm
                 case "IND_USER":
                      UserInfo.Type = UserType.INDIVIDUAL_USER;
                     AssessmentManager.Instance.GetCount();
-                    string test = AssessmentManager.Instance.UnreadAssessmentCount; //// to update the count
+                    string strCount = AssessmentManager.Instance.UnreadAssessmentCount; //// to update the count
                     AccountPanelManager.Instance.AccountVisibility = Config.AccountPanelVisibility;
                     ComponentVisibilityManager.Instance.AdminButtonVisible = false;
                     ComponentVisibilityManager.Instance.AssessmentButtonVisibility = false;
