@@ -89,7 +89,7 @@ namespace evranex.com.magic.vm
 
                 default:
                     ForgotPasswordSuccessMsg = string.Empty;
-                    ForgotPasswordErrorMsg = Errors.GetMessage(12, "COD500: ", UserType.Student);
+                    ForgotPasswordErrorMsg = Errors.GetMessage((int)Errors.ErrorCodes.NO_RESPONSE, "COD500: ", UserType.Student);
                     ForgotPasswordErrorVisibility = true;
                     ForgotPasswordSuccessVisibility = false;
                     ForgotErrfocus?.Invoke(this, new EventArgs());
