@@ -196,7 +196,7 @@ namespace evranex.com.magic.vm
                 string result = FindId(dynObj);
                 if (!string.IsNullOrEmpty(result))
                 {
-                    Password = result.ToString().Trim();
+                    Password = result.Trim();
                     return;
                 }
                 else
