@@ -56,7 +56,7 @@ namespace evranex.com.magic.vm
                 }
                 var progressTimer = new DispatcherTimer();
                 progressTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
-                progressTimer.Tick += new EventHandler(this.Timer_Tick);
+                progressTimer.Tick += new EventHandler(this.PersistentLogInTimer_Tick);
                 progressTimer.Start();
                 return;
             }

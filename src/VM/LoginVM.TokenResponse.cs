@@ -205,7 +205,7 @@ namespace evranex.com.magic.vm {
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Timer1_Tick(object sender, EventArgs e)
+        private void UnlockScreenTimer_Tick(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(CommonUtil._strTenantConfigInfo) || CommonUtil._strTenantConfigInfo.Equals("{\"code\": 0}"))
             {
@@ -213,18 +213,18 @@ namespace evranex.com.magic.vm {
             }
             DispatcherTimer dispatchertimer1 = (DispatcherTimer)sender;
             dispatchertimer1.Stop();
-            dispatchertimer1.Tick -= Timer1_Tick;
+            dispatchertimer1.Tick -= UnlockScreenTimer_Tick;
             MainViewModel.Instance.LockScreen = Visibility.Collapsed;
 
         }
         // Timer to check whether shelf view loaded or not, if shefly view is loaded auto login will be performed
-        private void Timer_Tick(object sender, EventArgs e)
+        private void PersistentLogInTimer_Tick(object sender, EventArgs e)
         {
             DispatcherTimer dispatchertimer1 = (DispatcherTimer)sender;
             dispatchertimer1.Stop();
             if (ShelfViewLoaded && !SyncVM.Instance.SyncFlag)
             {
-                dispatchertimer1.Tick -= Timer_Tick;
+                dispatchertimer1.Tick -= PersistentLogInTimer_Tick;
                 ProcessPersistentGetTokenResponse();
             }
             else {

@@ -152,7 +152,7 @@ namespace evranex.com.magic.vm
 
             System.Windows.Threading.DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
             timer.Interval = new TimeSpan(0, 0, 5);
-            timer.Tick += Timer1_Tick;
+            timer.Tick += UnlockScreenTimer_Tick;
             timer.Start();
         }
         private void OnLoginOfUnallowedUsers()
