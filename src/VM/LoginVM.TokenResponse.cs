@@ -211,24 +211,24 @@ namespace evranex.com.magic.vm {
             {
                 return;
             }
-            DispatcherTimer dispatchertimer1 = (DispatcherTimer)sender;
-            dispatchertimer1.Stop();
-            dispatchertimer1.Tick -= UnlockScreenTimer_Tick;
+            DispatcherTimer timer = (DispatcherTimer)sender;
+            timer.Stop();
+            timer.Tick -= UnlockScreenTimer_Tick;
             MainViewModel.Instance.LockScreen = Visibility.Collapsed;
 
         }
         // Timer to check whether shelf view loaded or not, if shefly view is loaded auto login will be performed
         private void PersistentLogInTimer_Tick(object sender, EventArgs e)
         {
-            DispatcherTimer dispatchertimer1 = (DispatcherTimer)sender;
-            dispatchertimer1.Stop();
+            DispatcherTimer timer = (DispatcherTimer)sender;
+            timer.Stop();
             if (ShelfViewLoaded && !SyncVM.Instance.SyncFlag)
             {
-                dispatchertimer1.Tick -= PersistentLogInTimer_Tick;
+                timer.Tick -= PersistentLogInTimer_Tick;
                 ProcessPersistentGetTokenResponse();
             }
             else {
-                dispatchertimer1.Start();
+                timer.Start();
             }
         }
 
