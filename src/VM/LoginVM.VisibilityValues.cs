@@ -21,10 +21,10 @@ namespace evranex.com.magic.vm
         public void GetVisibilityvalues() {
             dynamic appObject = Newtonsoft.Json.JsonConvert.DeserializeObject(CommonUtil._strTenantConfigInfo);
             dynamic appSettings = appObject.AppSettings.APP_OBJECT;
-            dynamic AssmnetVisibilty = appSettings.AssessmentVisibilty.visibilty;
-            AssessmentVisibility = (bool)AssmnetVisibilty.Value && ((UserTypeInJSON.Equals("LEARNER")) || (UserTypeInJSON.Equals("IND_USER")) || (UserTypeInJSON.Equals("IND_LEARNER")));
-            dynamic AssigmntViewvisibilty = appSettings.AssignmentViewVisibilty.visibilty;
-            AssignmentVisibility = (bool)AssigmntViewvisibilty.Value && ((UserTypeInJSON.Equals("LEARNER"))||(UserTypeInJSON.Equals("IND_LEARNER")));
+            dynamic assessmentSetting = appSettings.AssessmentVisibilty.visibilty;
+            AssessmentVisibility = (bool)assessmentSetting.Value && ((UserTypeInJSON.Equals("LEARNER")) || (UserTypeInJSON.Equals("IND_USER")) || (UserTypeInJSON.Equals("IND_LEARNER")));
+            dynamic assignmentViewSetting = appSettings.AssignmentViewVisibilty.visibilty;
+            AssignmentVisibility = (bool)assignmentViewSetting.Value && ((UserTypeInJSON.Equals("LEARNER"))||(UserTypeInJSON.Equals("IND_LEARNER")));
             dynamic notificationvisibility = appSettings.NotificationsVisibilty.visibilty;
             NotificationVisibility = ((bool)notificationvisibility.Value || (bool)appSettings.TeacherNotificationsVisibilty.visibilty.Value) && ((UserTypeInJSON.Equals("TEACHER")) || (UserTypeInJSON.Equals("IND_TEACHER")) || (UserTypeInJSON.Equals("LEARNER")) || (UserTypeInJSON.Equals("IND_LEARNER")));
             AdminVisibility = UserTypeInJSON.Equals("IND_TEACHER") || UserTypeInJSON.Equals("TEACHER") || UserTypeInJSON.Equals("SCHOOL_ADMIN") || UserTypeInJSON.Equals("DISTRICT_ADMIN");
