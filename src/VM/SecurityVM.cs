@@ -339,7 +339,7 @@ using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
                             objProduct.LaunchToolType = "0";
                         }
                       
-                        objProduct.PssUpdatePswdVisibility = (objProduct.Type.Equals(ProductType.LAUNCH_EXECUTABLE) && !objProduct.LaunchToolType.ToLower().Equals("sso tile")) ? 1==1 :1==0;
+                        objProduct.PssUpdatePswdVisibility = (objProduct.Type.Equals(ProductType.LAUNCH_EXECUTABLE) && !objProduct.LaunchToolType.ToLower().Equals("sso tile"));
                         objProduct.ModifiedDate = DecodeData(objDataRow["modified_date"].ToString());
                         objProduct.Key = DecodeData(objDataRow["ProductAuth"].ToString());
                         objProduct.SysDate = DecodeData(objDataRow["SysDate"].ToString());
