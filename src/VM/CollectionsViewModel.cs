@@ -58,7 +58,7 @@ namespace evranex.com.magic.vm
         {
             CreateAllBooksCollection();
             LoadCollectionList();
-            EditCollectionItemEnabled = (_objAllCollectionItems.Count == 1) ? false : true;
+            EditCollectionItemEnabled = _objAllCollectionItems.Count != 1;
         }
 
         /// <summary>
@@ -436,7 +436,7 @@ namespace evranex.com.magic.vm
 
             this.IsNewButtonEnable = true;
             this.IsEditButtonVisible = true;
-            this.EditCollectionItemEnabled = (_objAllCollectionItems.Count == 1) ? false : true;
+            this.EditCollectionItemEnabled = _objAllCollectionItems.Count != 1;
         }
 
         #endregion // Event Handlers
@@ -589,7 +589,7 @@ namespace evranex.com.magic.vm
             }
             objCollectionItem.Selected = true;
             _objSelectedCollectionItem = objCollectionItem;
-            _bAllProductsCollectionSelected = (objCollectionItem.ID == -2) ? true : false;
+            _bAllProductsCollectionSelected = objCollectionItem.ID == -2;
 
             if (bUpdateDisplay)
             {

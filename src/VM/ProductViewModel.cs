@@ -1757,7 +1757,7 @@ namespace evranex.com.magic.vm
                 DownloadedPercentage = Convert.ToInt32(Math.Floor(DownloadedSize / TotalSize * 100));
             }
 
-            IsDownloaded = DownloadedPercentage == 100 ? true : false;
+            IsDownloaded = DownloadedPercentage == 100;
 
             if (DownloadedPercentage == 100)
             {
@@ -1958,7 +1958,7 @@ namespace evranex.com.magic.vm
                 DownloadedPercentage = Convert.ToInt32(Math.Floor(DownloadedSize / TotalSize * 100));
             }
 
-            IsDownloaded = DownloadedPercentage == 100 ? true : false;
+            IsDownloaded = DownloadedPercentage == 100;
 
             if (IsDownloaded)
             {

@@ -255,7 +255,7 @@ namespace evranex.com.magic.vm
             set
             {
                 _strSearchText = value;
-                SearchCancelVisibility = string.IsNullOrEmpty(_strSearchText) ? false : true;
+                SearchCancelVisibility = !string.IsNullOrEmpty(_strSearchText);
                 RaisePropertyChanged("SearchText");
             }
         }
@@ -1714,7 +1714,7 @@ namespace evranex.com.magic.vm
            
             ComponentVisibilityManager.Instance.UserInfoVisibility = false;
             ComponentVisibilityManager.Instance.LogoVisibility = false;
-            IsFilterViewVisible = FiltersViewModel.Instance.FilterViewVisibility ? true : false;
+            IsFilterViewVisible = FiltersViewModel.Instance.FilterViewVisibility;
             FiltersViewModel.Instance.FilterViewVisibility = false;
             FiltersViewModel.Instance.FilterCloseBtnVisibility = false;
             ComponentVisibilityManager.Instance.FilterVisibility = false;
