@@ -34,7 +34,7 @@ namespace evranex.com.magic.vm
                     foreach (FileInfo fl in files)
                     {
 
-                        bool isTempFile = (Path.GetFileNameWithoutExtension(fl.FullName).Contains("_TempFile_") ? true : false);
+                        bool isTempFile = Path.GetFileNameWithoutExtension(fl.FullName).Contains("_TempFile_");
                         if (objData.resourceType.Value.Equals(2) && isTempFile && Path.GetFileNameWithoutExtension(fl.FullName).StartsWith(objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_", StringComparison.Ordinal))
                         {
                             iTakeNumber = Math.Max(iTakeNumber, Convert.ToInt32(Path.GetFileNameWithoutExtension(fl.FullName).Substring((objData.pageTitle.ToString() + "-" + objData.hotspotId.ToString() + "_TempFile_").Length)));

@@ -56,7 +56,7 @@ namespace evranex.com.magic.vm {
 
             bool isLearner = false;
             if (!Config.ReadOnlyMode) {
-                isLearner = (LoginVM.Instance.UserTypeInJSON.Equals("LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_USER")) ? true : false;
+                isLearner = (LoginVM.Instance.UserTypeInJSON.Equals("LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_USER"));
             }
 
             if (!String.IsNullOrEmpty(ProductResourcesDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesData) && !String.IsNullOrEmpty(ProductResourcesTeacherSubmissionDataResponseMethod) && !String.IsNullOrEmpty(_strProductResourcesTecherSubmissionData)) {
@@ -475,7 +475,7 @@ namespace evranex.com.magic.vm {
                 }
 
                 _objHashtableToUploadResources = new Hashtable();
-                bool isLearner = (LoginVM.Instance.UserTypeInJSON.Equals("LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_USER")) ? true : false;
+                bool isLearner = (LoginVM.Instance.UserTypeInJSON.Equals("LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_LEARNER") || LoginVM.Instance.UserTypeInJSON.Equals("IND_USER"));
                 if (isLearner && Config.SyncProductResources) {
                     _strProductID = strProductID;
 
