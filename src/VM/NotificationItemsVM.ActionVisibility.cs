@@ -140,7 +140,7 @@ namespace evranex.com.magic.vm
                         case "added_video":
                         case "added_youtube":
                             item.ActionVisibility = true;
-                            item.MessageVisibility = string.IsNullOrEmpty(item.Message) ? false : true;
+                            item.MessageVisibility = !string.IsNullOrEmpty(item.Message);
                             break;
                         case "deleted_collaboration":
                             item.ActionVisibility = false;
